@@ -1,0 +1,23 @@
+using BackupUtility;
+using System;
+using System.Timers;
+
+namespace BackupMonitor
+{
+    public class UsbBootUpdateTimer
+    {
+        public static void UsbBootUpdateCallback(Object source, ElapsedEventArgs e)
+        {
+            // Without an open service pipe this tick sends nothing, and the request is not queued
+            // for later.
+            if (null != BackupInProgressMonitor.mServicePipe)
+            {
+                // Only the id is set; other message fields keep their defaults.
+                PipeServer.MessageStruct boost_balls = new PipeServer.MessageStruct();
+
+                boost_balls.id = PipeServer.MessageFlag.MONITOR_FC_UPDATE_UB;
+                BackupInProgressMonitor.mServicePipe.SendMessage (boost_balls);
+            }
+        }
+    }
+}

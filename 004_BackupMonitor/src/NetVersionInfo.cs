@@ -1,0 +1,3 @@
+using System.Reflection;
+
+[assembly: AssemblyVersion("20.2.7.0")]
