@@ -1,4 +1,5 @@
 using System;
+using BackupUtilities;
 using System.Collections.Generic;
 using System.Text;
 using Microsoft.Win32.SafeHandles;
@@ -142,7 +143,12 @@ public class PipeServer : IDisposable
 		LaunchBackupDisplay,
 		PartitionAndFormatDisplay,
 		CheckForOpenHandles,
-		CheckForOpenHandlesDone
+		CheckForOpenHandlesDone,
+		BackupInProgressStartResponse = 115,
+		BackupInProgressStopResponse = 116,
+		BackupInProgressCancelResponse = 117,
+		ServerBecomingUnresponsive = 118,
+		ServerBecomingResponsive = 119
 	}
 
 	public delegate void MessageReceivedFromClient(byte[] message);

@@ -35,6 +35,8 @@ namespace BackupUtilities
 
         // Device new inserted
         public string mNewDeviceSig = string.Empty;
+        public string mDeviceJustAdded = string.Empty;
+        public string mDeviceJustRemoved = string.Empty;
 
         // Holds the previous signatures
         private List<string> mSignatureLookup = new List<string>();
@@ -70,10 +72,10 @@ namespace BackupUtilities
         #endregion
 
         #region Public Constructor
-        public DeviceList(bool keepSelectedSource, Logging log)
+        public DeviceList(bool isCloning, Logging log)
         {
             mVhdName = string.Empty;
-            ReadDeviceList(keepSelectedSource, log);
+            ReadDeviceList(isCloning, log);
         }
 
         public DeviceList(bool buildNewList, bool keepSelectedSource, Logging log)
@@ -287,7 +289,7 @@ namespace BackupUtilities
             }
         }
 
-        public IEnumerable GetDeviceListDevices()
+        public IEnumerable<BackupDevice> GetDeviceListDevices()
         {
             foreach (KeyValuePair<string, BackupDevice> device in mDeviceLookup)
             {
@@ -653,6 +655,7 @@ namespace BackupUtilities
 
                             device.accessString = node["deviceid"].InnerText;
                             device.alternateString = node["alternateid"].InnerText;
+                            device.bitlockerString = node["schedulestring"].InnerText;
                             device.devInterface = node["interface"].InnerText;
                             device.capacity = node["capacitystr"].InnerText;
                             device.deviceModel = node["model"].InnerText;
@@ -1070,6 +1073,7 @@ namespace BackupUtilities
 
                                 // This will ensure driver is installed when routine is called next
                                 mNewDeviceSig = device.deviceSignature;
+                                mDeviceJustAdded = device.deviceModel;
                             }
                             else
                             {
@@ -1080,6 +1084,13 @@ namespace BackupUtilities
                             if (autoLaunch != device.autoLaunch)
                             {
                                 node["autolaunch"].InnerText = device.autoLaunch.ToString();
+                                writeFile = true;
+                            }
+
+                            // Preserve BitLocker string
+                            if (!string.IsNullOrEmpty(device.bitlockerString))
+                            {
+                                node["schedulestring"].InnerText = device.bitlockerString;
                                 writeFile = true;
                             }
 
@@ -1113,6 +1124,7 @@ namespace BackupUtilities
                             if ((deviceTypeMask & (uint)DeviceType.RemovableMedia) != (uint)DeviceType.RemovableMedia)
                             {
                                 mNewDeviceSig = textSignature;
+                                mDeviceJustAdded = node["model"].InnerText;
 
                                 // VHDX Generates drive announcement?
                                 if (node["interface"].InnerText == "VHD")
@@ -1265,6 +1277,7 @@ namespace BackupUtilities
                                 // Start adding the nodes
                                 AddElement("deviceid", device.accessString, deviceNode);
                                 AddElement("alternateid", device.alternateString, deviceNode);
+                                AddElement("schedulestring", device.bitlockerString, deviceNode);
                                 AddElement("interface", device.devInterface, deviceNode);
                                 AddElement("capacitystr", device.capacity, deviceNode);
                                 AddElement("model", device.deviceModel, deviceNode);
@@ -1303,6 +1316,7 @@ namespace BackupUtilities
                                     // Devices whose reserved bit 0 was set before the status reset
                                     // are written as "0x10" rather than as not connected.
                                     AddElement("connected", "0x10", deviceNode);
+                                    mDeviceJustRemoved = device.deviceModel;
                                 }
                                 else
                                 {
@@ -1624,6 +1638,7 @@ namespace BackupUtilities
 
             [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)]
             public string alternateString;
+            public string bitlockerString;
 
             public uint reserved;
 

@@ -33,6 +33,9 @@ namespace BackupUtilities
         public static string mRestoreDataLogName = "RestoreData.log";
         public static string mMessageWindowLogName = "MessageWindow.log";
         public static string mVhdManagerLogName = "VhdManager.log";
+        public static string mUpdaterLogName = "Updater.log";
+        public static string mActivateLogName = "Activate.log";
+        public static string mPasswordPromptLogName = "PasswordPrompt.log";
         public static string mTest1LogName = "Test1.log";
         public static string mTest2LogName = "Test2.log";
 
@@ -51,6 +54,8 @@ namespace BackupUtilities
         public static string mCdpExtensionListTempName = "ExtensionListTemp.xml";
 
         public static string mSkinSettingsName = "SkinSettings.resources";
+
+        public static string mUpdateXmlName = "Update.xml";
 
         public static string mPartitionListName = "PartitionList - @.xml";
         public static string mUserPartitionListName = "PartitionList User - @.xml";
@@ -108,7 +113,10 @@ namespace BackupUtilities
             MessageWindow = 19,
             VhdManager = 20,
             Test1 = 21,
-            Test2 = 22
+            Test2 = 22,
+            Updater = 23,
+            Activate = 24,
+            PasswordPrompt = 25
         }
 
         public enum Platform
@@ -162,6 +170,9 @@ namespace BackupUtilities
             mLog.Add(LogFile.VhdManager, mVhdManagerLogName);
             mLog.Add(LogFile.Test1, mTest1LogName);
             mLog.Add(LogFile.Test2, mTest2LogName);
+            mLog.Add(LogFile.Updater, mUpdaterLogName);
+            mLog.Add(LogFile.Activate, mActivateLogName);
+            mLog.Add(LogFile.PasswordPrompt, mPasswordPromptLogName);
 
             // The Logs folder must exist before any append, because File.AppendText creates the
             // file but not its directory.
@@ -237,6 +248,15 @@ namespace BackupUtilities
                     break;
                 case LogFile.Test2:
                     mCurrentLogPath = GetTest2LogPath();
+                    break;
+                case LogFile.Updater:
+                    mCurrentLogPath = GetUpdaterLogPath();
+                    break;
+                case LogFile.Activate:
+                    mCurrentLogPath = GetActivateLogPath();
+                    break;
+                case LogFile.PasswordPrompt:
+                    mCurrentLogPath = GetPasswordPromptLogPath();
                     break;
             }
         }
@@ -336,6 +356,7 @@ namespace BackupUtilities
         }
 
         public static bool IsDetailedLogging { get; set; }
+        public static bool IsDetailedLoggingLevel2 { get; set; }
 
         public static bool IsDebuggingActive
         {
@@ -383,6 +404,14 @@ namespace BackupUtilities
             // This cuts the app root at its last backslash to get the parent folder, so C:\Pub\App
             // gives C:\Pub. A path with no backslash makes Substring throw.
             return appPath.Substring(0, appPath.LastIndexOf('\\'));
+        }
+
+        /// <summary>
+        /// The folder the programs run from, the same as GetAppPath(false).
+        /// </summary>
+        public static string GetAppPath()
+        {
+            return GetAppPath(false);
         }
 
         public static string GetAppPath(bool root)
@@ -496,6 +525,26 @@ namespace BackupUtilities
         public static string GetMessageWindowLogPath()
         {
             return GetAppPath(false) + @"\Logs\" + mMessageWindowLogName;
+        }
+
+        public static string GetUpdaterLogPath()
+        {
+            return GetAppPath(false) + @"\Logs\" + mUpdaterLogName;
+        }
+
+        public static string GetActivateLogPath()
+        {
+            return GetAppPath(false) + @"\Logs\" + mActivateLogName;
+        }
+
+        public static string GetPasswordPromptLogPath()
+        {
+            return GetAppPath(false) + @"\Logs\" + mPasswordPromptLogName;
+        }
+
+        public static string GetUpdateXmlPath()
+        {
+            return GetPublisherPath() + @"\" + mUpdateXmlName;
         }
 
         public static string GetVhdManagerLogPath()

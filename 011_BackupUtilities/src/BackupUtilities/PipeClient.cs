@@ -212,6 +212,7 @@ namespace BackupUtilities
                 }
                 mStream.Close();
                 mServerHandle.Close();
+                connected = false;
 
                 // try to reconnect for about 10 seconds
                 int cycles = 20;

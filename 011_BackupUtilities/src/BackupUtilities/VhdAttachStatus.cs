@@ -18,6 +18,10 @@ namespace BackupUtilities {
         /// <summary>
         /// A attached and persistent state.
         /// </summary>
-        Attached = 0x03
+        Attached = 0x03,
+        /// <summary>
+        /// An attach or detach is in progress.
+        /// </summary>
+        Busy = 0x04
     }
 }

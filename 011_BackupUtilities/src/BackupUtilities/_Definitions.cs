@@ -77,7 +77,27 @@ namespace BackupUtilities {
         /// <summary>
         /// Secure Drive: Booted from Secure USB Drive
         /// </summary>
-        SecureDriveBooted = 13
+        SecureDriveBooted = 13,
+
+        /// <summary>
+        /// No backup job has been created yet.
+        /// </summary>
+        NoBackupJobsExist = 14,
+
+        /// <summary>
+        /// The server has stopped responding.
+        /// </summary>
+        SecurityWarning = 15,
+
+        /// <summary>
+        /// The server responds again but the system is not monitored yet.
+        /// </summary>
+        Unmonitored = 16,
+
+        /// <summary>
+        /// A restore is currently in progress.
+        /// </summary>
+        RestoreInProgress = 17
     }
     #endregion
 
@@ -108,6 +128,7 @@ namespace BackupUtilities {
         Network = 0x00000020,
         NetworkMap = 0x00000040,
         Dynamic = 0x00000080,
+        Iscsi = 0x00000100,
         /// <summary>
         /// Bits 16 and above hold device states, not bus types, so they can be combined with one
         /// interface bit.

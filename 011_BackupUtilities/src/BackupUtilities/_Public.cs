@@ -38,7 +38,9 @@ namespace BackupUtilities {
         ERROR_CANT_ACCESS_FILE = 1920,
         ERROR_MEDIA_UNAVAILABLE = 4308,
         ERROR_GENERIC_COMMAND_FAILED = 14109,
-        ERROR_SHADOWCOPY = 271106
+        ERROR_SHADOWCOPY = 271106,
+        NO_FILES_BACKED_UP_ERROR = 271107,
+        REG_BACKUP_ERROR = 271108
     }
     #endregion
 

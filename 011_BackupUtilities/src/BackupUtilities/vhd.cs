@@ -446,7 +446,7 @@ namespace BackupUtilities
                             // another process counts as Attached.
                             if (File.Exists(vhd.vhdPath))
                             {
-                                vhd.vhdAttachStatus = BackupUtil.IsFileinUse(new FileInfo(vhd.vhdPath)) ? VhdAttachStatus.Attached : VhdAttachStatus.Available;
+                                vhd.vhdAttachStatus = BackupUtil.IsFileinUse(new FileInfo(vhd.vhdPath)) ? VhdAttachStatus.Attached : VhdAttachStatus.Detached;
                             }
                             else
                             {

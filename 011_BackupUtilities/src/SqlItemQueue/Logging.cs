@@ -1,5 +1,6 @@
 namespace SqlItemQueue {
    using System;
+   using BackupUtilities;
    using System.Collections.Generic;
    using System.Data;
    using System.Text;

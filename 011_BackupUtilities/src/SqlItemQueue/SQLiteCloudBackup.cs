@@ -1,5 +1,6 @@
 #region Using Directives
 using System;
+using BackupUtilities;
 using System.IO;
 using System.Data;
 using System.Text;

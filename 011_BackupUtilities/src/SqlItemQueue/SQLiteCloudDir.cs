@@ -1,4 +1,5 @@
 using System;
+using BackupUtilities;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Threading;

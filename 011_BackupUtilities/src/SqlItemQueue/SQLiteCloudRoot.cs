@@ -1,4 +1,5 @@
 using System;
+using BackupUtilities;
 using System.Collections.Generic;
 using System.Text;
 using System.Data;
@@ -6,7 +7,6 @@ using System.Collections;
 using Alphaleonis.Win32.Filesystem;
 using Finisar.SQLite;
 using SqlItemQueue;
-using DriveUtils;
 
 namespace SqlItemQueue
 {

@@ -1,4 +1,5 @@
 using System;
+using BackupUtilities;
 using System.Data;
 using Alphaleonis.Win32.Filesystem;
 using Finisar.SQLite;

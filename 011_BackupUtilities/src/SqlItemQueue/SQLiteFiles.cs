@@ -1,4 +1,5 @@
 using System;
+using BackupUtilities;
 using System.Collections.Generic;
 using System.Text;
 using System.Data;
@@ -736,7 +737,7 @@ namespace SqlItemQueue
             }
         }
 
-        public bool AccessDatabase(SQLiteFileItem msg, DatabaseAccessType type, bool rename)
+        public bool AccessDatabase(SQLiteFileItem msg, DatabaseAccessType type, bool rename = false)
         {
             int rowid = 0;
 

@@ -1,4 +1,5 @@
 using System;
+using BackupUtilities;
 using System.Data;
 using System.Data.Common;
 using System.Threading;
