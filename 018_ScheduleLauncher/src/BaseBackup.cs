@@ -31,7 +31,7 @@ namespace ScheduleLauncher
         }
 
         // Static code - singleton
-        protected static Logging mAppLog = new Logging(Logging.LogFile.Launcher);
+        protected static Logging mAppLog = new Logging(Logging.LogFile.ScheduleLauncher);
         protected static BackupConfig mBackupConfig = BackupConfig.Instance;
 
         // Make it a singleton so not multiple instances can be run

@@ -11,7 +11,7 @@ using System.Windows.Threading;
 
 using Timer = System.Timers.Timer;
 
-namespace ScheduleLauncher
+namespace BackupUtilities
 {
 	/// <summary>
 	/// Closes AutoPlay, Explorer and related dialogs by polling top-level windows on a timer. All
@@ -59,7 +59,7 @@ namespace ScheduleLauncher
 			}
 			catch (Exception e)
 			{
-                Logging mLog = new Logging(Logging.LogFile.Monitor);
+                Logging mLog = new Logging(Logging.LogFile.BackupMonitor);
                 mLog.LogError("StartClosePopupThread (interval): Exception error=" + e.Message);
 			}
 		}
@@ -82,14 +82,14 @@ namespace ScheduleLauncher
                     // Log only once
                     if(Logging.IsDetailedLogging)
                     {
-                        Logging mLog = new Logging(Logging.LogFile.Monitor);
+                        Logging mLog = new Logging(Logging.LogFile.BackupMonitor);
                         mLog.LogText("StartClosePopupThread: Auto-close popups STARTED!");
                     }
                 }
 			}
 			catch (Exception e)
 			{
-                Logging mLog = new Logging(Logging.LogFile.Monitor);
+                Logging mLog = new Logging(Logging.LogFile.BackupMonitor);
 				mLog.LogError("StartClosePopupThread: Exception error=" + e.Message);
 			}
 		}
@@ -113,14 +113,14 @@ namespace ScheduleLauncher
                     // Log only once
                     if (Logging.IsDetailedLogging)
                     {
-                        Logging mLog = new Logging(Logging.LogFile.Monitor);
+                        Logging mLog = new Logging(Logging.LogFile.BackupMonitor);
                         mLog.LogText("StartClosePopupThread: Auto-close popups STARTED!");
                     }
                 }
             }
             catch (Exception e)
             {
-                Logging mLog = new Logging(Logging.LogFile.Monitor);
+                Logging mLog = new Logging(Logging.LogFile.BackupMonitor);
                 mLog.LogError("StartClosePopupThread: Exception error=" + e.Message);
             }
         }
@@ -145,7 +145,7 @@ namespace ScheduleLauncher
 			}
 			catch (Exception ex)
 			{
-                Logging mLog = new Logging(Logging.LogFile.Monitor);
+                Logging mLog = new Logging(Logging.LogFile.BackupMonitor);
                 mLog.LogError("ClosePopupThreadAfterInterval: Exception error=" + ex.Message);
 			}
 		}
@@ -167,14 +167,14 @@ namespace ScheduleLauncher
                     // Log only once
                     if (Logging.IsDetailedLogging)
                     {
-                        Logging mLog = new Logging(Logging.LogFile.Monitor);
+                        Logging mLog = new Logging(Logging.LogFile.BackupMonitor);
                         mLog.LogText("StopClosePopupThread: Auto-close popups STOPPED!");
                     }
                 }
 			}
 			catch (Exception e)
 			{
-                Logging mLog = new Logging(Logging.LogFile.Monitor);
+                Logging mLog = new Logging(Logging.LogFile.BackupMonitor);
 				mLog.LogError("StopClosePopupThread: Exception error=" + e.Message);
 			}
 		}
@@ -196,7 +196,7 @@ namespace ScheduleLauncher
 			}
 			catch (Exception er)
 			{
-                Logging mLog = new Logging(Logging.LogFile.Monitor);
+                Logging mLog = new Logging(Logging.LogFile.BackupMonitor);
                 mLog.LogError("ClosePopups: Exception error=" + er.Message);
 			}
 		}
@@ -304,7 +304,7 @@ namespace ScheduleLauncher
                     // Found one close it
                     if (mHwnd != IntPtr.Zero)
                     {
-                        Logging mLog = new Logging(Logging.LogFile.Monitor);
+                        Logging mLog = new Logging(Logging.LogFile.BackupMonitor);
                         mLog.LogText("ClosePopupWindows: Found Window to Close");
                         // On this branch the window is hidden rather than minimised before it is
                         // closed.
@@ -325,7 +325,7 @@ namespace ScheduleLauncher
                             // weird! just found out W7 launches explorer for encrypted drives
                             if (caption.ToString().Contains("BitLocker Drive Encryption"))
                             {
-                                Logging mLog = new Logging(Logging.LogFile.Monitor);
+                                Logging mLog = new Logging(Logging.LogFile.BackupMonitor);
                                 mLog.LogText("ClosePopupWindows: Found Window to Close");
                                 NativeMethods.ShowWindow(mHwnd, NativeMethods.ShowWindowCommand.WM_SHOWWINDOWHIDE);
                                 NativeMethods.SendMessage(mHwnd, WM_CLOSE, IntPtr.Zero, IntPtr.Zero);
@@ -336,7 +336,7 @@ namespace ScheduleLauncher
 			}
 			catch (Exception er)
 			{
-                Logging mLog = new Logging(Logging.LogFile.Monitor);
+                Logging mLog = new Logging(Logging.LogFile.BackupMonitor);
                 mLog.LogError("ClosePopupWindows: Exception error=" + er.Message);
 			}
 		}

@@ -8,6 +8,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 
+using BackupUtilities;
+
 namespace ScheduleLauncher
 {
     /// <summary>
@@ -123,7 +125,7 @@ namespace ScheduleLauncher
                     // launched by task scheduler
                     if ((MainWindow.mLaunchedByScheduler == true))
                     {
-                        BackupUtilities.BackupUtil.CreateErrorReport(BackupUtilities.ErrorCodes.LAUNCH_SCHEDULED_BACKUP_FAILED, mJobGuid, MainWindow.mIncrementalDataBackup || MainWindow.mIncrementalSysBackup, true, mLog);
+                        BackupUtilities.BackupUtil.CreateErrorReport(BackupUtilities.ErrorCodes.ERROR_DEVICE_NOT_CONNECTED, mJobGuid, MainWindow.mIncrementalDataBackup || MainWindow.mIncrementalSysBackup, true, mLog);
                         Environment.Exit(0);
                         return;
                     }
@@ -155,7 +157,7 @@ namespace ScheduleLauncher
                 // "/L 0" asks the service to change the target state. The TargetStatusDone reply
                 // (0x61) continues with unlock or the backup window.
                 PipeServer.MessageStruct stateMsg = new PipeServer.MessageStruct();
-                stateMsg.id = PipeServer.MessageFlag.TARGET_STATUS_REQUEST;
+                stateMsg.id = PipeServer.MessageFlag.TargetStatus;
                 stateMsg.message = "/L 0 /T " + mTargetDevice.alternateString;
                 mServicePipe.SendMessage(stateMsg);
                 mLog.LogText("LaunchSystemBackup: SendMessage=TargetStatus");
@@ -383,7 +385,7 @@ namespace ScheduleLauncher
                 string companyName = ((AssemblyCompanyAttribute)Attribute.GetCustomAttribute(Assembly.GetExecutingAssembly(), typeof(AssemblyCompanyAttribute), false)).Company;
                 string decKey = BackupUtilities.AESThenHMAC.SimpleDecryptWithPassword(BackupUtilities.BackupConfig.Instance.BitLockerString, companyName, offset);
                 PipeServer.MessageStruct stateMsg = new PipeServer.MessageStruct();
-                stateMsg.id = PipeServer.MessageFlag.ENCRYPT_UNLOCK_VOLUMES;
+                stateMsg.id = PipeServer.MessageFlag.EncryptUnlockVolumes;
                 stateMsg.message = "/ENCPASS " + "\"" + decKey + "\"";
                 mServicePipe.SendMessage(stateMsg);
 
@@ -393,7 +395,7 @@ namespace ScheduleLauncher
             {
                 ProtectDrive();
 
-                BackupUtilities.BackupUtil.CreateErrorReport(BackupUtilities.ErrorCodes.BITLOCKER_PASSWORD_ERROR, mJobGuid, true, true, mLog);
+                BackupUtilities.BackupUtil.CreateErrorReport(BackupUtilities.ErrorCodes.ERROR_INVALID_PASSWORD, mJobGuid, true, true, mLog);
 
                 Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, (ThreadStart)delegate
                 {
@@ -407,7 +409,7 @@ namespace ScheduleLauncher
         public void ProtectDrive()
         {
             PipeServer.MessageStruct stateMsg = new PipeServer.MessageStruct();
-            stateMsg.id = PipeServer.MessageFlag.TARGET_STATUS_REQUEST;
+            stateMsg.id = PipeServer.MessageFlag.TargetStatus;
             // "/L 1" is the counterpart of the "/L 0" sent when a disabled drive is found.
             stateMsg.message = "/L 1 /T " + mTargetDevice.alternateString;
             mServicePipe.SendMessage(stateMsg);
@@ -423,7 +425,7 @@ namespace ScheduleLauncher
             try
             {
                 // incremental backup size totals done
-                if (message[0] == (byte)0x52)
+                if (message[0] == (byte)PipeServer.MessageFlag.IncrementalSystemTotalDone)
                 {
                     mLog.LogText("MessageReceived=IncrementalSystemTotalDone");
                     PipeServer.MessageStruct sm = GetServerMessage(message);
@@ -433,7 +435,7 @@ namespace ScheduleLauncher
                     mSystemBackupPage.GetIncrementalSystemTotals(sm.message);
                 }
                 // TargetStatusDone
-                else if (message[0] == (byte)0x61)
+                else if (message[0] == (byte)PipeServer.MessageFlag.TargetStatusDone)
                 {
                     Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, (ThreadStart)delegate
                     {
@@ -451,7 +453,7 @@ namespace ScheduleLauncher
                         return;
                     });
                 }
-                else if (message[0] == (byte)0x40)
+                else if (message[0] == (byte)PipeServer.MessageFlag.EncryptUnlockVolumesDone)
                 {
                     mLog.LogText("MessageReceived=EncryptUnlockVolumesDone");
                     PipeServer.MessageStruct sm = GetServerMessage(message);
@@ -460,7 +462,7 @@ namespace ScheduleLauncher
                     uint lock_state = Convert.ToUInt32(sm.message.Substring(0, 1));
                     if (lock_state != 1)
                     {
-                        BackupUtilities.BackupUtil.CreateErrorReport(BackupUtilities.ErrorCodes.BITLOCKER_PASSWORD_ERROR, mJobGuid, true, true, mLog);
+                        BackupUtilities.BackupUtil.CreateErrorReport(BackupUtilities.ErrorCodes.ERROR_INVALID_PASSWORD, mJobGuid, true, true, mLog);
                     }
 
                     // launch the settings window as hidden so the scheduled job will run

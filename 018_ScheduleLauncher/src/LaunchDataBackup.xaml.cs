@@ -54,7 +54,7 @@ namespace ScheduleLauncher
                     ulong fileSize = 0;
                     uint fileStart = 0;
              
-                    mDbSchedule = new SqlItemQueue.SQLiteFiles(SqlItemQueue.SqlDatabaseType.Schedule, BaseBackup.mAppLog);
+                    mDbSchedule = new SqlItemQueue.SQLiteFiles(SqlItemQueue.SqlDatabaseType.SqlSchedule, BaseBackup.mAppLog);
                     mDbSchedule.GetFileTotalsForJob(mJobGuid, ref fileCount, ref fileSize, ref fileStart);
                     
                     // The "#,#" format yields an empty string for zero, so zero is written out
@@ -116,8 +116,8 @@ namespace ScheduleLauncher
             if (BackupUtilities.BackupUtil.IsProcessRunning("BackupSettings"))
             {
                 exitCode = (radioFullData.IsChecked == true)
-                    ? LauncherExitCodeOptions.SettingsOpenAndRunFullBackup
-                    : LauncherExitCodeOptions.SettingsOpenAndRunNormalBackup;
+                    ? LauncherExitCodeOptions.FullBackup
+                    : LauncherExitCodeOptions.Normal;
                 if (tsVersions.IsChecked == true)
                 {
                     // PurgeVersions is combined into the exit code with a bitwise OR, so it is

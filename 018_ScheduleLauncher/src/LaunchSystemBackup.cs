@@ -7,6 +7,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 
+using BackupUtilities;
+
 namespace ScheduleLauncher
 {
     /// <summary>
@@ -85,7 +87,7 @@ namespace ScheduleLauncher
                 // The reply (0x52) comes back through ConnectDevice.MessageReceived and reaches
                 // GetIncrementalSystemTotals.
                 PipeServer.MessageStruct stateMsg = new PipeServer.MessageStruct();
-                stateMsg.id = PipeServer.MessageFlag.GET_INCREMENTAL_SIZE;
+                stateMsg.id = PipeServer.MessageFlag.GetIncrementalSystemTotal;
                 stateMsg.message = "/GUID " + jobGuid + "";
                 ConnectDevice.mServicePipe.SendMessage(stateMsg);
                 mAppLog.LogText("LaunchSystemBackup: SendMessage=GetIncrementalSystemTotal");
@@ -238,7 +240,7 @@ namespace ScheduleLauncher
             if (mBackupConfig[mJobGuid]?.Schedule.IsRansomwareProtection ?? false)
             {
                 PipeServer.MessageStruct stateMsg = new PipeServer.MessageStruct();
-                stateMsg.id = PipeServer.MessageFlag.TARGET_STATUS_REQUEST;
+                stateMsg.id = PipeServer.MessageFlag.TargetStatus;
                 stateMsg.message = "/L 1 /T " + ConnectDevice.mTargetDevice.alternateString;
                 ConnectDevice.mServicePipe.SendMessage(stateMsg);
                 mAppLog.LogText("btnCancel_Click: SendMessage=TargetStatus");

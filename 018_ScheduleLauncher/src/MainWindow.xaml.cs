@@ -57,7 +57,7 @@ namespace ScheduleLauncher
                 // Makes relative paths resolve against the executable's folder.
                 Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
 
-                mLog = new Logging(Logging.LogFile.Launcher);
+                mLog = new Logging(Logging.LogFile.ScheduleLauncher);
 
                 if (mArgumentList.Contains("/LAUNCHEDBYSETTINGS"))
                 {
@@ -308,8 +308,8 @@ namespace ScheduleLauncher
     /// </summary>
     internal class UninstallDriverFunction
     {
-        static PipeClient mServicePipe = new PipeClient(PipeAccess.Service, Logging.LogFile.Launcher);
-        private static Logging mAppLog = new Logging(Logging.LogFile.Launcher);
+        static PipeClient mServicePipe = new PipeClient(PipeAccess.Service, Logging.LogFile.ScheduleLauncher);
+        private static Logging mAppLog = new Logging(Logging.LogFile.ScheduleLauncher);
 
         public void ConnectToServiceAndUninstallDriver()
         {
@@ -377,7 +377,7 @@ namespace ScheduleLauncher
             {
                 switch ((PipeServer.MessageFlag)message[0])
                 {
-                    case PipeServer.MessageFlag.DriverIsUninstalled:
+                    case PipeServer.MessageFlag.UninstallDriverDone:
                         // The uninstall run normally finishes here, ending the process.
                         Environment.Exit(1); // it's done
                         break;
@@ -395,7 +395,7 @@ namespace ScheduleLauncher
     {
         // static code
         private static MainWindow mMainWin = Application.Current.MainWindow as MainWindow;
-        private static Logging mAppLog = new Logging(Logging.LogFile.Launcher);
+        private static Logging mAppLog = new Logging(Logging.LogFile.ScheduleLauncher);
 
         /// <summary>
         /// mMainWin is read when the class is first used, so the main window must exist by then.

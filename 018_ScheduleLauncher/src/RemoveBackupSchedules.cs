@@ -9,12 +9,12 @@ namespace ScheduleLauncher
 {
     internal class RemoveBackupSchedules
     {
-        private static Logging mAppLog = new Logging(Logging.LogFile.Uninstaller);
+        private static Logging mAppLog = new Logging(Logging.LogFile.Setup);
         /// <summary>
         /// Seconds to wait for the uninstall reply before the process exits anyway.
         /// </summary>
         private const int mUninstallWait = 10;
-        private static BackupUtilities.PipeClient mServicePipe = new BackupUtilities.PipeClient(BackupUtilities.PipeAccess.Service, Logging.LogFile.Uninstaller);
+        private static BackupUtilities.PipeClient mServicePipe = new BackupUtilities.PipeClient(BackupUtilities.PipeAccess.Service, Logging.LogFile.Setup);
 
         /// <summary>
         /// Connects to the backup service and asks it to remove the backup schedules
@@ -109,7 +109,7 @@ namespace ScheduleLauncher
             {
                 // Only the first byte is checked as the message type. An empty array throws, and
                 // the exception is logged.
-                if ((PipeServer.MessageFlag)message[0] == PipeServer.MessageFlag.UninstallComplete)
+                if ((PipeServer.MessageFlag)message[0] == PipeServer.MessageFlag.UninstallDone)
                 {
                     // Both the completion reply and the timeout exit with code 1.
                     Environment.Exit(1);
