@@ -12,7 +12,7 @@ namespace EncryptionEngine
 {
     public class BitLockerObject
     {
-        private static Logging mLog = new Logging(Logging.LogFile.SERVICELOG);
+        private static Logging mLog = new Logging(Logging.LogFile.EncryptionEngine);
         private static BackupConfig mBackupConfig = BackupConfig.Instance;
 
         public void
@@ -369,7 +369,7 @@ namespace EncryptionEngine
                                                     statusArray[2] = outConversionParams["EncryptionPercentage"].ToString();
 
                                                 conversionStatus = statusArray[1]; // Update status
-                                                message.id = PipeServer.MessageFlag.ENCRYPTPROGRESS;
+                                                message.id = PipeServer.MessageFlag.EncryptProgress;
 
                                                 // The raw EncryptionPercentage string is sent to the
                                                 // pipe client, for example "37", every 15 seconds.

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Xml;
 using System.ServiceProcess;
 using Alphaleonis.Win32.Filesystem;
+using BackupUtilities;
 using CloudBackup.Model;
 
 namespace CloudBackup.DataAccess
@@ -16,7 +17,7 @@ namespace CloudBackup.DataAccess
         uint mPartCountOrig = 0;
         UInt64 mGptUsableLength = 0;
         uint mGptMaxPartCount = 0;
-        Logging mCloudLog = new Logging(Logging.LogFile.mirrorUtility);
+        Logging mCloudLog = new Logging(Logging.LogFile.CloudBackup);
 
         public SystemPartitionAccess(Logging log)
         {
