@@ -12,7 +12,7 @@ namespace BackupEngine
     /// </summary>
     internal class IncrementalScanning
     {
-        public static Logging mLog = new Logging(Logging.LogFile.BackupEngine);
+        public static Logging mLog = new Logging(Logging.LogFile.Backup);
 
         public ulong mListBytesBackedUp;
         public uint mRecursiveFileTotal;
@@ -28,11 +28,11 @@ namespace BackupEngine
                 uint fTotal1 = 0, fTotal2;
                 ulong bTotal1 = 0, bTotal2;
                 uint fldTotal1 = 0, fldTotal2;
-                GetIncrementalBackupTotals(jobGuid, SqlItemQueue.SqlDatabaseType.SchedulerDB, ref fTotal1, ref bTotal1, ref fldTotal1);
+                GetIncrementalBackupTotals(jobGuid, SqlItemQueue.SqlDatabaseType.SqlSchedule, ref fTotal1, ref bTotal1, ref fldTotal1);
                 mLog.LogText("GetIncrementalBackupTotals: Scheduled totals -> files=" + fTotal1 + " bytes=" + bTotal1 + " folders=" + fldTotal1);
                 fTotal1 += mRecursiveFileTotal; folderTotal += fldTotal1; fileTotal += fTotal1; byteTotal += mListBytesBackedUp;
                 fTotal2 = 0; bTotal2 = 0; fldTotal2 = 0;
-                GetIncrementalBackupTotals(jobGuid, SqlItemQueue.SqlDatabaseType.ErrorDB, ref fTotal2, ref bTotal2, ref fldTotal2);
+                GetIncrementalBackupTotals(jobGuid, SqlItemQueue.SqlDatabaseType.SqlErrors, ref fTotal2, ref bTotal2, ref fldTotal2);
                 mLog.LogText("GetIncrementalBackupTotals: Error totals -> files=" + fTotal2 + " bytes=" + bTotal2 + " folders=" + fldTotal2);
                 // Adds mListBytesBackedUp as set by the error-database pass, not bTotal2.
                 folderTotal += fldTotal2; fileTotal += fTotal2; byteTotal += mListBytesBackedUp;
@@ -120,7 +120,7 @@ namespace BackupEngine
             try
             {
                 itemReader.mCallback = GetFileSizeCallbackForIncrementalBackup;
-                if (dataBase == SqlItemQueue.SqlDatabaseType.SchedulerDB) itemReader.ReplaceOutlookTempFiles(jobGuid);
+                if (dataBase == SqlItemQueue.SqlDatabaseType.SqlSchedule) itemReader.ReplaceOutlookTempFiles(jobGuid);
             }
             catch (Exception e) { mLog.LogText("GetIncrementalBackupTotals: Outlook paths -> Exception error=" + e.Message); }
 
@@ -138,7 +138,7 @@ namespace BackupEngine
                         // reached.
                         while (qty == 500)
                         {
-                            itemReader.GetSqlItem(jobGuid, item.mItemNum, startIndex, 500, SqlItemQueue.DatabaseAccessOptions.Read, SqlItemQueue.DatabaseQueryOrder.DatabaseRow, ref qty);
+                            itemReader.GetSqlItem(jobGuid, item.mItemNum, startIndex, 500, SqlItemQueue.DatabaseAccessOptions.ReadOnly, SqlItemQueue.DatabaseQueryOrder.Ascending, ref qty);
                             startIndex += qty;
                         }
                     }

@@ -4,7 +4,6 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Timers;
 using BackupUtilities;
-using System.Buffers;
 
 namespace BackupEngine
 {

@@ -2,6 +2,8 @@ using System;
 using BackupUtilities;
 using SqlItemQueue;
 using static BackupServer.Form1;
+using static BackupServer.BackupServer;
+using WatcherChangeType = System.IO.WatcherChangeTypes;
 using Alphaleonis.Win32.Filesystem;
 using BackupEngine;
 
@@ -55,7 +57,7 @@ namespace BackupServer
                 {
                     // In real-time mode the item is first registered in the transaction table; a
                     // false result means it cannot be tracked, so the event is dropped.
-                    if ((mCdp) && (mDbTransaction.AccessDatabase(mMsg, DatabaseAccessType.AppendItem) == false))
+                    if ((mCdp) && (mDbTransaction.AccessDatabase(mMsg, DatabaseAccessType.DatabaseAdd) == false))
                     {
                         return; // can't add to CdpBackupItems, since in BackupProcessing or a database error
                     }
@@ -188,7 +190,7 @@ namespace BackupServer
                                 Directory.Move(mMsg.BackupPath + mMsg.OldPath.Substring(2), mMsg.BackupPath + mMsg.Path.Substring(2));
                                 mMsg.BackupPath = mMsg.OldPath;
                                 mMsg.BackupDate = DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString();
-                                mDbBackup.AccessDatabase(mMsg, DatabaseAccessType.ReplaceItem);
+                                mDbBackup.AccessDatabase(mMsg, DatabaseAccessType.DatabaseReplace);
                                 return;
                             }
 
@@ -227,11 +229,11 @@ namespace BackupServer
                             // backup's schedule queue is not changed under it.
                             if (!mBackupInProgress)
                             {
-                                mDbSchedule.AccessDatabase(mMsg, DatabaseAccessType.AppendItem);
+                                mDbSchedule.AccessDatabase(mMsg, DatabaseAccessType.DatabaseAdd);
                             }
                             else
                             {
-                                mDbPause.AccessDatabase(mMsg, DatabaseAccessType.AppendItem);
+                                mDbPause.AccessDatabase(mMsg, DatabaseAccessType.DatabaseAdd);
                             }
                         }
                         catch (Exception e)
@@ -266,7 +268,7 @@ namespace BackupServer
                         // the transaction entry added above never stays behind.
                         if (mCdp)
                         {
-                            mDbTransaction.AccessDatabase(mMsg, DatabaseAccessType.RemoveItem);
+                            mDbTransaction.AccessDatabase(mMsg, DatabaseAccessType.DatabaseRemove);
                         }
                     }
                 }
@@ -365,16 +367,16 @@ namespace BackupServer
                         if (BackupUtil.GetErrorCode(backupResult) == BackupUtil.Win32ErrorCode.ERROR_DEVICE_NOT_CONNECTED)
                         {
                             TurnCdpOffForDisconnectedJob(msg.SetGuid);
-                            mDbSchedule.AccessDatabase(msg, DatabaseAccessType.AppendItem);
+                            mDbSchedule.AccessDatabase(msg, DatabaseAccessType.DatabaseAdd);
                         }
                         else
                         {
-                            mDbErrors.AccessDatabase(msg, DatabaseAccessType.AppendItem);
+                            mDbErrors.AccessDatabase(msg, DatabaseAccessType.DatabaseAdd);
                         }
                     }
                     else
                     {
-                        mDbBackup.AccessDatabase(msg, DatabaseAccessType.ReplaceItem, true);
+                        mDbBackup.AccessDatabase(msg, DatabaseAccessType.DatabaseReplace, true);
                     }
                 }
             }

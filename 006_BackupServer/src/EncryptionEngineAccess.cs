@@ -18,7 +18,7 @@ namespace BackupServer
 
         public PipeServer mServicePipe;
 
-        public static Logging mLog = new Logging(Logging.LogFile.ATTACCPolicyServerService);
+        public static Logging mLog = new Logging(Logging.LogFile.EncryptionEngine);
 
         public EncryptionEngineAccess()
         {

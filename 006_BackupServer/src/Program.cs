@@ -22,6 +22,12 @@ namespace BackupServer
                 {
                     doRestart = true;
                 }
+                // "/uninstaller" (from the uninstaller) starts only the pipes, then waits for the
+                // Uninstall message.
+                if (s == "/uninstaller")
+                {
+                    BackupServer.mUninstaller = true;
+                }
             }
             bool UIMutex;
             // The named mutex is held until Main ends, which stops a second normal start.
@@ -43,7 +49,7 @@ namespace BackupServer
                 {
                     // Any exception thrown from the form loop ends up here, is logged to the error
                     // log, and the process then exits normally.
-                    Logging log = new Logging(Logging.LogFile.ERRORS);
+                    Logging log = new Logging(Logging.LogFile.Server);
                     log.LogError("Main: Exception error=" + e.Message);
                     log.LogError("Main: Exception error=" + e.StackTrace);
                     if (e.InnerException != null)

@@ -9,10 +9,8 @@ using System.Windows.Forms;
 using System.Xml;
 using Alphaleonis.Win32.Filesystem;
 using BackupEngine;
-using BackupServer.Properties;
 using BackupUtilities;
 using BackupUtilities.Shared;
-using DiskInformation;
 
 namespace BackupServer
 {
@@ -254,7 +252,7 @@ namespace BackupServer
                      !deviceList[mBackupConfig[jobGuid].targetSigniture].IsDeviceConnected)
                 {
                     // create an error report
-                    BackupUtil.CreateErrorReport(ErrorCodes.NO_DEVICE_CONNECTED,
+                    BackupUtil.CreateErrorReport(ErrorCodes.ERROR_DEVICE_NOT_CONNECTED,
                                                  jobGuid,
                                                  IsIncrementalBackup,
                                                  IsScheduledBackup,
@@ -264,7 +262,7 @@ namespace BackupServer
                     BackupServer.mBackupInProgress = false;
                     BackupData.mBackupCancelled = 0;
                     BackupData.mBackupPaused = 0;
-                    backupResult = (int)ErrorCodes.NO_DEVICE_CONNECTED;
+                    backupResult = (int)ErrorCodes.ERROR_DEVICE_NOT_CONNECTED;
                     mBackupLog.LogText("LaunchScheduledBackup: No " +
                                               "Device Connected backup report successfully created");
                     return;
@@ -322,7 +320,7 @@ namespace BackupServer
                     ulong errorsCopyingDatabaseFilesSize = 0;
 
                     // then check any database update files
-                    backupResult = mBackupEngine.BackupSqlList(SqlItemQueue.SqlDatabaseType.BackupList,
+                    backupResult = mBackupEngine.BackupSqlList(SqlItemQueue.SqlDatabaseType.SqlSchedule,
                                                                jobGuid,
                                                                true,
                                                                ref filesSkippedTotal,
@@ -335,7 +333,7 @@ namespace BackupServer
 
                 // Every later stage (shadow copy, history transfer, registry, purge, boot menu)
                 // requires backupResult to stay 0, so a cancel or an error here skips them all.
-                if (backupResult == (int)ErrorCodes.BACKUP_CANCELLED)
+                if (backupResult == (int)ErrorCodes.ERROR_CANCELLED)
                     mBackupLog.LogError("LaunchScheduledBackup -> Backup cancelled by user");
                 else if (backupResult == 0)
                 {
@@ -360,7 +358,7 @@ namespace BackupServer
                             BackupServer.StartService("VSS", 3);
 
                             PipeServer.MessageStruct message = new PipeServer.MessageStruct();
-                            message.id = PipeServer.MessageFlag.ScPreparing;
+                            message.id = PipeServer.MessageFlag.PreparingShadowCopy;
                             BackupServer.mServicePipe.SendMessage(message);
                             mBackupLog.LogText("SendMessage=PreparingShadowCopy");
 
@@ -388,7 +386,7 @@ namespace BackupServer
                                 // with errors, which blocks every later stage that needs a zero
                                 // result.
                                 if (!isVssInitialized)
-                                    backupResult = (int)ErrorCodes.BACKUP_COMPLETED_WITH_ERRORS;
+                                    backupResult = (int)ErrorCodes.ERROR_SHADOWCOPY;
                             }
                         }
                     }
@@ -483,8 +481,8 @@ namespace BackupServer
                                                errorFilesSize,
                                                backupResult);
 
-                        new SqlItemQueue.SQLiteReports(SqlItemQueue.SqlDatabaseType.BackupReportList, mBackupLog)
-                            .AccessDatabase(report, SqlItemQueue.DatabaseAccessType.WRITE, 0);
+                        new SqlItemQueue.SQLiteReports(SqlItemQueue.SqlDatabaseType.SqlReports, mBackupLog)
+                            .AccessDatabase(report, SqlItemQueue.DatabaseAccessType.DatabaseAdd, 0);
 
                         mBackupLog.LogText("LaunchScheduledBackup -> Backup report successfully created");
                     }
@@ -510,7 +508,7 @@ namespace BackupServer
                     {
                         try
                         {
-                            new SqlItemQueue.SQLiteFiles(false, mBackupLog).PurgeSqlItemsInJob(jobGuid, SqlItemQueue.SqlDatabaseType.ReportList);
+                            new SqlItemQueue.SQLiteFiles(false, mBackupLog).PurgeSqlItemsInJob(jobGuid, SqlItemQueue.SqlDatabaseType.SqlSchedule);
                         }
                         catch (Exception ex)
                         {
@@ -522,14 +520,14 @@ namespace BackupServer
                         try
                         {
                             if (mBackupConfig[jobGuid].Schedule.IsRealTimeBackup)
-                                new SqlItemQueue.SQLiteFiles(SqlItemQueue.SqlDatabaseType.HistoryList, mBackupLog)
-                                    .TransferDatebaseItems(jobGuid, SqlItemQueue.SqlDatabaseType.RealtimeHistoryList);
+                                new SqlItemQueue.SQLiteFiles(SqlItemQueue.SqlDatabaseType.SqlBackup, mBackupLog)
+                                    .TransferDatebaseItems(jobGuid, SqlItemQueue.SqlDatabaseType.SqlHistoryCdp);
                             else
-                                new SqlItemQueue.SQLiteFiles(SqlItemQueue.SqlDatabaseType.HistoryList, mBackupLog)
-                                    .TransferDatebaseItems(jobGuid, SqlItemQueue.SqlDatabaseType.IncrementalHistoryList);
+                                new SqlItemQueue.SQLiteFiles(SqlItemQueue.SqlDatabaseType.SqlBackup, mBackupLog)
+                                    .TransferDatebaseItems(jobGuid, SqlItemQueue.SqlDatabaseType.SqlHistory);
 
                             new SqlItemQueue.SQLiteFiles(false, mBackupLog).PurgeSqlItemsInJob(jobGuid,
-                                                                            SqlItemQueue.SqlDatabaseType.BackupPurgeList);
+                                                                            SqlItemQueue.SqlDatabaseType.SqlSchedule);
                         }
                         catch (Exception ex)
                         {
@@ -544,7 +542,7 @@ namespace BackupServer
                     // The client is told about the registry stage before the native call, which
                     // can take a while.
                     PipeServer.MessageStruct message = new PipeServer.MessageStruct();
-                    message.id = PipeServer.MessageFlag.ScRegistry;
+                    message.id = PipeServer.MessageFlag.PerformingRegistryBackup;
                     BackupServer.mServicePipe.SendMessage(message);
                     mBackupLog.LogText("SendMessage=PerformingRegistryBackup");
                     
@@ -672,7 +670,7 @@ namespace BackupServer
                     if (isVersionPurge && backupResult == 0)
                     {
                         PipeServer.MessageStruct message = new PipeServer.MessageStruct();
-                        message.id = PipeServer.MessageFlag.ScVersions;
+                        message.id = PipeServer.MessageFlag.PurgingVersions;
                         BackupServer.mServicePipe.SendMessage(message);
                         mBackupLog.LogText("SendMessage=PurgingVersions");
 
@@ -880,7 +878,7 @@ namespace BackupServer
 
                     // The last backup date is updated only when bytes were copied and the run was
                     // not cancelled; an error result with copied data still counts.
-                    if (backupResult != (int)ErrorCodes.BACKUP_CANCELLED && (mBackupEngine.mBytesBackedUp != 0))
+                    if (backupResult != (int)ErrorCodes.ERROR_CANCELLED && (mBackupEngine.mBytesBackedUp != 0))
                     {
                         mBackupConfig.IsInitialBackupCompleted = true;
                         mBackupConfig[jobGuid].SetLastBackupDate();
@@ -892,7 +890,7 @@ namespace BackupServer
                     PipeServer.MessageStruct message = new PipeServer.MessageStruct();
                     // The completion message is built after the purge and boot menu stages so the
                     // client only sees it once the service is done with the job.
-                    message.id = PipeServer.MessageFlag.ScComplete;
+                    message.id = PipeServer.MessageFlag.BackupComplete;
                     string info = string.Empty;
 
                     // "/GPT " is prepended only for full system backups to a GPT backup device.
@@ -950,7 +948,7 @@ namespace BackupServer
                         string folderName = ((AssemblyProductAttribute)Attribute.GetCustomAttribute(Assembly.GetEntryAssembly(), typeof(AssemblyProductAttribute), false)).Product;
 
                         // copy down the self service settings
-                        if (Logging.GetPlatform() == Logging.Platform.ClientProf)
+                        if (Logging.GetPlatform() == Logging.Platform.X64)
                         {
                             // The self service settings folder is copied only on the ClientProf
                             // platform.
@@ -1006,7 +1004,7 @@ namespace BackupServer
                     }
 
                     // copy down the self service settings
-                    if (Logging.GetPlatform() == Logging.Platform.ClientProf)
+                    if (Logging.GetPlatform() == Logging.Platform.X64)
                     {
                         FileRoutines.CopyFolder(Path.GetFullPath(Logging.GetAppPath(true)) + "\\" +
                                                 Logging.mSoftwareSettingsName,
@@ -1175,7 +1173,7 @@ namespace BackupServer
                 else
                 {
                     mBackupLog.LogText("PartitionAndFormatDevice: No devices found");
-                    return ((uint)ErrorCodes.NO_DEVICE_CONNECTED);
+                    return ((uint)ErrorCodes.ERROR_DEVICE_NOT_CONNECTED);
                 }
 
                 // Marshal the structures in order to access outside the class

@@ -4,9 +4,8 @@ using System.Runtime.InteropServices;
 using System.ServiceProcess;
 using Alphaleonis.Win32.Filesystem;
 using Alphaleonis.Win32.Vss;
-using BackupEngine.BackupObject;
+using static BackupEngine.BackupObject;
 using BackupUtilities;
-using BackupUtilities.Enumerations;
 using BackupUtilities.Shared;
 using SqlItemQueue;
 using File = Alphaleonis.Win32.Filesystem.File;
@@ -27,7 +26,7 @@ namespace BackupServer
     public ShadowCopy(System.Guid jobGuid)
       {
       // mLog is static, so each new instance replaces the logger shared by all instances.
-      mLog = new Logging(Logging.LogFile.kServerFileCopy);
+      mLog = new Logging(Logging.LogFile.ShadowCopy);
       mLog.LogText("ShadowCopy: Constructor");
       mJobGuid = jobGuid;
       }
@@ -57,7 +56,7 @@ namespace BackupServer
       uint
         skipCount = 0;
 
-      var sql = new SQLiteFiles(SqlDatabaseType.kServerFileCopy, mLog);
+      var sql = new SQLiteFiles(SqlDatabaseType.SqlErrors, mLog);
       sql.GetFileTotalsForJob(mJobGuid, ref fileTotal, ref byteTotal, ref skipCount);
 
       if (fileTotal != 0)
@@ -148,7 +147,7 @@ namespace BackupServer
 
                   // get the file copy total count for this volume
                   uint fileTotal = 0;
-                  var sql = new SQLiteFiles(SqlDatabaseType.kServerFileCopy, mLog);
+                  var sql = new SQLiteFiles(SqlDatabaseType.SqlErrors, mLog);
                   sql.GetFileTotalsForJobVolume(drive + @":\", jobGuid, ref fileTotal);
 
                   // mark all volumes as processed, in the volume list, so we don't process them again for this job
@@ -317,7 +316,7 @@ namespace BackupServer
         mLog.LogText("Shadow copying error list.");
 
         uint tempSkipCount = 0;
-        BackupServer.mBackupEngine.BackupSqlListWithShadowCopy(SqlDatabaseType.kServerFileCopy, jobGuid, copySpecialFolders, ref fileTotal, ref byteTotal, ref tempSkipCount, ref fileErrors,
+        BackupServer.mBackupEngine.BackupSqlListWithShadowCopy(SqlDatabaseType.SqlErrors, jobGuid, copySpecialFolders, ref fileTotal, ref byteTotal, ref tempSkipCount, ref fileErrors,
                                   ref byteErrors, mShadowDrivesHash);
         }
       catch (Exception ex)

@@ -1,7 +1,7 @@
 using System;
 using Alphaleonis.Win32.Filesystem;
 using BackupUtilities;
-using static BackupServer.Form1;
+using static BackupServer.BackupServer;
 
 namespace BackupServer
 {

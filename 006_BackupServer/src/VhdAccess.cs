@@ -3,7 +3,7 @@ using System.Runtime.ExceptionServices;
 using System.Threading;
 using Alphaleonis.Win32.Filesystem;
 using BackupUtilities;
-using static BackupServer.Form1;
+using static BackupServer.BackupServer;
 
 namespace BackupServer
 {
@@ -106,7 +106,7 @@ namespace BackupServer
             // status text says.
             if (jobId != Guid.Empty)
             {
-                BackupUtil.CreateErrorReport(ErrorCodes.COLLISION_LOST_TARGET_SPACE, jobId, false, isSched, mServerLog);
+                BackupUtil.CreateErrorReport(ErrorCodes.ERROR_DISK_FULL, jobId, false, isSched, mServerLog);
             }
 
             var message = new PipeServer.MessageStruct();
@@ -198,11 +198,11 @@ namespace BackupServer
             try
             {
                 var vhdList = new VhdList(String.Empty, false, mServerLog);
-                foreach (var v in vhdList.EnumerateVhds())
+                foreach (VhdList.Vhd v in vhdList.EnumerateVhds())
                 {
                     // Only VHDs that are both on and attached are detached. A single DetachVhdDone
                     // message is sent for all of them.
-                    if (v.vhdAttachStatus == VhdAttachStatus.VhdOnAndAttached)
+                    if (v.vhdAttachStatus == VhdAttachStatus.Attached)
                     {
                         if (File.Exists(v.vhdPath))
                         {

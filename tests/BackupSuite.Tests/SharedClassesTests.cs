@@ -144,7 +144,7 @@ namespace BackupSuite.Tests
         {
             bool isVersion = false;
             Assert.Equal("E:\\Backups\\C\\Users\\a.doc",
-                BackupUtil.RemoveVersionFolder("E:\\Backups\\240131-0915@~2AAECAwQFBgcICQoLDA0ODw\\C\\Users\\a.doc", ref isVersion));
+                BackupUtil.RemoveVersionFolder("E:\\Backups\\240131-0915@~$AAECAwQFBgcICQoLDA0ODw\\C\\Users\\a.doc", ref isVersion));
             Assert.True(isVersion);
             Assert.Equal("E:\\Backups\\C", BackupUtil.RemoveVersionFolder("E:\\Backups\\C", ref isVersion));
             Assert.False(isVersion);

@@ -217,7 +217,7 @@ namespace BackupUtilities
                     if (!current.Success)
                         continue;
 
-                    // "\yyMMdd-HHmm@~" is 14 characters; the job id follows the type digit.
+                    // "\yyMMdd-HHmm@~" is 14 characters; the job id follows the type mark.
                     string parent = item.mDestPath.Substring(0, current.Index);
                     string jobPart = current.Value.Substring(15);
                     foreach (string folder in Alphaleonis.Win32.Filesystem.Directory.EnumerateDirectories(parent + "\\"))

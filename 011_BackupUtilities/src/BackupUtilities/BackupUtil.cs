@@ -164,7 +164,8 @@ namespace BackupUtilities
         {
             // The short form of the id is the one the version database is named with.
             string shortId = Convert.ToBase64String(jobId.ToByteArray()).Replace('/', '_').Replace('+', '-').Substring(0, 22);
-            string path = targetPath.TrimEnd('\\') + "\\" + now.ToString("yyMMdd-HHmm", CultureInfo.InvariantCulture) + "@~" + backupType + shortId;
+            // The type mark: '%' real-time (0), '#' full (1), '$' incremental (2); 017 and ChangedThread read them.
+            string path = targetPath.TrimEnd('\\') + "\\" + now.ToString("yyMMdd-HHmm", CultureInfo.InvariantCulture) + "@~" + "%#$"[backupType] + shortId;
             log.LogText("AppendVersionFolder: " + path);
             return path;
         }
