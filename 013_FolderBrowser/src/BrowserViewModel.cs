@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows.Input;
 using BackupUtilities;
 using FolderBrowser.NetworkEnumerator;
+using NativeMethods = FolderBrowser.NetworkEnumerator.NativeMethods;
 using FolderBrowser.Resources;
 
 namespace FolderBrowser
@@ -204,8 +205,8 @@ namespace FolderBrowser
         {
             // Lazy loading runs only for a path that contains a root marker. That call only fills
             // the children and returns null without walking the path.
-            bool expDrives = !mDrivesExpanded && path.IndexOf(_ComputerRoot) != -1;
-            bool expNetwork = !mNetworkExpanded && path.IndexOf(_NetworkRoot) != -1;
+            bool expDrives = !mDrivesExpanded && path != null && path.IndexOf(_ComputerRoot) != -1;
+            bool expNetwork = !mNetworkExpanded && path != null && path.IndexOf(_NetworkRoot) != -1;
 
             if (expDrives || expNetwork)
             {

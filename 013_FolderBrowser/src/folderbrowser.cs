@@ -44,8 +44,8 @@ namespace FolderBrowser
             NormalLarge = 16
         }
 
-        public static PipeClient mServicePipe = new(PipeAccess.Service, Logging.LogFile.Service);
-        public static Logging mLog = new(Logging.LogFile.Refresh);
+        public static PipeClient mServicePipe = new(PipeAccess.Service, Logging.LogFile.FolderBrowser);
+        public static Logging mLog = new(Logging.LogFile.FolderBrowser);
 
         public StartVhdHostFormatDelegate mStartVhdHostFormatCallback;
 
@@ -368,7 +368,7 @@ namespace FolderBrowser
             FolderViewModel.BrowserNodeType nodeType = (e.NewValue as FolderViewModel).NodeType;
             // Root and network nodes are not drive paths. OK stays disabled until a drive node is
             // selected.
-            if (nodeType == FolderViewModel.BrowserNodeType.Root ||
+            if (nodeType == FolderViewModel.BrowserNodeType.MyComputer ||
                 nodeType == FolderViewModel.BrowserNodeType.MyNetwork ||
                 nodeType == FolderViewModel.BrowserNodeType.NetworkServer)
             {
@@ -490,7 +490,7 @@ namespace FolderBrowser
                 // Decode message
                 switch (message[0])
                 {
-                    case (Byte)PipeClient.BackupAppMessageHandling.eMessageBit.Message_Device_Changed:
+                    case (Byte)PipeServer.MessageFlag.DeviceChange:
                         mLog.LogText("ServerMessageReceived=DeviceChange");
 
                         try

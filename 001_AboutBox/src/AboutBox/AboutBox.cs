@@ -14,7 +14,6 @@ namespace AboutBox
     using System.IO;
     using Alphaleonis.Win32.Filesystem;
     using System.Xml;
-    using BackupUtilities.DataAccess;
     using Shared;
     using File = Alphaleonis.Win32.Filesystem.File;
     using FileInfo = Alphaleonis.Win32.Filesystem.FileInfo;
@@ -37,7 +36,7 @@ namespace AboutBox
         private static BackupConfig mBackupConfig = BackupConfig.Instance;
 
         private static Logging mSetupLog
-                        = new Logging(Logging.LogFile.SetupLog);
+                        = new Logging(Logging.LogFile.Setup);
 
         #endregion
 

@@ -54,7 +54,7 @@ namespace WatcherExcluder
 
             try
             {
-                SqlItemQueue.SQLiteFiles database = new SqlItemQueue.SQLiteFiles(SqlItemQueue.SqlDatabaseType.SQLite, null);
+                SqlItemQueue.SQLiteFiles database = new SqlItemQueue.SQLiteFiles(SqlItemQueue.SqlDatabaseType.SqlSchedule, null);
                 database.mCallback = new SqlItemQueue.SQLiteFiles.MessageCallback(GetSqlItem);
                 int frameWork = 500;
                 int start = 0;
@@ -65,7 +65,7 @@ namespace WatcherExcluder
                 while (frameWork == 500)
                 {
                     // A return value of 1223 ends the scan at once, whatever frameWork holds.
-                    if (database.GetSqlItem(Guid.Empty, -1, start, 500, SqlItemQueue.DatabaseAccessOptions.Normal, SqlItemQueue.DatabaseQueryOrder.RiskForward, ref frameWork) == 1223)
+                    if (database.GetSqlItem(Guid.Empty, -1, start, 500, SqlItemQueue.DatabaseAccessOptions.DatabaseNone, SqlItemQueue.DatabaseQueryOrder.Ascending, ref frameWork) == 1223)
                         break;
 
                     start += frameWork;
@@ -253,10 +253,10 @@ namespace WatcherExcluder
             {
                 PipeServer.MessageStruct fm = new PipeServer.MessageStruct();
                 // Two messages are sent in this order, with a 500 ms pause between them.
-                fm.id = PipeServer.MessageFlag.LoadChangeWatcherExclude;
+                fm.id = PipeServer.MessageFlag.StopFileWatcher;
                 mServicePipe.SendMessage(fm);
                 Thread.Sleep(500);
-                fm.id = PipeServer.MessageFlag.ReloadChangeWatcherExcludes;
+                fm.id = PipeServer.MessageFlag.StartFileWatcher;
                 mServicePipe.SendMessage(fm);
             }
             catch (Exception) { }

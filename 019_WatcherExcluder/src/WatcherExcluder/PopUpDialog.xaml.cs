@@ -26,7 +26,7 @@ namespace WatcherExcluder
             InitializeComponent();
             if (BackupUtilities.BackupConfig.Instance.ConfigCloningSoftware)
             {
-                if (Shared.SkinSettingsAccess.IsPelbedorUi)
+                if (Shared.SkinSettingsAccess.IsAosUi)
                 {
                     btnYes.Style = this.FindResource("PELBEDORButtonStyle") as Style;
                     btnNo.Style = this.FindResource("PELBEDORButtonStyle") as Style;
@@ -53,7 +53,7 @@ namespace WatcherExcluder
             this.DataContext = false;
             if (BackupUtilities.BackupConfig.Instance.ConfigCloningSoftware)
             {
-                if (Shared.SkinSettingsAccess.IsPelbedorUi)
+                if (Shared.SkinSettingsAccess.IsAosUi)
                 {
                     btnYes.Style = this.FindResource("PELBEDORButtonStyle") as Style;
                 }

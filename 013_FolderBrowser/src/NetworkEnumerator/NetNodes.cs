@@ -1,4 +1,4 @@
-namespace RestoreData.NetworkEnumerator
+namespace FolderBrowser.NetworkEnumerator
 {
     using System;
     using System.Collections;
@@ -68,8 +68,8 @@ namespace RestoreData.NetworkEnumerator
                         // Overwrites the caller's pRsrc in place. The same object then becomes the
                         // start point for the nested enumeration below.
                         Marshal.PtrToStructure(enumBuffer, pRsrc);
-                        pRsrc.dwType = NativeMethods.ResourceType.ANY;
-                        pRsrc.dwScope = NativeMethods.ResourceScope.GLOBALNET;
+                        pRsrc.dwType = NativeMethods.ResourceType.RESOURCETYPE_ANY;
+                        pRsrc.dwScope = NativeMethods.ResourceScope.RESOURCE_GLOBALNET;
 
                         // Only remote names of the requested display type are kept. Containers are
                         // walked either way.
@@ -78,7 +78,7 @@ namespace RestoreData.NetworkEnumerator
                             mData.Add(pRsrc.lpRemoteName);
                         }
 
-                        if ((pRsrc.dwUsage & NativeMethods.ResourceUsage.CONTAINER) == NativeMethods.ResourceUsage.CONTAINER)
+                        if ((pRsrc.dwUsage & NativeMethods.ResourceUsage.RESOURCEUSAGE_CONTAINER) == NativeMethods.ResourceUsage.RESOURCEUSAGE_CONTAINER)
                         {
                             EnumerateServers(pRsrc, scope, type, usage, displayType);
                         }
