@@ -1,11 +1,13 @@
 // Stands in for the Hardcodet WPF NotifyIcon library (Hardcodet.Wpf.TaskbarNotification), which is
 // not served on NuGet. Only what 004_BackupMonitor uses: TaskbarIcon with TrayLeftMouseDown,
-// TrayRightMouseDown, IsTaskbarIconCreated, ShowBalloonTip, and BalloonIcon.Info. The tray icon
-// itself is H.NotifyIcon.Wpf's TaskbarIcon, held inside and handed DataContext and Visibility.
+// TrayRightMouseDown, IconSource, ToolTipText, IsTaskbarIconCreated, ShowBalloonTip, and
+// BalloonIcon.Info. The tray icon itself is H.NotifyIcon.Wpf's TaskbarIcon, held inside and handed
+// DataContext, Visibility, IconSource and ToolTipText.
 using System;
 using System.Windows;
 using System.Windows.Data;
 using System.Windows.Markup;
+using System.Windows.Media;
 using H.NotifyIcon.Core;
 
 [assembly: XmlnsDefinition("http://www.hardcodet.net/taskbar", "Hardcodet.Wpf.TaskbarNotification")]
@@ -30,6 +32,8 @@ namespace Hardcodet.Wpf.TaskbarNotification
         {
             icon.SetBinding(DataContextProperty, new Binding("DataContext") { Source = this });
             icon.SetBinding(VisibilityProperty, new Binding("Visibility") { Source = this });
+            icon.SetBinding(H.NotifyIcon.TaskbarIcon.IconSourceProperty, new Binding("IconSource") { Source = this });
+            icon.SetBinding(H.NotifyIcon.TaskbarIcon.ToolTipTextProperty, new Binding("ToolTipText") { Source = this });
             icon.TrayLeftMouseDown += (s, e) => TrayLeftMouseDown?.Invoke(this, e);
             icon.TrayRightMouseDown += (s, e) => TrayRightMouseDown?.Invoke(this, e);
             try
@@ -39,6 +43,21 @@ namespace Hardcodet.Wpf.TaskbarNotification
             catch (Exception)
             {
             }
+        }
+
+        public static readonly DependencyProperty IconSourceProperty = DependencyProperty.Register("IconSource", typeof(ImageSource), typeof(TaskbarIcon));
+        public static readonly DependencyProperty ToolTipTextProperty = DependencyProperty.Register("ToolTipText", typeof(string), typeof(TaskbarIcon));
+
+        public ImageSource IconSource
+        {
+            get { return (ImageSource)GetValue(IconSourceProperty); }
+            set { SetValue(IconSourceProperty, value); }
+        }
+
+        public string ToolTipText
+        {
+            get { return (string)GetValue(ToolTipTextProperty); }
+            set { SetValue(ToolTipTextProperty, value); }
         }
 
         public bool IsTaskbarIconCreated

@@ -47,7 +47,7 @@ public class BackupInProgressMonitor : INotifyPropertyChanged
 	/// This is static and taken from the shared config when the type is first used. It is shared by
 	/// every instance.
 	/// </summary>
-	public static BackupStatus _BackupStatus = (BackupConfig.Instance.ConfigSecureBootSoftware) ? BackupStatus.BootOnly : BackupStatus.ServerNotRunning;
+	public static BackupStatus _BackupStatus = (BackupConfig.Instance.ConfigSecureBootSoftware) ? BackupStatus.SecureDriveBooted : BackupStatus.NoServerResponse;
 
 	public static bool _BootingBackupDrive = false;
 	public static bool? _SafeModeSet = null;
@@ -72,9 +72,9 @@ public class BackupInProgressMonitor : INotifyPropertyChanged
 		{
 			if (_BackupStatus != value)
 			{
-				// The setter never stores a value at or above BackupDriveBooted, but it still
-				// raises the change notification, so bindings re-read the stored status.
-				if (value < BackupStatus.BackupDriveBooted)
+				// The setter never stores a booted-drive status (BackupBootedUsb to SecureDriveBooted),
+				// but it still raises the change notification, so bindings re-read the stored status.
+				if (value < BackupStatus.BackupBootedUsb || value > BackupStatus.SecureDriveBooted)
 				{
 					_BackupStatus = value;
 				}
@@ -177,7 +177,7 @@ public class BackupInProgressMonitor : INotifyPropertyChanged
 	{
 		try
 		{
-			mServicePipe = new PipeClient(PipeAccess.Service, Logging.LogFile.Monitor);
+			mServicePipe = new PipeClient(PipeAccess.Service, Logging.LogFile.BackupMonitor);
 			mServicePipe.MessageFromServer += new PipeClient.MessageReceivedFromServer(MessageReceived);
 
 			BackupProgressMonitorTimer.BackupStatusCallback(null, null);
@@ -212,7 +212,7 @@ public class BackupInProgressMonitor : INotifyPropertyChanged
 						reset = false;
 						if (BackupUtil.IsProcessRunning("BackupServer") == false)
 						{
-							BackupStatus = BackupStatus.ServerNotRunning;
+							BackupStatus = BackupStatus.NoServerResponse;
 							mServicePipe.Connected = false;
 						}
 
@@ -269,17 +269,17 @@ public class BackupInProgressMonitor : INotifyPropertyChanged
 								{
 									if (mBackupConfig.mSysVhdJobGuid != Guid.Empty && mBackupConfig[mBackupConfig.mSysVhdJobGuid].Schedule.IsVhdSystemBackup)
 									{
-										BackupStatus = BackupStatus.VhdMounted;
+										BackupStatus = BackupStatus.BackupBootedVhd;
 									}
 									else if (checkDevice.mBackupDevice != null)
 									{
 										if (checkDevice.mBackupDevice.IsRemovableMedia)
 										{
-											BackupStatus = BackupStatus.RemovableMedia;
+											BackupStatus = BackupStatus.BackupBootedFlash;
 										}
 										else if (checkDevice.mBackupDevice.IsSdDevice)
 										{
-											BackupStatus = BackupStatus.HiddenUsb;
+											BackupStatus = BackupStatus.BackupBootedSd;
 										}
 									}
 								}
@@ -287,9 +287,9 @@ public class BackupInProgressMonitor : INotifyPropertyChanged
 								{
 									MainWindow.Inst.mMonitorLog.LogError("CheckBackupStatus: Detection backup drive section exception=" + backupException.Message);
 								}
-								if (BackupStatus < BackupStatus.BackupDriveBooted)
+								if (BackupStatus < BackupStatus.BackupBootedUsb)
 								{
-									BackupStatus = BackupStatus.BackupDriveBooted;
+									BackupStatus = BackupStatus.BackupBootedUsb;
 								}
 
 								MainWindow.Inst.tbRestore.Text = BackupMonitor.Resources.MonStrings.Menu_LaunchRestore;
@@ -329,7 +329,7 @@ public class BackupInProgressMonitor : INotifyPropertyChanged
 						MainWindow.Inst.mMonitorLog.LogError("CheckBackupStatus: BootingBackupDrive section exception=" + bootUsbException.Message);
 					}
 
-					if (BackupStatus == BackupStatus.ServerNotRunning)
+					if (BackupStatus == BackupStatus.NoServerResponse)
 					{
 						// Disabling the timer keeps new ticks from starting while this pass sleeps
 						// and reconnects. It is re-enabled after the try block even if
@@ -343,7 +343,7 @@ public class BackupInProgressMonitor : INotifyPropertyChanged
 
 							if (mServicePipe != null && mServicePipe.Connected)
 							{
-								BackupStatus = BackupStatus.RunningProgramDisabled;
+								BackupStatus = BackupStatus.BackupEngineIdle;
 							}
 							else
 							{
@@ -374,7 +374,7 @@ public class BackupInProgressMonitor : INotifyPropertyChanged
 
 								// A new client needs its own MessageReceived subscription, because
 								// the handler was attached to the disposed one.
-								mServicePipe = new PipeClient(PipeAccess.Service, Logging.LogFile.Monitor);
+								mServicePipe = new PipeClient(PipeAccess.Service, Logging.LogFile.BackupMonitor);
 								mServicePipe.MessageFromServer += new PipeClient.MessageReceivedFromServer(MessageReceived);
 								while (mServicePipe != null && mServicePipe.Connected == false && connectTry > 0)
 								{
@@ -392,7 +392,7 @@ public class BackupInProgressMonitor : INotifyPropertyChanged
 
 								if (mServicePipe != null && mServicePipe.Connected)
 								{
-									BackupStatus = BackupStatus.RunningProgramDisabled;
+									BackupStatus = BackupStatus.BackupEngineIdle;
 									MainWindow.Inst.mMonitorLog.LogError("CheckBackupStatus: Service re-connection succeeded");
 								}
 								else
@@ -468,7 +468,7 @@ public class BackupInProgressMonitor : INotifyPropertyChanged
 					{
 						if (MainWindow.Inst.mMenuOpen)
 						{
-							if (BackupStatus != BackupStatus.ServerNotRunning && BackupConfig.Instance.ConfigExecutiveSoftware)
+							if (BackupStatus != BackupStatus.NoServerResponse && BackupConfig.Instance.ConfigExecutiveSoftware)
 							{
 								var iconResetFlag = false;
 								// While BackupSettings or ScheduleLauncher is running, the
@@ -554,7 +554,7 @@ public class BackupInProgressMonitor : INotifyPropertyChanged
 								MainWindow.Inst.menuRestoreData.Opacity = .6;
 								MainWindow.Inst.menuHelp.Opacity = .6;
 							}
-							else if (reset == false && MainWindow.Inst.menuStartBackup.IsEnabled == false && BackupStatus == BackupStatus.RunningProgramDisabled && MainWindow.Inst.menuStartBackup.Opacity != 1)
+							else if (reset == false && MainWindow.Inst.menuStartBackup.IsEnabled == false && BackupStatus == BackupStatus.BackupEngineIdle && MainWindow.Inst.menuStartBackup.Opacity != 1)
 							{
 								SolidColorBrush color = (SolidColorBrush)new BrushConverter().ConvertFromString(Shared.SkinSettingsAccess.resourceMap["ColorMonitorStatus"]);
 								mMainStatusCallback.Invoke(color);
@@ -573,7 +573,7 @@ public class BackupInProgressMonitor : INotifyPropertyChanged
 								MainWindow.Inst.menuRestoreData.Opacity = 1;
 								MainWindow.Inst.menuHelp.Opacity = 1;
 							}
-							else if (BootingBackupDrive == false && MainWindow.Inst.menuStartBackup.IsEnabled && BackupStatus != BackupStatus.RunningProgramDisabled && MainWindow.Inst.menuStartBackup.Opacity != .6)
+							else if (BootingBackupDrive == false && MainWindow.Inst.menuStartBackup.IsEnabled && BackupStatus != BackupStatus.BackupEngineIdle && MainWindow.Inst.menuStartBackup.Opacity != .6)
 							{
 								MainWindow.Inst.menuStartBackup.IsEnabled = false;
 								MainWindow.Inst.menuEditBackup.IsEnabled = false;
@@ -601,9 +601,9 @@ public class BackupInProgressMonitor : INotifyPropertyChanged
 						{
 							switch (BackupStatus)
 							{
-								case BackupStatus.ServerNotRunning:
-								case BackupStatus.DisableWarning:
-								case BackupStatus.RunningProgramDisabled:
+								case BackupStatus.NoServerResponse:
+								case BackupStatus.TargetDisconnected:
+								case BackupStatus.BackupEngineIdle:
 									if (mFlashTimer != null)
 									{
 										mFlashTimer.Stop();
@@ -612,7 +612,7 @@ public class BackupInProgressMonitor : INotifyPropertyChanged
 										MainWindow.Inst.mMonitorLog.LogText("CheckBackupStatus: BackupStatus=" + BackupStatus);
 									}
 									break;
-								case BackupStatus.BackupRunning:
+								case BackupStatus.InProgressFlash:
 									// While the flash timer runs, IconFlash alternates the status
 									// every 500 ms, giving one blink per 1000 ms.
 									if (mFlashTimer == null)
@@ -626,7 +626,7 @@ public class BackupInProgressMonitor : INotifyPropertyChanged
 									break;
 								case BackupStatus.NoBackupJobsExist:
 									break;
-								case BackupStatus.RunningProgram:
+								case BackupStatus.BackupInProgress:
 									break;
 								case BackupStatus.SecurityWarning:
 									break;
@@ -638,11 +638,11 @@ public class BackupInProgressMonitor : INotifyPropertyChanged
 								SolidColorBrush color = null;
 								switch (BackupStatus)
 								{
-									case BackupStatus.ServerNotRunning:
+									case BackupStatus.NoServerResponse:
 										color = new SolidColorBrush(Colors.Red);
 										mCurrentColor = Colors.Red;
 										break;
-									case BackupStatus.DisableWarning:
+									case BackupStatus.TargetDisconnected:
 										color = new SolidColorBrush(Colors.Goldenrod);
 										mCurrentColor = Colors.Goldenrod;
 										break;
@@ -685,9 +685,9 @@ public class BackupInProgressMonitor : INotifyPropertyChanged
 		// effect.
 		if (BackupStatus == BackupStatus.NoBackupJobsExist)
 		{
-			BackupStatus = BackupStatus.BackupRunning;
+			BackupStatus = BackupStatus.InProgressFlash;
 		}
-		else if (BackupStatus == BackupStatus.BackupRunning)
+		else if (BackupStatus == BackupStatus.InProgressFlash)
 		{
 			BackupStatus = BackupStatus.NoBackupJobsExist;
 		}
@@ -726,7 +726,7 @@ public class BackupInProgressMonitor : INotifyPropertyChanged
 					// messages that carry text.
 					if (message[0] == (byte)PipeServer.MessageFlag.BackupInProgressStartResponse)
 					{
-						BackupStatus = BackupStatus.RunningProgram;
+						BackupStatus = BackupStatus.BackupInProgress;
 						mBackupConfig.LastBackupDate = "new";
 						// Setting DataContext to null and back to this makes the tray bindings
 						// re-read every property.
@@ -736,7 +736,7 @@ public class BackupInProgressMonitor : INotifyPropertyChanged
 					else if (message[0] == (byte)PipeServer.MessageFlag.BackupInProgressStopResponse
 						|| message[0] == (byte)PipeServer.MessageFlag.BackupInProgressCancelResponse)
 					{
-						BackupStatus = BackupStatus.BackupRunning;
+						BackupStatus = BackupStatus.InProgressFlash;
 					}
 					else if (message[0] == (byte)PipeServer.MessageFlag.ServerBecomingUnresponsive)
 					{
@@ -752,7 +752,7 @@ public class BackupInProgressMonitor : INotifyPropertyChanged
 					{
 						try
 						{
-							BackupStatus = BackupStatus.RunningProgramDisabled;
+							BackupStatus = BackupStatus.BackupEngineIdle;
 							if (mFlashTimer != null)
 							{
 								mFlashTimer.Stop();

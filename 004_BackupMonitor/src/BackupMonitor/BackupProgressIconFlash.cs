@@ -1,4 +1,4 @@
-using BackupUtility;
+using BackupUtilities;
 using System;
 using System.Timers;
 

@@ -34,7 +34,7 @@ namespace BackupMonitor
         /// Shared log. JobsClass and the dispatcher callbacks reach it through Inst, so it exists
         /// before the constructor body runs.
         /// </summary>
-        public Logging mMonitorLog = new Logging(Logging.LogFile.AppData);
+        public Logging mMonitorLog = new Logging(Logging.LogFile.BackupMonitor);
         public bool mMonitorStartup = false;
         public bool mMenuOpen = false;
         /// <summary>
@@ -178,7 +178,7 @@ namespace BackupMonitor
                 // out, then ends the process.
                 if (uninstall)
                 {
-                    BackupInProgressMonitor.mServicePipe = new PipeClient(PipeAccess.Service, Logging.LogFile.AppData);
+                    BackupInProgressMonitor.mServicePipe = new PipeClient(PipeAccess.Service, Logging.LogFile.BackupMonitor);
                     BackupUtil.UpdateAntivirusExclusions(false);
 
                     if (!BackupInProgressMonitor.mServicePipe.Connected)
@@ -278,7 +278,7 @@ namespace BackupMonitor
 
             // While the monitor is still initializing, the actions that need the service are
             // disabled and dimmed. Help and history stay available.
-            if (mBackupMonitor.BackupStatus == BackupStatus.Initializing)
+            if (mBackupMonitor.BackupStatus == BackupStatus.NoServerResponse)
             {
                 menuLaunchScan.IsEnabled = false;
                 menuToggleSafeMode.IsEnabled = false;
@@ -673,8 +673,8 @@ namespace BackupMonitor
                                     // is logged only for that job, and the other jobs are still
                                     // sent.
                                     ransomwareDevice = devList[job.targetSigniture].alternateString;
-                                    BackupUtilities.PipeServer.MessageStruct params3 = new BackupUtilities.PipeServer.MessageStruct();
-                                    params3.id = BackupUtilities.PipeServer.MessageFlag.TargetStatusCheck;
+                                    PipeServer.MessageStruct params3 = new PipeServer.MessageStruct();
+                                    params3.id = PipeServer.MessageFlag.TargetStatus;
                                     params3.message = "/L " + props + " /T " + ransomwareDevice;
                                     BackupInProgressMonitor.mServicePipe.SendMessage(params3);
                                     mMonitorLog.LogText("ToggleRansomwareProt: SendMessage=TargetStatus -> " + params3.message);

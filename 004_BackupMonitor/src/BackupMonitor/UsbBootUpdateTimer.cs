@@ -1,4 +1,4 @@
-using BackupUtility;
+using BackupUtilities;
 using System;
 using System.Timers;
 
@@ -15,7 +15,7 @@ namespace BackupMonitor
                 // Only the id is set; other message fields keep their defaults.
                 PipeServer.MessageStruct boost_balls = new PipeServer.MessageStruct();
 
-                boost_balls.id = PipeServer.MessageFlag.MONITOR_FC_UPDATE_UB;
+                boost_balls.id = PipeServer.MessageFlag.UpdateUsbBootValuesOnTimer;
                 BackupInProgressMonitor.mServicePipe.SendMessage (boost_balls);
             }
         }

@@ -12,6 +12,7 @@ using System.Windows.Interop;
 using System.Runtime.InteropServices;
 using BackupMonitor.Resources;
 using Shared;
+using RestoreData.TreeBrowser.Commands;
 namespace Commands
 {
     /// <summary>
@@ -21,6 +22,10 @@ namespace Commands
     /// </summary>
     public class HelpCommand : CommandBase<HelpCommand>
     {
+        public static class HELP_ITEM
+        {
+            public const int BACKUP_HELP = 1, ANTIVIRUS_HELP = 2, ABOUT_HELP = 3, CONTACT_HELP = 4;
+        }
         public int type = -1;
         public override void Execute(object parameter)
         {
@@ -113,7 +118,7 @@ namespace Commands
                     MainWindow.Inst.mMonitorLog.LogText("ToggleSafeModeCommand: Booting from BIOS -> OriginalBootSignature sig=" + SrcSig);
 
                 PipeServer.MessageStruct message = new PipeServer.MessageStruct();
-                message.id = PipeServer.MessageFlag.LaunchScan;
+                message.id = PipeServer.MessageFlag.ToggleSafeMode;
                 // The arguments are built in a fixed order. With the WinMenu path and safe mode
                 // currently set, the result is "/W /R /N /MENU <ProductName> /TARGET <sig>". From
                 // the BIOS menu with safe mode off, it is "/R /Y /MENU <ProductName> /TARGET
@@ -181,7 +186,7 @@ namespace Commands
                 mMainWin.menuToggleSafeMode.Opacity = 0.6;
 
                 mMainWin.mBackupMonitor.mStatusTimer.Enabled = false;
-                mMainWin.mBackupMonitor.BackupStatus = BackupStatus.INSCAN;
+                mMainWin.mBackupMonitor.BackupStatus = BackupStatus.RunningScan;
             }
             ));
 

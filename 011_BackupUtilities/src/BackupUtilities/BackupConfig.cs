@@ -96,6 +96,11 @@ namespace BackupUtilities
             public ulong fullBackupMask;
             internal readonly List<string> mOptions = new List<string>();
 
+            /// <summary>
+            /// The job's options in lower case, e.g. "systembackup".
+            /// </summary>
+            public List<string> Options { get { return mOptions; } }
+
             public bool IsSystemBackup { get { return mOptions.Contains("systembackup"); } }
             public bool IsVhdSystemBackup { get { return mOptions.Contains("vhdsystembackup"); } }
             public bool IsDataBackup { get { return mOptions.Contains("databackup"); } }
@@ -180,6 +185,14 @@ namespace BackupUtilities
             /// Set for the current run when a volume of the job goes into the shadow copy.
             /// </summary>
             public bool isShadowCopyNeeded;
+            /// <summary>
+            /// Date of the job's last backup (SetLastBackupDate), empty before the first one.
+            /// </summary>
+            public string LastBackup = string.Empty;
+            /// <summary>
+            /// How far the settings program got in creating the job (its BackupCreationStatus).
+            /// </summary>
+            public int CreationStatus;
 
             internal JobData(BackupConfig config)
             {
@@ -351,8 +364,10 @@ namespace BackupUtilities
                         sourceSigniture = Text(node, "sourcesignature"),
                         targetSigniture = Text(node, "targetsignature"),
                         vhdSigniture = Text(node, "vhdsignature"),
-                        VhdHost = Text(node, "vhdhost")
+                        VhdHost = Text(node, "vhdhost"),
+                        LastBackup = Text(node, "lastbackup")
                     };
+                    int.TryParse(Text(node, "creationstatus"), NumberStyles.Integer, CultureInfo.InvariantCulture, out job.CreationStatus);
 
                     XmlElement schedule = node["schedule"];
                     if (schedule != null)
@@ -410,6 +425,125 @@ namespace BackupUtilities
         {
             JobData job = this[jobGuid];
             return job == null ? new List<ItemData>() : job.mItems;
+        }
+
+        /// <summary>
+        /// A new job, for WriteBackupJob.
+        /// </summary>
+        public JobData NewJob(Guid jobGuid)
+        {
+            return new JobData(this) { setGuid = jobGuid };
+        }
+
+        /// <summary>
+        /// Saves the job in BackupJobs.xml, in place of the one with its id or else at the end,
+        /// and reloads the jobs.
+        /// </summary>
+        public void WriteBackupJob(JobData job)
+        {
+            using (new SingleGlobalInstance("BackupJobs", 7000))
+            {
+                XmlDocument doc = LoadJobsDocument();
+                XmlElement node = doc.CreateElement("job");
+                AppendText(node, "id", job.setGuid.ToString());
+                AppendText(node, "name", job.JobName ?? string.Empty);
+                AppendText(node, "sourcesignature", job.sourceSigniture);
+                AppendText(node, "targetsignature", job.targetSigniture);
+                AppendText(node, "vhdsignature", job.vhdSigniture);
+                AppendText(node, "vhdhost", job.VhdHost);
+                AppendText(node, "lastbackup", job.LastBackup);
+                AppendText(node, "creationstatus", job.CreationStatus.ToString(CultureInfo.InvariantCulture));
+
+                XmlElement schedule = AppendText(node, "schedule", null);
+                AppendText(schedule, "fullbackupmask", job.Schedule.fullBackupMask.ToString(CultureInfo.InvariantCulture));
+                for (int slot = 0; slot < job.Schedule.triggers.Length; slot++)
+                {
+                    if (job.Schedule.triggers[slot] != 0)
+                    {
+                        AppendText(schedule, "trigger", job.Schedule.triggers[slot].ToString(CultureInfo.InvariantCulture)).SetAttribute("slot", slot.ToString(CultureInfo.InvariantCulture));
+                    }
+                }
+                foreach (string option in job.Schedule.mOptions)
+                {
+                    AppendText(schedule, "option", option);
+                }
+
+                foreach (string pattern in job.Exclusions.mPatterns)
+                {
+                    AppendText(node, "exclusion", pattern);
+                }
+                AppendText(node, "itemcount", job.mItems.Count.ToString(CultureInfo.InvariantCulture));
+                foreach (ItemData item in job.mItems)
+                {
+                    XmlElement itemNode = AppendText(node, "item", null);
+                    AppendText(itemNode, "source", item.mSourcePath);
+                    AppendText(itemNode, "target", item.mDestPath);
+                }
+
+                XmlElement old = JobElement(doc, job.setGuid);
+                if (old != null)
+                {
+                    doc.DocumentElement.ReplaceChild(node, old);
+                }
+                else
+                {
+                    doc.DocumentElement.AppendChild(node);
+                }
+                doc.Save(mJobsPath);
+                LoadJobs();
+            }
+        }
+
+        public void RemoveBackupJob(Guid jobGuid)
+        {
+            using (new SingleGlobalInstance("BackupJobs", 7000))
+            {
+                XmlDocument doc = LoadJobsDocument();
+                XmlElement old = JobElement(doc, jobGuid);
+                if (old != null)
+                {
+                    doc.DocumentElement.RemoveChild(old);
+                    doc.Save(mJobsPath);
+                }
+                LoadJobs();
+            }
+        }
+
+        private XmlDocument LoadJobsDocument()
+        {
+            XmlDocument doc = new XmlDocument();
+            if (File.Exists(mJobsPath))
+            {
+                doc.Load(mJobsPath);
+            }
+            else
+            {
+                doc.AppendChild(doc.CreateElement("backupjobs"));
+            }
+            return doc;
+        }
+
+        private static XmlElement JobElement(XmlDocument doc, Guid jobGuid)
+        {
+            foreach (XmlElement node in doc.DocumentElement.SelectNodes("job"))
+            {
+                Guid id;
+                if (Guid.TryParse(Text(node, "id"), out id) && id == jobGuid)
+                {
+                    return node;
+                }
+            }
+            return null;
+        }
+
+        private static XmlElement AppendText(XmlElement parent, string name, string text)
+        {
+            XmlElement child = (XmlElement)parent.AppendChild(parent.OwnerDocument.CreateElement(name));
+            if (text != null)
+            {
+                child.InnerText = text;
+            }
+            return child;
         }
 
         // Sets one child of the job's element in BackupJobs.xml; the caller holds the jobs lock.

@@ -52,10 +52,10 @@ namespace BackupMonitor.Converters
         {
             switch (BackupInProgressMonitor._BackupStatus)
             {
-                case BackupStatus.IDLE: return "pack://application:,,,/AppImages;component/Images/BubbleIdle.png";
-                case BackupStatus.INBACKUP: return "pack://application:,,,/AppImages;component/Images/BubbleInProgress.png";
-                case BackupStatus.OFFLINE: return "pack://application:,,,/AppImages;component/Images/BubbleOffline.png";
-                case BackupStatus.INRESTORE: return "pack://application:,,,/AppImages;component/Images/BubbleInProgress.png";
+                case BackupStatus.BackupEngineIdle: return "pack://application:,,,/AppImages;component/Images/BubbleIdle.png";
+                case BackupStatus.BackupInProgress: return "pack://application:,,,/AppImages;component/Images/BubbleInProgress.png";
+                case BackupStatus.NoServerResponse: return "pack://application:,,,/AppImages;component/Images/BubbleOffline.png";
+                case BackupStatus.RestoreInProgress: return "pack://application:,,,/AppImages;component/Images/BubbleInProgress.png";
                 default:
                     MainWindow.Inst.mMonitorLog.LogError("TooltipIcon.Convert: Invalid status encountered.");
                     return new SolidColorBrush(Colors.Black);
@@ -84,9 +84,9 @@ namespace BackupMonitor.Converters
 
             switch (BackupInProgressMonitor._BackupStatus)
             {
-                case BackupStatus.OFFLINE:
+                case BackupStatus.NoServerResponse:
                     return new SolidColorBrush(Colors.Red);
-                case BackupStatus.DISCONNECT:
+                case BackupStatus.TargetDisconnected:
                     return new SolidColorBrush(Colors.Goldenrod);
                 default:
                     return (SolidColorBrush)(new BrushConverter().ConvertFromString(Shared.SkinSettingsAccess.resourceMap["ColorMonitorStatus"]));
