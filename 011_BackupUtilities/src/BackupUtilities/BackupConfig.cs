@@ -882,7 +882,7 @@ namespace BackupUtilities
         /// <summary>
         /// Set by the installer until the licence agreement has run once.
         /// </summary>
-        public bool IsInstallationJustStarted { get { return ReadFlag("installationjuststarted"); } }
+        public bool IsInstallationJustStarted { get { return ReadFlag("installationjuststarted"); } set { WriteFlag("installationjuststarted", value); } }
         public bool IsBackupJobCreated { get { return ReadFlag("backupjobcreated"); } set { WriteFlag("backupjobcreated", value); } }
         public bool HasMonitorWindowBeenShown { get { return ReadFlag("monitorwindowshown"); } set { WriteFlag("monitorwindowshown", value); } }
 

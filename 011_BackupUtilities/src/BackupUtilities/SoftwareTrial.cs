@@ -37,6 +37,7 @@ namespace BackupUtilities
 
         /// <summary>
         /// The stored code; when there is none yet, today is stored as the start of the trial.
+        /// An activation stores its licence code here.
         /// </summary>
         public static string AccessTrialCode
         {
@@ -49,6 +50,10 @@ namespace BackupUtilities
                     BackupConfig.Instance.WriteSetting("trialcode", code);
                 }
                 return code;
+            }
+            set
+            {
+                BackupConfig.Instance.WriteSetting("trialcode", value);
             }
         }
 
