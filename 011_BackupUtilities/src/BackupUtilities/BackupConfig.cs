@@ -744,6 +744,7 @@ namespace BackupUtilities
         public bool ConfigExcludeMaintParts { get { return ReadFlag("excludemaintparts"); } set { WriteFlag("excludemaintparts", value); } }
         public bool ConfigVhdAccess { get { return ReadFlag("vhdaccess"); } }
         public bool ConfigAutorun { get { return ReadFlag("autorun"); } }
+        public bool ConfigVerboseLog { get { return ReadFlag("verboselog"); } set { WriteFlag("verboselog", value); } }
 
         /// <summary>
         /// Show capacities in powers of 1000, as drive makers do, instead of 1024.
