@@ -364,6 +364,10 @@ namespace BackupUtilities
             {
                 return _isDebuggingActive;
             }
+            set
+            {
+                _isDebuggingActive = value;
+            }
         }
 
         public static bool Is64BitProcess

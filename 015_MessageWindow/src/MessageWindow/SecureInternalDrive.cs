@@ -56,7 +56,7 @@ namespace MessageWindow
 			mDriveSignature = driveSignature;
 			// send message to Service
 			PipeServer.MessageStruct mess = default(PipeServer.MessageStruct);
-			mess.id = PipeServer.MessageFlag.BackupDrvAccessChanged;
+			mess.id = PipeServer.MessageFlag.DisableDriveAccess;
 			mess.message = (mDisable ? "/DISABLE " : "/ENABLE ") + "/SIG " + mDriveSignature;
 			mServicePipe.SendMessage(mess);
 			mLog.LogText("chkRemoveBootMenu: SendMessage=DisableDriveAccess");
@@ -71,7 +71,7 @@ namespace MessageWindow
 		{
 			try
 			{
-				if (message[0] == (byte)PipeServer.MessageFlag.BackupDrvAccessChangedDone)
+				if (message[0] == (byte)PipeServer.MessageFlag.DisableDriveAccessDone)
 				{
 					mLog.LogText("MessageReceived=DisableDriveAccessDone");
 					// The pipe callback does not run on the UI thread, so the pop-up and the
@@ -126,8 +126,8 @@ namespace MessageWindow
 
 		#region Data Declarations
 
-		private static Logging mLog = new Logging(Logging.LogFile.Monitor);
-		private PipeClient mServicePipe = new PipeClient(PipeAccess.Service, Logging.LogFile.Monitor);
+		private static Logging mLog = new Logging(Logging.LogFile.BackupMonitor);
+		private PipeClient mServicePipe = new PipeClient(PipeAccess.Service, Logging.LogFile.BackupMonitor);
 		private bool mDisable;
 		private string mDriveSignature = string.Empty;
 

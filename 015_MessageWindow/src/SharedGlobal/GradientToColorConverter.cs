@@ -84,6 +84,15 @@ namespace SharedGlobal
                     return (Color)ColorConverter.ConvertFromString(SkinSettingsAccess.resourceMap["ColorMainInnerGradient2"]);
 
                 /////////////////////////////////////////////////////////////////////
+                // Main Window Caption Gradients based on Theme
+                /////////////////////////////////////////////////////////////////////
+                case "ColorMainCaptionGradient1":
+                    return (Color)ColorConverter.ConvertFromString(SkinSettingsAccess.resourceMap["ColorMainCaptionGradient1"]);
+
+                case "ColorMainCaptionGradient2":
+                    return (Color)ColorConverter.ConvertFromString(SkinSettingsAccess.resourceMap["ColorMainCaptionGradient2"]);
+
+                /////////////////////////////////////////////////////////////////////
                 // Top Source Formatter Gradients based on Theme
                 /////////////////////////////////////////////////////////////////////
                 case "ColorFormatterTopSrcGradient1":
@@ -166,6 +175,12 @@ namespace SharedGlobal
                 case "ColorColumnHighlightGradient2":
                     return (Color)ColorConverter.ConvertFromString(SkinSettingsAccess.resourceMap["ColorColumnHighlightGradient2"]);
 
+                case "ColorColumnHoverGradient1":
+                    return (Color)ColorConverter.ConvertFromString(SkinSettingsAccess.resourceMap["ColorColumnHoverGradient1"]);
+
+                case "ColorColumnHoverGradient2":
+                    return (Color)ColorConverter.ConvertFromString(SkinSettingsAccess.resourceMap["ColorColumnHoverGradient2"]);
+
                 /////////////////////////////////////////////////////////////////////
                 // Toggle Switch Gradients based on Theme and Source/Target Column Items
                 /////////////////////////////////////////////////////////////////////
@@ -190,6 +205,18 @@ namespace SharedGlobal
                     return (Color)ColorConverter.ConvertFromString(SkinSettingsAccess.resourceMap["ColorToggleSwitchOnGradient3"]);
 
                 /////////////////////////////////////////////////////////////////////
+                // About Window Gradients based on Theme
+                /////////////////////////////////////////////////////////////////////
+                case "ColorAboutGradient1":
+                    return (Color)ColorConverter.ConvertFromString(SkinSettingsAccess.resourceMap["ColorAboutGradient1"]);
+
+                case "ColorAboutGradient2":
+                    return (Color)ColorConverter.ConvertFromString(SkinSettingsAccess.resourceMap["ColorAboutGradient2"]);
+
+                case "ColorAboutGradient3":
+                    return (Color)ColorConverter.ConvertFromString(SkinSettingsAccess.resourceMap["ColorAboutGradient3"]);
+
+                /////////////////////////////////////////////////////////////////////
                 // Special Border Gradients based on Theme
                 /////////////////////////////////////////////////////////////////////
                 case "ColorMiscBorderBright2":
@@ -206,6 +233,15 @@ namespace SharedGlobal
 
                 case "ColorSourceDeviceGradient2":
                     return (Color)ColorConverter.ConvertFromString(SkinSettingsAccess.resourceMap["ColorSourceDeviceGradient2"]);
+
+                /////////////////////////////////////////////////////////////////////
+                // Target Device Gradients based on Theme
+                /////////////////////////////////////////////////////////////////////
+                case "ColorTargetDeviceGradient1":
+                    return (Color)ColorConverter.ConvertFromString(SkinSettingsAccess.resourceMap["ColorTargetDeviceGradient1"]);
+
+                case "ColorTargetDeviceGradient2":
+                    return (Color)ColorConverter.ConvertFromString(SkinSettingsAccess.resourceMap["ColorTargetDeviceGradient2"]);
 
                 /////////////////////////////////////////////////////////////////////
                 // Treeview
