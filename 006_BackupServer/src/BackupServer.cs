@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.ServiceProcess;
+using System.Threading;
 using BackupEngine;
 using BackupUtilities;
 using SqlItemQueue;
@@ -48,19 +49,17 @@ namespace BackupServer
         }
 
         /// <summary>
-        /// Handles every message a client sends on any of the three pipes.
+        /// Handles every message a client sends on any of the three pipes. The pipe reuses its
+        /// buffer, so the message is decoded here; it is answered on the thread pool, so a long
+        /// request does not hold back the client's next one (a pause or a cancel).
         /// </summary>
         public static void MessageReceived(byte[] message)
         {
             try
             {
                 PipeServer.MessageFlag id = (PipeServer.MessageFlag)message[0];
-                switch (id)
-                {
-                    default:
-                        mServerLog.LogText("MessageReceived: Unhandled message=" + id);
-                        break;
-                }
+                string args = GetClientMessage(message).message ?? string.Empty;
+                ThreadPool.QueueUserWorkItem(o => Dispatch(id, args));
             }
             catch (Exception e)
             {
@@ -119,8 +118,8 @@ namespace BackupServer
         }
 
         /// <summary>
-        /// args: "/Y|/N /MENU name /TARGET signature". Sets (/Y) or clears safe boot on the boot
-        /// menu entry named name. Returns 0 on success.
+        /// args: "[/W] [/R] /Y|/N /MENU name /TARGET signature". Sets (/Y) or clears safe boot on
+        /// the boot menu entry named name. Returns 0 on success.
         /// </summary>
         public static uint ToggleSafeMode(string args)
         {
@@ -133,7 +132,7 @@ namespace BackupServer
                 string menuId = new StartupBootMenuWin8(args.Substring(menu, (target == -1 ? args.Length : target) - menu)).GetStartMenuId(ref legacy);
                 if (menuId != string.Empty)
                 {
-                    result = (uint)RunHidden("BcdEdit", args.StartsWith("/Y") ? "/set " + menuId + " safeboot minimal" : "/deletevalue " + menuId + " safeboot");
+                    result = (uint)RunHidden("BcdEdit", args.Substring(0, menu).Contains("/Y ") ? "/set " + menuId + " safeboot minimal" : "/deletevalue " + menuId + " safeboot");
                 }
                 mServerLog.LogText("ToggleSafeMode: " + args + " result=" + result);
             }

@@ -104,13 +104,13 @@ namespace BackupServer
 
         /// <summary>
         /// Rebuilds the device list and tells the clients; skipped while a format is running, since
-        /// the format itself adds and removes volumes.
+        /// the format itself adds and removes volumes, and while a client stopped device watching.
         /// </summary>
         private static void DeviceChanged(object o)
         {
             try
             {
-                if (BackupServer.mFormatInProgress)
+                if (BackupServer.mFormatInProgress || !BackupServer.mDeviceWatching)
                 {
                     return;
                 }

@@ -1615,7 +1615,7 @@ namespace BackupServer
             }
         }
 
-        private void SetBackupDriveFlashBootRegistry(DeviceList deviceList)
+        public void SetBackupDriveFlashBootRegistry(DeviceList deviceList)
         {
             // Runs only before Windows 8 and outside the cloning configuration.
             if (!OSVersionInfo.IsWin8 && !OSVersionInfo.IsWin10 && !mBackupConfig.ConfigCloningSoftware)

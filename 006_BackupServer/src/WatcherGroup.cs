@@ -55,7 +55,7 @@ namespace BackupServer
                         var items = Form1.mBackupConfig.GetBackupJobItems(job);
                         SetData sd = new SetData();
                         sd.ItemArray = new SetData.WatchItem[items.Count];
-                        SQLiteFileVersions versions = new SQLiteFileVersions(job.setGuid.ToString(), false, BackupServer.mServerLog);
+                        SQLiteFileVersions versions = new SQLiteFileVersions(BackupServer.ShortJobId(job.setGuid), false, BackupServer.mServerLog);
 
                         for (int i = 0; i < items.Count; i++)
                         {
