@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Threading;
 using System.Windows;
 using System.Windows.Markup;
+using BackupUtilities;
 
 namespace BackupSettings
 {
@@ -16,6 +17,8 @@ namespace BackupSettings
         // Context of this application
         protected override void OnStartup(StartupEventArgs e)
         {
+            BackupSettings.MainWindow.LoadAppArguments();
+
 #if DEBUG
             Logging.IsDebuggingActive = true;
 #endif

@@ -1,10 +1,9 @@
 using System;
 using System.Windows;
 
-using BackupUtilities.NativeMethods;
+using static BackupUtilities.NativeMethods;
 using Microsoft.Win32;
 using Shared;
-using BackupSettings.Classes;
 
 namespace BackupSettings
 {
@@ -18,6 +17,10 @@ namespace BackupSettings
         ShowTargetDevice,
         /// <summary>Display removable Flash drives for BCD Operations</summary>
         ShowFlashDevice,
+        /// <summary>The source drive stays out of the list (targets only)</summary>
+        ExcludeSource = ShowTargetDevice,
+        /// <summary>The source drive is listed too</summary>
+        IncludeSource = ShowSourceDevice,
     }
 
     /// <summary>
@@ -80,7 +83,8 @@ namespace BackupSettings
         BackupJobListPage,
         EncryptionPage,
         FullSystemSchedulerPage,
-        SysDataBackupPage
+        SysDataBackupPage,
+        DriveSelectPage = BootTargetPage
     }
 
 }

@@ -8,8 +8,7 @@ namespace BackupSettings
     using BackupSettings.TreeBrowser.Controllers;
     using BackupUtilities;
     using BackupUtilities.Shared;
-    using velrinix.LogUtils.VELRINIX;
-    using ScreenAdorner;
+    using static BackupSettings.ScreenAdorner;
     using global::Shared;
     using System;
     using System.ComponentModel;
@@ -49,7 +48,7 @@ namespace BackupSettings
                 btnNext.Visibility = Visibility.Visible;
                 btnBack.Visibility = Visibility.Visible;
                 btnBack.IsEnabled = (ArgsIsLoadJobEditor) ? true : false;
-                MainWindowBindingSettings.Instance.IsDoneButton = (int)ButtonVisibility.Hidden;
+                MainWindowBindingSettings.Instance.IsDoneButton = (int)DoneButtonType.ReturnToProduct;
 
                 mInstallBackupPage.InstallCaption.Text = AppStrings.Page1_tbTitle.Replace("@", SkinSettingsAccess.ProductName);                
             }
@@ -110,7 +109,7 @@ namespace BackupSettings
                 btnNext.Visibility = Visibility.Visible;
                 btnBack.Visibility = Visibility.Visible;
                 btnBack.IsEnabled = (ArgsIsRestoreProcess || ArgsIsJobGuid) ? false : true;
-                MainWindowBindingSettings.Instance.IsDoneButton = (CtrlBackupJobList.mEdit) ? (int)ButtonVisibility.ShowEditor : (int)ButtonVisibility.Hidden;                
+                MainWindowBindingSettings.Instance.IsDoneButton = (CtrlBackupJobList.mEdit) ? (int)DoneButtonType.ViewScheduleButton : (int)DoneButtonType.ReturnToProduct;                
 
                 // Starts closing the AutoPlay popups while the user may be plugging in a target
                 // drive. They are stopped again on the confirm page.
@@ -369,20 +368,20 @@ namespace BackupSettings
                 btnNext.Visibility = Visibility.Visible;
 
                 if (CtrlBackupJobList.mSchedule)
-                    MainWindowBindingSettings.Instance.IsDoneButton = (int)ButtonVisibility.ShowScheduler;
+                    MainWindowBindingSettings.Instance.IsDoneButton = (int)DoneButtonType.DoneButton;
                 else if (ArgsIsLoadJobEditor && !mBackupJobListPage.mLaunchBackup && CtrlBackupJobList.mEdit)
                 {
                     // BitLocker or VHD system backups in the editor hide the Done button. Other
                     // edits show the editor Done button.
                     if (mBackupConfig.BitLockerEnabled || mJobs.mCurrentJob.IsVhdSystemBackup)
-                        MainWindowBindingSettings.Instance.IsDoneButton = (int)ButtonVisibility.Hidden;
+                        MainWindowBindingSettings.Instance.IsDoneButton = (int)DoneButtonType.ReturnToProduct;
                     else
-                        MainWindowBindingSettings.Instance.IsDoneButton = (int)ButtonVisibility.ShowEditor;
+                        MainWindowBindingSettings.Instance.IsDoneButton = (int)DoneButtonType.ViewScheduleButton;
                 }
                 else if (!mJobEditorBackupLaunch)
                     #region Show Finish/Done Button based on Install
                     if ((ArgsIsInstallation && mJobs.mCurrentJob.IsDataBackup) || CtrlBackupJobList.mEdit)
-                        MainWindowBindingSettings.Instance.IsDoneButton = (int)ButtonVisibility.ShowScheduler;
+                        MainWindowBindingSettings.Instance.IsDoneButton = (int)DoneButtonType.DoneButton;
                     #endregion
 
                 TabItem9Scheduler.IsSelected = true;
@@ -551,7 +550,7 @@ namespace BackupSettings
                 }
                 #endregion
 
-                MainWindowBindingSettings.Instance.IsDoneButton = (int)ButtonVisibility.Hidden;
+                MainWindowBindingSettings.Instance.IsDoneButton = (int)DoneButtonType.ReturnToProduct;
                 btnNext.Visibility = Visibility.Visible;
                 btnBack.Visibility = Visibility.Visible;
 

@@ -4,6 +4,7 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using BackupSettings.Dialogs;
+using BackupSettings.Resources;
 using TimePicker = BackupSettings.Dialogs.TimeSelector;
 
 namespace BackupSettings

@@ -2,7 +2,6 @@ using System.CodeDom.Compiler;
 using System.Windows;
 using System.Windows.Controls;
 using BackupSettings.DataAccess;
-using BackupSettings.ViewModels;
 using BackupUtilities;
 
 namespace BackupSettings

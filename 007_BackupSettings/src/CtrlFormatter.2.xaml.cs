@@ -15,7 +15,6 @@ using BackupSettings.Dialogs;
 using BackupSettings.Model;
 using BackupSettings.Shared;
 using Shared;
-using WinFormCtrlHost;
 
 namespace BackupSettings
 {

@@ -10,12 +10,10 @@ namespace BackupSettings
     using static BackupSettings.MainWindow;
     using BackupSettings.Model;
     using System.Resources;
-    using static BackupSettings.NativeMethods;
+    using static BackupUtilities.NativeMethods;
     using BackupSettings.Properties;
     using BackupUtilities;
 
-    using static BackupSettings.Enums;
-    using static BackupSettings.Constants;
 
     /// <summary>
     /// Partition Formatter User Control Form

@@ -8,7 +8,7 @@ using System.Windows.Threading;
 
 using Alphaleonis.Win32.Filesystem;
 
-using BackupSettings.Shared.ScanningForDataExclusion;
+using static BackupSettings.Shared.ScanningForDataExclusion;
 
 using BackupUtilities;
 

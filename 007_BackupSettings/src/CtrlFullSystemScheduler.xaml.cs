@@ -52,7 +52,7 @@ namespace BackupSettings
             InitializeComponent();
             Cursor = Cursors.Wait;
             PipeServer.MessageStruct message = new PipeServer.MessageStruct();
-            message.id = PipeServer.MessageFlag.StorageService_VhdStatus;
+            message.id = PipeServer.MessageFlag.UpdateVhdStatus;
             message.message = "/GUID " + MainWindow.mJobs.mCurrentJob.JobId + " /UNLOCK";
             MainWindow.mServicePipe.SendMessage(message);
             MainWindow.mAppLog.LogText("CtrlFullSystemScheduler: SendMessage=UpdateVhdStatus");

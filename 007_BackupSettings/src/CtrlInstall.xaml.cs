@@ -44,7 +44,7 @@ namespace BackupSettings
             // setups keep the XAML styles.
             if (BackupConfig.Instance.ConfigCloningSoftware == true)
             {
-                if (SkinSettingsAccess.IsPelbedorUi)
+                if (SkinSettingsAccess.IsAosUi)
                 {
                     btnTabItem1Windows.Style = FindResource("PELBEDORButtonStyle") as Style;
                     btnTabItem1Usb.Style = FindResource("PELBEDORButtonStyle") as Style;

@@ -50,7 +50,7 @@ namespace BackupSettings
             {
                 MainWindow.mAppLog.LogText("BootTargetNextHandler: SendMessage=IsDataVaultCreated");
                 PipeServer.MessageStruct message = new PipeServer.MessageStruct();
-                message.id = PipeServer.MessageFlag.StorageService_IsDataVaultCreated;
+                message.id = PipeServer.MessageFlag.IsDataVaultCreated;
                 // Only the last drive letter of the target device is sent with the source and
                 // target device ids.
                 message.message = "/SRC " + mMainWin.devices.mSourceDevicePtr.DeviceId + " /TRG " + mMainWin.mDevice.DeviceId + " /LTR " + mMainWin.mDevice.DeviceLetters[mMainWin.mDevice.DeviceLetters.Length - 1];

@@ -12,7 +12,7 @@ using BackupSettings.DataAccess;
 using BackupSettings.Dialogs;
 using BackupUtilities;
 using SqlItemQueue;
-using PipeServer;
+using static PipeServer;
 
 namespace BackupSettings
 {
@@ -362,7 +362,7 @@ namespace BackupSettings
 			mSchedule = true;
 			if (SoftwareTrial.IsTrial)
 			{
-				PopupDialog popup = new PopupDialog(Shared.SkinSettingsAccess.ProductName,
+				PopupDialog popup = new PopupDialog(global::Shared.SkinSettingsAccess.ProductName,
 					BackupSettings.Resources.AppStrings.Trial_UnavailOptions, false);
 				popup.ShowDialog();
 			}
@@ -391,7 +391,7 @@ namespace BackupSettings
 		{
 			if (MainWindow.mJobs.mCurrentJob != null)
 			{
-				PopupDialog popup = new PopupDialog(Shared.SkinSettingsAccess.ProductName,
+				PopupDialog popup = new PopupDialog(global::Shared.SkinSettingsAccess.ProductName,
 					BackupSettings.Resources.AppStrings.JobManager_Remove.Replace("@",
 						MainWindow.mJobs.mCurrentJob.JobName), true);
 
@@ -438,13 +438,13 @@ namespace BackupSettings
 								message += "\r\nTHIS WILL PERMANANTLY DELETE YOUR BACKUP DATA!";
 
 								popup =
-									new PopupDialog(Shared.SkinSettingsAccess.ProductName,
+									new PopupDialog(global::Shared.SkinSettingsAccess.ProductName,
 										message, true);
 
 								if (popup.ShowDialog() == true)
 								{
 									var message1 = new MessageStruct();
-									message1.id = (MessageFlag)(uint) MessageFlag.MSG_PURGE_DATABACKUP;
+									message1.id = (MessageFlag)(uint) MessageFlag.PurgeDataBackupFolders;
 									message1.message = "/GUID " + MainWindow.mJobs.mCurrentJob.JobId;
 									MainWindow.mServicePipe.SendMessage(message1);
 									MainWindow.mAppLog.LogText("btnRemove_Click=PurgeDataBackupFolders");
@@ -517,7 +517,7 @@ namespace BackupSettings
 						new ThreadStart(() =>
 						{
 							var message = new MessageStruct();
-							message.id = (MessageFlag)(uint)MessageFlag.MSG_CREATE_SCHEDULE;
+							message.id = (MessageFlag)(uint)MessageFlag.CreateSchedule;
 							message.message = "/GUID " + jobId + " /R";
 
 							MainWindow.mServicePipe.SendMessage(message);

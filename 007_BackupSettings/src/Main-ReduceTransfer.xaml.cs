@@ -228,7 +228,7 @@ namespace BackupSettings
                 ulong previousTotal = ScanningForDataExclusion.Inst.mRecycleBinTotal;
                 // The SHQueryRecycleBin wrapper differs by process bitness, so the matching native
                 // entry point is chosen at run time.
-                if (Logging.GetPlatform() == Logging.Platform._64)
+                if (Logging.GetPlatform() == Logging.Platform.X64)
                 {
                     ScanningForDataExclusion.Inst.mRecycleBinTotal = NativeMethods.InvokeSHQueryRecycleBin64(mBootDrive);
                 }

@@ -1,5 +1,5 @@
 using Alphaleonis.Win32.Filesystem;
-using ScreenAdorner;
+using static BackupSettings.ScreenAdorner;
 using Shared;
 using System;
 using System.ComponentModel;
@@ -16,7 +16,6 @@ using System.Windows.Shell;
 using System.Windows.Threading;
 using BackupSettings.Dialogs;
 using BackupSettings.Resources;
-using BackupSettings.Popups.DriverHelper;
 using BackupSettings.DataAccess;
 using BackupSettings.Model;
 using File = Alphaleonis.Win32.Filesystem.File;
@@ -374,7 +373,7 @@ namespace BackupSettings
             if (ArgsIsDriverReboot)
             {
                 PipeServer.MessageStruct dmessage = new PipeServer.MessageStruct();
-                dmessage.id = PipeServer.MessageFlag.CreateScheduledBackup;
+                dmessage.id = PipeServer.MessageFlag.CreateSchedule;
                 dmessage.message = "/DRIVERREBOOT /DEL";
                 mServicePipe.SendMessage(dmessage);
                 mAppLog.LogText("MainWindow: Remove driver reboot task");
@@ -784,7 +783,7 @@ namespace BackupSettings
                     if (File.Exists(Logging.GetBackupJobsPath()))
                         File.Delete(Logging.GetBackupJobsPath());
 
-                    scheduleMessage.id = PipeServer.MessageFlag.CreateScheduledBackup;
+                    scheduleMessage.id = PipeServer.MessageFlag.CreateSchedule;
                     scheduleMessage.message = "/GUID " + mJobs.mCurrentJobGuid + " /R";
                     mServicePipe.SendMessage(scheduleMessage);
                     mAppLog.LogText("OnClosing: SendMessage=CreateSchedule");
@@ -841,7 +840,7 @@ namespace BackupSettings
                 if (mRebootStatus)
                 {
                     PipeServer.MessageStruct rebootmessage = new PipeServer.MessageStruct();
-                    rebootmessage.id = PipeServer.MessageFlag.ShutDown;
+                    rebootmessage.id = PipeServer.MessageFlag.ShutDownSystem;
                     rebootmessage.message = "/r /t 0";
                     mServicePipe.SendMessage(rebootmessage);
                     mAppLog.LogText("OnClosing: SendMessage=ShutDownSystem");
@@ -852,7 +851,7 @@ namespace BackupSettings
                     mProgressPipe.Dispose();
 
                     PipeServer.MessageStruct shutdownmessage = new PipeServer.MessageStruct();
-                    shutdownmessage.id = PipeServer.MessageFlag.ShutDown;
+                    shutdownmessage.id = PipeServer.MessageFlag.ShutDownSystem;
                     shutdownmessage.message = "/s /t 10";
                     mServicePipe.SendMessage(shutdownmessage);
                     mAppLog.LogText("OnClosing: SendMessage=ShutDownSystem");

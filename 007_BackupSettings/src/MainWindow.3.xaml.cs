@@ -14,7 +14,6 @@ using BackupSettings.Dialogs;
 using BackupSettings.Resources;
 using BackupUtilities;
 using Shared;
-using Storage_IO;
 
 namespace BackupSettings
 {

@@ -6,24 +6,18 @@ using System.Windows.Markup;
 using System.Windows.Threading;
 using System.Security.Principal;
 using System.ServiceProcess;
-using ProgressForm;
 using Alphaleonis.Win32.Filesystem;
 using BackupUtilities;
-using CloneTransfer;
-using ThirdPartyTools;
 using System.Windows.Media;
 using System.Timers;
-using DataVaultBrowser;
 using System.Diagnostics;
 using System.Media;
 using Shared;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using BackupSettings.Resources;
-using Shared.Logger;
 using System.Threading;
 using System.Reflection;
-using AeroWizard;
 using System.IO;
 
 namespace BackupSettings

@@ -3,8 +3,6 @@ using BackupSettings.Dialogs;
 using BackupSettings.Model;
 using BackupSettings.Resources;
 using BackupUtilities;
-using NotificationIconDll;
-using NotificationIconDll.Model;
 using Shared;
 using System;
 using System.Collections.Generic;
@@ -37,7 +35,7 @@ namespace BackupSettings
                 // so a flag is tested against each of them. RemovableMediaDriverDone starts a
                 // chain of its own, and FormatDriveAtClient is the only other member of that
                 // chain.
-                if (message[0] == (int)PipeServer.MessageFlag.FormatFinishReport)
+                if (message[0] == (int)PipeServer.MessageFlag.ProgessUpdate)
                 {
                     try
                     {
@@ -51,7 +49,7 @@ namespace BackupSettings
                         mAppLog.LogText("MessageReceived: ProgessUpdate message exeption error=" + Error.Message);
                     }
                 }
-                if (message[0] == (int)PipeServer.MessageFlag.StartEncryptFinishReport)
+                if (message[0] == (int)PipeServer.MessageFlag.EncryptProgress)
                 {
                     try
                     {
@@ -133,7 +131,7 @@ namespace BackupSettings
                             // FormatDriveAtClientResult, even after an exception, so the service
                             // is not left waiting. It also restores the window that was minimised
                             // for the dialog.
-                            resultMessage.id = PipeServer.MessageFlag.FormatDriveAtClientResult;
+                            resultMessage.id = PipeServer.MessageFlag.ClientFormatDone;
                             mServicePipe.SendMessage(resultMessage);
                             WindowState = WindowState.Normal;
                         }
@@ -370,7 +368,7 @@ namespace BackupSettings
                     uint status = Convert.ToUInt32(messageStruct.message.Substring(0, 1));
                     mEncryptionPage.ChangePassword(status);
                 }
-                else if (message[0] == (int)PipeServer.MessageFlag.EncryptAutoUnlockDone)
+                else if (message[0] == (int)PipeServer.MessageFlag.EncryptToggleAutoUnlockDone)
                 {
                     mAppLog.LogText("MessageReceived=EncryptToggleAutoUnlockDone");
                     PipeServer.MessageStruct messageStruct = GetServerMessage(message);
@@ -519,7 +517,7 @@ namespace BackupSettings
                         }
                     }));
                 }
-                else if (message[0] == (int)PipeServer.MessageFlag.WaitingForBackupService)
+                else if (message[0] == (int)PipeServer.MessageFlag.WaitingForBackup)
                 {
                     mAppLog.LogText("MessageReceived=WaitingForBackup");
                     // The UI switches to the progress page before the launch command is built and
@@ -635,17 +633,17 @@ namespace BackupSettings
                         }
                     }));
                 }
-                else if (message[0] == (int)PipeServer.MessageFlag.ShadowCopyInProgress)
+                else if (message[0] == (int)PipeServer.MessageFlag.PreparingShadowCopy)
                 {
                     // These three progress calls run on the pipe thread without a null check. A
                     // null page throws, and the outer catch logs it.
                     mBackupInProgressPage.UpdateProgressForShadowCopy();
                 }
-                else if (message[0] == (int)PipeServer.MessageFlag.RegistryBackupInProgress)
+                else if (message[0] == (int)PipeServer.MessageFlag.PerformingRegistryBackup)
                 {
                     mBackupInProgressPage.UpdateProgressForRegistryBackup();
                 }
-                else if (message[0] == (int)PipeServer.MessageFlag.VersionPurgeInProgress)
+                else if (message[0] == (int)PipeServer.MessageFlag.PurgingVersions)
                 {
                     mBackupInProgressPage.UpdateProgressForPurgingVersions();
                 }
@@ -713,7 +711,7 @@ namespace BackupSettings
                 {
                     mAppLog.LogText("MessageReceived=UpdateUIForNextBackupItem");
                     PipeServer.MessageStruct messageStruct = new PipeServer.MessageStruct();
-                    messageStruct.id = PipeServer.MessageFlag.GetMountOrSharePoint;
+                    messageStruct.id = PipeServer.MessageFlag.UpdateUIForNextBackupItem;
                     // An empty request is sent with only its id set. The message text is left at
                     // its default.
                     mServicePipe.SendMessage(messageStruct);

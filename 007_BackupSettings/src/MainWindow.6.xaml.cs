@@ -6,9 +6,7 @@ using System.Windows.Controls;
 using BackupSettings.DataAccess;
 using BackupSettings.Dialogs;
 using BackupSettings.Resources;
-using BackupSettings.ViewModels;
 using BackupUtilities;
-using MessageBox = BackupSettings.Dialogs.MessageBox;
 
 namespace BackupSettings
 {
@@ -81,7 +79,7 @@ namespace BackupSettings
         /// </summary>
         private static bool?           _argsIsLoadVhdManager;
 
-        public static Logging           mAppLog      = new Logging(Logging.LogFile.BackupSettings);
+        public static Logging           mAppLog      = new Logging(Logging.LogFile.MainApp);
         public static BackupJobRepository mJobs   = BackupJobRepository.Instance;
         public static TextBlock         mHelpMessage       = null;
         public static TextBlock         mHelpMessageHeader = null;
@@ -89,8 +87,8 @@ namespace BackupSettings
         /// <summary>
         /// Both pipes are built at type initialisation and are shared by every window instance.
         /// </summary>
-        private static PipeClient mProgressPipe = new PipeClient(PipeAccess.Progress, Logging.LogFile.BackupSettings);
-        public static PipeClient mServicePipe = new PipeClient(PipeAccess.Service, Logging.LogFile.BackupSettings);
+        private static PipeClient mProgressPipe = new PipeClient(PipeAccess.Progress, Logging.LogFile.MainApp);
+        public static PipeClient mServicePipe = new PipeClient(PipeAccess.Service, Logging.LogFile.MainApp);
 
         private static MainWindowBindingSettings mMwbs = MainWindowBindingSettings.Instance;
 

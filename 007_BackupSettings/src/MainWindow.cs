@@ -17,7 +17,7 @@ using System.Windows.Threading;
 using System.Windows.Controls;
 using Microsoft.Win32;
 using BackupSettings.DataAccess;
-using BackupSettings.Controls;
+using BackupSettings.Model;
 using BackupSettings.Resources;
 using BackupUtilities;
 using System.Xml.Linq;
@@ -77,7 +77,7 @@ namespace BackupSettings
                     // not among the known devices.
                     if ((mDevice == null) && (devices.mAllDeviceSigLookup.ContainsKey(mJobs.mCurrentJob.TargetSignature)))
                     {
-                        mDevice = (Device)devices.mAllDeviceSigLookup[mJobs.mCurrentJob.TargetSignature];
+                        mDevice = (Devices)devices.mAllDeviceSigLookup[mJobs.mCurrentJob.TargetSignature];
                     }
 
                     // A VHD path from the command line takes priority over any device. Its
@@ -552,7 +552,7 @@ namespace BackupSettings
                         // backups, because restore, transfer and secure-boot runs use the page's
                         // own Complete button.
                         Thread.Sleep((int)4000);
-                        MainWindowBindingSettings.Instance.IsDoneButton = (int)ProceedType.Done;
+                        MainWindowBindingSettings.Instance.IsDoneButton = (int)DoneButtonType.CloseButton;
                         btnNext.IsEnabled = true;
                         Mouse.OverrideCursor = null;
                     }         
@@ -658,7 +658,7 @@ namespace BackupSettings
             Thread sendBackupCmd = new Thread((ThreadStart)delegate
             {
                 PipeServer.MessageStruct ms = new PipeServer.MessageStruct();
-                ms.id = PipeServer.MessageFlag.StartBackup;
+                ms.id = PipeServer.MessageFlag.LaunchBackup;
 
                 // To backup only the modified data, use the messaging system to tell the
                 // service what job settings and exclusion to use.

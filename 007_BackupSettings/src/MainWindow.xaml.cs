@@ -10,13 +10,10 @@ using BackupSettings.Model;
 using BackupSettings.Properties;
 using BackupSettings.Resources;
 using BackupSettings.Shared;
-using BackupSettings.Utility;
 using BackupUtilities;
-using BackupUtilities.EfiBootFiles;
 using Microsoft.Win32;
-using PresentationSpark;
 using Alphaleonis.Win32.Filesystem;
-using ScreenAdorner;
+using static BackupSettings.ScreenAdorner;
 using Shared;
 
 namespace BackupSettings
@@ -88,7 +85,7 @@ namespace BackupSettings
 		/// </summary>
 		public void FormatText(ref TextBlock text, UiType type)
 		{
-			if (SkinSettingsAccess.IsPelbedorUi) {
+			if (SkinSettingsAccess.IsAosUi) {
 				switch (type) {
 					case UiType.Next:
 						text.Margin = new Thickness(0, -3, 20, 0);
@@ -117,7 +114,7 @@ namespace BackupSettings
 		/// </summary>
 		public void FormatText(ref OutlinedTextBlock text, UiType type)
 		{
-			if (SkinSettingsAccess.IsPelbedorUi) {
+			if (SkinSettingsAccess.IsAosUi) {
 				switch (type) {
 					case UiType.Back:
 						text.Margin = new Thickness(0, 0, 0, 5);
@@ -205,7 +202,7 @@ namespace BackupSettings
 		/// </summary>
 		public static string GetHelpPath()
 		{
-			if (SkinSettingsAccess.IsPelbedorUi) {
+			if (SkinSettingsAccess.IsAosUi) {
 				return Logging.GetAppPath(true) + "\\Help.chm";
 			}
 
@@ -274,7 +271,7 @@ namespace BackupSettings
 					case HelpStatePages.EncryptionPage:
 						// Only Windows 7 with the Pelbedor skin shows the key message. Every other
 						// combination gets the main tooltip text.
-						mHelpMessage.Text = (OSVersionInfo.IsWin7 && SkinSettingsAccess.IsPelbedorUi
+						mHelpMessage.Text = (OSVersionInfo.IsWin7 && SkinSettingsAccess.IsAosUi
 							? AppStrings.Encrypt_Msg_Key
 							: AppStrings.Encrypt_ToolTipMain);
 						mHelpMessageHeader.Text = AppStrings.Encrypt_ToolTipMainHelp;
@@ -464,7 +461,7 @@ namespace BackupSettings
 				// instead of the normal wizard state.
 				if (CtrlBackupJobList.mEdit)
 				{
-					MainWindowBindingSettings.Instance.IsDoneButton = (int) ButtonState.Install;
+					MainWindowBindingSettings.Instance.IsDoneButton = (int) DoneButtonType.DoneButton;
 				}
 			} catch (Exception _Err) {
 				mAppLog.LogError("DisplayFullSystemSchedulerPage: Exception error=" + _Err.Message);
@@ -497,7 +494,7 @@ namespace BackupSettings
 
 				if (CtrlBackupJobList.mEdit)
 				{
-					MainWindowBindingSettings.Instance.IsDoneButton = (int)ButtonState.Install;
+					MainWindowBindingSettings.Instance.IsDoneButton = (int)DoneButtonType.DoneButton;
 				}
 			} catch (Exception _Err) {
 				mAppLog.LogError("DisplayEncryptionPage: Exception error=" + _Err.Message);
@@ -574,7 +571,7 @@ namespace BackupSettings
 				btnBack.IsEnabled = false;
 				btnNext.IsEnabled = true;
 
-				MainWindowBindingSettings.Instance.IsDoneButton = (int)ButtonState.InitialStart;
+				MainWindowBindingSettings.Instance.IsDoneButton = (int)DoneButtonType.ReturnToProduct;
 				TabItemIntroduction.IsSelected = true;
 			} catch (Exception _Err) {
 				mAppLog.LogError("DisplayIntroductionPage: Exception error=" + _Err.Message);
@@ -609,7 +606,7 @@ namespace BackupSettings
 				// another drive.
 				btnBack.IsEnabled = true;
 				btnNext.IsEnabled = true;
-				MainWindowBindingSettings.Instance.IsDoneButton = (int)ButtonState.InitialStart;
+				MainWindowBindingSettings.Instance.IsDoneButton = (int)DoneButtonType.ReturnToProduct;
 				TabItemCloudResults.IsSelected = true;
 			} catch (Exception _Err) {
 				mAppLog.LogError("DisplayCloudResultsPage: Exception error=" + _Err.Message);
@@ -667,7 +664,7 @@ namespace BackupSettings
 
 				// The secure page hides navigation on the non-Pelbedor skin. Pelbedor shows both
 				// buttons, with Back disabled because this is the first page.
-				if (!SkinSettingsAccess.IsPelbedorUi) {
+				if (!SkinSettingsAccess.IsAosUi) {
 					btnNext.Visibility = Visibility.Hidden;
 					btnBack.Visibility = Visibility.Hidden;
 					btnBack.IsEnabled = true;

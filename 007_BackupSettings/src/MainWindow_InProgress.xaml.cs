@@ -97,7 +97,7 @@ public CtrlBackupInProgress()
                 else if (!mBackupConfig.IsInitialBackupCompleted && !mMainWin.TabItemJobList.IsSelected && !
                          mBackupConfig.ConfigCloningSoftware)
                 {
-                    msg = BackupSettings.Resources.AppStrings.App_Msg_NoBootableDrive.Replace("@", Shared.SkinSettingsAccess.ProductName) + "\r\n\r\n" +
+                    msg = BackupSettings.Resources.AppStrings.App_Msg_NoBootableDrive.Replace("@", global::Shared.SkinSettingsAccess.ProductName) + "\r\n\r\n" +
                           BackupSettings.Resources.AppStrings.App_Msg_CancelBackup;
                 }
                 else
@@ -105,7 +105,7 @@ public CtrlBackupInProgress()
                     msg = BackupSettings.Resources.AppStrings.App_Msg_CancelBackup;
                 }
 
-                PopupDialog popupMessage = new PopupDialog(Shared.SkinSettingsAccess.ProductName, msg, true);
+                PopupDialog popupMessage = new PopupDialog(global::Shared.SkinSettingsAccess.ProductName, msg, true);
                 if (popupMessage.ShowDialog() == true)
                 {
                     // The wait cursor stays until SetFullBackupCapacityInfo clears it. Next is

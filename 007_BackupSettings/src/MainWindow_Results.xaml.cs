@@ -33,7 +33,7 @@ public CtrlBackupResults()
             if ((mBackupConfig.ConfigCloningSoftware || mBackupConfig.ConfigSecureBootSoftware ||
                  mBackupConfig.IsBackupDriveBooted))
             {
-                if (Shared.SkinSettingsAccess.IsAosUi)
+                if (global::Shared.SkinSettingsAccess.IsAosUi)
                 {
                     btnTab7Complete.FontSize = 24;
                     tbBitLocker.Style      = FindResource("AOSButtonStyle") as Style;
@@ -50,7 +50,7 @@ public CtrlBackupResults()
             }
 
             // BitLocker button is unaffected by UI style
-            tbBitLocker.FontSize = Shared.SkinSettingsAccess.IsAosUi ? 24 : 16;
+            tbBitLocker.FontSize = global::Shared.SkinSettingsAccess.IsAosUi ? 24 : 16;
 
             if ((mBackupConfig.ConfigCloningSoftware || mBackupConfig.ConfigSecureBootSoftware ||
                  mBackupConfig.IsBackupDriveBooted))
@@ -126,7 +126,7 @@ public CtrlBackupResults()
             // Advise user to restart when a restored drive becomes boot drive
             else if (mBackupConfig.IsBackupDriveBooted && mBackupStatus == 0)
             {
-                PopupDialog msgBox = new PopupDialog(Shared.SkinSettingsAccess.ProductName,
+                PopupDialog msgBox = new PopupDialog(global::Shared.SkinSettingsAccess.ProductName,
                                                 BackupSettings.Resources.AppStrings.Page6_msgRestoreDone, false);
                 msgBox.ShowDialog();
             }

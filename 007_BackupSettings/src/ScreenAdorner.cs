@@ -25,7 +25,7 @@ namespace BackupSettings
                        = DependencyProperty.Register("Color", typeof(Brush), typeof(LoadingAdorner),
                                                      new PropertyMetadata(
                                                          (Brush)(new BrushConverter())
-                                                             .ConvertFromString(Shared.SkinSettingsAccess.resourceMap["ColorScreenAdorner"])));
+                                                             .ConvertFromString(global::Shared.SkinSettingsAccess.resourceMap["ColorScreenAdorner"])));
 
             /// <summary>
             /// A zero-width pen means the rectangles have no visible outline by default.

@@ -94,7 +94,7 @@ namespace BackupSettings
                         PipeServer.MessageStruct response = default(PipeServer.MessageStruct);
                         // The service waits for this response before it sends more, so every
                         // skipped update still has to answer.
-                        response.id = PipeServer.MessageFlag.ProgressUpdateResponse;
+                        response.id = PipeServer.MessageFlag.ProgessUpdateResponse;
 
                         // Send service response
                         MainWindow.mServicePipe.SendMessage(response);

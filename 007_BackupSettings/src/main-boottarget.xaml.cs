@@ -169,7 +169,7 @@ namespace BackupSettings
 						// For an automatic backup where there are no local connected drives
 						if (MainWindow.ArgsIsScheduledBackup && MainWindow.ArgsIsFullSysBackup)
 						{
-							BackupUtil.CreateErrorReport(ErrorCodes.EmptyTargetPartition, MainWindow.mJobs.mCurrentJob.JobId, false, true, MainWindow.mAppLog);
+							BackupUtil.CreateErrorReport(ErrorCodes.ERROR_DEV_NOT_EXIST, MainWindow.mJobs.mCurrentJob.JobId, false, true, MainWindow.mAppLog);
 							mMainWin.CloseApp();
 						}
 						else
@@ -735,7 +735,7 @@ namespace BackupSettings
 
 						// Ask the service to format the flash drive
 						PipeServer.MessageStruct msg = new PipeServer.MessageStruct();
-						msg.id = PipeServer.MessageFlag.FormatFlashDrive;
+						msg.id = PipeServer.MessageFlag.MakeFlashDriveActive;
 						// The service argument takes the form "/UEFI /L label" or "/BIOS /L
 						// label". The label depends on the UI skin, the UI culture and the boot
 						// mode.

@@ -538,7 +538,7 @@ namespace BackupSettings
                 if (targetDevice.IsDeviceProtected)
                 {
                     PipeServer.MessageStruct msg = new PipeServer.MessageStruct();
-                    msg.id = PipeServer.MessageFlag.LockDevice;
+                    msg.id = PipeServer.MessageFlag.TargetStatus;
                     msg.message = "/L 0 /T " + targetDevice.AlternateId;
                     MainWindow.mServicePipe.SendMessage(msg);
                     MainWindow.mAppLog.LogText("chkRansome_Unchecked: Remove ransomware protection: " + targetDevice.AlternateId);

@@ -270,7 +270,7 @@ namespace BackupSettings
             // dialog.
             Boolean lIfAttachEnabled = lVhd.VhdAttachStatus == VhdAttachStatus.Busy ? false : true;
             Boolean lIfStandardBackup = 
-                lVhd.VhdAttachStatus == VhdAttachStatus.Attached || lVhd.VhdAttachStatus == VhdAttachStatus.AttachedMissing ? true : false;
+                lVhd.VhdAttachStatus == VhdAttachStatus.Attached || lVhd.VhdAttachStatus == VhdAttachStatus.Disconnected ? true : false;
 
             DetachVhd lDetachVhd = new DetachVhd(lVhd.VhdPath, lIfAttachEnabled, lIfStandardBackup);
             lDetachVhd.Owner = mMainWin;
@@ -287,7 +287,7 @@ namespace BackupSettings
                 {
                     btnAttach.IsEnabled = true;
                     tbDetach.Text = AppStrings.Vhd_Delete;
-                    lVhd.VhdAttachStatus = VhdAttachStatus.NotAttached;
+                    lVhd.VhdAttachStatus = VhdAttachStatus.Detached;
                     MainWindow.mAppLog.LogText($"btnDetach_Click: SendMessage=DetachVhd -> " + lVhd.VhdPath);
                 }
                 else
@@ -321,14 +321,14 @@ namespace BackupSettings
                 switch (lVhd.VhdAttachStatus)
                 {
                     case VhdAttachStatus.Attached:
-                    case VhdAttachStatus.AttachedMissing:
+                    case VhdAttachStatus.Disconnected:
                         {
                             btnAttach.IsEnabled = false;
                             btnDetach.IsEnabled = true;
                             tbDetach.Text = AppStrings.Vhd_Delete;
                             break;
                         }
-                    case VhdAttachStatus.NotAttached:
+                    case VhdAttachStatus.Detached:
                         {
                             btnAttach.IsEnabled = true;
                             btnDetach.IsEnabled = true;

@@ -26,14 +26,14 @@ namespace BackupSettings.Converters
                 switch (parmeterEnum)
                 {
                     case "2":
-                        colorThemeType = OSVersionInfo.IsWin8 ? Shared.SkinSettingsAccess.resourceMap["ColorFormatProgressWin8"] : Shared.SkinSettingsAccess.resourceMap["ColorFormatProgress"];
+                        colorThemeType = OSVersionInfo.IsWin8 ? global::Shared.SkinSettingsAccess.resourceMap["ColorFormatProgressWin8"] : global::Shared.SkinSettingsAccess.resourceMap["ColorFormatProgress"];
                         break;
                     case "3":
-                        colorThemeType = OSVersionInfo.IsWin8 ? Shared.SkinSettingsAccess.resourceMap["ColorProgressTransferWin8"] : Shared.SkinSettingsAccess.resourceMap["ColorProgressTransfer"];
+                        colorThemeType = OSVersionInfo.IsWin8 ? global::Shared.SkinSettingsAccess.resourceMap["ColorProgressTransferWin8"] : global::Shared.SkinSettingsAccess.resourceMap["ColorProgressTransfer"];
                         break;
                     case "1":
                     default:
-                        colorThemeType = OSVersionInfo.IsWin8 ? Shared.SkinSettingsAccess.resourceMap["ColorPartitionProgressWin8"] : Shared.SkinSettingsAccess.resourceMap["ColorPartitionProgress"];
+                        colorThemeType = OSVersionInfo.IsWin8 ? global::Shared.SkinSettingsAccess.resourceMap["ColorPartitionProgressWin8"] : global::Shared.SkinSettingsAccess.resourceMap["ColorPartitionProgress"];
                         break;
                 }
 

@@ -7,14 +7,13 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Controls;
 using BackupSettings.TreeBrowser;
-using BackupSettings.TreeBrowser.Controls;
 using BackupSettings.TreeBrowser.Controllers;
 using BackupSettings.Model;
 using BackupSettings.Resources;
 using BackupSettings.DataAccess;
 using System.IO;
 using System.Windows.Threading;
-using PipeServer;
+using static PipeServer;
 
 namespace BackupSettings.Dialogs
 {

@@ -5,7 +5,6 @@ using System.Linq;
 using System.ComponentModel;
 using Alphaleonis.Win32.Filesystem;
 using BackupUtilities;
-using BackupUtilities.Helpers;
 using BackupSettings.Resources;
 
 namespace BackupSettings.Model
@@ -354,7 +353,7 @@ namespace BackupSettings.Model
 		/// </summary>
 		public bool IsRemovableMedia
 		{
-			get { return (DeviceType & DeviceInterfaces.DeviceIsRemovableMedia) == DeviceInterfaces.DeviceIsRemovableMedia; }
+			get { return (DeviceType & DeviceInterfaces.Removable) == DeviceInterfaces.Removable; }
 		}
 
 		/// <summary>
@@ -362,7 +361,7 @@ namespace BackupSettings.Model
 		/// </summary>
 		public bool IsVhdDevice
 		{
-			get { return (DeviceType & DeviceInterfaces.DeviceIsFixedDiskImage) == DeviceInterfaces.DeviceIsFixedDiskImage; }
+			get { return (DeviceType & DeviceInterfaces.Vhd) == DeviceInterfaces.Vhd; }
 		}
 
 		/// <summary>
@@ -370,7 +369,7 @@ namespace BackupSettings.Model
 		/// </summary>
 		public bool IsSataDevice
 		{
-			get { return (DeviceType & DeviceInterfaces.DeviceIsSata) == DeviceInterfaces.DeviceIsSata; }
+			get { return (DeviceType & DeviceInterfaces.Sata) == DeviceInterfaces.Sata; }
 		}
 
 		/// <summary>
@@ -378,7 +377,7 @@ namespace BackupSettings.Model
 		/// </summary>
 		public bool IsUsbDevice
 		{
-			get { return (DeviceType & DeviceInterfaces.DeviceIsUsb) == DeviceInterfaces.DeviceIsUsb; }
+			get { return (DeviceType & DeviceInterfaces.Usb) == DeviceInterfaces.Usb; }
 		}
 
 		/// <summary>
@@ -386,7 +385,7 @@ namespace BackupSettings.Model
 		/// </summary>
 		public bool IsSdDevice
 		{
-			get { return (DeviceType & DeviceInterfaces.DeviceIsSd) == DeviceInterfaces.DeviceIsSd; }
+			get { return (DeviceType & DeviceInterfaces.Sd) == DeviceInterfaces.Sd; }
 		}
 		/// <summary>
 		/// Returns EXT bootable state from device type USB | SD | ISCSI
@@ -394,7 +393,7 @@ namespace BackupSettings.Model
 		public bool IsExtBootDevice
 		{
 			// The device counts as external when any one of the USB, SD or iSCSI bits is set.
-			get { return ((DeviceType & DeviceInterfaces.DeviceIsUsb) == DeviceInterfaces.DeviceIsUsb || (DeviceType & DeviceInterfaces.DeviceIsSd) == DeviceInterfaces.DeviceIsSd || (DeviceType & DeviceInterfaces.DeviceIsISCSI) == DeviceInterfaces.DeviceIsISCSI); }
+			get { return ((DeviceType & DeviceInterfaces.Usb) == DeviceInterfaces.Usb || (DeviceType & DeviceInterfaces.Sd) == DeviceInterfaces.Sd || (DeviceType & DeviceInterfaces.Iscsi) == DeviceInterfaces.Iscsi); }
 		}
 
 		/// <summary>
@@ -402,17 +401,17 @@ namespace BackupSettings.Model
 		/// </summary>
 		public bool IsDeviceBootable
 		{
-			get { return (DeviceType & DeviceInterfaces.DeviceIsFirmwareBootable) == DeviceInterfaces.DeviceIsFirmwareBootable; }
+			get { return (DeviceType & DeviceInterfaces.Bootable) == DeviceInterfaces.Bootable; }
 			set
 			{
 				if (!value)
 				{
 					// Only the bootable bit is cleared or set; every other type flag is kept.
-					DeviceType &= ~DeviceInterfaces.DeviceIsFirmwareBootable;
+					DeviceType &= ~DeviceInterfaces.Bootable;
 				}
 				else
 				{
-					DeviceType |= DeviceInterfaces.DeviceIsFirmwareBootable;
+					DeviceType |= DeviceInterfaces.Bootable;
 				}
 			}
 		}
@@ -424,16 +423,16 @@ namespace BackupSettings.Model
 		{
 			// This reads and writes the same DeviceIsFirmwareBootable bit as IsDeviceBootable, so
 			// setting either one changes both. Neither setter raises PropertyChanged.
-			get { return (DeviceType & DeviceInterfaces.DeviceIsFirmwareBootable) == DeviceInterfaces.DeviceIsFirmwareBootable; }
+			get { return (DeviceType & DeviceInterfaces.Bootable) == DeviceInterfaces.Bootable; }
 			set
 			{
 				if (!value)
 				{
-					DeviceType &= ~DeviceInterfaces.DeviceIsFirmwareBootable;
+					DeviceType &= ~DeviceInterfaces.Bootable;
 				}
 				else
 				{
-					DeviceType |= DeviceInterfaces.DeviceIsFirmwareBootable;
+					DeviceType |= DeviceInterfaces.Bootable;
 				}
 			}
 		}
@@ -443,7 +442,7 @@ namespace BackupSettings.Model
 		/// </summary>
 		public bool IsFirewireDevice
 		{
-			get { return (DeviceType & DeviceInterfaces.DeviceIsFirewire) == DeviceInterfaces.DeviceIsFirewire; }
+			get { return (DeviceType & DeviceInterfaces.Firewire) == DeviceInterfaces.Firewire; }
 		}
 
 		/// <summary>
@@ -451,7 +450,7 @@ namespace BackupSettings.Model
 		/// </summary>
 		public bool IsNetworkDevice
 		{
-			get { return (DeviceType & DeviceInterfaces.DeviceIsNetwork) == DeviceInterfaces.DeviceIsNetwork; }
+			get { return (DeviceType & DeviceInterfaces.Network) == DeviceInterfaces.Network; }
 		}
 
 		/// <summary>
@@ -470,7 +469,7 @@ namespace BackupSettings.Model
 		/// </summary>
 		public bool IsDynamicDevice
 		{
-			get { return (DeviceType & DeviceInterfaces.DeviceIsDynamic) == DeviceInterfaces.DeviceIsDynamic; }
+			get { return (DeviceType & DeviceInterfaces.Dynamic) == DeviceInterfaces.Dynamic; }
 		}
 
 		/// <summary>
@@ -478,7 +477,7 @@ namespace BackupSettings.Model
 		/// </summary>
 		public bool UnavailableDevice
 		{
-			get { return (DeviceType & DeviceInterfaces.DeviceIsUnavailable) == DeviceInterfaces.DeviceIsUnavailable; }
+			get { return (DeviceType & DeviceInterfaces.Unavailable) == DeviceInterfaces.Unavailable; }
 		}
 
 		/// <summary>

@@ -78,7 +78,7 @@ namespace BackupSettings.Shared
 					BackupUtil.SetProcessBackupPrivileges(); // Force contructor an elevation because called once from XAML
 
 					mInst = new ScanningForDataExclusion();
-					mInst.mLog = new Logging(Logging.LogFile.SCANNING); // Debug Log
+					mInst.mLog = new Logging(Logging.LogFile.Test1); // Debug Log
 
 					if (OSVersionInfo.IsWinXp32or64)
 					{

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using BackupUtilities.NativeMethods;
+using static BackupUtilities.NativeMethods;
 using BackupSettings.DataAccess;
 
 

@@ -1,5 +1,6 @@
 using BackupSettings.Dialogs;
 using BackupSettings.Model;
+using BackupUtilities;
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -46,7 +47,7 @@ namespace BackupSettings.TreeBrowser
             mCurrentMediator--;
         }
 
-        public void Register(IColleague colleague, IEnumerable<string> messages)
+        public void Register(IColleague colleague, params string[] messages)
         {
             foreach (string msg in messages)
             {

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Windows.Input;
+using BackupUtilities;
 using Shared;
 using static BackupSettings.Shared.ScanningForDataExclusion;
 
@@ -44,7 +45,7 @@ namespace BackupSettings.TreeBrowser.Controllers
         /// Lazy: the dictionary is read while the caller enumerates, so it must not change until
         /// enumeration ends.
         /// </summary>
-        public IEnumerable GetSelectedFiles()
+        public IEnumerable<FileDisplayItem> GetSelectedFiles()
         {
             foreach (DictionaryEntry d in mSelectedFiles)
             yield return (FileDisplayItem)d.Value;

@@ -8,7 +8,6 @@ using System.Windows;
 using System.Windows.Input;
 using Alphaleonis.Win32.Filesystem;
 using BackupSettings.Resources;
-using BackupSettings.SelectedJobs;
 using BackupSettings.TreeBrowser.Model;
 using BackupUtilities;
 using FolderBrowser;
@@ -17,8 +16,9 @@ using Shared;
 using DriveInfo = Alphaleonis.Win32.Filesystem.DriveInfo;
 using FileAttributes = System.IO.FileAttributes;
 using TargetDrive=BackupSettings.Model.BackupTargets;
-using DisplayFolder=BackupSettings.TreeBrowser.DirectoryDisplayItem;
-using FolderViewModel=FolderBrowser.FolderViewModel;    
+using DisplayFolder=BackupSettings.TreeBrowser.Controllers.DirectoryDisplayItem;
+using FolderViewModel=FolderBrowser.FolderViewModel;
+using NativeMethods = BackupUtilities.NativeMethods;    
 
 namespace BackupSettings.TreeBrowser.Controllers
 {
@@ -157,7 +157,7 @@ namespace BackupSettings.TreeBrowser.Controllers
                 // SetTargetTreePath), so such nodes are never expanded.
                 if (!char.IsLower(item.Path[0]))
                 {
-                    if (item.NodeType == FolderViewModel.BrowserNodeType.NetworkComputer)
+                    if (item.NodeType == FolderViewModel.BrowserNodeType.NetworkServer)
                         LoadNetworkShares(item);
                     else
                         ExpandFolder(item);
@@ -186,8 +186,8 @@ namespace BackupSettings.TreeBrowser.Controllers
                 CurrentItem = (e.OriginalSource as System.Windows.Controls.TreeView).SelectedItem as TargetDisplayItem;
                 // CurrentItem is dereferenced here before the null check below, so a null
                 // selection throws and ends up in the catch without updating TargetPath.
-                BackupSettings.Dialogs.BackupJobBrowser.IsBackupItemsChecked = (CurrentItem.NodeType == FolderViewModel.BrowserNodeType.Drive ||
-                    CurrentItem.NodeType == FolderViewModel.BrowserNodeType.Folder ||
+                BackupSettings.Dialogs.BackupJobBrowser.IsBackupItemsChecked = (CurrentItem.NodeType == FolderViewModel.BrowserNodeType.LogicalDrive ||
+                    CurrentItem.NodeType == FolderViewModel.BrowserNodeType.DriveFolder ||
                     CurrentItem.NodeType == FolderViewModel.BrowserNodeType.NetworkShare);
 
                 if (mCurrentItem != null && !_IgnoreSelections)
@@ -211,7 +211,7 @@ namespace BackupSettings.TreeBrowser.Controllers
                     if (!char.IsLower(mCurrentItem.Path[0]))
                     {
                         //expand network nodes
-                        if (mCurrentItem.NodeType == FolderViewModel.BrowserNodeType.NetworkComputer)
+                        if (mCurrentItem.NodeType == FolderViewModel.BrowserNodeType.NetworkServer)
                             LoadNetworkShares(mCurrentItem);
                         else
                             ExpandFolder(mCurrentItem);
@@ -294,7 +294,7 @@ namespace BackupSettings.TreeBrowser.Controllers
                                     item.Name = shinfo.szDisplayName;
                                 }
 
-                                item.NodeType = FolderViewModel.BrowserNodeType.Folder;
+                                item.NodeType = FolderViewModel.BrowserNodeType.DriveFolder;
                                 item.FolderIcon = "pack://application:,,,/AppImages;component/Images/FolderClosed.png";
                                 item.mParent = dir;
                                 // A checked parent passes its checked state down to newly loaded
@@ -446,8 +446,8 @@ namespace BackupSettings.TreeBrowser.Controllers
                                 // listed, each as a network computer node under a single network
                                 // root.
                                 NetNodes nn = new NetNodes();
-                                var nodes = nn.EnumerateNetworkNodes(NativeMethods.ResourceScope.RESOURCE_GLOBALNET, NativeMethods.ResourceType.RESOURCETYPE_DISK,
-                                    NativeMethods.ResourceUsage.RESOURCEUSAGE_ALL, NativeMethods.ResourceDisplayType.RESOURCEDISPLAYTYPE_SERVER);
+                                var nodes = nn.EnumerateNetworkNodes(FolderBrowser.NetworkEnumerator.NativeMethods.ResourceScope.RESOURCE_GLOBALNET, FolderBrowser.NetworkEnumerator.NativeMethods.ResourceType.RESOURCETYPE_DISK,
+                                    FolderBrowser.NetworkEnumerator.NativeMethods.ResourceUsage.RESOURCEUSAGE_ALL, FolderBrowser.NetworkEnumerator.NativeMethods.ResourceDisplayType.RESOURCEDISPLAYTYPE_SERVER);
 
                                 root.ChildItems.Clear();
 
@@ -458,7 +458,7 @@ namespace BackupSettings.TreeBrowser.Controllers
                                     childItem.Path = node;
                                     childItem.IsRootLevel = false;
                                     childItem.mParent = root;
-                                    childItem.NodeType = FolderViewModel.BrowserNodeType.NetworkComputer;
+                                    childItem.NodeType = FolderViewModel.BrowserNodeType.NetworkServer;
                                     childItem.FolderIcon = "pack://application:,,,/AppImages;component/Images/MyComputer.png";
                                     root.ChildItems.Add(childItem);
                                 }
@@ -472,7 +472,7 @@ namespace BackupSettings.TreeBrowser.Controllers
                                 // e.g. "Backup (E:)".
                                 root.Name = new DriveInfo(item.RootDir).VolumeLabel + " (" + item.RootDir.Substring(0, 2) + ")";
                                 root.Path = item.RootDir;
-                                root.NodeType = FolderViewModel.BrowserNodeType.Drive;
+                                root.NodeType = FolderViewModel.BrowserNodeType.LogicalDrive;
                                 root.FolderIcon = "pack://application:,,,/AppImages;component/Images/drive.png";
                                 mRootItem.Add(root);
 
@@ -519,7 +519,7 @@ namespace BackupSettings.TreeBrowser.Controllers
                                                 }
                                             }
 
-                                            subItem.NodeType = FolderViewModel.BrowserNodeType.Folder;
+                                            subItem.NodeType = FolderViewModel.BrowserNodeType.DriveFolder;
                                             subItem.FolderIcon = "pack://application:,,,/AppImages;component/Images/FolderClosed.png";
                                             subItem.mParent = root;
                                             root.ChildItems.Add(subItem);
@@ -576,7 +576,7 @@ namespace BackupSettings.TreeBrowser.Controllers
                             Name = fname,
                             Path = dirname,
                             Attrib = FileAttributes.Directory,
-                            NodeType = FolderViewModel.BrowserNodeType.Folder,
+                            NodeType = FolderViewModel.BrowserNodeType.DriveFolder,
                             FolderIcon = "pack://application:,,,/AppImages;component/Images/FolderClosed.png"
                         });
 

@@ -137,7 +137,7 @@ namespace BackupSettings.TreeBrowser.Controllers
                     }
 
                     // Target item within the target list.
-                    BackupTargets target = new BackupTargets(drive.Name, volLabel, drive.TotalSize, drive.TotalFreeSpace, DeviceInterfaces.IsInternal, true);
+                    BackupTargets target = new BackupTargets(drive.Name, volLabel, drive.TotalSize, drive.TotalFreeSpace, DeviceInterfaces.Sata, true);
                     targets.Add(target);
                     mTargetLookup.Add(target.RootDir, target);
                 }
@@ -160,7 +160,7 @@ namespace BackupSettings.TreeBrowser.Controllers
                 NativeMethods.WNetGetConnection(string.Concat(drv, ":"), sb, ref nBufferSize);
                 if (sb.Length > 0)
                 {
-                    BackupTargets target = new BackupTargets(sb.ToString(), drv + ":\\", sb.ToString(), 0, 0, DeviceInterfaces.Virtual, true);
+                    BackupTargets target = new BackupTargets(sb.ToString(), drv + ":\\", sb.ToString(), 0, 0, DeviceInterfaces.NetworkMap, true);
                     targets.Add(target);
                     mTargetLookup.Add(target.RootDir, target);
                     MainWindow.mAppLog.LogText("GetBackupTargets: Mapped network drive found=" + drv + ":\\");
@@ -194,7 +194,7 @@ namespace BackupSettings.TreeBrowser.Controllers
 
                         // Capacity and used space are sector counts, multiplied by 512 bytes per
                         // sector. If the device lookup failed, both sizes are 0.
-                        var tgtInfo = new BackupTargets(job.TargetPath.Substring(0, 3), string.Empty, (long)(dev == null ? 0 : dev.DeviceCapacity * 512), (long)(dev == null ? 0 : (dev.DeviceCapacity - dev.DeviceUsedSpace) * 512), DeviceInterfaces.IsExternal, false);
+                        var tgtInfo = new BackupTargets(job.TargetPath.Substring(0, 3), string.Empty, (long)(dev == null ? 0 : dev.DeviceCapacity * 512), (long)(dev == null ? 0 : (dev.DeviceCapacity - dev.DeviceUsedSpace) * 512), DeviceInterfaces.Usb, false);
                         // Only added when the root is not already present, for example when the
                         // drive is online again.
                         if (targets.SingleOrDefault(x => x.RootDir == tgtInfo.RootDir) == null)
@@ -213,7 +213,7 @@ namespace BackupSettings.TreeBrowser.Controllers
             {
                 // The backup server entry uses the localized network node name as its RootDir.
                 // SetTargetDriveItem locates it by that name.
-                var tgtInfo = new BackupTargets(AppStrings.ItemBrowser_NodeNetwork, string.Empty, 0, 0, DeviceInterfaces.Unknown, true);
+                var tgtInfo = new BackupTargets(AppStrings.ItemBrowser_NodeNetwork, string.Empty, 0, 0, DeviceInterfaces.Network, true);
                 targets.Add(tgtInfo);
                 mTargetLookup.Add(tgtInfo.RootDir, tgtInfo);
             }
