@@ -78,6 +78,17 @@ namespace BackupServer
                     case PipeServer.MessageFlag.UpdateVhdStatus:
                         UpdateVhdStatus(args);
                         break;
+                    case PipeServer.MessageFlag.CreateVhd:
+                        new VhdAccess().CreateAndAttachVhd(new Guid(GetArgument(args, "/GUID")), GetArgument(args, "/VHDROOT"), GetArgument(args, "/VHDPATH"), GetArgument(args, "/VHDNAME"),
+                            Convert.ToUInt64(GetArgument(args, "/VHDSIZE"), 16), HasSwitch(args, "/GPT"), HasSwitch(args, "/PURGE"), HasSwitch(args, "/TASK"));
+                        break;
+                    case PipeServer.MessageFlag.PartitionAndFormatVhdHost:
+                        // "/TARGET sig": the host disk is formatted as the target, without a job.
+                        DeviceList hostList = new DeviceList(true, true, mServerLog);
+                        hostList.mDstSignature = GetArgument(args, "/TARGET");
+                        mServerLog.LogText("PartitionAndFormatVhdHost: result=" + new ScheduledBackup().PartitionAndFormatDevice(Guid.Empty, hostList, mFormatProgress, false, false));
+                        SendReply(PipeServer.MessageFlag.VhdHostFormatted);
+                        break;
                     case PipeServer.MessageFlag.AttachVhd:
                         new VhdAccess().AttachVhd(GetArgument(args, "/VHDPATH"), HasSwitch(args, "/RESTORE"));
                         break;
