@@ -42,7 +42,7 @@ namespace RestoreData
             }
             catch (Exception ex)
             {
-                Logging log = new Logging(Logging.LogFile.MainLogFileFullPath);
+                Logging log = new Logging(Logging.LogFile.RestoreData);
                 log.LogError("StartClosePopupThread (interval): Exception error=" + ex.Message);
             }
         }
@@ -66,7 +66,7 @@ namespace RestoreData
 
                     if (Logging.IsDetailedLogging)
                     {
-                        Logging log = new Logging(Logging.LogFile.MainLogFileFullPath);
+                        Logging log = new Logging(Logging.LogFile.RestoreData);
                         log.LogText("StartClosePopupThread: Auto-close popups STARTED!");
                     }
 
@@ -74,7 +74,7 @@ namespace RestoreData
             }
             catch (Exception ex)
             {
-                Logging log = new Logging(Logging.LogFile.MainLogFileFullPath);
+                Logging log = new Logging(Logging.LogFile.RestoreData);
                 log.LogError("StartClosePopupThread: Exception error=" + ex.Message);
             }
         }
@@ -99,7 +99,7 @@ namespace RestoreData
 
                     if (Logging.IsDetailedLogging)
                     {
-                        Logging log = new Logging(Logging.LogFile.MainLogFileFullPath);
+                        Logging log = new Logging(Logging.LogFile.RestoreData);
                         log.LogText("StartClosePopupThread: Auto-close popups STARTED!");
                     }
 
@@ -107,7 +107,7 @@ namespace RestoreData
             }
             catch (Exception ex)
             {
-                Logging log = new Logging(Logging.LogFile.MainLogFileFullPath);
+                Logging log = new Logging(Logging.LogFile.RestoreData);
                 log.LogError("StartClosePopupThread: Exception error=" + ex.Message);
             }
         }
@@ -129,7 +129,7 @@ namespace RestoreData
             }
             catch (Exception ex)
             {
-                Logging log = new Logging(Logging.LogFile.MainLogFileFullPath);
+                Logging log = new Logging(Logging.LogFile.RestoreData);
                 log.LogError("ClosePopupThreadAfterInterval: Exception error=" + ex.Message);
             }
         }
@@ -152,14 +152,14 @@ namespace RestoreData
 
                     if (Logging.IsDetailedLogging)
                     {
-                        Logging log = new Logging(Logging.LogFile.MainLogFileFullPath);
+                        Logging log = new Logging(Logging.LogFile.RestoreData);
                         log.LogText("StopClosePopupThread: Auto-close popups STOPPED!");
                     }
                 }
             }
             catch (Exception ex)
             {
-                Logging log = new Logging(Logging.LogFile.MainLogFileFullPath);
+                Logging log = new Logging(Logging.LogFile.RestoreData);
                 log.LogError("StopClosePopupThread: Exception error=" + ex.Message);
             }
         }
@@ -177,7 +177,7 @@ namespace RestoreData
             }
             catch (Exception ex)
             {
-                Logging log = new Logging(Logging.LogFile.MainLogFileFullPath);
+                Logging log = new Logging(Logging.LogFile.RestoreData);
                 log.LogError("ClosePopups: Exception error=" + ex.Message);
             }
         }
@@ -307,7 +307,7 @@ namespace RestoreData
 
                     if (hwnd != IntPtr.Zero)
                     {
-                        new Logging(Logging.LogFile.MainLogFileFullPath).LogText("ClosePopupWindows: Found Window to Close");
+                        new Logging(Logging.LogFile.RestoreData).LogText("ClosePopupWindows: Found Window to Close");
                         
                         // The XP branch shows the window before closing it, while this branch
                         // hides it first.
@@ -329,7 +329,7 @@ namespace RestoreData
 
                             if (builder.ToString().Contains("BitLocker Drive Encryption")) //bitlocker system popup in W7 explorer
                             {
-                                new Logging(Logging.LogFile.MainLogFileFullPath).LogText("ClosePopupWindows: Found Window to Close");
+                                new Logging(Logging.LogFile.RestoreData).LogText("ClosePopupWindows: Found Window to Close");
                                 
                                 NativeMethods.ShowWindow(hwnd, NativeMethods.ShowWindowCommand.HIDE); //hide it first
 
@@ -341,7 +341,7 @@ namespace RestoreData
             }
             catch (Exception ex)
             {
-                Logging log = new Logging(Logging.LogFile.MainLogFileFullPath);
+                Logging log = new Logging(Logging.LogFile.RestoreData);
                 log.LogError("ClosePopupWindows: Exception error=" + ex.Message);
             }
         }

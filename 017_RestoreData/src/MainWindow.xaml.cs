@@ -10,18 +10,16 @@ using System.Windows.Media;
 using System.Runtime.InteropServices;
 using System.Windows.Threading;
 
-using RestoreData.DataAccess;
-using RestoreData.Model;
+using BackupSettings.DataAccess;
+using BackupSettings.Model;
 using RestoreData.Resources;
-using RestoreData.Shared;
 using RestoreData.TreeBrowser;
 using RestoreData.TreeBrowser.Controllers;
-using RestoreData.TreeBrowser.Controls;
 using RestoreData.TreeBrowser.Views;
-using RestoreData.Shared.dialogs;
 
 using BackupUtilities;
 using Shared;
+using MessageType = PipeServer.MessageFlag;
 
 namespace RestoreData
 {
@@ -146,9 +144,9 @@ namespace RestoreData
             Inst = this;
 
             mBackupConfig = BackupConfig.Instance;
-            mAppLog = new Logging(Logging.LogFile.DataRestore); 
-            mServicePipe = new PipeClient(PipeAccess.Service, Logging.LogFile.DataRestore);
-            mClientPipe = new PipeClient(PipeAccess.Restore, Logging.LogFile.DataRestore);
+            mAppLog = new Logging(Logging.LogFile.RestoreData); 
+            mServicePipe = new PipeClient(PipeAccess.Service, Logging.LogFile.RestoreData);
+            mClientPipe = new PipeClient(PipeAccess.Restore, Logging.LogFile.RestoreData);
             mJobs = BackupJobRepository.Instance;
             mJob = null;
 
@@ -169,7 +167,7 @@ namespace RestoreData
             // The repository is created a second time here, so mDevice and mSourceDevice still
             // point into the first instance until they are reassigned below.
             devices = new DeviceRepository(mAppLog);
-            mJobs.LoadBackupJobs(devices);
+            mJobs.LoadBackupJobs();
             devices.ConvertJobItemsFromStringsToLetters();
             mAppLog.LogText("MainWindow: Load Backup Jobs OK");
 
@@ -181,7 +179,7 @@ namespace RestoreData
                 try
                 {
                     String target = mJobs.mJobs[mJobs.mSystemJobIndex].TargetSignature;
-                    devices.SetBackupDevice(target);
+                    devices.FlushSelectionDevice(string.Empty, target);
                     devices = new DeviceRepository(null);
                     mDevice = devices.mTargetDevicePtr;
                 }
@@ -190,6 +188,9 @@ namespace RestoreData
                     mAppLog.LogError("MainWindow: Load backup drive exception error=" + excep.Message);
                 }
             }
+
+            // The views' controllers register with the mediator's first (and only) list.
+            new Mediator().AddInstance();
 
             // Everything before this line must not touch named XAML elements.
             InitializeComponent();
@@ -315,7 +316,7 @@ namespace RestoreData
             }
         }
 
-        public void FormatText(ref RestoreData.Shared.OutlinedTextBlock text, UiType type)
+        public void FormatText(ref BackupSettings.OutlinedTextBlock text, UiType type)
         {
             if (SkinSettingsAccess.IsAosUi)
             {
@@ -608,7 +609,7 @@ namespace RestoreData
                             }
                         });
                 }
-                else if (message[0] == (byte)MessageType.RestoreProgess)
+                else if (message[0] == (byte)MessageType.RestoreProgress)
                 {
                     mAppLog.LogText((String)"MessageReceived=RestoreProgess");
 
@@ -870,7 +871,7 @@ namespace RestoreData
 
                             try
                             {
-                                BackupJobRepository.Instance.LoadBackupJobs(devices);
+                                BackupJobRepository.Instance.LoadBackupJobs();
                             }
                             catch (System.Exception excep)
                             {
@@ -955,7 +956,7 @@ namespace RestoreData
         {
             try
             {
-                BackupJobRepository.Instance.LoadBackupJobs(devices);
+                BackupJobRepository.Instance.LoadBackupJobs();
                 devices._devices = devices.LoadDevices(false, true, true);
                 devices.ConvertJobItemsFromStringsToLetters();
 

@@ -23,6 +23,7 @@ namespace BackupSettings.DataAccess
         public BackupJobs mCurrentJob;
         public Guid mCurrentJobGuid = Guid.Empty;
         public int mSystemJobIndex = -1;
+        public int mSystemVhdJobIndex = -1;
         public int mVisibleJobCount;
 
         public static BackupJobRepository Instance
@@ -73,6 +74,7 @@ namespace BackupSettings.DataAccess
             bool vhdJob = false;
             Guid currentJobId = mCurrentJob != null ? mCurrentJob.JobId : mCurrentJobGuid;
             mSystemJobIndex = -1;
+            mSystemVhdJobIndex = -1;
             mCurrentJob = mCurrentJob != null && mCurrentJob.mIsNew ? mCurrentJob : null;
             foreach (BackupConfig.JobData data in config.GetBackupJobs())
             {
@@ -101,6 +103,7 @@ namespace BackupSettings.DataAccess
                 if (job.IsVhdSystemBackup)
                 {
                     vhdJob = true;
+                    mSystemVhdJobIndex = jobs.Count;
                 }
                 else if (job.IsSystemBackup)
                 {
@@ -192,6 +195,23 @@ namespace BackupSettings.DataAccess
                 items.Add(new BackupConfig.ItemData { mSourcePath = item.SourcePath, mDestPath = target, mItemNum = items.Count });
             }
             config.WriteBackupJob(data);
+        }
+
+        /// <summary>
+        /// Writes RestoreJob.xml: one job whose items have a source and a target.
+        /// </summary>
+        internal void FlushRestoreJob(BackupJobs job)
+        {
+            System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
+            System.Xml.XmlElement node = (System.Xml.XmlElement)doc.AppendChild(doc.CreateElement("job"));
+            node.AppendChild(doc.CreateElement("itemcount")).InnerText = job.JobItems.Count.ToString();
+            foreach (BackupJobItem item in job.JobItems)
+            {
+                System.Xml.XmlNode itemNode = node.AppendChild(doc.CreateElement("item"));
+                itemNode.AppendChild(doc.CreateElement("source")).InnerText = item.SourcePath;
+                itemNode.AppendChild(doc.CreateElement("target")).InnerText = item.TargetPath;
+            }
+            doc.Save(Logging.GetRestoreJobPath());
         }
 
         /// <summary>

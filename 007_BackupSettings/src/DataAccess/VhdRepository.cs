@@ -24,6 +24,8 @@ namespace BackupSettings.DataAccess
         /// </summary>
         public ulong AllVhdCapacity { get; private set; }
 
+        public int VhdCount { get { return _vhds.Count; } }
+
         public void LoadVhds()
         {
             VhdList list = new VhdList(string.Empty, false, MainWindow.mAppLog);

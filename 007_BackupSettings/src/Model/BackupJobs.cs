@@ -174,6 +174,16 @@ namespace BackupSettings.Model
         }
 
         /// <summary>
+        /// The restore program's job: the items (a source in the backup, its target folder) are
+        /// saved as the restore job that the server's RestoreData message copies back.
+        /// </summary>
+        public void CreateRestoreJob(List<BackupJobItem> items)
+        {
+            JobItems = items;
+            BackupJobRepository.Instance.FlushRestoreJob(this);
+        }
+
+        /// <summary>
         /// Adds the new job to the list and, with flushJob, saves it. A job backing up to a network
         /// share gets the network target signature.
         /// </summary>

@@ -44,7 +44,7 @@ namespace RestoreData.TreeBrowser
         /// Registers into whichever list is current at call time, so AddInstance or
         /// SetCurrentInstance must have run first.
         /// </summary>
-        public void Register(IColleague colleague, IEnumerable<string> messages)
+        public void Register(IColleague colleague, params string[] messages)
         {
             //Add this instance of colleague to all messages in string[] message.
             foreach (var message in messages)

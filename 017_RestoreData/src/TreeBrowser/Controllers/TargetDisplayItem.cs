@@ -1,7 +1,7 @@
 namespace RestoreData.TreeBrowser.Controllers
 {
   using System.ComponentModel;
-  using FolderViewModel = Model.FolderViewModel;
+  using FolderViewModel = FolderBrowser.FolderViewModel;
 
   /// <summary>
   /// Tree node for the restore destination picker; adds expansion state, an icon path and the kind

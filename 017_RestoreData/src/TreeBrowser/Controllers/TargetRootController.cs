@@ -16,14 +16,16 @@ namespace RestoreData.TreeBrowser.Controllers
   using BackupUtil = BackupUtilities.BackupUtil;
   #endregion
   using Alphaleonis.Win32.Filesystem;
-  using NetworkEnumerator;
+  using FolderBrowser.NetworkEnumerator;
+  using NativeMethods = BackupUtilities.NativeMethods;
+  using NetNativeMethods = FolderBrowser.NetworkEnumerator.NativeMethods;
   using DirectoryInfo = Alphaleonis.Win32.Filesystem.DirectoryInfo;
   using DriveInfo = Alphaleonis.Win32.Filesystem.DriveInfo;
   using Directory = Alphaleonis.Win32.Filesystem.Directory;
-  using BackupTargets = RestoreData.Model.BackupTargets;
+  using BackupTargets = BackupSettings.Model.BackupTargets;
   using SkinSettingsAccess = global::Shared.SkinSettingsAccess;
   using FileSystemDataService = TreeBrowser.Model.FileSystemDataService;
-  using FolderViewModel = Model.FolderViewModel;
+  using FolderViewModel = FolderBrowser.FolderViewModel;
   #region Resources
   using Resources;
   #endregion
@@ -461,7 +463,7 @@ namespace RestoreData.TreeBrowser.Controllers
               List<string> computers;
               // Only servers that offer disk resources are listed; their shares load when a server
               // is expanded.
-              computers = nn.EnumerateNetworkNodes(NativeMethods.ResourceScope.RESOURCE_GLOBALNET, NativeMethods.ResourceType.RESOURCETYPE_DISK, NativeMethods.ResourceUsage.RESOURCEUSAGE_ALL, NativeMethods.ResourceDisplayType.RESOURCEDISPLAYTYPE_SERVER);
+              computers = nn.EnumerateNetworkNodes(NetNativeMethods.ResourceScope.RESOURCE_GLOBALNET, NetNativeMethods.ResourceType.RESOURCETYPE_DISK, NetNativeMethods.ResourceUsage.RESOURCEUSAGE_ALL, NetNativeMethods.ResourceDisplayType.RESOURCEDISPLAYTYPE_SERVER);
               net.ChildItems.Clear();
 
               foreach (string serverName in computers)

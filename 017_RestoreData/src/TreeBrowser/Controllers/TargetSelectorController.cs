@@ -14,10 +14,9 @@ namespace RestoreData.TreeBrowser.Controllers
     using System.Windows.Controls.Primitives;
     using Alphaleonis.Win32.Filesystem;
     using BackupUtilities;
-    using RestoreData.Model;
+    using BackupSettings.Model;
     using RestoreData.Resources;
     using RestoreData.TreeBrowser;
-    using RestoreData.TreeBrowser.Views.ToolTips;
     using DriveInfo = Alphaleonis.Win32.Filesystem.DriveInfo;
 
     #endregion
@@ -114,10 +113,10 @@ namespace RestoreData.TreeBrowser.Controllers
                 bool isLockedDevice = false;
                 // A drive that is not ready but whose letter the device repository knows is
                 // treated as possibly locked.
-                if (!di.IsReady && DataAccess.DeviceRepository.mDriveLetterLookup.ContainsValue(di.Name[0]))
+                if (!di.IsReady && DeviceRepository.mDriveLetterLookup.ContainsValue(di.Name[0]))
                 {
                     // Probably bit-locked
-                    string key = DataAccess.DeviceRepository.mDriveLetterLookup.FirstOrDefault(x => x.Value == di.Name[0]).Key;
+                    string key = DeviceRepository.mDriveLetterLookup.FirstOrDefault(x => x.Value == di.Name[0]).Key;
                     // Cuts the key at its last '-' to get the device signature key. A key with no
                     // '-' makes Substring throw.
                     key = key.Substring(0, key.LastIndexOf('-'));
@@ -131,7 +130,7 @@ namespace RestoreData.TreeBrowser.Controllers
 
                         // A VHD device leaves isLockedDevice false and its drive is not ready, so
                         // the check below drops it. Only the "Locked" entry reaches the list.
-                        backupTarget = new BackupTargets(di.Name, dev.IsVhdDevice ? "Inaccessible" : "Locked", 0, 0, DeviceInterfaces.USB, true);
+                        backupTarget = new BackupTargets(di.Name, dev.IsVhdDevice ? "Inaccessible" : "Locked", 0, 0, DeviceInterfaces.Usb, true);
                     }
                 }
 
@@ -163,7 +162,7 @@ namespace RestoreData.TreeBrowser.Controllers
                                 continue;
                             }
 
-                            backupTarget = new BackupTargets(di.Name, di.VolumeLabel, di.TotalSize, di.TotalFreeSpace, DeviceInterfaces.USB, true);
+                            backupTarget = new BackupTargets(di.Name, di.VolumeLabel, di.TotalSize, di.TotalFreeSpace, DeviceInterfaces.Usb, true);
                         }
 
                         // For a locked drive, backupTarget was already built with zero sizes.
@@ -209,7 +208,7 @@ namespace RestoreData.TreeBrowser.Controllers
                         Devices dev1 = null;
                         try
                         {
-                            string deviceID = DataAccess.DeviceRepository.mPartitionLookup[Char.ToUpper(bji.TargetPath[0])];
+                            string deviceID = DeviceRepository.mPartitionLookup[Char.ToUpper(bji.TargetPath[0])];
                             // Drops the last two characters of the partition ID to form the device
                             // signature key.
                             deviceID = deviceID.Remove(deviceID.Length - 2, 2);
@@ -224,7 +223,7 @@ namespace RestoreData.TreeBrowser.Controllers
                         // bytes. Both sizes are 0 when the device lookup failed.
                         BackupTargets bt = new BackupTargets(bji.TargetPath.Substring(0, 3), String.Empty,
                             (long)(dev1 == null ? 0 : dev1.DeviceCapacity * 512),
-                            (long)(dev1 == null ? 0 : (dev1.DeviceCapacity - dev1.DeviceUsedSpace) * 512), DeviceInterfaces.Internal,
+                            (long)(dev1 == null ? 0 : (dev1.DeviceCapacity - dev1.DeviceUsedSpace) * 512), DeviceInterfaces.Sata,
                             false);
 
                         // Adds the drive only if its root is not listed yet, which keeps lookup
@@ -245,7 +244,7 @@ namespace RestoreData.TreeBrowser.Controllers
                 BackupConfig.Instance.ConfigExpressSoftware)
             {
                 // Entry for running the restore locally, offered only in the configured editions.
-                BackupTargets runLocal = new BackupTargets(AppStrings.ItemBrowser_NodeNetwork, String.Empty, 0, 0, DeviceInterfaces.LocalLaunch, true);
+                BackupTargets runLocal = new BackupTargets(AppStrings.ItemBrowser_NodeNetwork, String.Empty, 0, 0, DeviceInterfaces.Network, true);
                 backupTargets.Add(runLocal);
                 mTargetLookup.Add(runLocal.RootDir, runLocal);
             }

@@ -10,6 +10,7 @@ using System.Runtime.InteropServices;
 using System.Collections.Generic;
 
 using Alphaleonis.Win32.Filesystem;
+using RestoreData.TreeBrowser.Controllers;
 
 namespace RestoreData.TreeBrowser.Converters
 {

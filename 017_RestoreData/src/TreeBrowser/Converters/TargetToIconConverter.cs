@@ -2,7 +2,7 @@ using System;
 using System.Globalization;
 using System.Windows.Data;
 
-using RestoreData.Model;
+using BackupSettings.Model;
 
 namespace RestoreData.TreeBrowser.Converters
 {

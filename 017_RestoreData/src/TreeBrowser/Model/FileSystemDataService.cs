@@ -107,7 +107,7 @@ namespace RestoreData.TreeBrowser.Model
 
                 int count = 0;
 
-                drive.GetFolderChildItems(folder.CloudId, (UInt16)type, DatabaseQueryOrder.ById, ref count);
+                drive.GetFolderChildItems(folder.CloudId, (UInt16)type, DatabaseQueryOrder.Ascending, ref count);
 
             }
             catch (Exception ex)
@@ -171,7 +171,7 @@ namespace RestoreData.TreeBrowser.Model
 
                 int count = 0;
 
-                drive.GetFolderChildItems(folder.CloudId, (UInt16)type, DatabaseQueryOrder.ById, ref count);
+                drive.GetFolderChildItems(folder.CloudId, (UInt16)type, DatabaseQueryOrder.Ascending, ref count);
 
 
             }

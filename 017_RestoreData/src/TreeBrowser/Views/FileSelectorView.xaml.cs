@@ -11,7 +11,6 @@ namespace RestoreData.TreeBrowser.Views
     using RestoreData.TreeBrowser;
     using RestoreData.TreeBrowser.Commands;
     using RestoreData.TreeBrowser.Controllers;
-    using RestoreData.TreeBrowser.Views.ToolTips;
 
     #endregion
     /// <summary>

@@ -10,12 +10,11 @@ namespace RestoreData.TreeBrowser.Views
 	using Alphaleonis.Win32.Filesystem;
 
 	using RestoreData.Dialogs;
-	using RestoreData.SharedClient.Entities;
 	using RestoreData.TreeBrowser.Controllers;
 
 	using BackupUtilities;
 	using ExtensionMethods = BackupUtilities.ExtensionMethods;
-    using PipeServer;
+    using static PipeServer;
 
 	public partial class StatusDrive : UserControl
 	{

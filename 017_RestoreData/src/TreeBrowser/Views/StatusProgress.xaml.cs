@@ -7,14 +7,13 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using BackupUtilities;
-using RestoreData.Model;
+using BackupSettings.Model;
 using RestoreData.TreeBrowser.Controllers;
 using RestoreData.Dialogs;
 using RestoreData.Resources;
-using RestoreData.Properties;
 using Shared;
 using System.IO.Compression;
-using RestoreData.DataAccess;
+using BackupSettings.DataAccess;
 using System.Windows.Threading;
 
 namespace RestoreData.TreeBrowser.Views
@@ -332,7 +331,7 @@ namespace RestoreData.TreeBrowser.Views
                     {
                         // Start the restore
                         PipeServer.MessageStruct message = new PipeServer.MessageStruct();
-                        message.id = PipeServer.MessageFlag.RESTORE;
+                        message.id = PipeServer.MessageFlag.RestoreData;
                         MainWindow.Instance.mServicePipe.SendMessage(message);
                         MainWindow.Instance.mAppLog.LogText("RestoreData.TreeBrowser.Views.StatusProgress.RestoreClick: SendMessage=RestoreData");
                     }
@@ -341,7 +340,7 @@ namespace RestoreData.TreeBrowser.Views
             else
             {
                 PipeServer.MessageStruct message = new PipeServer.MessageStruct();
-                message.id = PipeServer.MessageFlag.CANCEL;
+                message.id = PipeServer.MessageFlag.CancelRestore;
                 MainWindow.Instance.mServicePipe.SendMessage(message);
 
                 MainWindow.Instance.mAppLog.LogText("RestoreClick.StatusProgress.RestoreClick: SendMessage=CancelRestore");
@@ -535,7 +534,7 @@ namespace RestoreData.TreeBrowser.Views
 
             // Pause or resume the restore
             PipeServer.MessageStruct message = new PipeServer.MessageStruct();
-            message.id = mIsPaused ? PipeServer.MessageFlag.PAUSE : PipeServer.MessageFlag.RESUME;
+            message.id = mIsPaused ? PipeServer.MessageFlag.PauseRestore : PipeServer.MessageFlag.ResumeRestore;
             MainWindow.Instance.mServicePipe.SendMessage(message);
             MainWindow.Instance.mAppLog.LogText("RestoreData.TreeBrowser.Views.StatusProgress: " + (mIsPaused ? "SendMessage=PauseRestore" : "SendMessage=ResumeRestore"));
         }

@@ -14,25 +14,9 @@ using RestoreData.TreeBrowser.Controllers;
 
 namespace RestoreData.TreeBrowser.Views
 {
-    public class StatusVersion : UserControl, IComponentConnector
+    public partial class StatusVersion : UserControl
     {
         private static AutoResetEvent SizingInProgress = new AutoResetEvent(true);
-
-        internal TextBlock tbFolderName;
-
-        internal TextBlock tbType;
-
-        internal TextBlock tbFolders;
-
-        internal TextBlock tbFiles;
-
-        internal TextBlock tbSize;
-
-        internal TextBlock tbPath;
-
-        internal Button btnDelete;
-
-        private bool _contentLoaded;
 
         private string mFolderName = string.Empty;
 
@@ -161,53 +145,6 @@ namespace RestoreData.TreeBrowser.Views
                     versionlist.ChildItems.Remove(childItem);
                     break;
                 }
-            }
-        }
-
-        [DebuggerNonUserCode]
-        [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        public void InitializeComponent()
-        {
-            if (!_contentLoaded)
-            {
-                _contentLoaded = true;
-                Uri resourceLocator = new Uri("/RestoreData;component/treebrowser/views/statusversion.xaml", UriKind.Relative);
-                Application.LoadComponent(this, resourceLocator);
-            }
-        }
-
-        [DebuggerNonUserCode]
-        [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        [EditorBrowsable(EditorBrowsableState.Never)]
-        void IComponentConnector.Connect(int connectionId, object target)
-        {
-            switch (connectionId)
-            {
-                case 1:
-                    tbFolderName = (TextBlock)target;
-                    break;
-                case 2:
-                    tbType = (TextBlock)target;
-                    break;
-                case 3:
-                    tbFolders = (TextBlock)target;
-                    break;
-                case 4:
-                    tbFiles = (TextBlock)target;
-                    break;
-                case 5:
-                    tbSize = (TextBlock)target;
-                    break;
-                case 6:
-                    tbPath = (TextBlock)target;
-                    break;
-                case 7:
-                    btnDelete = (Button)target;
-                    btnDelete.Click += btnDelete_Click;
-                    break;
-                default:
-                    _contentLoaded = true;
-                    break;
             }
         }
     }

@@ -4,8 +4,9 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using RestoreData.Model;
-using RestoreData.DataAccess;
+using BackupSettings.Model;
+using BackupSettings.DataAccess;
+using BackupUtilities;
 using RestoreData.Dialogs;
 using Shared;
 using System.Windows.Threading;
@@ -64,7 +65,7 @@ namespace RestoreData.TreeBrowser.Views
                 MainWindow.Instance.mAppLog.LogError("RestoreData.TreeBrowser.Views.StatusVhdJob: Exception error=" + e.Message);
             }
 
-            BackupJob job = BackupJobRepository.Instance.mJobs[BackupJobRepository.Instance.mSystemVhdJobIndex];
+            BackupJobs job = BackupJobRepository.Instance.mJobs[BackupJobRepository.Instance.mSystemVhdJobIndex];
         }
 
         public void OfflineClick(object sender, RoutedEventArgs e)
@@ -97,7 +98,7 @@ namespace RestoreData.TreeBrowser.Views
 
             // Send a message to the backup service to change the drive's protection
             PipeServer.MessageStruct message = new PipeServer.MessageStruct();
-            message.id = PipeServer.MessageFlag.OFFLINE;
+            message.id = PipeServer.MessageFlag.TargetStatus;
             // "/L 1" turns protection on and "/L 0" turns it off, for the drive named by
             // AlternateId. This throws if the host lookup failed.
             message.message = "/L " + (mOfflineDrive ? "1" : "0") + " /T " + mHostDevice.AlternateId;
