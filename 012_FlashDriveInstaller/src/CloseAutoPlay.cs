@@ -30,7 +30,7 @@ public class CloseAutoPlay
         }
         catch (Exception ex)
         {
-            Logging log = new Logging(Logging.LogFile.AppLog);
+            Logging log = new Logging(Logging.LogFile.Formatter);
             log.LogError("StartClosePopupThread (interval): Exception error=" + ex.Message);
         }
     }
@@ -51,14 +51,14 @@ public class CloseAutoPlay
                 mWindowCheckTimer.Enabled = true;
                 if ( Logging.IsDetailedLogging )
                 { 
-                    Logging log = new Logging(Logging.LogFile.AppLog);
+                    Logging log = new Logging(Logging.LogFile.Formatter);
                     log.LogText("StartClosePopupThread: Auto-close popups STARTED!");
                 }
             }
         }
         catch (Exception ex)
         {
-            Logging log = new Logging(Logging.LogFile.AppLog);
+            Logging log = new Logging(Logging.LogFile.Formatter);
             log.LogError("StartClosePopupThread: Exception error=" + ex.Message);
         }
     }
@@ -77,14 +77,14 @@ public class CloseAutoPlay
                 mWindowCheckTimer.Enabled = true;
                 if ( Logging.IsDetailedLogging )
                 { 
-                    Logging log = new Logging(Logging.LogFile.AppLog);
+                    Logging log = new Logging(Logging.LogFile.Formatter);
                     log.LogText("StartClosePopupThread: Auto-close popups STARTED!");
                 }
             }
         }
         catch (Exception ex)
         {
-            Logging log = new Logging(Logging.LogFile.AppLog);
+            Logging log = new Logging(Logging.LogFile.Formatter);
             log.LogError("StartClosePopupThread: Exception error=" + ex.Message);
         }
     }
@@ -105,7 +105,7 @@ public class CloseAutoPlay
         }
         catch (Exception ex)
         {
-            Logging log = new Logging(Logging.LogFile.AppLog);
+            Logging log = new Logging(Logging.LogFile.Formatter);
             log.LogError("ClosePopupThreadAfterInterval: Exception error=" + ex.Message);
         }
     }
@@ -124,14 +124,14 @@ public class CloseAutoPlay
                 mWindowCheckTimer = null;
                 if ( Logging.IsDetailedLogging )
                 { 
-                    Logging log = new Logging(Logging.LogFile.AppLog);
+                    Logging log = new Logging(Logging.LogFile.Formatter);
                     log.LogText("StopClosePopupThread: Auto-close popups STOPPED!");
                 }
             }
         }
         catch (Exception ex)
         {
-            Logging log = new Logging(Logging.LogFile.AppLog);
+            Logging log = new Logging(Logging.LogFile.Formatter);
             log.LogError("StopClosePopupThread: Exception error=" + ex.Message);
         }
     }
@@ -152,7 +152,7 @@ public class CloseAutoPlay
         }
         catch (Exception ex)
         {
-            Logging log = new Logging(Logging.LogFile.AppLog);
+            Logging log = new Logging(Logging.LogFile.Formatter);
             log.LogError("ClosePopups: Exception error=" + ex.Message);
         }
     }
@@ -273,7 +273,7 @@ public class CloseAutoPlay
                 // The Windows 7+ branch hides rather than minimizes, then sends WM_CLOSE.
                 if (windowHandle != IntPtr.Zero)
                 {
-                    Logging log = new Logging(Logging.LogFile.AppLog);
+                    Logging log = new Logging(Logging.LogFile.Formatter);
                     log.LogText("ClosePopupWindows: Found Window to Close");
                     NativeMethods.ShowWindow(windowHandle, NativeMethods.ShowWindowCommand.Hide);
                     NativeMethods.SendMessage(windowHandle, NativeMethods.WM_CLOSE, IntPtr.Zero, IntPtr.Zero);
@@ -289,7 +289,7 @@ public class CloseAutoPlay
                         NativeMethods.GetWindowText(windowHandle, sbLocked, 300);
                         if (sbLocked.ToString().Contains("BitLocker Drive Encryption"))   // When user removes lock, and doesn't want to unlock
                         {
-                            Logging log = new Logging(Logging.LogFile.AppLog);
+                            Logging log = new Logging(Logging.LogFile.Formatter);
                             log.LogText("ClosePopupWindows: Found Window to Close");
                             NativeMethods.ShowWindow(windowHandle, NativeMethods.ShowWindowCommand.Hide);
                             NativeMethods.SendMessage(windowHandle, NativeMethods.WM_CLOSE, IntPtr.Zero, IntPtr.Zero);
@@ -300,7 +300,7 @@ public class CloseAutoPlay
         }
         catch (Exception ex)
         {
-            Logging log = new Logging(Logging.LogFile.AppLog);
+            Logging log = new Logging(Logging.LogFile.Formatter);
             log.LogError("ClosePopupWindows: Exception error=" + ex.Message);
         }
     }

@@ -1,5 +1,6 @@
+using BackupSettings;
+using BackupSettings.Model;
 using BackupUtilities;
-using FlashDriveInstaller.Model;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
@@ -41,13 +42,13 @@ namespace FlashDriveInstaller
         public static bool ArgsIsInstallation = false;
 
         public static BackupConfig mBackupConfig = BackupConfig.Instance;
-        public static Logging mAppLog = new Logging(Logging.LogFile.FlashWinPEInstall);
+        public static Logging mAppLog = new Logging(Logging.LogFile.Formatter);
 
         public static TextBlock mHelpMessage = null;
         public static TextBlock mHelpMessageHeader = null;
-        public static PipeClient mServicePipe = new PipeClient(PipeAccess.Service, Logging.LogFile.FlashWinPEInstall);
+        public static PipeClient mServicePipe = new PipeClient(PipeAccess.Service, Logging.LogFile.Formatter);
 
-        static PipeClient mProgressPipe = new PipeClient(PipeAccess.Progress, Logging.LogFile.FlashWinPEInstall);
+        static PipeClient mProgressPipe = new PipeClient(PipeAccess.Progress, Logging.LogFile.Formatter);
 
         public byte[] mPageManagerMessage;
 
@@ -59,9 +60,9 @@ namespace FlashDriveInstaller
 
         public CtrlInstall mInstallPage;
 
-        public FlashDriveInstaller.DataAccess.DeviceRepository devices;
+        public BackupSettings.DataAccess.DeviceRepository devices;
 
-        public FlashDriveInstaller.Model.Devices mDevice;
+        public BackupSettings.Model.Devices mDevice;
 
         public static string GetHelpPath()
         {
@@ -454,7 +455,7 @@ namespace FlashDriveInstaller
             do
             {
                 Thread.Sleep(250);    // Wait for service to create local device file on disk
-                devices = new FlashDriveInstaller.DataAccess.DeviceRepository(mAppLog);
+                devices = new BackupSettings.DataAccess.DeviceRepository(mAppLog);
                 loadDevicesAttempts--;
             } while (loadDevicesAttempts > 0 && (!mBackupConfig.ConfigWinPE && devices.mSourceDevicePtr == null));
 

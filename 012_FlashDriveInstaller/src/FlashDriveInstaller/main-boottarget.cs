@@ -1,7 +1,7 @@
+using BackupSettings;
+using BackupSettings.Model;
 using BackupUtilities;
 using FlashDriveInstaller.Dialogs;
-using FlashDriveInstaller.Interfaces;
-using FlashDriveInstaller.Model;
 using FlashDriveInstaller.Resources;
 using System;
 using System.Windows;
@@ -101,7 +101,7 @@ namespace FlashDriveInstaller
             MainWindow.GetHelpMessage(MainWindow.HelpStatePages.FormattingPage);
 
             PipeServer.MessageStruct pipeMessageStruct = new PipeServer.MessageStruct();
-            pipeMessageStruct.id = PipeServer.MessageFlag.SELECT_USB_DEVICE;
+            pipeMessageStruct.id = PipeServer.MessageFlag.StopDeviceWatching;
             MainWindow.mServicePipe.SendMessage(pipeMessageStruct);
             bool isUefi = chkUefi.IsChecked == true;
             ConfigureFlashDriveForReboot(isUefi);
@@ -164,10 +164,10 @@ namespace FlashDriveInstaller
             try
             {
                 //ignore process exit SelectionChanged event
-                if ((mMainWin.mDevice = listView1.SelectedItem as Model.Devices) == null)
+                if ((mMainWin.mDevice = listView1.SelectedItem as Devices) == null)
                     return;
 
-                imgTarget.DataContext = listView1.SelectedItem as Model.Devices;
+                imgTarget.DataContext = listView1.SelectedItem as Devices;
                 if (listView1.SelectedIndex != -1)
                 {
                     lblPage2Model.Text = mMainWin.mDevice.DeviceModel;
@@ -217,7 +217,7 @@ namespace FlashDriveInstaller
 
             public void CopyWinPeFiles(object stateInfo)
             {
-                Model.Devices selectedDevice = null;
+                Devices selectedDevice = null;
 
                 try
                 {
@@ -240,7 +240,7 @@ namespace FlashDriveInstaller
                                 mBt.gridFlashProgress.Visibility = Visibility.Visible;
 
                                 mBt.Page2_pbFlash.Foreground = new BrushConverter().ConvertFromString(SkinSettingsAccess.resourceMap["ColorFlashDriveProgress"]) as SolidColorBrush;
-                                selectedDevice = mBt.listView1.SelectedItem as Model.Devices;
+                                selectedDevice = mBt.listView1.SelectedItem as Devices;
 
                                 //Find the total size of the folder
                                 string srcFolderWinePe = Logging.GetWinPeIsoPath();
@@ -378,7 +378,7 @@ namespace FlashDriveInstaller
                 // This is the byte size of the WinPE source folder, which the drive must exceed.
                 ulong flashDriveSize = FileRoutines.mTotalSize;
 
-                mMainWin.mDevice = listView1.SelectedItem as Model.Devices;
+                mMainWin.mDevice = listView1.SelectedItem as Devices;
                 if (mMainWin.mDevice == null)
                 {
                     MainWindow.mAppLog.LogError("ConfigureFlashDriveForReboot: Selected device=null");
@@ -449,7 +449,7 @@ namespace FlashDriveInstaller
                         }
 
                         PipeServer.MessageStruct pipeMessageStruct = new PipeServer.MessageStruct();
-                        pipeMessageStruct.id = PipeServer.MessageFlag.FORMAT_USB_DEVICE;
+                        pipeMessageStruct.id = PipeServer.MessageFlag.MakeFlashDriveActive;
                         // The message carries the firmware mode first and then "/L" with the
                         // volume label. The label depends on the skin, the UI culture and the boot
                         // mode.

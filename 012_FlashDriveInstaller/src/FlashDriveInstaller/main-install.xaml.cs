@@ -4,6 +4,7 @@ using System.Timers;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
+using BackupSettings;
 using BackupUtilities;
 using Shared;
 using WPFSpark;
