@@ -252,6 +252,15 @@ namespace BackupServer
                     case PipeServer.MessageFlag.ResumeRestore:
                         mRestorePaused = false;
                         break;
+                    case PipeServer.MessageFlag.DeleteCloudData:
+                        // Only the item's id comes: it is removed from each backup's drive catalog, which lies beside the cloud root catalog.
+                        SQLiteCloudRoot cloudRoot = new SQLiteCloudRoot(Logging.GetCloudRootDatabasePath(), mServerLog);
+                        foreach (string pcId in cloudRoot.GetRootPcs())
+                            foreach (SQLiteCloudRootItem backup in cloudRoot.GetRootBackupItems(pcId))
+                                new SQLiteCloudDrive(Path.Combine(Path.GetDirectoryName(Logging.GetCloudRootDatabasePath()), backup.FileName), mServerLog)
+                                    .AccessDatabase(new SQLiteCloudDriveItem { Id = args }, DatabaseAccessType.DatabaseRemove);
+                        SendReply(PipeServer.MessageFlag.DeleteCloudDataDone);
+                        break;
                     default:
                         mServerLog.LogText("MessageReceived: Unhandled message=" + id);
                         break;
