@@ -99,7 +99,7 @@ namespace BackupServer
                         string letters = EncryptLetters(args), letterStatus = string.Empty;
                         bool autoUnlock = false;
                         BackupConfig.BitLockerStatus status = new EncryptionEngineAccess().GetDeviceStatus(letters, ref letterStatus, ref autoUnlock);
-                        SendReply(PipeServer.MessageFlag.EncryptGetDeviceStatusDone, EncryptStatus(status, autoUnlock, letters));
+                        SendReply(PipeServer.MessageFlag.EncryptGetDeviceStatusDone, EncryptStatus(status, autoUnlock, letterStatus));
                         break;
                     case PipeServer.MessageFlag.EncryptUnlockVolumes:
                         SendReply(PipeServer.MessageFlag.EncryptUnlockVolumesDone,

@@ -38,7 +38,7 @@ namespace BackupServer
         }
 
         /// <summary>
-        /// EncryptGetDeviceStatusDone: "status autoUnlock letters", e.g. "2 0 EF".
+        /// EncryptGetDeviceStatusDone: "status autoUnlock letterStatus" (a digit per drive letter), e.g. "2 0 21".
         /// </summary>
         public static string EncryptStatus(BackupConfig.BitLockerStatus status, bool autoUnlock, string letters)
         {
