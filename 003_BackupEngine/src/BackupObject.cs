@@ -51,6 +51,7 @@ namespace BackupEngine
         public ulong mBytesBackedUp;
         public uint mFolderTotal;
         public uint mListFileErrors;
+        public PipeServer mProgressPipe;
 
         private uint mSkipped, mWriteErrors;
         private string mFailedWrite;
@@ -373,6 +374,7 @@ namespace BackupEngine
                 bytes = (ulong)info.Length;
                 mBytesBackedUp += bytes;
                 mFilesBackedUp++;
+                mProgressPipe?.SendMessage(new PipeServer.ProgressStruct { id = PipeServer.MessageFlag.ProgessUpdate, filename = source, bytesBackedup = mBytesBackedUp, filesBackedup = mFilesBackedUp });
                 return 0;
             }
             catch (Exception e)

@@ -42,6 +42,7 @@ namespace BackupServer
             mServicePipe = new PipeServer(PipeAccess.Service);
             mServicePipe.MessageFromClient += MessageReceived;
             mProgressPipe = new PipeServer(PipeAccess.Progress);
+            mBackupEngine.mProgressPipe = mProgressPipe;
             mProgressPipe.MessageFromClient += MessageReceived;
             mRestorePipe = new PipeServer(PipeAccess.Restore);
             mRestorePipe.MessageFromClient += MessageReceived;
