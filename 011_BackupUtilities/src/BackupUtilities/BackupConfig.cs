@@ -55,14 +55,6 @@ namespace BackupUtilities
             ENCRYPTING_DECRYPTING = 3
         }
 
-        /// <summary>
-        /// Options of NativeMethods.DISABLE_HOST_DEVICE_ACCESS.
-        /// </summary>
-        public enum UseOption : uint
-        {
-            CheckSignature = 2
-        }
-
         // Bits of the "bitlocker" setting (ConfigBitLockerStatus).
         [Flags]
         private enum BitLockerFlags : uint
@@ -145,8 +137,10 @@ namespace BackupUtilities
                     patterns.AddRange(mConfig.mDriveExclusions);
                 }
 
-                foreach (string pattern in patterns)
+                foreach (string entry in patterns)
                 {
+                    // A folder in watcher form ("C:\Temp\*.*") also covers names without a dot.
+                    string pattern = entry.EndsWith("\\*.*") ? entry.Remove(entry.Length - 3) : entry;
                     if (pattern.IndexOf('\\') == -1)
                     {
                         if (FileRoutines.WildcardMatch(fileName, pattern, true))
@@ -237,7 +231,8 @@ namespace BackupUtilities
                     {
                         Match other = BackupUtil.mVersionFolder.Match(folder.Substring(parent.Length));
                         if (other.Success && other.Index == 0 && other.Length == current.Length &&
-                            other.Value.Substring(15) == jobPart && other.Value != current.Value)
+                            other.Value.Substring(15) == jobPart &&
+                            !mItems.Exists(mine => BackupUtil.mVersionFolder.Match(mine.mDestPath).Value == other.Value))
                         {
                             BackupUtil.DelTree(folder);
                         }

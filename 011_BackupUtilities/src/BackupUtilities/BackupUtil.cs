@@ -24,7 +24,7 @@ namespace BackupUtilities
             ERROR_DEVICE_NOT_CONNECTED = 1167
         }
 
-        // A version folder is "\yyMMdd-HHmm@~" + backup type digit + short job id.
+        // A version folder is "\yyMMdd-HHmm@~" + backup type mark + short job id.
         internal static readonly Regex mVersionFolder = new Regex(@"\\[^\\]{6}-[^\\]{4}@~[^\\]*");
 
         // Kept for the life of the process; disposing it would drop the privileges again.
@@ -158,7 +158,7 @@ namespace BackupUtilities
 
         /// <summary>
         /// The name of a job's version folder joined to the target path, e.g.
-        /// "E:\Backups\240131-0915@~2" + short job id. backupType is 0 for real-time jobs, 2 otherwise.
+        /// "E:\Backups\240131-0915@~$" + short job id. backupType is 0 for real-time jobs, 2 otherwise.
         /// </summary>
         public static string AppendVersionFolder(Guid jobId, string targetPath, int backupType, DateTime now, Logging log)
         {
