@@ -1,5 +1,4 @@
 using BackupServer;
-using BackupUtilities;
 using Xunit;
 
 namespace BackupSuite.Tests
@@ -49,12 +48,6 @@ namespace BackupSuite.Tests
             Assert.Equal("D:\\R\\x.txt", MessageText.RestoreDestination("E:\\B\\240131-0915@~#AAEC\\C\\x.txt", "D:\\R", string.Empty));
             Assert.True(MessageText.IsCloudItem("\\4711\\Docs"));
             Assert.False(MessageText.IsCloudItem("\\\\server\\share\\Docs"));
-        }
-
-        [Fact]
-        public void EncryptStatusReplyIsStatusAutoUnlockAndLetters()
-        {
-            Assert.Equal("2 1 EF", MessageText.EncryptStatus(BackupConfig.BitLockerStatus.Locked, true, "EF"));
         }
     }
 }

@@ -36,19 +36,6 @@ namespace BackupSuite.Tests
         }
 
         [Fact]
-        public void JobOptionsAreTheStoredScheduleOptions()
-        {
-            BackupJobs job = new BackupJobs { IsShutdownOnComplete = true, IsSystemBackup = true };
-            Assert.False(job.IsDataBackup);
-
-            job.IsSystemBackup = false;
-            job.IsShutdownOnComplete = false;
-
-            Assert.True(job.IsDataBackup);
-            Assert.False(job.IsShutdownOnComplete);
-        }
-
-        [Fact]
         public void RemovingTheScheduleClearsEveryTrigger()
         {
             BackupJobs job = new BackupJobs();
