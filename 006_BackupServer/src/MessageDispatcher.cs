@@ -174,8 +174,9 @@ namespace BackupServer
                         UpdateDisabledDevice(GetArgument(args, "/T"), Convert.ToInt32(GetArgument(args, "/L")), true);
                         break;
                     case PipeServer.MessageFlag.DisableDriveAccess:
+                        // The secure internal drive is named by its device id (BackupConfig.SecureInternalId).
                         uint access = NativeMethods.DISABLE_HOST_DEVICE_ACCESS(HasSwitch(args, "/DISABLE") ? 1u : 0u,
-                            new DeviceList(true, true, mServerLog)[GetArgument(args, "/SIG")].alternateString);
+                            new DeviceList(true, true, mServerLog).mDeviceIdLookup[GetArgument(args, "/SIG")].alternateString);
                         SendReply(PipeServer.MessageFlag.DisableDriveAccessDone, access == 0 ? "OK" : access.ToString());
                         break;
                     case PipeServer.MessageFlag.IsDataVaultCreated:
