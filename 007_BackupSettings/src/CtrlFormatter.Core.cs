@@ -440,6 +440,15 @@ namespace BackupSettings
             return mInstance.mSourcePartitions[volumeIndex].DriveLetter;
         }
 
+        /// <summary>
+        /// The tooltip binding is evaluated once, while the layout is still calculated; it is read
+        /// again each time the tooltip opens.
+        /// </summary>
+        private void SourcePartition_ToolTipOpening(object sender, ToolTipEventArgs e)
+        {
+            System.Windows.Data.BindingOperations.GetBindingExpression((ProgressBar)sender, ToolTipProperty)?.UpdateTarget();
+        }
+
         public static ulong GetVolumeUsedSpace(int volumeIndex)
         {
             System.IO.DriveInfo drive = new System.IO.DriveInfo(GetVolumeDriveLetter(volumeIndex) + ":\\");

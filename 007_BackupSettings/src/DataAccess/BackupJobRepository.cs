@@ -126,8 +126,8 @@ namespace BackupSettings.DataAccess
 
         /// <summary>
         /// Starts a new system job (a VHD one when a VHD signature is given) and makes it the
-        /// current job; it is saved by its first FlushJobChanges. mCurrentJobGuid stays as it is:
-        /// it names a job the program was started for.
+        /// current job and mCurrentJobGuid (the job the server's messages name); it is saved by its
+        /// first FlushJobChanges.
         /// </summary>
         public void CreateSystemJob(string vhdSignature = null)
         {
@@ -140,6 +140,7 @@ namespace BackupSettings.DataAccess
                 job.VhdSignature = vhdSignature;
             }
             mCurrentJob = job;
+            mCurrentJobGuid = job.JobId;
         }
 
         internal void AppendJob(BackupJobs job, bool isNetworkTarget)
@@ -178,7 +179,7 @@ namespace BackupSettings.DataAccess
             data.Schedule.triggers = job.Schedule.triggers != null ? (int[])job.Schedule.triggers.Clone() : new int[39];
             data.Schedule.Options.Clear();
             data.Schedule.Options.AddRange(job.mOptions);
-            if (job.IsDataBackup)
+            if (job.IsDataBackup && !data.Schedule.Options.Contains("databackup"))
             {
                 data.Schedule.Options.Add("databackup");
             }

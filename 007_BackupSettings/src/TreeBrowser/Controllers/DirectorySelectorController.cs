@@ -115,7 +115,7 @@ namespace BackupSettings.TreeBrowser.Controllers
                 }
                 else
                 {
-                    IList<Alphaleonis.Win32.Filesystem.DirectoryInfo> folders = item == mRootItem[1] ? FileSystemDataService.GetSourceDrives(mFullTree) : FileSystemDataService.GetChildDirectories(item.Path);
+                    IList<Alphaleonis.Win32.Filesystem.DirectoryInfo> folders = item == mRootItem[1] ? FileSystemDataService.GetSourceDrives(mFullTree) : FileSystemDataService.GetChildDirectories(item.Path + "\\");
                     foreach (Alphaleonis.Win32.Filesystem.DirectoryInfo folder in folders ?? new List<Alphaleonis.Win32.Filesystem.DirectoryInfo>())
                     {
                         DirectoryDisplayItem child = CreateItem(item == mRootItem[1] ? folder.FullName : folder.Name, folder.FullName.TrimEnd('\\'), item, false);
