@@ -172,15 +172,15 @@ namespace RestoreData
             mAppLog.LogText("MainWindow: Load Backup Jobs OK");
 
             // With no target device but a system job present, the job's target signature is
-            // applied, then the repository is rebuilt so that mTargetDevicePtr reflects it. The
-            // rebuilt repository has no logger.
+            // applied, then the repository is rebuilt so that mTargetDevicePtr reflects it. Its
+            // logger is shared by every repository, so it gets this window's.
             if (mDevice == null && mJobs.mSystemJobIndex != -1)
             {
                 try
                 {
                     String target = mJobs.mJobs[mJobs.mSystemJobIndex].TargetSignature;
                     devices.FlushSelectionDevice(string.Empty, target);
-                    devices = new DeviceRepository(null);
+                    devices = new DeviceRepository(mAppLog);
                     mDevice = devices.mTargetDevicePtr;
                 }
                 catch (Exception excep)
@@ -596,15 +596,15 @@ namespace RestoreData
                     mAppLog.LogText((String)"MessageReceived=ScanningRestoreDone");
 
                     // ApplicationIdle defers the UI update until the dispatcher has no
-                    // higher-priority work. The message array is captured by the closure, so the
-                    // pipe client must not reuse the buffer before the delegate runs.
+                    // higher-priority work. The pipe client reuses its buffer for the next
+                    // message, so the totals are read here, before the delegate runs.
+                    PipeServer.MessageStruct ms = GetServerMessage(message);
                     System.Windows.Application.Current.Dispatcher.BeginInvoke(
                         DispatcherPriority.ApplicationIdle,
                         (ThreadStart)delegate()
                         {
                             if (DirectorySelectorController.mProgressControl != null)
                             {
-                                PipeServer.MessageStruct ms = GetServerMessage(message);
                                 DirectorySelectorController.mProgressControl.UpdateRestoreTotals(ms.message);
                             }
                         });
@@ -613,12 +613,14 @@ namespace RestoreData
                 {
                     mAppLog.LogText((String)"MessageReceived=RestoreProgess");
 
+                    // A copy, as the pipe client reads the next message into the same buffer.
+                    byte[] progress = (byte[])message.Clone();
                     System.Windows.Application.Current.Dispatcher.BeginInvoke(
                         DispatcherPriority.ApplicationIdle,
                         (ThreadStart)delegate()
                         {
                             if (DirectorySelectorController.mProgressControl != null)
-                                DirectorySelectorController.mProgressControl.UpdateProgress(message);
+                                DirectorySelectorController.mProgressControl.UpdateProgress(progress);
                         });
                 }
                 else if (message[0] == (byte)MessageType.RestoreDataDone)

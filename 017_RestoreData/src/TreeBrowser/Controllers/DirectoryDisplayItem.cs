@@ -144,7 +144,8 @@ namespace RestoreData.TreeBrowser.Controllers
                 }
             }
 
-            if (updateParent && mParent != null)
+            // A child still being loaded (not in its parent's list yet) does not recompute the parent.
+            if (updateParent && mParent != null && mParent.ChildItems.Contains(this))
                 mParent.VerifyCheckState();
 
             OnPropertyChanged("IsChecked");

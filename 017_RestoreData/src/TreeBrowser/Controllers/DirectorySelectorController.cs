@@ -218,6 +218,9 @@ namespace RestoreData.TreeBrowser.Controllers
             {
                 StatusVersion.mAbortSizing = true;
                 BackupJobs job = item.mObj as BackupJobs;
+                // The VHD job's panel counts the VHDs, which are read only when the job is expanded.
+                if (item.IsVhdJob)
+                    VhdRepository.Instance.LoadVhds();
                 UserControl control =
                     item.IsSystemJob ? new StatusSystem(job) :
                     item.IsVhdJob ? new StatusVhdJob(job.JobName) :

@@ -444,7 +444,8 @@ namespace RestoreData.TreeBrowser.Views
         /// </summary>
         private void GetRestoreItems(DirectoryDisplayItem ddi)
         {
-            if (ddi.IsChecked == true)
+            // Only a folder, target or version is a path; a checked cloud backup or VHD gives its children.
+            if (ddi.IsChecked == true && (ddi.IsFolder || ddi.IsTarget || ddi.IsVersion))
             {
                 mRestoreDirs.Add(ddi);
             }
