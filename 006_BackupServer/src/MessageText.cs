@@ -61,7 +61,8 @@ namespace BackupServer
         public static string RestoreDestination(string source, string target, string relative)
         {
             string item = source.TrimEnd('\\');
-            string path = target.TrimEnd('\\') + "\\" + item.Substring(item.LastIndexOf('\\') + 1);
+            // A drive root ("F:\") goes to a folder named by its letter, as the engine lays drives out.
+            string path = target.TrimEnd('\\') + "\\" + item.Substring(item.LastIndexOf('\\') + 1).TrimEnd(':');
             return BackupUtil.RemoveVersionFolder(relative == string.Empty ? path : path + "\\" + relative);
         }
     }

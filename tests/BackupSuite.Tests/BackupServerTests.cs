@@ -46,6 +46,7 @@ namespace BackupSuite.Tests
                 MessageText.RestoreDestination("E:\\Backups\\240131-0915@~$AAECAwQFBgcICQoLDA0ODw\\C\\Users\\", "D:\\Restore\\", "a\\b.doc"));
             Assert.Equal("D:\\R\\C\\x.txt", MessageText.RestoreDestination("E:\\Backups\\240131-0915@~$AAEC\\", "D:\\R", "C\\x.txt"));
             Assert.Equal("D:\\R\\x.txt", MessageText.RestoreDestination("E:\\B\\240131-0915@~#AAEC\\C\\x.txt", "D:\\R", string.Empty));
+            Assert.Equal("D:\\R\\F\\x.txt", MessageText.RestoreDestination("F:\\", "D:\\R", "x.txt"));
             Assert.True(MessageText.IsCloudItem("\\4711\\Docs"));
             Assert.False(MessageText.IsCloudItem("\\\\server\\share\\Docs"));
         }
