@@ -258,7 +258,8 @@ namespace BackupEngine
         private int RunResult(int retv)
         {
             if (BackupData.mBackupCancelled == 1) return (int)BackupUtilities.ErrorCodes.ERROR_CANCELLED;
-            return retv == 0 ? 0 : HResult(retv);
+            // A full disk is reported as ERROR_DISK_FULL, the code the clients and the report read.
+            return retv == 0 ? 0 : IsFatal(retv) ? retv & 0xFFFF : HResult(retv);
         }
 
         /// <summary>

@@ -44,6 +44,8 @@ namespace BackupServer
                 StopWatcher();
                 try
                 {
+                    // The job file names targets by partition signature; queued rows need the letters.
+                    new DeviceList(false, BackupServer.mServerLog).ConvertBackupJobItemsFromStringsToLetters();
                     foreach (BackupConfig.JobData job in Form1.mBackupConfig.GetBackupJobs())
                     {
                         Form1.mDbPause.TransferDatebaseItems(job.setGuid, SqlDatabaseType.SqlSchedule);
@@ -114,7 +116,7 @@ namespace BackupServer
         private void OnChanged(object sender, FileSystemEventArgs e)
         {
             TurboWatcher w = (TurboWatcher)sender;
-            SQLiteFileItem msg = new SQLiteFileItem((e as RenamedEventArgs)?.OldFullPath ?? string.Empty, e.FullPath, 0, w.mDestPath,
+            SQLiteFileItem msg = new SQLiteFileItem((e as RenamedEventArgs)?.OldFullPath ?? e.FullPath, e.FullPath, 0, w.mDestPath,
                 string.Empty, 0, w.mSetGuid, w.mItemNum, w.mCopyPermissions, 0);
             ChangedThread changed = new ChangedThread(e.ChangeType, msg, w.mCdp,
                 (source, backup) => w.mFileVersionDb.AccessVersions(source, backup, DatabaseAccessType.DatabaseAdd) ? 0 : 1);
