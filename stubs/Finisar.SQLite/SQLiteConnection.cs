@@ -1,8 +1,8 @@
 // Stand-in for the Finisar.SQLite ADO.NET provider, handing on to Microsoft.Data.Sqlite.
 // Takes Finisar's connection string ("Data Source=<path>;Version=3;Synchronous=Off[;New=True]"):
 // Data Source is passed on, Version is ignored, Synchronous is applied as a PRAGMA after each
-// open, and New=True deletes the database file before opening. Microsoft.Data.Sqlite pools
-// connections, so Close() returns the physical connection to the pool rather than closing it.
+// open, and New=True deletes the database file before opening. Pooling is off, so Close()
+// closes the physical connection and releases the file, as with Finisar.
 using System;
 using System.Data;
 using System.IO;
@@ -68,12 +68,11 @@ namespace Finisar.SQLite
             if (string.IsNullOrEmpty(dataSource))
                 throw new ArgumentException("The connection string has no Data Source.");
 
-            string target = new SqliteConnectionStringBuilder { DataSource = dataSource }.ToString();
+            // No pooling: closing a connection releases its file, as the callers expect of a
+            // connection that set "PRAGMA locking_mode = EXCLUSIVE".
+            string target = new SqliteConnectionStringBuilder { DataSource = dataSource, Pooling = false }.ToString();
             if (createNew)
             {
-                // Idle pooled connections would still hold the old file open.
-                using (SqliteConnection pooled = new SqliteConnection(target))
-                    SqliteConnection.ClearPool(pooled);
                 foreach (string suffix in new[] { "", "-journal", "-wal", "-shm" })
                 {
                     if (File.Exists(dataSource + suffix))
