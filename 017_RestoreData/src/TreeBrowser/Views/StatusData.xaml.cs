@@ -12,7 +12,7 @@ namespace RestoreData.TreeBrowser.Views
 
     /// <summary>
     /// Interaction logic for StatusData.xaml: a data backup job and the ransomware protection of
-    /// its backup drive.
+    /// its backup drive. StatusSystem shows the same panel with its boot menu button.
     /// </summary>
     public partial class StatusData : UserControl
     {
