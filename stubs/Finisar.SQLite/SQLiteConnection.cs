@@ -16,7 +16,7 @@ namespace Finisar.SQLite
 
         static SQLiteConnection()
         {
-            // Loads the native sqlite3 library (the system libsqlite3 through SQLitePCLRaw).
+            // Loads the native e_sqlite3 library that SQLitePCLRaw ships beside the programs.
             SQLitePCL.Batteries_V2.Init();
         }
 

@@ -114,8 +114,8 @@ namespace BackupSuite.Tests
             Assert.Equal(30, SoftwareTrial.DaysRemaining(string.Empty, 30, today));
             Assert.Equal(20, SoftwareTrial.DaysRemaining("T20240310", 30, today));
             Assert.Equal(0, SoftwareTrial.DaysRemaining("T20240101", 30, today));
-            // A clock set back before the start gives no more than the full trial.
-            Assert.Equal(30, SoftwareTrial.DaysRemaining("T20240401", 30, today));
+            // A start after today (a clock set back, an edited code) leaves no days.
+            Assert.Equal(0, SoftwareTrial.DaysRemaining("T20240401", 30, today));
             Assert.Equal(0, SoftwareTrial.DaysRemaining("Tgarbage", 30, today));
         }
 

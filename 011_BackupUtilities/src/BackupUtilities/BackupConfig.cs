@@ -751,9 +751,16 @@ namespace BackupUtilities
         public int ConfigBackupReadQueueBufSize { get { return (int)ReadNumber("backupqueuebufsize"); } set { WriteNumber("backupqueuebufsize", (ulong)value); } }
 
         /// <summary>
-        /// Bytes; larger files are left to the scheduled backup.
+        /// Bytes; larger files are left to the scheduled backup. Unset, the file watcher's 1 GB ceiling.
         /// </summary>
-        public long ConfigRealtimeMaxFileSize { get { return (long)ReadNumber("realtimemaxfilesize"); } }
+        public long ConfigRealtimeMaxFileSize
+        {
+            get
+            {
+                long size = (long)ReadNumber("realtimemaxfilesize");
+                return size == 0 ? 1024 * 1024 * 1024 : size;
+            }
+        }
 
         /// <summary>
         /// Bytes, for the native partitioning.

@@ -1638,6 +1638,8 @@ namespace BackupUtilities
 
             [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)]
             public string alternateString;
+
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)]
             public string bitlockerString;
 
             public uint reserved;

@@ -81,13 +81,14 @@ namespace BackupUtilities
 
         /// <summary>
         /// Days left of trialDays counted from the start in the code; a trial not yet started has
-        /// all of them, a code whose start cannot be read none.
+        /// all of them, a code whose start cannot be read or lies after today none.
         /// </summary>
         internal static int DaysRemaining(string trialCode, uint trialDays, DateTime today)
         {
             DateTime start = today;
             if (trialCode != string.Empty &&
-                !DateTime.TryParseExact(trialCode.Substring(TrialPrefix.Length), DateFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out start))
+                (!DateTime.TryParseExact(trialCode.Substring(TrialPrefix.Length), DateFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out start) ||
+                 start.Date > today.Date))
             {
                 return 0;
             }
