@@ -295,6 +295,8 @@ namespace BackupServer
             new ScheduledBackup(system, full, HasSwitch(args, "/TASK"), HasSwitch(args, "/VAULT"))
                 .LaunchScheduledBackup(jobGuid, HasSwitch(args, "/PurgeVersions"), HasSwitch(args, "/shutdown"), GetArgument(args, "/VHD"));
             SendReply(PipeServer.MessageFlag.BackupInProgressStopResponse);
+            // The job's end work is done: idle again, so the monitor ends its flash and re-enables its menus.
+            SendReply(PipeServer.MessageFlag.BackupInProgressResponse);
         }
 
         /// <summary>
@@ -398,7 +400,7 @@ namespace BackupServer
             if (guid != string.Empty)
             {
                 BackupConfig.Instance.ReadBackupJobs(false);
-                DeviceList.BackupDevice host = new DeviceList(true, true, mServerLog)[BackupConfig.Instance[new Guid(guid)].VhdHost];
+                DeviceList.BackupDevice host = new DeviceList(true, true, mServerLog)[BackupConfig.Instance[new Guid(guid)]?.VhdHost ?? string.Empty]; // a job not saved yet has no host
                 if (host != null && (HasSwitch(args, "/LOCK") || HasSwitch(args, "/UNLOCK")))
                 {
                     UpdateDisabledDevice(host.alternateString, HasSwitch(args, "/LOCK") ? 1 : 0, false);

@@ -299,7 +299,7 @@ namespace BackupMonitor
         }
 
         /// <summary>
-        /// Index 3 is the item at position 3 in lvItems, handled by case 3 in
+        /// Index 5 is the item at position 5 in lvItems (Backup Results), handled by case 5 in
         /// lvItems_SelectionChanged.
         /// </summary>
         public void ShowBackupReports(bool reportMode)
@@ -308,7 +308,7 @@ namespace BackupMonitor
 
             if (reportMode == true)
             {
-                lvItems.SelectedIndex = 3;
+                lvItems.SelectedIndex = 5;
             }
         }
 

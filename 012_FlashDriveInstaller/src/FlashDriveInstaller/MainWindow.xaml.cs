@@ -500,6 +500,15 @@ namespace FlashDriveInstaller
             return true;
         }
 
+        // Return to normal device fetch after the device page's StopDeviceWatching
+        public static void ResumeDeviceWatching()
+        {
+            PipeServer.MessageStruct resumemessage = new PipeServer.MessageStruct();
+            resumemessage.id = PipeServer.MessageFlag.StartDeviceWatching;
+            mServicePipe.SendMessage(resumemessage);
+            mAppLog.LogText("MainWindow: SendMessage=StartDeviceWatching");
+        }
+
         // Close application
         public void CloseApp()
         {
@@ -527,6 +536,8 @@ namespace FlashDriveInstaller
 
             try
             {
+                ResumeDeviceWatching();
+
                 // Kill setup process if application is active
                 Process[] processes = Process.GetProcessesByName("adksetup");
                 // Only the first matching process is killed each time. The check is repeated up to

@@ -280,6 +280,8 @@ namespace FlashDriveInstaller
                                     BackupUtilities.BackupUtil.DelTree(WinPe.WinPeFolder);
                                 }
 
+                                MainWindow.ResumeDeviceWatching();
+
                                 // Kill BackupServer
                                 BackupUtilities.BackupUtil.KillProcessIfRunning("BackupServer");
 
@@ -471,6 +473,10 @@ namespace FlashDriveInstaller
                         // format cannot be started while one is running.
                         mFlashFormatHasStarted = true;
                     }
+                    else
+                    {
+                        MainWindow.ResumeDeviceWatching();
+                    }
                 }
                 else
                 {
@@ -478,6 +484,7 @@ namespace FlashDriveInstaller
                     outputMessage = outputMessage.Replace("#", ExtensionMethods.ToFileSize(flashDriveSize));
                     new PopupDialog(SkinSettingsAccess.ProductName, outputMessage, false).ShowDialog();
                     MainWindow.mAppLog.LogError("ConfigureFlashDriveForReboot: \n" + outputMessage);
+                    MainWindow.ResumeDeviceWatching();
                 }
             }
             catch (Exception exError)
