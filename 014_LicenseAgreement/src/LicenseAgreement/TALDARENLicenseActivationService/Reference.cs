@@ -1,17 +1,17 @@
 namespace LicenseAgreement.TALDARENLicenseActivationService {
     
     
-    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Xml", "4.7.2612.0")]
-    [System.SerializableAttribute()]
-    [System.Diagnostics.DebuggerStepThroughAttribute()]
-    [System.ComponentModel.DesignerCategoryAttribute("code")]
-    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true, Namespace="http://vendor.example/webservices")]
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
+    [System.ServiceModel.MessageContractAttribute(WrapperName="Activate", WrapperNamespace="http://vendor.example/webservices", IsWrapped=true)]
     public partial class ActivateRequest {
         
+        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="http://vendor.example/webservices", Order=0)]
         public string VendorGUID;
         
+        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="http://vendor.example/webservices", Order=1)]
         public string MachineID;
         
+        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="http://vendor.example/webservices", Order=2)]
         public string SecureKey;
     }
 
