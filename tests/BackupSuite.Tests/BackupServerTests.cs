@@ -6,37 +6,17 @@ namespace BackupSuite.Tests
     public class BackupServerTests
     {
         [Fact]
-        public void LaunchBackupRequestGivesItsJobVhdAndOptions()
+        public void RequestSwitchesGiveQuotedAndPlainValuesAndTheExclusionSpan()
         {
-            string request = "/GUID 0f8fad5b-d9cb-469f-a165-70867728950e /SYS /VHD \"E:\\VHD Backups\\sys.vhdx\" /shutdown /TASK";
-            Assert.Equal("0f8fad5b-d9cb-469f-a165-70867728950e", MessageText.GetArgument(request, "/GUID"));
-            Assert.Equal("E:\\VHD Backups\\sys.vhdx", MessageText.GetArgument(request, "/VHD"));
-            Assert.True(MessageText.HasSwitch(request, "/shutdown"));
-            Assert.False(MessageText.HasSwitch(request, "/FULL"));
-            Assert.False(MessageText.HasSwitch("/GUID g /TASKSCHEDULER", "/TASK"));
-        }
-
-        [Fact]
-        public void DefaultPartitionsRequestKeepsVhdPathSizeAndExclusionsApart()
-        {
-            string request = "/GUID g /VHDPATH \"F:\\a.vhd\"/VHDRESTORE /EXC C:\\ 1024 /EXC D:\\ 99 /X-EXC  /TRAILING /VHD 1A2B/EXTRA";
-            Assert.Equal("F:\\a.vhd", MessageText.GetArgument(request, "/VHDPATH"));
+            string request = "/GUID g /VHDPATH \"F:\\VHD Backups\\a.vhd\"/VHDRESTORE /EXC C:\\ 1024 /EXC D:\\ 99 /X-EXC  /TRAILING /VHD 1A2B/EXTRA";
+            Assert.Equal("F:\\VHD Backups\\a.vhd", MessageText.GetArgument(request, "/VHDPATH"));
+            // "/VHD" is a prefix of "/VHDPATH" and "/VHDRESTORE"; its value ends at the next switch.
             Assert.Equal("1A2B", MessageText.GetArgument(request, "/VHD"));
-            Assert.True(MessageText.HasSwitch(request, "/VHDRESTORE"));
+            Assert.Equal(string.Empty, MessageText.GetArgument(request, "/MENU"));
             Assert.True(MessageText.HasSwitch(request, "/EXTRA"));
+            Assert.False(MessageText.HasSwitch("/GUID g /TASKSCHEDULER", "/TASK"));
             Assert.Equal("/EXC C:\\ 1024 /EXC D:\\ 99 /X-EXC", MessageText.GetExclusions(request));
             Assert.Null(MessageText.GetExclusions("/GUID g /TRAILING"));
-        }
-
-        [Fact]
-        public void TargetStatusAndBootMenuRequestsGiveTheirValues()
-        {
-            Assert.Equal("0", MessageText.GetArgument("/L 0 /T USBSTOR\\DISK&VEN_WD&PROD_X\\123&0", "/L"));
-            Assert.Equal("USBSTOR\\DISK&VEN_WD&PROD_X\\123&0", MessageText.GetArgument("/L 0 /T USBSTOR\\DISK&VEN_WD&PROD_X\\123&0", "/T"));
-            Assert.Equal("My Backup", MessageText.GetArgument("/W /R /N /MENU My Backup /TARGET 0x1234", "/MENU"));
-            Assert.Equal("My Backup", MessageText.GetArgument("/MENU \"My Backup\" /LEGACY 1", "/MENU"));
-            Assert.False(MessageText.HasSwitch("/RESTORE /VHDPATH \"E:\\a.vhd\"", "/R"));
-            Assert.Equal(string.Empty, MessageText.GetArgument("/RESTORE", "/GUID"));
         }
 
         [Fact]

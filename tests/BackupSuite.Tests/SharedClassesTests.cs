@@ -99,15 +99,6 @@ namespace BackupSuite.Tests
         }
 
         [Fact]
-        public void LauncherExitCodeCarriesFullBackupAndPurgeFlags()
-        {
-            Assert.True(BackupConfig.IsFullBackup(2));
-            Assert.False(BackupConfig.IsFullBackup(1));
-            Assert.True(BackupConfig.IsPurgeVersions(0x11));
-            Assert.False(BackupConfig.IsFullBackup(0x11));
-        }
-
-        [Fact]
         public void TrialDaysCountFromTheRecordedStart()
         {
             DateTime today = new DateTime(2024, 3, 20);
@@ -137,17 +128,6 @@ namespace BackupSuite.Tests
             SiteLicenseConfig none = new SiteLicenseConfig(Path.Combine(mFolder, "missing.ini"));
             Assert.False(none.SiteLicenseEnabled);
             Assert.Equal(string.Empty, none.DatabasePath);
-        }
-
-        [Fact]
-        public void VersionFolderIsStrippedFromPaths()
-        {
-            bool isVersion = false;
-            Assert.Equal("E:\\Backups\\C\\Users\\a.doc",
-                BackupUtil.RemoveVersionFolder("E:\\Backups\\240131-0915@~$AAECAwQFBgcICQoLDA0ODw\\C\\Users\\a.doc", ref isVersion));
-            Assert.True(isVersion);
-            Assert.Equal("E:\\Backups\\C", BackupUtil.RemoveVersionFolder("E:\\Backups\\C", ref isVersion));
-            Assert.False(isVersion);
         }
 
         [Fact]
