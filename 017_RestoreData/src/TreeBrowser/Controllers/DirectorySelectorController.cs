@@ -54,8 +54,6 @@ namespace RestoreData.TreeBrowser.Controllers
 
                 NodeType type = job.IsVhdSystemBackup ? NodeType.VhdJob : job.IsSystemBackup ? NodeType.SystemJob : NodeType.DataJob;
                 DirectoryDisplayItem root = new DirectoryDisplayItem(type) { Name = job.JobName, mObj = job, IsRootLevel = true };
-                if (type == NodeType.SystemJob)
-                    root.ChildItems.Clear();
                 mRootItem.Add(root);
             }
 
@@ -115,6 +113,17 @@ namespace RestoreData.TreeBrowser.Controllers
                 {
                     foreach (DirectoryInfo version in FileSystemDataService.GetVersionDirectories(target, shortId) ?? new List<DirectoryInfo>())
                         AddChild(item, NodeType.Version, "Version: " + version.Name.Substring(0, version.Name.IndexOf("@~")), version.FullName);
+                }
+            }
+            else if (item.IsSystemJob)
+            {
+                // The system job shows the volumes of its backup drive (MainWindow.mDevice), whose
+                // panel is StatusDrive.
+                Devices device = MainWindow.Instance.mDevice;
+                if (device != null && device.IsDeviceConnected)
+                {
+                    foreach (char letter in device.GetDriveLetters())
+                        AddChild(item, NodeType.Target, letter + @":\", letter + @":\");
                 }
             }
             else if (item.IsVhdJob)

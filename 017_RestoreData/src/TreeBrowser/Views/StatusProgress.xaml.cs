@@ -458,7 +458,9 @@ namespace RestoreData.TreeBrowser.Views
                     {
                         mRestoreFiles.Add(dirItem);
                     }
-                    else if (dirItem.IsChecked != false)
+
+                    // Its checked subfolders are taken as well.
+                    if (dirItem.IsChecked != false)
                     {
                         GetRestoreItems(dirItem);
                     }
@@ -508,13 +510,10 @@ namespace RestoreData.TreeBrowser.Views
                         {
                             GetRestoreItems(ddItem);
 
-                            // Collection stops at the first non-unchecked child of each root.
-                            if (ddItem.IsChecked != null || mRestoreDirs.Count != 0 || mRestoreFiles.Count != 0) break;
-                            else
-                            {
+                            // Every checked child of the root is collected; a partly checked one
+                            // also gives the files checked in it.
+                            if (ddItem.IsChecked == null && ddItem.mSelectedFiles.Count > 0)
                                 mRestoreFiles.Add(ddItem);
-                                break;
-                            }
                         }
                     }
                 }

@@ -4,6 +4,7 @@ using System;
 using System.CodeDom.Compiler;
 using System.ComponentModel;
 using System.Diagnostics;
+using System.Linq;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
@@ -125,7 +126,8 @@ namespace RestoreData.TreeBrowser.Views
                 BackupUtil.DelTree(mFolderName);
                 foreach (DirectoryDisplayItem item in DirectorySelectorController.mRootItem)
                 {
-                    if (item.IsDataJob)
+                    // The root of the version's own data job.
+                    if (item.IsDataJob && item.ChildItems.Any(x => x.Path == mFolderName))
                     {
                         RemoveVersionTreeItem(item);
                         DirectorySelectorView.FocusDirectoryTreeCallback(true);
