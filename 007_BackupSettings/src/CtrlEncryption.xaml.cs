@@ -82,7 +82,7 @@ namespace BackupSettings
 
             if (toggleBitLocker.IsChecked == true && (pbPassword.Password.Length < mPasswordMinimum || pbPassword.Password != pbVerify.Password))
             {
-                new PopupDialog(SkinSettingsAccess.ProductName, "The password must have at least " + mPasswordMinimum + " characters\r\nand both entries must match.", false).ShowDialog();
+                new PopupDialog(SkinSettingsAccess.ProductName, AppStrings.Encrypt_Msg_PasswordRule.Replace("@", mPasswordMinimum.ToString()), false).ShowDialog();
                 return;
             }
             mMainWin.DisplayUiPage(UiPage.ConfirmPage);
@@ -121,7 +121,7 @@ namespace BackupSettings
 
         public void ChangePassword(uint status)
         {
-            Reply(() => new PopupDialog(SkinSettingsAccess.ProductName, status == 1 ? "The password was changed." : "Error setting new password.", false).ShowDialog());
+            Reply(() => new PopupDialog(SkinSettingsAccess.ProductName, status == 1 ? AppStrings.Encrypt_Msg_PasswordChanged : AppStrings.Encrypt_Msg_PasswordError, false).ShowDialog());
         }
 
         public void AutoUnlockStatus(uint status)
@@ -145,7 +145,7 @@ namespace BackupSettings
                 }
                 else
                 {
-                    new PopupDialog(SkinSettingsAccess.ProductName, locking ? "Error locking the backup drive." : "The password is not correct.", false).ShowDialog();
+                    new PopupDialog(SkinSettingsAccess.ProductName, locking ? AppStrings.Encrypt_Msg_LockError : AppStrings.Encrypt_Msg_WrongPassword, false).ShowDialog();
                 }
             });
         }
@@ -232,8 +232,8 @@ namespace BackupSettings
 
             bool locked = mStatus == BackupConfig.BitLockerStatus.Locked;
             tbStatus.Text = mStatus == BackupConfig.BitLockerStatus.ENCRYPTING_DECRYPTING ? AppStrings.Encrypt_InProgress
-                : (locked ? "The backup drive is encrypted and locked." : "The backup drive is encrypted and unlocked.");
-            btnLock.Content = locked ? "Unlock" : "Lock";
+                : (locked ? AppStrings.Encrypt_StatusLocked : AppStrings.Encrypt_StatusUnlocked);
+            btnLock.Content = locked ? AppStrings.Encrypt_Unlock : AppStrings.Encrypt_Lock;
             btnLock.IsEnabled = mStatus != BackupConfig.BitLockerStatus.ENCRYPTING_DECRYPTING;
             btnChangePassword.IsEnabled = mStatus == BackupConfig.BitLockerStatus.Unlocked;
         }

@@ -41,18 +41,18 @@ namespace BackupSettings
                 CalendarDate tile = new CalendarDate { Name = "calSlot" + slot, mTriggerIndex = 1UL << slot, ControlColor = "LightGray", ControlColorLow = "SteelBlue" };
                 if (slot == 0)
                 {
-                    tile.DayOfWeek = "Daily";
-                    tile.mTitle = "Every day";
+                    tile.DayOfWeek = AppStrings.Scheduler_Daily;
+                    tile.mTitle = AppStrings.Scheduler_EveryDay;
                 }
                 else if (slot < 8)
                 {
                     tile.DayOfWeek = CultureInfo.CurrentCulture.DateTimeFormat.AbbreviatedDayNames[slot - 1];
-                    tile.mTitle = "Every " + dayNames[slot - 1];
+                    tile.mTitle = AppStrings.Scheduler_EveryWeekday.Replace("@", dayNames[slot - 1]);
                 }
                 else
                 {
                     tile.DayOfMonth = (slot - 7).ToString();
-                    tile.mTitle = "Day " + (slot - 7) + " of every month";
+                    tile.mTitle = AppStrings.Scheduler_DayOfMonth.Replace("@", (slot - 7).ToString());
                 }
                 mTiles[slot] = tile;
                 (slot < 8 ? gridWeek : gridMonth).Children.Add(tile);

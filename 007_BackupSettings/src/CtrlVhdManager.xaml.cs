@@ -294,7 +294,7 @@ namespace BackupSettings
                 return disk;
             }
 
-            if (host == null || new PopupDialog(SkinSettingsAccess.ProductName, "All partitions and data on\r\n" + disk + "\r\nwill be erased. Continue?", true).ShowDialog() != true)
+            if (host == null || new PopupDialog(SkinSettingsAccess.ProductName, AppStrings.Vhd_Msg_EraseHost.Replace("@", disk), true).ShowDialog() != true)
             {
                 mBrowser.IsEnabled = true;
                 return disk;
@@ -328,7 +328,7 @@ namespace BackupSettings
             Devices host = mHostFolder == string.Empty ? null : HostOfDrive(mHostFolder[0]);
             tbHostFolder.Text = mHostFolder;
             tbHostInfo.Text = host == null ? string.Empty
-                : host.DeviceModel + " (" + host.DeviceInterface + ")   " + ((ulong)new DriveInfo(mHostFolder.Substring(0, 3)).AvailableFreeSpace).ToFileSize() + " free";
+                : host.DeviceModel + " (" + host.DeviceInterface + ")   " + AppStrings.Vhd_FreeSpace.Replace("@", ((ulong)new DriveInfo(mHostFolder.Substring(0, 3)).AvailableFreeSpace).ToFileSize());
             mMainWin.btnNext.IsEnabled = host != null || MainWindowBindingSettings.Instance.IsDoneButton == (int)DoneButtonType.DoneButton;
         }
     }

@@ -8,6 +8,7 @@ using System.Windows.Input;
 using System.Windows.Controls;
 using BackupSettings.TreeBrowser;
 using BackupSettings.TreeBrowser.Controllers;
+using BackupSettings.TreeBrowser.Views;
 using BackupSettings.Model;
 using BackupSettings.Resources;
 using BackupSettings.DataAccess;
@@ -46,6 +47,18 @@ namespace BackupSettings.Dialogs
         // constructor
         public BackupJobBrowser()
         {
+            // Each new tab gets its view, whose controllers register in the mediator table the
+            // tab has just added.
+            JobTabs.CollectionChanged += (s, e) =>
+            {
+                if (e.NewItems != null)
+                {
+                    foreach (JobTargetItem item in e.NewItems)
+                    {
+                        item.TabView = new BackupItemsView();
+                    }
+                }
+            };
         }
 
         #region Event Handlers
@@ -143,10 +156,6 @@ namespace BackupSettings.Dialogs
                     mInst.InitializeComponent();
                     mInst.DataContext = mInst;
                     mInst.Title = mMainWin.GetTitle();
-                    // OK and Backup are enabled only when a current job already exists; both
-                    // buttons bind IsEnabled directly to this boolean DataContext.
-                    mInst.btnOK.DataContext = (MainWindow.mJobs.mCurrentJob != null ? true : false);
-                    mInst.btnBackup.DataContext = mInst.btnOK.DataContext;
                     // A zero-width column hides the scheduling switch when the job editor was
                     // launched from the command line.
                     mInst.columnSchedule.Width = MainWindow.ArgsIsLoadJobEditor ? new GridLength(0) : new GridLength(1, GridUnitType.Star);

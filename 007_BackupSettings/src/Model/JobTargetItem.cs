@@ -53,5 +53,8 @@ namespace BackupSettings.Model
             get { return mIsTabSelected; }
             set { mIsTabSelected = value; OnPropertyChanged("IsTabSelected"); }
         }
+
+        /// <summary>The tab's content: the job browser's view of its sources and target.</summary>
+        public object TabView { get; set; }
     }
 }

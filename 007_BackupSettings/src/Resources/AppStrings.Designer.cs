@@ -64,6 +64,7 @@ namespace BackupSettings.Resources
         public static string BackupResult_ShadowCopy { get { return ResourceManager.GetString("BackupResult_ShadowCopy", Culture); } }
         public static string BackupResult_Unavailable { get { return ResourceManager.GetString("BackupResult_Unavailable", Culture); } }
         public static string Button_AddJob { get { return ResourceManager.GetString("Button_AddJob", Culture); } }
+        public static string Button_Browse { get { return ResourceManager.GetString("Button_Browse", Culture); } }
         public static string Button_EditJob { get { return ResourceManager.GetString("Button_EditJob", Culture); } }
         public static string Button_EditSchedule { get { return ResourceManager.GetString("Button_EditSchedule", Culture); } }
         public static string Button_LaunchBackup { get { return ResourceManager.GetString("Button_LaunchBackup", Culture); } }
@@ -77,11 +78,29 @@ namespace BackupSettings.Resources
         public static string CreateVol_MaintNoFreeSpace { get { return ResourceManager.GetString("CreateVol_MaintNoFreeSpace", Culture); } }
         public static string CreateVol_NewVolume { get { return ResourceManager.GetString("CreateVol_NewVolume", Culture); } }
         public static string CreateVol_NoExpansion { get { return ResourceManager.GetString("CreateVol_NoExpansion", Culture); } }
+        public static string Encrypt_AutoUnlock { get { return ResourceManager.GetString("Encrypt_AutoUnlock", Culture); } }
+        public static string Encrypt_Caption { get { return ResourceManager.GetString("Encrypt_Caption", Culture); } }
+        public static string Encrypt_ChangePassword { get { return ResourceManager.GetString("Encrypt_ChangePassword", Culture); } }
+        public static string Encrypt_Enable { get { return ResourceManager.GetString("Encrypt_Enable", Culture); } }
         public static string Encrypt_InProgress { get { return ResourceManager.GetString("Encrypt_InProgress", Culture); } }
+        public static string Encrypt_Level { get { return ResourceManager.GetString("Encrypt_Level", Culture); } }
+        public static string Encrypt_Lock { get { return ResourceManager.GetString("Encrypt_Lock", Culture); } }
         public static string Encrypt_Msg_Key { get { return ResourceManager.GetString("Encrypt_Msg_Key", Culture); } }
+        public static string Encrypt_Msg_LockError { get { return ResourceManager.GetString("Encrypt_Msg_LockError", Culture); } }
+        public static string Encrypt_Msg_PasswordChanged { get { return ResourceManager.GetString("Encrypt_Msg_PasswordChanged", Culture); } }
+        public static string Encrypt_Msg_PasswordError { get { return ResourceManager.GetString("Encrypt_Msg_PasswordError", Culture); } }
+        public static string Encrypt_Msg_PasswordRule { get { return ResourceManager.GetString("Encrypt_Msg_PasswordRule", Culture); } }
+        public static string Encrypt_Msg_WrongPassword { get { return ResourceManager.GetString("Encrypt_Msg_WrongPassword", Culture); } }
+        public static string Encrypt_Password { get { return ResourceManager.GetString("Encrypt_Password", Culture); } }
+        public static string Encrypt_RecoveryFolder { get { return ResourceManager.GetString("Encrypt_RecoveryFolder", Culture); } }
         public static string Encrypt_RecoveryIdHeader { get { return ResourceManager.GetString("Encrypt_RecoveryIdHeader", Culture); } }
+        public static string Encrypt_StatusLocked { get { return ResourceManager.GetString("Encrypt_StatusLocked", Culture); } }
+        public static string Encrypt_StatusUnlocked { get { return ResourceManager.GetString("Encrypt_StatusUnlocked", Culture); } }
         public static string Encrypt_ToolTipMain { get { return ResourceManager.GetString("Encrypt_ToolTipMain", Culture); } }
         public static string Encrypt_ToolTipMainHelp { get { return ResourceManager.GetString("Encrypt_ToolTipMainHelp", Culture); } }
+        public static string Encrypt_TrialOptions { get { return ResourceManager.GetString("Encrypt_TrialOptions", Culture); } }
+        public static string Encrypt_Unlock { get { return ResourceManager.GetString("Encrypt_Unlock", Culture); } }
+        public static string Encrypt_Verify { get { return ResourceManager.GetString("Encrypt_Verify", Culture); } }
         public static string Errors_DeviceGeneric { get { return ResourceManager.GetString("Errors_DeviceGeneric", Culture); } }
         public static string Errors_FlashDriveTooSmall { get { return ResourceManager.GetString("Errors_FlashDriveTooSmall", Culture); } }
         public static string Errors_FormatterFailed { get { return ResourceManager.GetString("Errors_FormatterFailed", Culture); } }
@@ -195,6 +214,12 @@ namespace BackupSettings.Resources
         public static string Page6_tbTitleTransfer { get { return ResourceManager.GetString("Page6_tbTitleTransfer", Culture); } }
         public static string Page6_tbTitleTransferFailed { get { return ResourceManager.GetString("Page6_tbTitleTransferFailed", Culture); } }
         public static string Scheduler_Create { get { return ResourceManager.GetString("Scheduler_Create", Culture); } }
+        public static string Scheduler_Daily { get { return ResourceManager.GetString("Scheduler_Daily", Culture); } }
+        public static string Scheduler_DayOfMonth { get { return ResourceManager.GetString("Scheduler_DayOfMonth", Culture); } }
+        public static string Scheduler_EveryDay { get { return ResourceManager.GetString("Scheduler_EveryDay", Culture); } }
+        public static string Scheduler_EveryWeekday { get { return ResourceManager.GetString("Scheduler_EveryWeekday", Culture); } }
+        public static string Scheduler_Monthly { get { return ResourceManager.GetString("Scheduler_Monthly", Culture); } }
+        public static string Scheduler_Weekly { get { return ResourceManager.GetString("Scheduler_Weekly", Culture); } }
         public static string Scheduler_chkOff { get { return ResourceManager.GetString("Scheduler_chkOff", Culture); } }
         public static string Ssd_MsgTargetWontFit { get { return ResourceManager.GetString("Ssd_MsgTargetWontFit", Culture); } }
         public static string Ssd_Msg_DataFits { get { return ResourceManager.GetString("Ssd_Msg_DataFits", Culture); } }
@@ -207,9 +232,15 @@ namespace BackupSettings.Resources
         public static string Trial_Tooltip_Line6 { get { return ResourceManager.GetString("Trial_Tooltip_Line6", Culture); } }
         public static string Trial_UnavailOptions { get { return ResourceManager.GetString("Trial_UnavailOptions", Culture); } }
         public static string Vhd_BrowseDesc { get { return ResourceManager.GetString("Vhd_BrowseDesc", Culture); } }
+        public static string Vhd_ColBackups { get { return ResourceManager.GetString("Vhd_ColBackups", Culture); } }
+        public static string Vhd_ColStatus { get { return ResourceManager.GetString("Vhd_ColStatus", Culture); } }
         public static string Vhd_Delete { get { return ResourceManager.GetString("Vhd_Delete", Culture); } }
         public static string Vhd_DeleteWarning2 { get { return ResourceManager.GetString("Vhd_DeleteWarning2", Culture); } }
         public static string Vhd_Detach { get { return ResourceManager.GetString("Vhd_Detach", Culture); } }
+        public static string Vhd_FreeSpace { get { return ResourceManager.GetString("Vhd_FreeSpace", Culture); } }
+        public static string Vhd_HostFolder { get { return ResourceManager.GetString("Vhd_HostFolder", Culture); } }
+        public static string Vhd_Msg_EraseHost { get { return ResourceManager.GetString("Vhd_Msg_EraseHost", Culture); } }
+        public static string Vhd_NoBackups { get { return ResourceManager.GetString("Vhd_NoBackups", Culture); } }
         public static string Vhd_PageTitle { get { return ResourceManager.GetString("Vhd_PageTitle", Culture); } }
     }
 }

@@ -241,7 +241,7 @@ namespace BackupSettings.TreeBrowser.Controllers
 
         //▌─────────────────────────────────▌ EXPAND FOLDER ▐──────────────────────────────────▌
 
-        private void ExpandFolder(TargetDisplayItem dir)
+        internal void ExpandFolder(TargetDisplayItem dir)
         {
             try
             {
@@ -323,7 +323,7 @@ namespace BackupSettings.TreeBrowser.Controllers
 
         //▌─────────────────────────────────▌ LOAD NETWORK SHARES ▐──────────────────────────────────▌
 
-        private void LoadNetworkShares(TargetDisplayItem dir)
+        internal void LoadNetworkShares(TargetDisplayItem dir)
         {
             try
             {
