@@ -30,5 +30,24 @@ namespace BackupSuite.Tests
             Assert.True(folder.IsChecked);
             Assert.Empty(folder.mSelectedFiles);
         }
+
+        // A backup of C:\Users\Bob\Documents only: checking Documents leaves C, whose files were
+        // never listed, partly checked, so the restore walks down to Documents instead of taking
+        // C whole. A collapsed node's placeholder has no children, so the restore's walk two
+        // levels down (VHD job, host, VHD) finds nothing instead of throwing.
+        [Fact]
+        public void CheckingTheOnlySubfolderLeavesAnUnlistedFolderPartlyChecked()
+        {
+            DirectoryDisplayItem drive = new DirectoryDisplayItem(NodeType.Folder) { Path = @"E:\Backups\C" };
+            DirectoryDisplayItem documents = new DirectoryDisplayItem(NodeType.Folder) { Path = @"E:\Backups\C\Documents", mParent = drive };
+            drive.ChildItems.Clear();
+            drive.ChildItems.Add(documents);
+
+            documents.IsChecked = true;
+            Assert.Null(drive.IsChecked);
+
+            foreach (DirectoryDisplayItem host in new DirectoryDisplayItem(NodeType.VhdJob).ChildItems)
+                Assert.Empty(host.ChildItems);
+        }
     }
 }

@@ -5,6 +5,8 @@ namespace RestoreData.TreeBrowser.Controllers
     using System.Collections.Generic;
     using System.Collections.ObjectModel;
     using System.ComponentModel;
+    using SqlItemQueue;
+    using RestoreData.TreeBrowser.Model;
 
     /// <summary>
     /// A node of the restore trees: a backup job, a job target, a version folder, a VHD, a cloud
@@ -36,7 +38,10 @@ namespace RestoreData.TreeBrowser.Controllers
         /// Per node type: the cloud database path, the cloud root item(s), or the job.
         /// </summary>
         public object mObj;
-        public int mDirFiles;
+        /// <summary>
+        /// The number of files in the folder, or -1 until they are listed.
+        /// </summary>
+        public int mDirFiles = -1;
         public Nullable<bool> mIsDummy = false;
         public Nullable<bool> mIsDisplayed = false;
         public IDictionary mSelectedFiles = new Dictionary<string, FileDisplayItem>();
@@ -58,6 +63,7 @@ namespace RestoreData.TreeBrowser.Controllers
         {
             Name = dummyElementName;
             mIsDummy = true;
+            ChildItems = new ObservableCollection<DirectoryDisplayItem>();
         }
 
         public static DirectoryDisplayItem CreateDummy()
@@ -94,6 +100,10 @@ namespace RestoreData.TreeBrowser.Controllers
         public bool IsSystemJob { get { return mNodeType == NodeType.SystemJob; } }
         public bool IsCloudJob { get { return mNodeType == NodeType.CloudJob; } }
         public bool IsCloudBackup { get { return mNodeType == NodeType.CloudBackup; } }
+        /// <summary>
+        /// A node whose files the file list shows (FileSelectorController.ShowFiles).
+        /// </summary>
+        private bool HoldsFiles { get { return IsCloudPath || (Path != null && (IsFolder || IsTarget || IsVersion)); } }
 
         public bool IsExpanded
         {
@@ -146,7 +156,12 @@ namespace RestoreData.TreeBrowser.Controllers
 
             // A child still being loaded (not in its parent's list yet) does not recompute the parent.
             if (updateParent && mParent != null && mParent.ChildItems.Contains(this))
+            {
+                // A parent checked whole keeps no file list; its files stay chosen when a child changes.
+                if (mParent.IsChecked == true)
+                    mParent.SelectAllFiles();
                 mParent.VerifyCheckState();
+            }
 
             OnPropertyChanged("IsChecked");
         }
@@ -158,7 +173,8 @@ namespace RestoreData.TreeBrowser.Controllers
         public void VerifyCheckState()
         {
             bool anyChecked = mSelectedFiles.Count > 0;
-            bool anyUnchecked = mSelectedFiles.Count < mDirFiles;
+            // Files never listed count as unchecked.
+            bool anyUnchecked = mSelectedFiles.Count < mDirFiles || (mDirFiles < 0 && HoldsFiles);
 
             foreach (DirectoryDisplayItem child in ChildItems)
             {
@@ -167,6 +183,17 @@ namespace RestoreData.TreeBrowser.Controllers
             }
 
             SetIsChecked(!anyChecked ? false : anyUnchecked ? (Nullable<bool>)null : true, false, true);
+        }
+
+        private void SelectAllFiles()
+        {
+            IList<FileDisplayItem> files = !HoldsFiles ? null : IsCloudPath ? FileSystemDataService.GetCloudFiles(this, CloudDriveDataTypes.File) : FileSystemDataService.GetChildFiles(Path);
+            if (files == null)
+                return;
+
+            mDirFiles = files.Count;
+            foreach (FileDisplayItem file in files)
+                mSelectedFiles[file.Name] = file;
         }
     }
 }

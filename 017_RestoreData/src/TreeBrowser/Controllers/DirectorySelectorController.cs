@@ -79,7 +79,8 @@ namespace RestoreData.TreeBrowser.Controllers
 
         private DirectoryDisplayItem AddChild(DirectoryDisplayItem parent, NodeType type, string name, string path)
         {
-            DirectoryDisplayItem child = new DirectoryDisplayItem(type) { Name = name, Path = path, mParent = parent };
+            // A data job's targets and versions, and every folder below them, list the version folders.
+            DirectoryDisplayItem child = new DirectoryDisplayItem(type) { Name = name, Path = path, mParent = parent, IsParentVer = parent.IsDataJob || parent.IsParentVer };
             if (parent.IsChecked == true)
                 child.IsChecked = true;
             parent.ChildItems.Add(child);
@@ -146,11 +147,11 @@ namespace RestoreData.TreeBrowser.Controllers
                 // An attached VHD shows the volumes of the VHD devices.
                 if (((Vhds)item.mObj).IsVhdAttached)
                 {
-                    foreach (Devices device in MainWindow.Instance.devices._devices)
+                    foreach (Devices device in MainWindow.Instance.devices.mAllDeviceSigLookup.Values)
                     {
                         if (device.IsVhdDevice && device.IsDeviceConnected)
                         {
-                            foreach (char letter in device.DeviceLetters ?? string.Empty)
+                            foreach (char letter in device.GetDriveLetters())
                                 AddChild(item, NodeType.Target, letter + @":\", letter + @":\");
                         }
                     }
@@ -184,7 +185,7 @@ namespace RestoreData.TreeBrowser.Controllers
             }
             else if (item.Path != null)
             {
-                foreach (DirectoryInfo folder in FileSystemDataService.GetChildDirectories(item.Path, item.IsVersion) ?? new List<DirectoryInfo>())
+                foreach (DirectoryInfo folder in FileSystemDataService.GetChildDirectories(item.Path, item.IsParentVer) ?? new List<DirectoryInfo>())
                     AddChild(item, NodeType.Folder, folder.Name, folder.FullName).Attrib = folder.Attributes;
             }
         }
