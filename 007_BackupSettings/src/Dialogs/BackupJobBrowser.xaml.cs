@@ -350,6 +350,7 @@ namespace BackupSettings.Dialogs
                     Int32 indx = ((Int32)e.Parameter) - 1;
                     JobTabs.RemoveAt(indx);
                     Mediator.RemoveInstance(indx);
+                    IsSourceItemsChecked = Mediator.mMasterList.Exists(m => m["getSourceItems"][0].GetSourceTreeItems().Count > 0);
 
                     // set the current instance and switch tabs if neccessary
                     if (mTabCounter == 5 && mIsNewItemTabDisplayed == false)

@@ -130,6 +130,7 @@ namespace BackupSettings.TreeBrowser
                     foreach (IColleague c in mMasterList[tabCount]["setTargetPath"]) { c.SetTargetTreePath(refinedPath, tabCount); }
                     tabCount++;
                 }
+                SetCurrentInstance(0);
                 BackupJobBrowser.mInst.JobTabs[0].IsTabSelected = true;
             });
         }

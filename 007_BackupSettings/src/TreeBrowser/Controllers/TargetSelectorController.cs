@@ -299,6 +299,7 @@ namespace BackupSettings.TreeBrowser.Controllers
             if (listItem != null)
             {
                 mCurrentList["targetChanged"][0].MessageNotification("targetChanged", listItem);
+                mCurrentListItem = listItem;
                 listItem.IsTargetSelected = true;
                 mSelectedDisconnectIndex = index;
                 mOriginalTarget = target;

@@ -27,7 +27,6 @@ namespace BackupSettings.TreeBrowser.Views
 
             DirectoryTree.DataContext = mSource;
             DirectoryTree.AddHandler(TreeViewItem.ExpandedEvent, new RoutedEventHandler(mSource.ItemExpanded));
-            DirectoryTree.AddHandler(TreeView.SelectedItemChangedEvent, new RoutedEventHandler(mSource.ItemSelected));
 
             lbTargets.ItemsSource = mSelector.mBackupTargets;
             // The selector rebuilds its list when a device comes or goes.
