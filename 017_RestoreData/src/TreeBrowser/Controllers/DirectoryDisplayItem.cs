@@ -101,7 +101,7 @@ namespace RestoreData.TreeBrowser.Controllers
         public bool IsCloudJob { get { return mNodeType == NodeType.CloudJob; } }
         public bool IsCloudBackup { get { return mNodeType == NodeType.CloudBackup; } }
         /// <summary>
-        /// A node whose files the file list shows (FileSelectorController.ShowFiles).
+        /// A node that holds files: a cloud folder, or a folder, target or version on disk.
         /// </summary>
         private bool HoldsFiles { get { return IsCloudPath || (Path != null && (IsFolder || IsTarget || IsVersion)); } }
 
@@ -185,9 +185,17 @@ namespace RestoreData.TreeBrowser.Controllers
             SetIsChecked(!anyChecked ? false : anyUnchecked ? (Nullable<bool>)null : true, false, true);
         }
 
+        /// <summary>
+        /// The node's files, or null for a node that holds none or on a read error.
+        /// </summary>
+        public IList<FileDisplayItem> GetFiles()
+        {
+            return !HoldsFiles ? null : IsCloudPath ? FileSystemDataService.GetCloudFiles(this, CloudDriveDataTypes.File) : FileSystemDataService.GetChildFiles(Path);
+        }
+
         private void SelectAllFiles()
         {
-            IList<FileDisplayItem> files = !HoldsFiles ? null : IsCloudPath ? FileSystemDataService.GetCloudFiles(this, CloudDriveDataTypes.File) : FileSystemDataService.GetChildFiles(Path);
+            IList<FileDisplayItem> files = GetFiles();
             if (files == null)
                 return;
 

@@ -6,8 +6,6 @@ namespace RestoreData.TreeBrowser.Controllers
     using System.Windows;
     using System.Windows.Controls;
     using System.Windows.Media;
-    using SqlItemQueue;
-    using RestoreData.TreeBrowser.Model;
     using RestoreData.TreeBrowser.Views;
 
     #endregion
@@ -56,11 +54,7 @@ namespace RestoreData.TreeBrowser.Controllers
         private void ShowFiles(DirectoryDisplayItem folder)
         {
             mFolder = folder;
-            IList<FileDisplayItem> files = null;
-            if (folder != null && folder.IsCloudPath)
-                files = FileSystemDataService.GetCloudFiles(folder, CloudDriveDataTypes.File);
-            else if (folder != null && folder.Path != null && (folder.IsFolder || folder.IsTarget || folder.IsVersion))
-                files = FileSystemDataService.GetChildFiles(folder.Path);
+            IList<FileDisplayItem> files = folder?.GetFiles();
 
             if (files != null)
             {
