@@ -58,8 +58,8 @@ namespace BackupSettings.TreeBrowser.Controllers
             // selected tab in ItemSelected.
             mTabNumber = Mediator.mCurrentMediator;
             mCurrentList = Mediator.mMasterList[mTabNumber];
-	        // This is a class handler, so it fires for every ListBox in the application.
-	        // ItemSelected filters by the active tab.
+	        // This is a class handler, so it fires for every ListBox in the application, and it
+	        // stays registered after its editor closes. ItemSelected filters by the active tab and by its own list.
 	        EventManager.RegisterClassHandler(typeof(ListBox), Selector.SelectionChangedEvent, new RoutedEventHandler(ItemSelected));
         }
 
@@ -225,8 +225,9 @@ namespace BackupSettings.TreeBrowser.Controllers
         {
 	        try
 	        {
-		        // Ignores selection changes raised by ListBoxes that belong to other tabs.
-		        if (BackupJobBrowser.Inst.tcBackupItems.SelectedIndex != mTabNumber)
+		        // Ignores selection changes raised by ListBoxes that belong to other tabs, or that
+		        // show another controller's targets.
+		        if (BackupJobBrowser.Inst.tcBackupItems.SelectedIndex != mTabNumber || (e.OriginalSource as ListBox)?.ItemsSource != mBackupTargets)
 		        {
 			        return;
 		        }

@@ -73,6 +73,8 @@ namespace RestoreData.TreeBrowser.Controllers
             // A whole folder becomes the list of its files still checked.
             if (mFolder.IsChecked == true)
             {
+                // Its subfolders are loaded first, as expanding it does, so they stay checked.
+                mFolder.IsExpanded = true;
                 foreach (FileDisplayItem item in mDataSource)
                 {
                     if (item != file)

@@ -451,7 +451,6 @@ namespace RestoreData.TreeBrowser.Views
             }
             else
             {
-                // Throws when ChildItems is null on an unchecked or partly checked node.
                 foreach (DirectoryDisplayItem dirItem in ddi.ChildItems)
                 {
                     if (dirItem.IsChecked == null && dirItem.mSelectedFiles.Count > 0)
