@@ -30,11 +30,12 @@ namespace MainAccessHook {
                     app.InitializeComponent();
                     app.Run();
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    new BackupUtilities.Logging(BackupUtilities.Logging.LogFile.Setup).LogError("MyApplication.Main: Exception error=" + ex.Message);
                 }
             }
-            // Exit code 1 is returned after a normal close and after a swallowed startup exception
+            // Exit code 1 is returned after a normal close and after a logged startup exception
             // alike.
             Environment.Exit(1);
 

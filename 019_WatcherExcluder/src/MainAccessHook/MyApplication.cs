@@ -31,7 +31,7 @@ namespace MainAccessHook
                     app.InitializeComponent();
                     app.Run();
                 }
-                catch (Exception) { }
+                catch (Exception ex) { new BackupUtilities.Logging(BackupUtilities.Logging.LogFile.MainApp).LogError("MyApplication.Main: Exception error=" + ex.Message); }
             }
 
             // Reached after the application loop ends or throws.
