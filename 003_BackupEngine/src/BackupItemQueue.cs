@@ -56,7 +56,7 @@ namespace BackupEngine
                     // blocks.
                     Monitor.PulseAll(queue);
                     Monitor.Wait(queue);
-                    if (Complete) return (T)Convert.ChangeType(new FileQueueItem { FullSrcName = string.Empty }, typeof(T));
+                    if (Complete && queue.Count == 0) return (T)Convert.ChangeType(new FileQueueItem { FullSrcName = string.Empty }, typeof(T));
                 }
 
                 try

@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Threading.Tasks;
 using BackupEngine;
 using Xunit;
@@ -41,6 +42,23 @@ namespace BackupSuite.Tests
             queue.Complete = true;
             Assert.True(await Ends(reader, 5000));
             Assert.Equal(string.Empty, (await reader).FullSrcName);
+        }
+
+        [Fact]
+        public async Task AWaitingReaderGetsTheLastItemWhenCompleteFollowsItAtOnce()
+        {
+            var queue = new BackupItemQueue<FileQueueItem>(4);
+            var reader = Task.Run(() => queue.Dequeue());
+            Assert.False(await Ends(reader, 200));
+            // Holding the queue's monitor makes the writer's last item and Complete land before
+            // the woken reader runs again.
+            lock (typeof(BackupItemQueue<FileQueueItem>).GetField("queue", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(queue))
+            {
+                queue.Enqueue(Item("last"));
+                queue.Complete = true;
+            }
+            Assert.True(await Ends(reader, 5000));
+            Assert.Equal("last", (await reader).FullSrcName);
         }
 
         [Fact]
