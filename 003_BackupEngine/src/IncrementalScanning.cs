@@ -31,10 +31,11 @@ namespace BackupEngine
                 GetIncrementalBackupTotals(jobGuid, SqlItemQueue.SqlDatabaseType.SqlSchedule, ref fTotal1, ref bTotal1, ref fldTotal1);
                 mLog.LogText("GetIncrementalBackupTotals: Scheduled totals -> files=" + fTotal1 + " bytes=" + bTotal1 + " folders=" + fldTotal1);
                 fTotal1 += mRecursiveFileTotal; folderTotal += fldTotal1; fileTotal += fTotal1; byteTotal += mListBytesBackedUp;
-                fTotal2 = 0; bTotal2 = 0; fldTotal2 = 0;
+                fTotal2 = 0; bTotal2 = 0; fldTotal2 = 0; uint recTotal1 = mRecursiveFileTotal;
                 GetIncrementalBackupTotals(jobGuid, SqlItemQueue.SqlDatabaseType.SqlErrors, ref fTotal2, ref bTotal2, ref fldTotal2);
                 mLog.LogText("GetIncrementalBackupTotals: Error totals -> files=" + fTotal2 + " bytes=" + bTotal2 + " folders=" + fldTotal2);
                 // Adds mListBytesBackedUp as set by the error-database pass, not bTotal2.
+                fTotal2 += mRecursiveFileTotal - recTotal1;
                 folderTotal += fldTotal2; fileTotal += fTotal2; byteTotal += mListBytesBackedUp;
                 // System backups also copy registry hives, profile hives, databases and logs,
                 // counted separately.
