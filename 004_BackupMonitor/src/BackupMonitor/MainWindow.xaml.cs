@@ -27,7 +27,7 @@ namespace BackupMonitor
     {
         /// <summary>
         /// Taken from the "StatusIcon" resource in the constructor. It stays null if that lookup
-        /// throws, and the constructor then reads it without a check.
+        /// throws, and the constructor then treats the icon as not created.
         /// </summary>
         public TaskbarIcon mTaskBar;
         /// <summary>
@@ -205,7 +205,7 @@ namespace BackupMonitor
                 // The tray icon can fail to be created, for example before the shell is ready.
                 // Binding and the monitor thread happen only when it exists. The failure case is
                 // handled after the try block.
-                if (mTaskBar.IsTaskbarIconCreated)
+                if (mTaskBar?.IsTaskbarIconCreated == true)
                 {
                     mBackupMonitor.mTaskBar = mTaskBar;
 
@@ -263,7 +263,7 @@ namespace BackupMonitor
             // If the tray icon was not created, the app relaunches itself with the same arguments
             // after 2 seconds. The counter persists across runs and allows at most 5 relaunches,
             // then this instance just shuts down.
-            if (!mTaskBar.IsTaskbarIconCreated)
+            if (mTaskBar?.IsTaskbarIconCreated != true)
             {
                 BackupConfig.Instance.ConfigMonitorRestartCounter++;
 
