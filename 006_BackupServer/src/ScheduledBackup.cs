@@ -223,7 +223,13 @@ namespace BackupServer
                         mBackupLog.LogText("LaunchScheduledBackup: Source device not set -> recovery failed");
 
                         if (IsFullSystemBackup)
+                        {
+                            BackupServer.mBackupInProgress = false;
+                            BackupData.mBackupCancelled = 0;
+                            BackupData.mBackupPaused = 0;
+                            backupResult = (int)ErrorCodes.ERROR_DEVICE_NOT_CONNECTED;
                             return;
+                        }
                     }
                 }
 
@@ -240,7 +246,13 @@ namespace BackupServer
                         mBackupLog.LogText("LaunchScheduledBackup: Backup device not set -> recovery failed");
 
                         if (IsFullSystemBackup)
+                        {
+                            BackupServer.mBackupInProgress = false;
+                            BackupData.mBackupCancelled = 0;
+                            BackupData.mBackupPaused = 0;
+                            backupResult = (int)ErrorCodes.ERROR_DEVICE_NOT_CONNECTED;
                             return;
+                        }
                     }
                 }
 
@@ -655,7 +667,8 @@ namespace BackupServer
             {
                 // A failed run that was creating the initial data vault removes that vault
                 // partition from the backup device again.
-                if ((backupResult != 0) && IsInitialDataVault)
+                if ((backupResult != 0) && IsInitialDataVault &&
+                    (deviceList != null) && (deviceList.mBackupDevice != null))
                 {
                     DeviceList.BackupDevice dev = deviceList.mBackupDevice;
                     PartitionList backupDevicePartitions = new PartitionList(dev.deviceSignature, mBackupLog);
@@ -804,7 +817,8 @@ namespace BackupServer
                     // When running from the booted backup drive, a full system backup swaps the
                     // drive letters back. The Windows folder's letter is the first argument after
                     // true.
-                    if (mBackupConfig.IsBackupDriveBooted && IsFullSystemBackup)
+                    if (mBackupConfig.IsBackupDriveBooted && IsFullSystemBackup &&
+                        (deviceList?.mSourceDevice != null) && (deviceList.mBackupDevice != null))
                     {
                         mBackupConfig.ResetOriginalDrive(true,
                                                          GetSpecialFolderPath.GetWindowsFolder()[0], 
@@ -895,7 +909,7 @@ namespace BackupServer
 
                     // "/GPT " is prepended only for full system backups to a GPT backup device.
                     if (IsFullSystemBackup)
-                        if (deviceList.IsBackupDeviceGpt)
+                        if ((deviceList != null) && deviceList.IsBackupDeviceGpt)
                             info = "/GPT ";
 
                     // '@'-separated fields: files, folders, bytes, time, rate, result. Example:
