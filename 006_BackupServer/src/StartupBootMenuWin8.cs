@@ -190,9 +190,12 @@ namespace BackupServer
                     pmb.Start();
                     pmb.WaitForExit();
                     BackupServer.mServerLog.LogText("CreateStartMenu: display command=" + pmb.StartInfo.Arguments);
-                    // If the copy failed, this is empty and the following /set commands have no
-                    // entry to target.
+                    // If the copy failed, this is empty and no entry is changed.
                     string strMenuUID = GetStartMenuId();
+                    if (strMenuUID == string.Empty)
+                    {
+                        throw new InvalidOperationException("Copied boot menu entry not found");
+                    }
                     Process p2 = new Process();
                     p2.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                     p2.StartInfo.FileName = "BcdEdit";
