@@ -114,8 +114,10 @@ namespace BackupSettings
 
                     // disable the appropriate bits in the mask
                     mMainWin.mSchedulerPage.mBackupMask = mMainWin.mSchedulerPage.mBackupMask & (mTriggerIndex ^ 0xFFFFFFFFFFFFFFFF);
-                    // Returning here skips the job and trigger list update below, so only the mask
-                    // changes when a trigger is removed.
+                    // Returning here skips the job and trigger list update below, so both are
+                    // updated here before leaving.
+                    MainWindow.mJobs.mCurrentJob.Schedule.fullBackupMask = mMainWin.mSchedulerPage.mBackupMask;
+                    mMainWin.mSchedulerPage.UpdateTriggerList(mTriggerIndex,mIsFullBackup,tbScheduleTime.Text);
                     return;
                 }
                 else

@@ -87,7 +87,7 @@ namespace BackupSettings
         }
 
         /// <summary>
-        /// A tile got a new time (text as the tile shows it).
+        /// A tile got a new time (text as the tile shows it); the off caption clears its slot.
         /// </summary>
         public void UpdateTriggerList(ulong triggerIndex, bool isFullBackup, string time)
         {
@@ -97,7 +97,7 @@ namespace BackupSettings
                 slot++;
             }
             BackupSchedule schedule = MainWindow.mJobs.mCurrentJob.Schedule;
-            schedule.triggers[slot] = ToTrigger(time);
+            schedule.triggers[slot] = (time == AppStrings.Scheduler_chkOff || time == string.Empty) ? 0 : ToTrigger(time);
             schedule.triggerCount = Array.FindAll(schedule.triggers, trigger => trigger != 0).Length;
             MainWindow.mAppLog.LogText("UpdateTriggerList: slot=" + slot + " time=" + time + " full=" + isFullBackup);
         }
