@@ -50,7 +50,8 @@ namespace BackupSettings
 						mSelectedIndex = mMw.devices._devices.Count - 1;
 
 					// Reselect existing device
-					mMw.devices._devices[mSelectedIndex].IsDeviceSelected = true;
+					if (mSelectedIndex >= 0)
+						mMw.devices._devices[mSelectedIndex].IsDeviceSelected = true;
 					// Dispose of timer after selection
 					mCt.mDeviceSelectorTimer.Dispose();
 				}

@@ -518,7 +518,8 @@ namespace FlashDriveInstaller
                     // period, so it does not fire again.
                     if (mSelectedIndex != -1)
                     {
-                        mMw.devices._devices[mSelectedIndex].IsDeviceSelected = true;
+                        if (mSelectedIndex < mMw.devices._devices.Count)
+                            mMw.devices._devices[mSelectedIndex].IsDeviceSelected = true;
                         mCt.mDeviceSelectorTimer.Dispose();
                     }
                 }), null);
