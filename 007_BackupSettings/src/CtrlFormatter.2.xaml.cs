@@ -117,9 +117,13 @@ namespace BackupSettings
                 }
                 catch (Exception err)
                 {
-                    // A failure here is only logged. The layout below still runs with whatever
-                    // partition sets and sizes already exist.
+                    // A failure here is logged. The layout below still runs with whatever
+                    // partition sets and sizes already exist, unless there is no partition set.
                     MainWindow.mAppLog.LogError("DisplayTargetPartitionStructure: Load partitions section exception error=" + err.Message);
+                    if (mTargetPartitions == null)
+                    {
+                        return;
+                    }
                 }
             }
 
