@@ -46,8 +46,8 @@ namespace BackupSettings
             ulong lastPartitionNum = 0;
             ulong minsSpaceCount = 0; // Count of partitions displaying minimum width
             ulong totGridColumns = 0; // Count of total grid columns
-            // Indexed by PartitionNumber, so only numbers 0 to 15 can be recorded here.
-            bool[] useMinimum = new bool[16];
+            // Indexed by PartitionNumber, so it is sized to hold the highest number in the list.
+            bool[] useMinimum = new bool[mSourcePartitions.Select(p => p.PartitionNumber).DefaultIfEmpty().Max() + 1];
             foreach (DevicePartitions dp in mSourcePartitions)
             {
                 // The partition whose number equals mPartCount ends this pass. It takes whatever
