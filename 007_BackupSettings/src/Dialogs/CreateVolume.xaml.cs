@@ -19,7 +19,7 @@ namespace BackupSettings.Dialogs
 
         /// <summary>
         /// partSize is scaled by 512 wherever it is shown or compared with minSize, so it is read
-        /// here as a count of 512-byte units while freeSpaceSize and minSize are compared in bytes.
+        /// here as a count of 512-byte units, like freeSpaceSize, while minSize is in bytes.
         /// </summary>
         public CreateVolume(ProgressBar pb, ulong freeSpaceSize, ulong partSize, ulong minSize, string volLabel, bool maint, bool maxVolReached, bool noExpansionAllowed)
         {
@@ -79,7 +79,7 @@ namespace BackupSettings.Dialogs
                     tbMaxVols.FontSize = 16;
                     tbMaxVols.Text = BackupSettings.Resources.AppStrings.CreateVol_NoExpansion;
                 }
-                else if( mPartitionSize < minSize )
+                else if( mPartitionSize * 512 < minSize )
                     tbMaxVols.Text = BackupSettings.Resources.AppStrings.CreateVol_MaintNoFreeSpace;
             }
         }
