@@ -574,9 +574,23 @@ namespace BackupSettings
 						startBackup.StartInfo.Arguments = "/GUID " + MainWindow.mJobs.mCurrentJobGuid + " /LAUNCHEDBYSETTINGS";
 						startBackup.StartInfo.WorkingDirectory = Environment.CurrentDirectory;
 
-						startBackup.Start();
+						try
+						{
+							startBackup.Start();
 
-						startBackup.WaitForExit();
+							startBackup.WaitForExit();
+						}
+						catch (Exception exception)
+						{
+							Application.Current.Dispatcher.Invoke(DispatcherPriority.Send,
+								new ThreadStart(() =>
+								{
+									MainWindow.mAppLog.LogError(string.Format("btnLaunch_Click: Exception={0}", exception.Message));
+									AdornerLayer.GetAdornerLayer(mMainWin.MainDock).Remove(mMainWin.mAdroner);
+									InstallBackupGrid.IsEnabled = true;
+								}));
+							return;
+						}
 
 						// UI objects may only be touched on the dispatcher thread, so cleanup and
 						// navigation are sent back to it.
