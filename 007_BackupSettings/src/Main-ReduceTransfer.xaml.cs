@@ -249,16 +249,18 @@ namespace BackupSettings
                     {
                         if (previousTotal > ScanningForDataExclusion.Inst.mRecycleBinTotal)
                         {
-                            // Only while the recycle bin checkbox is ticked, shifts the selected
-                            // total by the change in bin size since the last poll, so the
-                            // selection tracks the live bin content. Example: 300 MB before and
-                            // 100 MB now subtracts 200 MB.
-                            ScanningForDataExclusion.Inst.mSelectedTotal -= (previousTotal - ScanningForDataExclusion.Inst.mRecycleBinTotal);
+                            // Only while the recycle bin checkbox is ticked, shifts the source
+                            // total by the change in bin size since the last poll and recomputes
+                            // the needed exclusion, so the totals track the live bin content.
+                            // Example: 300 MB before and 100 MB now adds 200 MB back to the source.
+                            ScanningForDataExclusion.Inst.mSourceDataTotal += (previousTotal - ScanningForDataExclusion.Inst.mRecycleBinTotal);
+                            ScanningForDataExclusion.Inst.mExclusionTotal = ScanningForDataExclusion.Inst.mSourceDataTotal > ScanningForDataExclusion.Inst.mTargetCapacity ? ScanningForDataExclusion.Inst.mSourceDataTotal - ScanningForDataExclusion.Inst.mTargetCapacity : 0;
                             UpdateDataSelected(ScanningForDataExclusion.Inst.mSelectedTotal.ToFileSize());
                         }
                         else if (previousTotal < ScanningForDataExclusion.Inst.mRecycleBinTotal)
                         {
-                            ScanningForDataExclusion.Inst.mSelectedTotal += (ScanningForDataExclusion.Inst.mRecycleBinTotal - previousTotal);
+                            ScanningForDataExclusion.Inst.mSourceDataTotal -= (ScanningForDataExclusion.Inst.mRecycleBinTotal - previousTotal);
+                            ScanningForDataExclusion.Inst.mExclusionTotal = ScanningForDataExclusion.Inst.mSourceDataTotal > ScanningForDataExclusion.Inst.mTargetCapacity ? ScanningForDataExclusion.Inst.mSourceDataTotal - ScanningForDataExclusion.Inst.mTargetCapacity : 0;
                             UpdateDataSelected(ScanningForDataExclusion.Inst.mSelectedTotal.ToFileSize());
                         }
                     }
