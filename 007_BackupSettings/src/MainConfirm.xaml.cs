@@ -108,7 +108,7 @@ namespace BackupSettings
 				// over.
 				mExitEarly = false;
 				// Check if Launch Now is enabled
-				if (chkLaunchNow.Visibility == Visibility.Visible)
+				if (stackLaunchNow.Visibility == Visibility.Visible && chkLaunchNow.Visibility == Visibility.Visible)
 				{
 					// Launch Now is off, so the first backup is deferred. The job is marked
 					// DelayedBackup and flushed before leaving, and no partitioning is started.
