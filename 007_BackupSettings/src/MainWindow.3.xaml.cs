@@ -82,7 +82,12 @@ namespace BackupSettings
                 else if( mBackupConfig.ConfigExecutiveSoftware && mJobs.mCurrentJob.IsSystemBackup && !mJobs.mCurrentJob.IsVhdSystemBackup )
                     DisplayUiPage( UiPage.SysDataBackupPage );
                 else if( mReduceTrnsActive && !mBackupConfig.ConfigProfessionalSoftware && !mBackupConfig.ConfigSecureBootSoftware )
-                    mReduceTransferPage.Init();
+                {
+                    if( mReduceTransferPage == null )
+                        DisplayUiPage( UiPage.ReduceTransferPage );
+                    else
+                        mReduceTransferPage.Init();
+                }
                 else
                     LaunchFormatterScreen();
             }
