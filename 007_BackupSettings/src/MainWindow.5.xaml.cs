@@ -114,9 +114,9 @@ namespace BackupSettings
                             // upper-case letter at that position.
                             uint formatResult = NativeMethods.SHFormatDrive(new WindowInteropHelper(this).Handle, progressStruct.filename[3] - (uint)'A',
                                 NativeMethods.SHFormatFlags.SHFMT_ID_DEFAULT, 1);
-                            // Only uint.MaxValue is treated as failure. Any other return code is
-                            // reported as "/OK".
-                            if (formatResult != uint.MaxValue)
+                            // The error, cancel and no-format codes (the top three uint values)
+                            // are treated as failure. Any other return code is reported as "/OK".
+                            if (formatResult < uint.MaxValue - 2)
                             {
                                 resultMessage.message = "/OK";
                             }
