@@ -275,9 +275,9 @@ namespace BackupSettings.Model
 		/// <returns>List of DirectoryInfo objects containing path and volume label</returns>
 		public IList<DirectoryInfo> GetDriveLetterList()
 		{
-			// Only ASC_SP entries are skipped here; NUL entries are passed on to DirectoryInfo.
+			// ASC_SP and ASC_NUL entries are skipped here, as in GetDriveLetters.
 			// This throws if DeviceLetters is null.
-			return DeviceLetters.Where(x => x != AppConsts.ASC_SP).Select(x => new DirectoryInfo(x + ":\\")).ToList();
+			return DeviceLetters.Where(x => x != AppConsts.ASC_SP && x != AppConsts.ASC_NUL).Select(x => new DirectoryInfo(x + ":\\")).ToList();
 		}
 
 		/// <summary>
