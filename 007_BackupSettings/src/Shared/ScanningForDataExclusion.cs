@@ -267,13 +267,13 @@ namespace BackupSettings.Shared
 					MainWindow.mAppLog.LogText("CreateScanningDictionary: Target capacity =".PadRight(58) + mTargetCapacity.ToString("#,#").PadLeft(18));
 					PartitionList plSource = new PartitionList(mainWin.devices.mSourceDevicePtr.DeviceSignature, mLog);
 					mSourceDataTotal = GetSourceDataTotal(plSource);
-					// Temporary folder sizes are computed only on the first call, or again if the
-					// earlier total came to zero.
-					if (mTempFolderTotal == 0)
-					{
-						GetTempFolderSizes();
-					}
 				});
+				// Temporary folder sizes are computed only on the first call, or again if the
+				// earlier total came to zero.
+				if (mTempFolderTotal == 0)
+				{
+					GetTempFolderSizes();
+				}
 				// The amount that must be excluded is how far the source's used space exceeds the
 				// target capacity, and it is never negative. For example, 300 GB used on a 256 GB
 				// target gives 44 GB to exclude.
@@ -794,9 +794,11 @@ namespace BackupSettings.Shared
 			UInt64 driveTotal = 0;
 			UInt64 driveSize = 0;
 
+			MainWindow mainWin = null;
 			Application.Current.Dispatcher.Invoke(DispatcherPriority.Background, (ThreadStart)delegate ()
 			{
-				MainWindow mainWin = Application.Current.MainWindow as MainWindow;
+				mainWin = Application.Current.MainWindow as MainWindow;
+			});
 				driveTotal = 0;
 				driveSize = 0;
 				foreach (char drive in mainWin.devices.mSourceDevicePtr.GetDriveLetters())
@@ -824,7 +826,6 @@ namespace BackupSettings.Shared
 					}
 					driveTotal += driveSize;
 				}
-			});
 
 			// Add Driveviewitem as a shortcut
 			DictFolderBucket bucket = new DictFolderBucket();
