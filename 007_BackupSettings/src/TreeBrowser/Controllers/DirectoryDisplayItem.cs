@@ -207,8 +207,8 @@ namespace BackupSettings.TreeBrowser.Controllers
                         {
                             // Any value other than false, including null, selects the folder's
                             // full Size.
-                            ulong s = (mDe.mFolderBuckets[Path.ToUpper() + @"\"] as DictFolderBucket).Size;
-                            (mDe.mFolderBuckets[Path.ToUpper() + @"\"] as DictFolderBucket).SizeSelected = s;
+                            ulong s = (mDe.mFolderBuckets[Path.ToUpper() + @"\"] as DictFolderBucket).Size - (mDe.mFolderBuckets[Path.ToUpper() + @"\"] as DictFolderBucket).SizeSelected;
+                            (mDe.mFolderBuckets[Path.ToUpper() + @"\"] as DictFolderBucket).SizeSelected = (mDe.mFolderBuckets[Path.ToUpper() + @"\"] as DictFolderBucket).Size;
                             mSelChildSize = s;
                             if (!DirectorySelectorController.mExpandInProcess)
                                 mDe.mSelectedTotal += s;
@@ -318,14 +318,14 @@ namespace BackupSettings.TreeBrowser.Controllers
                     }
                 }
 
-                // True needs no unchecked child and all mDirFiles files selected, so a folder with
-                // no selected files never becomes true here. False needs every child unchecked and
-                // no selected files. Anything else, including a null child state, is
-                // indeterminate.
+                // True needs no unchecked child and all mDirFiles files selected; mDirFiles is never
+                // set here (0), so only a root or a folder whose listing has no file of its own becomes
+                // true. False needs every child unchecked and no selected files. Anything else,
+                // including a null child state, is indeterminate.
                 SetIsChecked(
                     (!isCheckedChild.HasValue)
                     ? new Nullable<bool>() :
-                    (allChecked && (!noneChecked) && (mSelectedFiles.Count > 0) && (mDirFiles == mSelectedFiles.Count))
+                    (allChecked && (!noneChecked) && (mDirFiles == mSelectedFiles.Count) && (IsRootLevel || BackupSettings.TreeBrowser.Model.FileSystemDataService.GetChildFiles(Path + "\\")?.Count == mDirFiles))
                     ? true :
                     ((!allChecked) && noneChecked && (mSelectedFiles.Count == 0))
                     ? false : new Nullable<bool>(),
@@ -387,10 +387,11 @@ namespace BackupSettings.TreeBrowser.Controllers
         }
 
         /// <summary>
-        /// Leaves ChildItems null and Name unset; field initializers still run.
+        /// Leaves ChildItems null; field initializers still run.
         /// </summary>
         private DirectoryDisplayItem(String dummyElementName)
         {
+            Name = dummyElementName;
         }
 
         public bool IsDummyItem(DirectoryDisplayItem item)
