@@ -197,7 +197,7 @@ namespace BackupSettings.TreeBrowser.Controllers
                         var tgtInfo = new BackupTargets(job.TargetPath.Substring(0, 3), string.Empty, (long)(dev == null ? 0 : dev.DeviceCapacity * 512), (long)(dev == null ? 0 : (dev.DeviceCapacity - dev.DeviceUsedSpace) * 512), DeviceInterfaces.Usb, false);
                         // Only added when the root is not already present, for example when the
                         // drive is online again.
-                        if (targets.SingleOrDefault(x => x.RootDir == tgtInfo.RootDir) == null)
+                        if (targets.SingleOrDefault(x => string.Equals(x.Display, tgtInfo.RootDir, StringComparison.OrdinalIgnoreCase)) == null)
                         {
                             targets.Add(tgtInfo);
                             mTargetLookup.Add(tgtInfo.RootDir, tgtInfo);
@@ -292,10 +292,10 @@ namespace BackupSettings.TreeBrowser.Controllers
 
             int index = 0;
             // A path starting with a backslash selects the backup server entry. Anything else
-            // matches on the drive letter, ignoring case. SingleOrDefault throws if two entries
-            // share that letter.
+            // matches an entry of the same kind (drive or not) on its first letter, ignoring
+            // case. SingleOrDefault throws if two such entries share that letter.
             var listItem = target[0] != '\\' ? 
-                                mBackupTargets.SingleOrDefault(x => (char.ToUpper(x.Display[0]) == char.ToUpper(target[0]))) :
+                                mBackupTargets.SingleOrDefault(x => (char.ToUpper(x.Display[0]) == char.ToUpper(target[0])) && (x.Display.Length > 1 && x.Display[1] == ':') == (target.Length > 1 && target[1] == ':')) :
                                 mBackupTargets.SingleOrDefault(x => (x.Display == AppStrings.ItemBrowser_NodeNetwork));
             if (listItem != null)
             {
@@ -338,7 +338,6 @@ namespace BackupSettings.TreeBrowser.Controllers
                                 break;
                             }
 
-                            targetSelected = true;
                             Alphaleonis.Win32.Filesystem.DriveInfo drive = new Alphaleonis.Win32.Filesystem.DriveInfo(tgt.RootDir);
                             // If the selected drive went away, the remembered target is restored
                             // and the drive is marked as disconnected.
@@ -350,6 +349,8 @@ namespace BackupSettings.TreeBrowser.Controllers
                             }
                             else
                             {
+                                // A ready drive other than the remembered one stays selected.
+                                targetSelected = false;
                                 selectTarget = tgt.RootDir;
                                 break;
                             }
@@ -413,9 +414,8 @@ namespace BackupSettings.TreeBrowser.Controllers
                     if (mOriginalTarget == string.Empty)
                     {
                         // An offline saved target takes precedence as the remembered target. If
-                        // there is more than one, SingleOrDefault throws and the catch below logs
-                        // it.
-                        BackupTargets tgt = mBackupTargets.SingleOrDefault(x => (!x.IsConnected));
+                        // there is more than one, the first is used.
+                        BackupTargets tgt = mBackupTargets.FirstOrDefault(x => (!x.IsConnected));
                         if (tgt != null)
                         {
                             mOriginalTarget = tgt.RootDir;
