@@ -1,4 +1,5 @@
 using BackupSettings.Model;
+using BackupSettings.TreeBrowser;
 using Xunit;
 
 namespace BackupSuite.Tests
@@ -21,6 +22,18 @@ namespace BackupSuite.Tests
             BackupJobs job = JobWithTargets(@"E:\Backups\240101-1200@~1\C", @"E:\Backups\240101-1200@~1\D", @"F:\C");
 
             Assert.Equal(new[] { @"E:\Backups\240101-1200@~1", @"F:\" }, job.mUniqueTargets);
+        }
+
+        [Fact]
+        public void ATabAddedWhileAnEarlierTabIsCurrentGetsTheNewTable()
+        {
+            Mediator.Clean();
+            new Mediator().AddInstance();
+            new Mediator().AddInstance();
+            Mediator.SetCurrentInstance(0);
+            new Mediator().AddInstance();
+
+            Assert.Same(Mediator.mMasterList[2], Mediator.mCurrentList);
         }
     }
 }

@@ -24,9 +24,9 @@ namespace BackupSettings.TreeBrowser
         public void AddInstance()
         {
             mMasterList.Add(new MultiDictionary<string, IColleague>());
-            // The new table becomes current. This relies on mCurrentMediator equalling the last
-            // index, which Clean resets to -1.
-            mCurrentList = mMasterList[++mCurrentMediator];
+            // The new table, at the last index, becomes current.
+            mCurrentMediator = mMasterList.Count - 1;
+            mCurrentList = mMasterList[mCurrentMediator];
         }
 
         public static void Clean()
@@ -44,7 +44,11 @@ namespace BackupSettings.TreeBrowser
         public static void RemoveInstance(int index)
         {
             mMasterList.RemoveAt(index);
-            mCurrentMediator--;
+            if (index <= mCurrentMediator)
+            {
+                mCurrentMediator--;
+            }
+            mCurrentList = mCurrentMediator >= 0 ? mMasterList[mCurrentMediator] : null;
         }
 
         public void Register(IColleague colleague, params string[] messages)
@@ -61,11 +65,12 @@ namespace BackupSettings.TreeBrowser
             {
             if (mCurrentList.ContainsKey(message))
             {
-                // Delivery is queued at ApplicationIdle and reads mCurrentList when it runs, not
-                // when the message is sent. A message with no registered colleague is ignored.
+                // Delivery is queued at ApplicationIdle and uses the table that was current when
+                // the message was sent. A message with no registered colleague is ignored.
+                MultiDictionary<string, IColleague> sendList = mCurrentList;
                 Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, (System.Threading.ThreadStart)delegate ()
                 {
-                    foreach (IColleague c in mCurrentList[message])
+                    foreach (IColleague c in sendList[message])
                     {
                         c.MessageNotification(message, args);
                     }
