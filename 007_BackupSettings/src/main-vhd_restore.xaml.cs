@@ -55,6 +55,10 @@ namespace BackupSettings
             ThreadedLoadVhdRestoreList.mLoadVhdRestoreListCallback = new ThreadedLoadVhdRestoreList.LoadVhdRestoreListDelegate(LoadVhdRestoreList);
             ThreadedLoadVhdRestoreList.mKillTimerCallback = new ThreadedLoadVhdRestoreList.KillTimerDelegate(KillTimer);
 
+            if (mStatusTimer == null)
+            {
+                mStatusTimer = new System.Timers.Timer();
+            }
             mStatusTimer.Interval = 55000;
             mStatusTimer.Elapsed += new System.Timers.ElapsedEventHandler(ThreadedLoadVhdRestoreList.LoadVhdRestoreListCallback);
             mStatusTimer.Enabled = true;
