@@ -49,7 +49,7 @@ namespace BackupUtilities
         public static ulong mCurrentFileAmount = 0;
 
  		// CopyFileExW: http://msdn2.microsoft.com/en-us/library/ms648013.aspx
-		[DllImport("Kernel32.dll", SetLastError=true, CharSet=CharSet.Unicode, EntryPoint="PrivCopyFileExW")]
+		[DllImport("Kernel32.dll", SetLastError=true, CharSet=CharSet.Unicode, EntryPoint="CopyFileExW")]
 		[SuppressUnmanagedCodeSecurity]
 		private static extern bool PrivCopyFileExW (
 			string lpExistingFileName,
@@ -172,7 +172,7 @@ namespace BackupUtilities
                             // Recursion keeps the pattern by appending it to the subfolder path.
                             CopyFolder(file + "\\" + folder, Dst + System.IO.Path.GetFileName(file), callback, log);
                         }
-                        else if (WildcardMatch(file, folder, true))
+                        else if (WildcardMatch(System.IO.Path.GetFileName(file), folder, true))
                         {
                             CopyFile(file, Dst + System.IO.Path.GetFileName(file), callback);
 

@@ -88,7 +88,7 @@ namespace BackupUtilities
                         // appended to each subfolder path.
                         if (Directory.Exists(fileSystemEntry))
                             FileRoutines.CopyFolder(fileSystemEntry + "\\" + fileName, Dst + Path.GetFileName(fileSystemEntry), callback, log);
-                        else if (FileRoutines.WildcardMatch(fileSystemEntry, fileName, true))
+                        else if (FileRoutines.WildcardMatch(Path.GetFileName(fileSystemEntry), fileName, true))
                             FileRoutines.CopyFile(fileSystemEntry, Dst + Path.GetFileName(fileSystemEntry), callback);
                     }
                 }
@@ -210,7 +210,7 @@ namespace BackupUtilities
         /// <summary>
         /// SetLastError is needed so GetHRForLastWin32Error sees the code from CopyFileExW.
         /// </summary>
-        [DllImport("Kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true), SuppressUnmanagedCodeSecurity]
+        [DllImport("Kernel32.dll", EntryPoint = "CopyFileExW", CharSet = CharSet.Unicode, SetLastError = true), SuppressUnmanagedCodeSecurity]
         private static extern bool PrivCopyFileExW(string lpExistingFileName, string lpNewFileName, CopyProgressRoutine lpProgressRoutine, IntPtr lpData, ref bool pbCancel, int dwCopyFlags);
 
         [Flags]
