@@ -222,6 +222,12 @@ namespace BackupUtilities
                 case LogFile.EncryptionEngine:
                     mCurrentLogPath = GetEncryptionLogPath();
                     break;
+                case LogFile.CloudBackup:
+                    mCurrentLogPath = GetCloudLogPath();
+                    break;
+                case LogFile.CloudBackupEngine:
+                    mCurrentLogPath = GetCloudBackupLogPath();
+                    break;
                 case LogFile.FolderBrowser:
                     mCurrentLogPath = GetFolderBrowserLogPath();
                     break;
@@ -239,6 +245,9 @@ namespace BackupUtilities
                     break;
                 case LogFile.RestoreData:
                     mCurrentLogPath = GetRestoreDataLogPath();
+                    break;
+                case LogFile.MessageWindow:
+                    mCurrentLogPath = GetMessageWindowLogPath();
                     break;
                 case LogFile.VhdManager:
                     mCurrentLogPath = GetVhdManagerLogPath();
