@@ -883,15 +883,13 @@ namespace BackupUtilities
                             node["source"].InnerText = "0";
                         }
                     }
+
+                    // Save the document
+                    doc.Save(Logging.GetDeviceListPath());
                 }
                 catch (Exception e)
                 {
                     this.mLog.LogError("SetVhdAsSource: Exception Error=" + e.Message);
-                }
-                finally
-                {
-                    // Save the document
-                    doc.Save(Logging.GetDeviceListPath());
                 }
             }
         }

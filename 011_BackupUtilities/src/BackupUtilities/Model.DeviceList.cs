@@ -759,15 +759,12 @@ namespace BackupUtilities
               node["source"].InnerText = "0";
             }
           }
+          doc.Save(Logging.GetDeviceListPath());
         }
       }
       catch (Exception e)
       {
         mLog.LogError("SetVhdAsSource: Exception Error=" + e.Message);
-      }
-      finally
-      {
-        doc.Save(Logging.GetDeviceListPath());
       }
     }
 
