@@ -81,6 +81,7 @@ namespace BackupUtilities
         {
             if (!disposed)
             {
+                disposed = true;
                 ClosePipe();
             }
 
@@ -187,6 +188,10 @@ namespace BackupUtilities
                 mServerHandle.Close();
                 mAppLog.LogError("PipeClient::Read: mStream closed");
 
+                // A disposed client does not relaunch the server or reconnect
+                if (disposed)
+                    return;
+
                 // Try to reactivate BackupServer
                 Thread.Sleep(1000);
                 // The lock is static, so several clients in one process that lose the link
@@ -213,6 +218,8 @@ namespace BackupUtilities
                 do
                 {
                     Thread.Sleep(500);
+                    if (disposed)
+                        break;
                     // Connect(false) runs Read on this same thread. After a successful
                     // reconnection, this call does not return until that new link drops and its
                     // own reconnect attempt finishes.
