@@ -77,6 +77,7 @@ namespace BackupUtilities
         {
             if (!disposed)
             {
+                disposed = true;
                 ClosePipe();
             }
             disposed = true;
@@ -191,6 +192,8 @@ namespace BackupUtilities
                 mStream.Close();
                 mServerHandle.Close();
                 mAppLog.LogText("PipeClient::Read: mStream closed");
+                if (disposed)
+                    return;
 
                 // wait to give the service a chance to start back up
                 System.Threading.Thread.Sleep(1000);
@@ -219,6 +222,8 @@ namespace BackupUtilities
                 do
                 {
                     System.Threading.Thread.Sleep(500);
+                    if (disposed)
+                        break;
                     this.Connect(false);
                     if (Connected)
                     {
