@@ -249,6 +249,12 @@ namespace BackupUtilities.Shared.BackupCommon
 				case LogFile.EncryptionEngine:
 					mCurrentLogPath = GetEncryptionLogPath();
 					break;
+				case LogFile.CloudBackup:
+					mCurrentLogPath = GetCloudLogPath();
+					break;
+				case LogFile.CloudBackupEngine:
+					mCurrentLogPath = GetCloudBackupLogPath();
+					break;
 				case LogFile.FolderBrowser:
 					mCurrentLogPath = GetFolderBrowserLogPath();
 					break;
