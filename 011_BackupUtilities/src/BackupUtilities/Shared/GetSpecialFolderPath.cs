@@ -184,7 +184,7 @@ namespace BackupUtilities.Shared
                             mIsWinPeXp = true;
                         }
 
-                        if (mIsWinPeXp != null)
+                        if (UsersPath != string.Empty)
                         {
                             DirectoryInfo UsersFolderInfo = new DirectoryInfo(UsersPath);
                             foreach (DirectoryInfo diUser in UsersFolderInfo.EnumerateDirectories())
@@ -275,6 +275,7 @@ namespace BackupUtilities.Shared
                 if (mMusicPath != string.Empty)
                     return mMusicPath;
                 // For the XP layout, media folders live inside My Documents.
+                if (mIsWinPeXp == null) GetProfileFolder();
                 if (mIsWinPeXp == true)
                 {
                     mMusicPath = GetDocumentsFolder() + "\\My Music";
@@ -305,6 +306,7 @@ namespace BackupUtilities.Shared
             {
                 if (mVideoPath != string.Empty)
                     return mVideoPath;
+                if (mIsWinPeXp == null) GetProfileFolder();
                 if (mIsWinPeXp == true)
                 {
                     mVideoPath = GetDocumentsFolder() + "\\My Videos";
@@ -333,6 +335,7 @@ namespace BackupUtilities.Shared
             {
                 if (mPicturesPath != string.Empty)
                     return mPicturesPath;
+                if (mIsWinPeXp == null) GetProfileFolder();
                 if (mIsWinPeXp == true)
                 {
                     mPicturesPath = GetDocumentsFolder() + "\\My Pictures";
@@ -403,6 +406,7 @@ namespace BackupUtilities.Shared
                 if (mLocalAppDataPath != string.Empty)
                     return mLocalAppDataPath;
 
+                if (mIsWinPeXp == null) GetProfileFolder();
                 if (mIsWinPeXp == true)
                 {
                     mLocalAppDataPath = GetProfileFolder() + "\\Local Settings\\Application Data";
@@ -424,6 +428,7 @@ namespace BackupUtilities.Shared
                 if (mApplicatoinDataPath != string.Empty)
                     return mApplicatoinDataPath;
 
+                if (mIsWinPeXp == null) GetProfileFolder();
                 if (mIsWinPeXp == true)
                 {
                     mApplicatoinDataPath = GetProfileFolder() + "\\Application Data";
@@ -501,6 +506,7 @@ namespace BackupUtilities.Shared
                             return mSkyDrivePath;
                         }
                     }
+                    mSkyDrivePath = string.Empty;
                     return string.Empty; // Windows 8.0
                 }
             }
@@ -510,6 +516,7 @@ namespace BackupUtilities.Shared
                 {
                     log.LogError("GetSkyDriveFolder: Exception error=" + ex.Message);
                 }
+                mSkyDrivePath = string.Empty;
                 return string.Empty; // Windows 8.0
             }
             return mSkyDrivePath; // Windows 8.1+
