@@ -317,6 +317,7 @@ namespace BackupUtilities
                     string currDriveLetter = Logging.GetVhdListPath();
                     List<string> drivesSeen = new List<string>();
                     drivesSeen.Add(currDriveLetter);
+                    AllVhdCapacity = 0;
 
                     while (moreLists)
                     {
@@ -343,10 +344,6 @@ namespace BackupUtilities
                                 mBootableVhd = rootEl["vhdbootpath"].InnerText;
                         }
                         XmlNode nodeVhd = rootEl["vhd"];
-                        // Reset on every pass of the outer loop, so after several lists it holds
-                        // only the sizes of entries newly added from the last list read, not all
-                        // of them.
-                        AllVhdCapacity = 0;
 
                         while (nodeVhd != null)
                         {
@@ -373,12 +370,11 @@ namespace BackupUtilities
                             // write is accepted by Convert.ToUInt64 with base 16, so
                             // "0x0000000000100000" reads back as 1048576.
                             vhd.vhdCapacity = Convert.ToUInt64(nodeVhd["capacity"].InnerText, 16);
-                            // Also parsed as base 16, but the writers emit these counters as plain
-                            // decimal ("{0}"). For example, a stored "10" reads back as 16, so a
-                            // value only round-trips unchanged while it is below 10.
-                            vhd.vhdFiletotal = Convert.ToUInt64(nodeVhd["filetotal"].InnerText, 16);
-                            vhd.vhdBytetotal = Convert.ToUInt64(nodeVhd["bytetotal"].InnerText, 16);
-                            vhd.vhdBytesPerSector = Convert.ToUInt32(nodeVhd["bytespersector"].InnerText, 16);
+                            // Parsed as base 10, matching the plain decimal ("{0}") the writers
+                            // emit for these counters.
+                            vhd.vhdFiletotal = Convert.ToUInt64(nodeVhd["filetotal"].InnerText, 10);
+                            vhd.vhdBytetotal = Convert.ToUInt64(nodeVhd["bytetotal"].InnerText, 10);
+                            vhd.vhdBytesPerSector = Convert.ToUInt32(nodeVhd["bytespersector"].InnerText, 10);
                             // The attach status is stored as a decimal integer, unlike capacity.
                             // It is read twice so that oldStatus keeps the stored value after
                             // vhdAttachStatus is recomputed below.
@@ -441,6 +437,11 @@ namespace BackupUtilities
                                     statusChanged = true;
                                 }
                             }
+                            if (mVhdList.ContainsKey(vhd.vhdPath))
+                            {
+                                nodeVhd = nodeVhd.NextSibling;
+                                continue;
+                            }
                             // This runs after the path is rebased, so the status reflects the
                             // image's current location. An image that exists but is held open by
                             // another process counts as Attached.
@@ -458,8 +459,8 @@ namespace BackupUtilities
                                 nodeVhd["attached"].InnerText = Convert.ToString((int)vhd.vhdAttachStatus);
                                 statusChanged = true;
                             }
-                            // Keyed by the possibly rebased path, which is why the ContainsKey
-                            // check above uses the stored path and can miss a rebased duplicate.
+                            // Keyed by the possibly rebased path, which was checked for a
+                            // duplicate above.
                             mVhdList.Add(vhd.vhdPath, vhd);
 
                             // Set only when an entry is actually added from a second or later
@@ -532,10 +533,9 @@ namespace BackupUtilities
                                 break;
                             }
                         }
-                        // Merging happens on every pass once a second list has contributed
-                        // entries, so the combined file can be rewritten several times in one
-                        // call.
-                        if (moreThanOneList)
+                        // Merging happens once, after the last list has been read, if a second
+                        // list has contributed entries.
+                        if (moreThanOneList && !moreLists)
                         {
                             RewriteVhdList(drivesSeen);
                         }
@@ -578,8 +578,8 @@ namespace BackupUtilities
                         wr.WriteElementString("parent",vhd.vhdParent);
                         wr.WriteElementString("capacitystr", vhd.vhdCapacityStr);
                         wr.WriteElementString("capacity", String.Format("0x{0:X16}", vhd.vhdCapacity));
-                        // Written in decimal, but ReadVhdListAndCheckAttachStatus parses these
-                        // three as hex.
+                        // Written in decimal, as ReadVhdListAndCheckAttachStatus parses these
+                        // three.
                         wr.WriteElementString("filetotal", String.Format("{0}", vhd.vhdFiletotal));
                         wr.WriteElementString("bytetotal", String.Format("{0}", vhd.vhdBytetotal));
                         wr.WriteElementString("bytespersector", String.Format("{0}", vhd.vhdBytesPerSector));
