@@ -20,6 +20,7 @@ public class PipeServer : IDisposable
     public const int PIPE_READMODE_MESSAGE = 0x00000002;
     public const int PIPE_WAIT = 0x00000000;
     public const int PIPE_NOWAIT = 0x00000001;
+    private const int ERROR_PIPE_CONNECTED = 535;
 
 #pragma warning restore IDE1006 // Naming Styles
 
@@ -206,6 +207,8 @@ public class PipeServer : IDisposable
 			{
 				int newMode = PIPE_NOWAIT;
 				SetNamedPipeHandleState(mClientHandle, ref newMode, IntPtr.Zero, IntPtr.Zero);
+				CancelIoEx(mClientHandle, IntPtr.Zero);
+				mClientHandle.Close();
 			}
 
 			if (listenThread != null)
@@ -300,6 +303,8 @@ public class PipeServer : IDisposable
     public static extern int ConnectNamedPipe(SafeFileHandle hNamedPipe, IntPtr lpOverlapped);
     [DllImport("kernel32.dll")]
     public static extern bool SetNamedPipeHandleState(SafeFileHandle hNamedPipe, ref int lpMode, IntPtr lpMaxCollectionCount, IntPtr lpCollectDataTimeout);
+    [DllImport("kernel32.dll", SetLastError = true)]
+    private static extern bool CancelIoEx(SafeFileHandle hFile, IntPtr lpOverlapped);
 
     [DllImport("Advapi32.dll", SetLastError = true)]
     public static extern bool SetSecurityDescriptorDacl(ref SECURITY_DESCRIPTOR sd, bool bDaclPresent, IntPtr Dacl, bool bDaclDefaulted);
@@ -339,8 +344,11 @@ public class PipeServer : IDisposable
 				if (mClientHandle.IsInvalid)
 					return;
 
-				if (ConnectNamedPipe(mClientHandle, IntPtr.Zero) == 0)
+				if (ConnectNamedPipe(mClientHandle, IntPtr.Zero) == 0 && Marshal.GetLastWin32Error() != ERROR_PIPE_CONNECTED)
+				{
+					mClientHandle.Close();
 					return;
+				}
 
 				Client c = new Client();
 				c.handle = mClientHandle;
