@@ -241,8 +241,7 @@ namespace SqlItemQueue {
                            c.CommandText = "SELECT * FROM " + TABLE_TARGETS + " WHERE id = @id";
                            c.Parameters.Add("@id", t.ToString());
 
-                           IDataReader reader = cmd.ExecuteReader();
-                           reader = c.ExecuteReader();
+                           IDataReader reader = c.ExecuteReader();
 
                            if (reader.Read())
                               list.Add(reader.GetString(1));
@@ -289,9 +288,9 @@ namespace SqlItemQueue {
       // DoRemove - Removes the source from the database, as it is used as a backup as well...
       //
       private int DoRemove(SQLiteConnection conn, string source, string dest) {
-         string file = Alphaleonis.Win32.Filesystem.Path.GetFileName(source);
-         string path = Alphaleonis.Win32.Filesystem.Path.GetDirectoryName(source);
-         string ver = path.Substring(0);
+         string file = FindItem(conn, Alphaleonis.Win32.Filesystem.Path.GetFileName(source), TABLE_FILENAM).ToString();
+         string path = FindItem(conn, Alphaleonis.Win32.Filesystem.Path.GetDirectoryName(source), TABLE_FOLDERS).ToString();
+         string ver = FindItem(conn, dest, TABLE_TARGETS).ToString();
 
          int remove = -1;
 
