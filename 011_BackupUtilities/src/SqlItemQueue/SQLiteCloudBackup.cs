@@ -95,9 +95,11 @@ namespace SqlItemQueue
                 cmd.CommandText = "SELECT LAST_INSERT_ROWID() FROM message_queue";
                 // The value returned is SQLite's integer rowid, not the caller's text id. GetInt32
                 // would overflow once rowids pass int.MaxValue.
-                IDataReader reader = cmd.ExecuteReader();
-                reader.Read();
-                return reader.GetInt32(0);
+                using (IDataReader reader = cmd.ExecuteReader())
+                {
+                    reader.Read();
+                    return reader.GetInt32(0);
+                }
             }
         }
 
@@ -122,7 +124,7 @@ namespace SqlItemQueue
                         // the CREATE TABLE column order in CreateTables.
                         cmd.CommandText = "SELECT * FROM message_queue WHERE name = @name";
                         cmd.Parameters.Add("@name", name);
-                        IDataReader reader = cmd.ExecuteReader();
+                        using (IDataReader reader = cmd.ExecuteReader())
 
                         while (reader.Read())
                         {
