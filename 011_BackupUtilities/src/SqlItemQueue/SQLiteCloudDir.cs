@@ -183,7 +183,7 @@ namespace SqlItemQueue
                         while (reader.Read ())
                         {
                         	fileCount = (UInt64)reader.GetInt64 (0);
-                        	fileSizeTotal = (UInt64)reader.GetInt64 (1);
+                        	fileSizeTotal = reader.IsDBNull (1) ? 0 : (UInt64)reader.GetInt64 (1);
                         }
                     }
                 }

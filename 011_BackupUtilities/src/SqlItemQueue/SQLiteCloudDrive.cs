@@ -67,10 +67,8 @@ namespace SqlItemQueue
                         while (reader.Read())
                         {
                             fileCount = (ulong)reader.GetInt64(0);
-                            // SUM over no rows returns NULL, so GetInt64 throws when the folder
-                            // has no children. The catch turns that into a nonzero return, with
-                            // fileCount at 0.
-                            fileSizeTotal = (ulong)reader.GetInt64(1);
+                            // SUM over no rows returns NULL, which is read as a total of 0.
+                            fileSizeTotal = reader.IsDBNull(1) ? 0 : (ulong)reader.GetInt64(1);
                         }
                     }
                 }
