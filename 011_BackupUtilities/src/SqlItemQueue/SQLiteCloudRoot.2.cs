@@ -207,8 +207,8 @@ namespace SqlItemQueue
 		}
 
 		/// <summary>
-		/// Filters on type 1 only and returns the size of the last row read; id is used only in the
-		/// error message. Returns 0 when nothing matches.
+		/// Filters on type 1 and the given cloud id and returns the size of the last row read.
+		/// Returns 0 when nothing matches.
 		/// </summary>
 		public UInt64 GetSqlCloudFileSize(string id)
 		{
@@ -222,8 +222,9 @@ namespace SqlItemQueue
 				{
 					using (SQLiteCommand cmd = conn.CreateCommand())
 					{
-						cmd.CommandText = "SELECT * FROM message_queue WHERE type = @type";
+						cmd.CommandText = "SELECT * FROM message_queue WHERE type = @type AND cloudid = @cloudid";
 						cmd.Parameters.Add("@type", type);
+						cmd.Parameters.Add("@cloudid", id);
 						IDataReader reader = cmd.ExecuteReader();
 						while (reader.Read())
 						{

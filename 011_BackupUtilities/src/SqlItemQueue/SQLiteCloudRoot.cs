@@ -207,8 +207,9 @@ namespace SqlItemQueue
                 {
                     using (SQLiteCommand currentCommand = conn.CreateCommand())
                     {
-                        currentCommand.CommandText = "SELECT * FROM message_queue WHERE type = @type";
+                        currentCommand.CommandText = "SELECT * FROM message_queue WHERE type = @type AND cloudid = @cloudid";
                         currentCommand.Parameters.Add("@type", type);
+                        currentCommand.Parameters.Add("@cloudid", id);
                         IDataReader row = currentCommand.ExecuteReader();
                         while (row.Read()) // backups are unique no need for natural ordering
                         {
