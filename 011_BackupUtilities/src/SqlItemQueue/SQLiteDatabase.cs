@@ -262,8 +262,8 @@ namespace SqlItemQueue
         /// </summary>
         public void Clear()
         {
-            // Clear deletes rows but does not reset mCount or mTotalFileSize, so cached values
-            // stay stale until reset.
+            // Clear deletes rows and, on success, resets mCount and mTotalFileSize to match the
+            // empty queue.
             mConnectionString = string.Format("Data Source={0};Version=3;Synchronous=Off", mDbPath);
 
             try
@@ -272,6 +272,8 @@ namespace SqlItemQueue
                 using (SQLiteConnection conn = Connect(mConnectionString, false))
                 {
                     DoClear(conn);
+                    mCount = 0;
+                    mTotalFileSize = 0;
                 }
             }
             catch (Exception)
