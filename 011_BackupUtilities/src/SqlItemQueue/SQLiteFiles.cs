@@ -370,8 +370,8 @@ namespace SqlItemQueue
                     using (SQLiteCommand selectCommand = conn.CreateCommand())
                     {
                         // SUM(dir) counts folders only if dir holds 1 for folders and 0 for files;
-                        // on a job with no rows the sums are NULL and the reads throw.
-                        selectCommand.CommandText = "SELECT COUNT(*), SUM(size), SUM(dir) FROM message_queue WHERE setguid = @setguid";
+                        // on a job with no rows the sums are read as 0.
+                        selectCommand.CommandText = "SELECT COUNT(*), COALESCE(SUM(size), 0), COALESCE(SUM(dir), 0) FROM message_queue WHERE setguid = @setguid";
                         selectCommand.Parameters.Add("@setguid", setguid);
 
                         IDataReader reader = selectCommand.ExecuteReader();
@@ -468,10 +468,9 @@ namespace SqlItemQueue
                     {
                         using (SQLiteCommand selectCommand = conn.CreateCommand())
                         {
-                            // Only the newest 500 rows of the job are copied, yet the delete below
-                            // removes every row of the job, so a job with more than 500 rows loses
-                            // the older ones from both databases.
-                            selectCommand.CommandText = "SELECT * FROM message_queue WHERE setguid = @setguid ORDER BY id desc LIMIT 0,500";
+                            // Every row of the job is copied, and the delete below then removes
+                            // every row of the job from the source.
+                            selectCommand.CommandText = "SELECT * FROM message_queue WHERE setguid = @setguid ORDER BY id desc";
                             selectCommand.Parameters.Add("@setguid", setguid);
 
                             IDataReader reader = selectCommand.ExecuteReader();
@@ -709,9 +708,8 @@ namespace SqlItemQueue
 
                     try
                     {
-                        // The lock taken is that of mDatabaseType, not of the database being
-                        // purged.
-                        LockDatabase();
+                        // The lock taken is that of the database being purged.
+                        LockDatabase(type);
 
                         using (SQLiteConnection conn = Connect(connectionString, false))
                         {
@@ -731,7 +729,7 @@ namespace SqlItemQueue
                     }
                     finally
                     {
-                        UnlockDatabase();
+                        UnlockDatabase(type);
                     }
                 }
             }
@@ -761,11 +759,11 @@ namespace SqlItemQueue
                             DoRemove(conn, msg.Path, msg.SetGuid, msg.ItemNum);
                             break;
                         case DatabaseAccessType.DatabaseAdd:
-                            // If the path already exists, the row removed is the one for OldPath,
-                            // not Path; when OldPath differs, the insert below can add a second
-                            // row for Path.
+                            // If the path already exists, its row is removed first, so the
+                            // insert below replaces it; on a rename the OldPath row goes too.
                             if (DoFind(conn, msg.Path, msg.SetGuid, msg.ItemNum) != -1)
                             {
+                                DoRemove(conn, msg.Path, msg.SetGuid, msg.ItemNum);
                                 DoRemove(conn, msg.OldPath, msg.SetGuid, msg.ItemNum);
                             }
 
@@ -912,9 +910,9 @@ namespace SqlItemQueue
                             {
                             }
 
-                            // A removal runs only when no row with the new path is found, so an
-                            // existing row for the final name is kept beside the new insert.
-                            if (DoFind(conn, msg.Path, msg.SetGuid, msg.ItemNum) == -1)
+                            // An existing row for the final name is removed, so the insert below
+                            // replaces it.
+                            if (DoFind(conn, msg.Path, msg.SetGuid, msg.ItemNum) != -1)
                             {
                                 DoRemove(conn, msg.Path, msg.SetGuid, msg.ItemNum);
                             }
