@@ -204,10 +204,8 @@ namespace SqlItemQueue
                 {
 			        using (SQLiteCommand cmd = conn.CreateCommand())
 			        {
-				        // With no rows for the job, COUNT is 0 but SUM returns NULL, so reading
-				        // the sums may throw; the ref values are then left as they were and an
-				        // HRESULT is returned.
-				        cmd.CommandText = "SELECT COUNT(*), SUM(size), SUM(dir) FROM message_queue WHERE setguid = @setguid";
+				        // With no rows for the job, COUNT is 0 and the sums are read as 0.
+				        cmd.CommandText = "SELECT COUNT(*), COALESCE(SUM(size), 0), COALESCE(SUM(dir), 0) FROM message_queue WHERE setguid = @setguid";
 				        cmd.Parameters.Add("@setguid",setguid);
 
                         IDataReader dbrow = cmd.ExecuteReader();
@@ -301,10 +299,9 @@ namespace SqlItemQueue
                     {
                         using (SQLiteCommand cmd = srcConn.CreateCommand())
                         {
-                            // Reads at most 500 rows, newest first, but the DELETE below removes
-                            // every row of the job, so entries beyond the first 500 are removed
-                            // without being copied.
-                            cmd.CommandText = "SELECT * FROM message_queue WHERE setguid = @setguid ORDER BY id desc LIMIT 0,500";
+                            // Reads every row of the job, newest first, since the DELETE below
+                            // removes every row of the job.
+                            cmd.CommandText = "SELECT * FROM message_queue WHERE setguid = @setguid ORDER BY id desc";
                             cmd.Parameters.Add("@setguid", setguid);
 
                             IDataReader dbrow = cmd.ExecuteReader();
@@ -351,7 +348,7 @@ namespace SqlItemQueue
             }
             finally
             {
-                UnlockDatabase(transferToDatabase);
+                base.UnlockDatabase(transferToDatabase);
                 UnlockDatabase();
             }
 
@@ -497,9 +494,12 @@ namespace SqlItemQueue
                         // Remove any existing entry and add new entry
                         case DatabaseAccessType.DatabaseAdd:
 
-                            // Rename - remove OldPath
+                            // Remove the existing entry for Path; on a rename, OldPath's too
                             if (DoFind(conn, msg.Path, msg.SetGuid, msg.ItemNum) != -1)
+                            {
+                                DoRemove(conn, msg.Path, msg.SetGuid, msg.ItemNum);
                                 DoRemove(conn, msg.OldPath, msg.SetGuid, msg.ItemNum);
+                            }
 
                             DoEnqueue(conn, msg);
                             // Only Add, Replace with a new insert, and Find report true; Remove
