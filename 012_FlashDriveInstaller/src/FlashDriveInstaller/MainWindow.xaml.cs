@@ -540,6 +540,7 @@ namespace FlashDriveInstaller
 
                 // Kill setup process if application is active
                 Process[] processes = Process.GetProcessesByName("adksetup");
+                bool setupRunning = processes.Length != 0 || Process.GetProcessesByName("adkwinpesetup").Length != 0;
                 // Only the first matching process is killed each time. The check is repeated up to
                 // three times in case more instances exist or one is slow to end.
                 if (processes.Length != 0)
@@ -555,10 +556,11 @@ namespace FlashDriveInstaller
                         processes[0].Kill();
                 }
 
-                // Kill driver installation process if application is active
+                // Kill the kit's installation process only while one of this application's setups
+                // runs (Windows Installer runs one installation at a time, so it is the kit's).
                 processes = Process.GetProcessesByName("msiexec");
                 // Only the first msiexec instance found is killed.
-                if (processes.Length != 0)
+                if (setupRunning && processes.Length != 0)
                 {
                     processes[0].Kill();
                 }
