@@ -297,6 +297,14 @@ namespace FlashDriveInstaller
                 catch (Exception exError)
                 {
                     MainWindow.mAppLog.LogError("CopyWinPeFiles: Exception error=" + exError.Message);
+                    mBt.Dispatcher.Invoke(DispatcherPriority.Background,
+                        new SendOrPostCallback(delegate
+                        {
+                            Mouse.OverrideCursor = null;
+                            CtrlBootTarget.mMainWin.glassNext.Content = FlashStrings.Button_Exit;
+                            CtrlBootTarget.mMainWin.btnNext.IsEnabled = true;
+                            new PopupDialog(SkinSettingsAccess.ProductName, FlashStrings.Errors_DeviceGeneric, false).ShowDialog();
+                        }), null);
                     return;
                 }
             }
@@ -490,6 +498,13 @@ namespace FlashDriveInstaller
             catch (Exception exError)
             {
                 MainWindow.mAppLog.LogError("ConfigureFlashDriveForReboot: Exception error=" + exError.Message);
+                Mouse.OverrideCursor = null;
+                if (mFlashFormatHasStarted == false)
+                {
+                    mMainWin.btnNext.IsEnabled = true;
+                    MainWindow.ResumeDeviceWatching();
+                }
+                new PopupDialog(SkinSettingsAccess.ProductName, FlashStrings.Errors_DeviceGeneric, false).ShowDialog();
                 return;
             }
         }
