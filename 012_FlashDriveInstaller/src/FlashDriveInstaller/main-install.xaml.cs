@@ -54,9 +54,10 @@ namespace FlashDriveInstaller
 				// starts a single time on a thread-pool thread rather than on the UI thread.
 				mStatusTimer.Stop();
 
-				// This call blocks this thread until it returns; the bars are set to 100% only on
-				// success, but the buttons and prompt below are re-enabled either way.
-				if (mWinPe.DownloadAdk(SkinSettingsAccess.IsAosUi))
+				// This call blocks this thread until it returns; the bars and prompt are set only on
+				// success, but the buttons below are re-enabled either way.
+				bool downloaded = mWinPe.DownloadAdk(SkinSettingsAccess.IsAosUi);
+				if (downloaded)
 				{
 					Application.Current.Dispatcher.BeginInvoke(
 							DispatcherPriority.Background,
@@ -74,17 +75,24 @@ namespace FlashDriveInstaller
 				}
 
 				// Queued at ApplicationIdle so it runs after the Background-priority bar update
-				// above, and then the page counts as completed.
+				// above, and then the page counts as completed when the download succeeded.
 				Application.Current.Dispatcher.BeginInvoke(
 						System.Windows.Threading.DispatcherPriority.ApplicationIdle,
 						new System.Threading.ThreadStart(delegate
 						{
 							mMainWin.btnNext.IsEnabled = true;
 							mMainWin.btnBack.IsEnabled = true;
-							mInstallCompleted = true;
-							mMainWin.mInstallPage.tbPrompt.FontWeight = FontWeights.Bold;
-							mMainWin.mInstallPage.tbPrompt.Text = FlashDriveInstaller.Resources.FlashStrings.ProgressPage_Prompt2;
-							mMainWin.mInstallPage.stackUninstall.Visibility = Visibility.Visible;
+							mInstallCompleted = downloaded;
+							if (downloaded)
+							{
+								mMainWin.mInstallPage.tbPrompt.FontWeight = FontWeights.Bold;
+								mMainWin.mInstallPage.tbPrompt.Text = FlashDriveInstaller.Resources.FlashStrings.ProgressPage_Prompt2;
+								mMainWin.mInstallPage.stackUninstall.Visibility = Visibility.Visible;
+							}
+							else
+							{
+								mMainWin.mInstallPage.timerInitiated = false;
+							}
 						}));
 			}
 		}
@@ -113,8 +121,8 @@ namespace FlashDriveInstaller
 
 				MainWindow.GetHelpMessage(MainWindow.HelpStatePages.ProgressPage);
 
-				// The timer is created only once per page instance; later visits skip the download
-				// and just show the uninstall switch.
+				// The timer is created once per page instance, and again only after a failed download;
+				// later visits skip the download and just show the uninstall switch.
 				if (timerInitiated == false)
 				{
 					mMainWin.btnNext.IsEnabled = false;
