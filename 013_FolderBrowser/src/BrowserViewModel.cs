@@ -29,8 +29,8 @@ namespace FolderBrowser
         public static int _myComputerNameLen;
         public static int _myNetworkNameLen;
         /// <summary>
-        /// 536,870,912 bytes is 512 MiB. The dialog's VHD-host constructor replaces this for the
-        /// whole process.
+        /// 536,870,912 bytes is 512 MiB. The dialog's VHD-host constructor replaces this until a
+        /// flash dialog is created.
         /// </summary>
         public static ulong _MinCapacity = 536870912; // 512MB
         public static bool _noSubFolders = false;

@@ -127,8 +127,9 @@ namespace FolderBrowser
             mSize = size;
             Title = BrowserStrings.Browser_Title;
             // The VHD-host constructor raises the static minimum to 25 GiB (25 × 1,073,741,824 =
-            // 26,843,600,000 bytes). Because the field is static, it also applies to every dialog
-            // created later in the process.
+            // 26,843,600,000 bytes). Because the field is static, the earlier value is kept so the
+            // flash constructor can restore it.
+            sDefaultMinCapacity ??= BrowserViewModel._MinCapacity;
             BrowserViewModel._MinCapacity = 25ul * 1073741824ul;
             Initialize();
         }
@@ -137,6 +138,10 @@ namespace FolderBrowser
         {
             ShowFreeSpace = showFreeSpace;
             Title = BrowserStrings.Browser_Title_Flash;
+            if (sDefaultMinCapacity.HasValue)
+            {
+                BrowserViewModel._MinCapacity = sDefaultMinCapacity.Value;
+            }
             Initialize();
         }
 
@@ -311,12 +316,13 @@ namespace FolderBrowser
                 if (rowBytesFree / 1073741824 == 0)
                 {
                     new PopupBrowserDialog(ProductName, BrowserStrings.Browser_Error_FreeSpace, false).ShowDialog();
+                    return;
                 }
                 else
                 {
                     // The dialog closes only when DialogResult is set. On the two rejection paths
-                    // above the dialog stays open, but mActive below is still cleared, so
-                    // device-change messages are ignored from then on.
+                    // above the dialog stays open and returns before mActive is cleared, so
+                    // device-change messages are still handled.
                     DialogResult = true;
                 }
             }
@@ -363,6 +369,12 @@ namespace FolderBrowser
         {
             // If called from tree view
             treeViewSelected = true;
+
+            if (e.NewValue is not FolderViewModel)
+            {
+                treeViewSelected = false;
+                return;
+            }
 
             // User clicked on the My Computer or My Network item
             FolderViewModel.BrowserNodeType nodeType = (e.NewValue as FolderViewModel).NodeType;
@@ -472,6 +484,7 @@ namespace FolderBrowser
         bool mActive;
         ulong mSize;
         bool mVhdHost;
+        static ulong? sDefaultMinCapacity;
         BrowserViewModel _viewModel;
         IList<DriveItem> DataSource;
         BackupUtilities.DeviceList mDeviceList;
@@ -495,13 +508,12 @@ namespace FolderBrowser
 
                         try
                         {
-                            // The drive list is reloaded on the pipe's thread; only the UI updates
-                            // below are marshalled to the dispatcher.
-                            DataSource = LoadLogicalDrives();
-
+                            // The drive list is reloaded and the UI updated on the dispatcher
+                            // thread.
                             Current.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background,
                             new System.Threading.ThreadStart(() =>
                             {
+                                DataSource = LoadLogicalDrives();
                                 // DataContext is set to null first so the list rebinds even if the
                                 // new value is treated as unchanged.
                                 lvFreeSpaceList.DataContext = null;
