@@ -222,7 +222,7 @@ namespace MessageWindow
 
 		/// <summary>
 		/// Asks the server to lock (checked) or unlock the secure internal drive recorded at
-		/// install; SecureInternalDrive shows the result and stores the new state.
+		/// install; SecureInternalDrive shows the result and stores the new state when the server replies OK.
 		/// </summary>
 		private void chkDisableInternal_Click(object sender, RoutedEventArgs e)
 		{

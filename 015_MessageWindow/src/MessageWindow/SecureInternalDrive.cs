@@ -91,9 +91,9 @@ namespace MessageWindow
 							var msg = new PopupDialog(SkinSettingsAccess.ProductName, displayMessage, false);
 							msg.ShowDialog();
 
-							// Runs after the dialog closes, whatever the reply was, and records
+							// Runs after the dialog closes and, only when the reply is "OK", records
 							// the state that was requested.
-							BackupConfig.Instance.SecureInternalEnable = !mDisable;
+							if (mess.message == "OK") BackupConfig.Instance.SecureInternalEnable = !mDisable;
 						}));
 				}
 			}
