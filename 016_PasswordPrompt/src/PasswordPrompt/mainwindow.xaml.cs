@@ -105,10 +105,13 @@ namespace PasswordPrompt
                 foreach (string s in Environment.GetCommandLineArgs())
                     mArgumentList += s + " ";
 
-                // Close here does not stop the constructor, so the rest of setup still runs when
-                // the pipe is not connected.
+                // Close here does not stop the constructor, so setup returns at once when the pipe
+                // is not connected.
                 if (!mServicePipe.Connected)
+                {
                     Close();
+                    return;
+                }
 
                 // The window stays hidden until the service reports the drive status; it is shown
                 // only for a locked drive or with /ForceUnlock.
