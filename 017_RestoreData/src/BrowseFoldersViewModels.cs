@@ -195,9 +195,21 @@ namespace RestoreData
                 try
                 {
                     _expanding = true;
-                    // Prefixed with the computer name so the first path segment matches the
-                    // computer root node.
-                    Expand(Folders, MyComputerName + SelectedFolder);
+                    // A root marker (sent when a root node opens) only loads that root's
+                    // children. A real path first opens the computer root (opening clears its
+                    // children and sets SelectedFolder to the marker, so the path is kept in a
+                    // local), then loads the drives and walks the path from the drive nodes.
+                    string path = SelectedFolder;
+                    if (path == _ComputerRoot || path == _NetworkRoot)
+                    {
+                        Expand(Folders, path);
+                    }
+                    else
+                    {
+                        var computerNode = Expand(Folders, MyComputerName);
+                        Expand(Folders, _ComputerRoot);
+                        if (computerNode != null) Expand(computerNode.Folders, path);
+                    }
                 }
                 finally
                 {
