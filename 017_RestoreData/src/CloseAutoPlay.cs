@@ -284,8 +284,8 @@ namespace RestoreData
                     if (hwnd == IntPtr.Zero)
                     {
                         // Explorer folder windows are only a fallback when no titled pop-up was
-                        // found; an unmatched Explorer window ends this tick without reaching the
-                        // later checks.
+                        // found; an unmatched Explorer window is dropped so the later checks
+                        // still run.
                         hwnd = NativeMethods.FindWindowByClass("CabinetWClass", null);
                         if (hwnd != IntPtr.Zero)
                         {
@@ -300,7 +300,7 @@ namespace RestoreData
                                 (builder.ToString().Contains("Location is not available") == false)) //look for specific explorer window
                             {
                                 //Unknown explorer window, ignore 
-                                return;
+                                hwnd = IntPtr.Zero;
                             }
                         }
                     }

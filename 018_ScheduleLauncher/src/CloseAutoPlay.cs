@@ -287,8 +287,8 @@ namespace BackupUtilities
                     if (mHwnd == IntPtr.Zero)
                     {
                         // Only the first Explorer window found is examined. If its caption passes
-                        // none of the three tests, the tick ends here without closing anything,
-                        // and the Windows 7 check below is skipped.
+                        // none of the three tests, it is dropped so the Windows 7 check below
+                        // still runs.
                         mHwnd = NativeMethods.FindWindowByClass("CabinetWClass", null);
                         if (mHwnd != IntPtr.Zero)
                         {
@@ -298,7 +298,7 @@ namespace BackupUtilities
                             if (!caption.ToString().Contains(":)") && // recycle
                                 !caption.ToString().EndsWith(":\\") && // this pc
                                 !caption.ToString().Contains("Location is not available")) // I don't want this one!!!
-                                return;
+                                mHwnd = IntPtr.Zero;
                         }
                     }
                     // Found one close it
