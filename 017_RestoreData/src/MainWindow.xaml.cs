@@ -633,10 +633,9 @@ namespace RestoreData
                         {
                             if (DirectorySelectorController.mProgressControl != null)
                                 DirectorySelectorController.mProgressControl.UncheckAllItems();
-                            // Opening the temporary cloud file assumes the current control is a
-                            // StatusFile whenever the waiting flag is set; otherwise the cast
-                            // throws on the UI thread.
-                            if (StatusFile.mWaitingForCloud)
+                            // The temporary cloud file is opened only while the current control
+                            // is still a StatusFile.
+                            if (StatusFile.mWaitingForCloud && DirectorySelectorController.mCurrentControl is StatusFile)
                                 ((StatusFile)DirectorySelectorController.mCurrentControl).OpenTempCloudFile();
                         });
                 }
@@ -648,11 +647,11 @@ namespace RestoreData
                         DispatcherPriority.ApplicationIdle,
                         (ThreadStart)delegate()
                         {
-                            // Anything that is not a StatusFile is cast to StatusFolder, so
-                            // another control type, or null, throws here.
+                            // Only a StatusFile or StatusFolder reacts; other control types, or
+                            // null, are ignored.
                             if (DirectorySelectorController.mCurrentControl is StatusFile)
                                 ((StatusFile)DirectorySelectorController.mCurrentControl).DeleteFile(true);
-                            else
+                            else if (DirectorySelectorController.mCurrentControl is StatusFolder)
                                 ((StatusFolder)DirectorySelectorController.mCurrentControl).DeleteFolder(true);
                         });
                     }
@@ -664,9 +663,8 @@ namespace RestoreData
                         DispatcherPriority.ApplicationIdle,
                         (ThreadStart)delegate()
                         {
-                            // The null check does not guard the cast: a non-null control that is
-                            // not a StatusVhd throws InvalidCastException on the UI thread.
-                            if (DirectorySelectorController.mCurrentControl != null)
+                            // Only a StatusVhd reacts; another control type, or null, is ignored.
+                            if (DirectorySelectorController.mCurrentControl is StatusVhd)
                             {
                                 ((StatusVhd)DirectorySelectorController.mCurrentControl).ActionComplete(true);
                             }
@@ -680,7 +678,7 @@ namespace RestoreData
                         DispatcherPriority.ApplicationIdle,
                         (ThreadStart)delegate()
                         {
-                            if (DirectorySelectorController.mCurrentControl != null)
+                            if (DirectorySelectorController.mCurrentControl is StatusVhd)
                             {
                                 ((StatusVhd)DirectorySelectorController.mCurrentControl).ActionComplete(false);
                             }
@@ -732,7 +730,7 @@ namespace RestoreData
                         DispatcherPriority.ApplicationIdle,
                         (ThreadStart)delegate()
                         {
-                            if (DirectorySelectorController.mCurrentControl != null)
+                            if (DirectorySelectorController.mCurrentControl is StatusDrive)
                                 ((StatusDrive)DirectorySelectorController.mCurrentControl).HandleLockEvent(status, false, string.Empty);
                         });
                 }
@@ -777,7 +775,7 @@ namespace RestoreData
                         DispatcherPriority.ApplicationIdle,
                         (ThreadStart)delegate()
                         {
-                            if (DirectorySelectorController.mCurrentControl != null)
+                            if (DirectorySelectorController.mCurrentControl is StatusDrive)
                                 ((StatusDrive)DirectorySelectorController.mCurrentControl).HandlePasswordChangeEvent(ms.message.Equals("1"));
                         });
                 }
@@ -939,9 +937,14 @@ namespace RestoreData
                             }
                         });
 
-                    // Runs on the pipe thread after the synchronous Invoke returns, and reloads
+                    // Runs on the UI thread after the first synchronous Invoke returns, and reloads
                     // jobs and devices a second time with different LoadDevices flags.
-                    Instance.BrowserUpdateDriveList();
+                    System.Windows.Application.Current.Dispatcher.Invoke(
+                        DispatcherPriority.Send,
+                        (ThreadStart)delegate()
+                        {
+                            Instance.BrowserUpdateDriveList();
+                        });
                 }
             }
             catch (System.Exception excep)
