@@ -226,10 +226,11 @@ namespace RestoreData.TreeBrowser.Controllers
                             (long)(dev1 == null ? 0 : (dev1.DeviceCapacity - dev1.DeviceUsedSpace) * 512), DeviceInterfaces.Sata,
                             false);
 
-                        // Adds the drive only if its root is not listed yet, which keeps lookup
-                        // keys unique. SingleOrDefault relies on that uniqueness, since it throws
-                        // on two matches.
-                        if (backupTargets.SingleOrDefault(x => x.RootDir == bt.RootDir) == null)
+                        // Adds the drive only if its letter is not listed yet (a mapped drive
+                        // shows its letter in Display), which keeps the letters unique.
+                        // SingleOrDefault relies on that uniqueness, since it throws on two
+                        // matches.
+                        if (backupTargets.SingleOrDefault(x => String.Equals(x.Display, bt.RootDir, StringComparison.OrdinalIgnoreCase)) == null)
                         {
                             backupTargets.Add(bt);
                             mTargetLookup.Add(bt.RootDir, bt);
@@ -347,7 +348,7 @@ namespace RestoreData.TreeBrowser.Controllers
             BackupTargets driveItem =
                 target[0] == '\\'
                     ? mRestoreTargets.SingleOrDefault(x => x.Display == AppStrings.ItemBrowser_NodeNetwork)
-                    : mRestoreTargets.SingleOrDefault(x => Char.ToUpper(x.Display[0]) == Char.ToUpper(target[0]));
+                    : mRestoreTargets.SingleOrDefault(x => Char.ToUpper(x.Display[0]) == Char.ToUpper(target[0]) && (x.Display.Length > 1 && x.Display[1] == ':') == (target.Length > 1 && target[1] == ':'));
 
             if (driveItem != null)
             {
@@ -387,7 +388,7 @@ namespace RestoreData.TreeBrowser.Controllers
                                 if (Char.ToLower(mrt.RootDir[0]) == Char.ToLower(mOriginalTarget[0]))
                                     break;
 
-                                fConnected = true;
+                                fConnected = false;
                                 // A selected drive that is no longer ready sends the restore back
                                 // to the original path.
                                 if (!new DriveInfo(mrt.RootDir).IsReady)
