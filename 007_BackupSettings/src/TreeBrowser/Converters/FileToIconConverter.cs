@@ -60,6 +60,9 @@ namespace BackupSettings.TreeBrowser.Converters
         internal const uint SHGFI_SYSICONINDEX = 0x4000;
         internal const uint SHGFI_USEFILEATTRIBUTES = 0x000000010;
 
+        [DllImport("user32.dll")]
+        private static extern bool DestroyIcon(IntPtr hIcon);
+
         [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
         internal static extern IntPtr SHGetFileInfo(string pszPath,
                                                     uint dwFileAttributes,
@@ -126,7 +129,11 @@ namespace BackupSettings.TreeBrowser.Converters
             }
 
             if (shfi.hIcon != IntPtr.Zero)
-                return Icon.FromHandle(shfi.hIcon);
+            {
+                Icon icon = (Icon)Icon.FromHandle(shfi.hIcon).Clone();
+                DestroyIcon(shfi.hIcon);
+                return icon;
+            }
             else
                 return null;
         }

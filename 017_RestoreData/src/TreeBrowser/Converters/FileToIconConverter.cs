@@ -80,6 +80,9 @@ namespace RestoreData.TreeBrowser.Converters
         [DllImport("gdi32.dll")]
         public static extern bool DeleteObject(IntPtr hObject);
 
+        [DllImport("user32.dll")]
+        private static extern bool DestroyIcon(IntPtr hIcon);
+
         [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
         internal static extern IntPtr SHGetFileInfo(
             string pszPath,
@@ -124,7 +127,9 @@ namespace RestoreData.TreeBrowser.Converters
 
             if (!shfi.hIcon.Equals(IntPtr.Zero))
             {
-                return Icon.FromHandle(shfi.hIcon);
+                Icon icon = (Icon)Icon.FromHandle(shfi.hIcon).Clone();
+                DestroyIcon(shfi.hIcon);
+                return icon;
             }
 
             return null;
