@@ -17,9 +17,9 @@ namespace RestoreData.TreeBrowser
         public void AddInstance()
         {
             mMasterList.Add(new MultiDictionary<string, IColleague>());
-            // The new list becomes current. mCurrentMediator stays equal to its index as long as
-            // lists are only appended.
-            mCurrentList = mMasterList[++mCurrentMediator];
+            // The new list becomes current, and mCurrentMediator is set to its index.
+            mCurrentMediator = mMasterList.Count - 1;
+            mCurrentList = mMasterList[mCurrentMediator];
         }
 
         public static void Clean()
@@ -37,7 +37,11 @@ namespace RestoreData.TreeBrowser
         public static void RemoveInstance(int index)
         {
             mMasterList.RemoveAt(index);
-            mCurrentMediator--;
+            if (index <= mCurrentMediator)
+            {
+                mCurrentMediator--;
+            }
+            mCurrentList = mCurrentMediator >= 0 ? mMasterList[mCurrentMediator] : null;
         }
 
         /// <summary>
