@@ -372,8 +372,8 @@ namespace RestoreData.TreeBrowser.Views
         }
 
         /// <summary>
-        /// Returns false only when a source matches its target. Any other exception is logged and
-        /// true is still returned, so the restore still starts.
+        /// Returns false when a source matches its target or the job cannot be created. An
+        /// exception is logged and the controls are restored before false is returned.
         /// </summary>
         private bool CreateRestoreJob()
         {
@@ -433,6 +433,8 @@ namespace RestoreData.TreeBrowser.Views
             catch (Exception e)
             {
                 MainWindow.Instance.mAppLog.LogError("RestoreData.TreeBrowser.Views.StatusProgress.CreateRestoreJob: Exception Error=" + e.Message);
+                RestoreDone();
+                return false;
             }
 
             return true;
