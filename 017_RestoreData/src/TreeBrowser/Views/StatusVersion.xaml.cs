@@ -78,6 +78,8 @@ namespace RestoreData.TreeBrowser.Views
             catch
             {
             }
+            try
+            {
             foreach (DirectoryInfo item2 in directoryInfo.EnumerateDirectories())
             {
                 try
@@ -100,6 +102,10 @@ namespace RestoreData.TreeBrowser.Views
                 catch
                 {
                 }
+            }
+            }
+            catch
+            {
             }
             return result;
         }
