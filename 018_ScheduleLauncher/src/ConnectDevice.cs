@@ -301,7 +301,7 @@ namespace ScheduleLauncher
             {
                 // Hides the window first, then closes the pipe at idle priority. The 1.5 s sleep
                 // gives the pipe time to shut down before exit code 0.
-                ShowWindowCallback.Invoke(false);
+                if (ShowWindowCallback != null) ShowWindowCallback.Invoke(false);
                 Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, (ThreadStart)delegate
                 {
                     mServicePipe.ClosePipe();
