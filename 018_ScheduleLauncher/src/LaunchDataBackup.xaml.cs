@@ -33,8 +33,8 @@ namespace ScheduleLauncher
                 CheckActivation();
                 InitializeComponent();
 
-                // The main window stays hidden while totals are read and is shown again only if
-                // the read succeeds; on an exception it stays hidden.
+                // The main window stays hidden while totals are read and is shown again once the
+                // read finishes, including when it throws.
                 mMainWin.Hide();
                 if (MainWindow.mLaunchedBySettings || MainWindow.mLaunchedByMonitor)
                 {
@@ -80,6 +80,7 @@ namespace ScheduleLauncher
                 catch (Exception ex)
                 {
                     mAppLog.LogError("LaunchSystemBackup: Exception error retrieving incremental backup totals=" + ex.Message);
+                    mMainWin.Show();
                 }
             }
             catch (Exception ex)
