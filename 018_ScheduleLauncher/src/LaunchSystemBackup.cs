@@ -198,7 +198,7 @@ namespace ScheduleLauncher
         /// </summary>
         private void btnOK_Click(object sender, RoutedEventArgs e)
         {
-            if (radioFullSys.IsChecked == true)
+            if (radioFullSys.IsChecked == true && mBackupConfig[mJobGuid] != null)
             {
                 BackupUtilities.DeviceList.BackupDevice dev = new BackupUtilities.DeviceList(false, mAppLog)[mBackupConfig[mJobGuid].targetSigniture];
             }
