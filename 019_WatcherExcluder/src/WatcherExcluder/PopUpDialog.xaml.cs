@@ -47,7 +47,11 @@ namespace WatcherExcluder
         /// </summary>
         public PopupDialog(string header)
         {
-            Owner = System.Windows.Application.Current.MainWindow;
+            try
+            {
+                Owner = System.Windows.Application.Current.MainWindow;
+            }
+            catch (Exception) { }
             InitializeComponent();
 
             this.DataContext = false;
