@@ -216,15 +216,15 @@ namespace BackupUtilities
         }
 
         /// <summary>
-        /// The temporary folders left out of backups: the user's and the Windows one. With
-        /// watcherFormat each ends in "\*.*", as the watcher list stores folders.
+        /// The temporary folders left out of backups: the user's and the Windows one. Each ends
+        /// in "\*.*", the form the watcher list stores and the temporary-folder sizing walks.
         /// </summary>
         public static List<string> GetExclusionList(bool watcherFormat)
         {
             List<string> list = new List<string>();
             foreach (string folder in new[] { GetSpecialFolderPath.GetLocalAppDataFolder() + "\\Temp", GetSpecialFolderPath.GetWindowsFolder() + "\\Temp" })
             {
-                list.Add(watcherFormat ? folder + "\\*.*" : folder);
+                list.Add(folder + "\\*.*");
             }
             return list;
         }
