@@ -197,7 +197,7 @@ namespace RestoreData.TreeBrowser.Controllers
                 }
             }
 
-            // Add in any external jobs that may have been brought in (Issue 635), so we just don't find the original job
+            // Add in any external jobs that may have been brought in, so we just don't find the original job
             if (MainWindow.Instance.mJobs.mCurrentJob != null)
             {
                 foreach (BackupJobItem bji in MainWindow.Instance.mJobs.mCurrentJob.JobItems)
@@ -300,7 +300,7 @@ namespace RestoreData.TreeBrowser.Controllers
                 {
                     mCurrentListItem = selectedItem;
 
-                    // Issue 2574 - Password prompt must be modal, so it will give us input focus
+                    // Password prompt must be modal, so it will give us input focus
                     if (mCurrentListItem.VolumeLabel == "Locked")
                     {
                         Process getPassword = new Process { StartInfo = {
@@ -431,7 +431,6 @@ namespace RestoreData.TreeBrowser.Controllers
                         }
                         else
                         {
-                            // Issue csc-00694
                             TargetRootController._IgnoreSelections = true;
                             // Let's select our last target device, or the first one in the list
                             if (mTargetLookup.ContainsKey(backupSourcePath))
