@@ -551,7 +551,7 @@ namespace BackupSettings
                         // enabled and the wait cursor is cleared. It applies only to ordinary
                         // backups, because restore, transfer and secure-boot runs use the page's
                         // own Complete button.
-                        Thread.Sleep((int)4000);
+                        Thread.Sleep(4000);
                         MainWindowBindingSettings.Instance.IsDoneButton = (int)DoneButtonType.CloseButton;
                         btnNext.IsEnabled = true;
                         Mouse.OverrideCursor = null;

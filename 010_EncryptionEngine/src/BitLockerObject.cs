@@ -229,7 +229,7 @@ namespace EncryptionEngine
                                 // example, state 2 with 40 gives ", 40% encrypted". If the state
                                 // is "Unknown", Convert.ToUInt32 throws, and the catch below logs
                                 // it and moves on to the next volume.
-                                if ((Convert.ToUInt32(statusArray[1]) > (uint)1) && (Convert.ToUInt32(statusArray[1]) <= (uint)5))
+                                if ((Convert.ToUInt32(statusArray[1]) > 1) && (Convert.ToUInt32(statusArray[1]) <= 5))
                                 {
                                     percentageStatus = ", " + statusArray[2] + "% encrypted";
                                 }

@@ -277,8 +277,8 @@ namespace RestoreData
             {
                 // With more than one target in the selector, index 1 is chosen rather than 0.
                 int index = TargetSelectorController.mSelectorCount > 1 ? 1 : 0;
-                Mediator.NotifyColleagues((String)"selectTargetDevice", (object)index);
-                Mediator.NotifyColleagues((String)"setSourceItem", (object)0);
+                Mediator.NotifyColleagues("selectTargetDevice", index);
+                Mediator.NotifyColleagues("setSourceItem", 0);
             }
             catch (Exception)
             {
@@ -593,7 +593,7 @@ namespace RestoreData
             {
                 if (message[0] == (byte)MessageType.ScanningRestoreDone)
                 {
-                    mAppLog.LogText((String)"MessageReceived=ScanningRestoreDone");
+                    mAppLog.LogText("MessageReceived=ScanningRestoreDone");
 
                     // ApplicationIdle defers the UI update until the dispatcher has no
                     // higher-priority work. The pipe client reuses its buffer for the next
@@ -611,7 +611,7 @@ namespace RestoreData
                 }
                 else if (message[0] == (byte)MessageType.RestoreProgress)
                 {
-                    mAppLog.LogText((String)"MessageReceived=RestoreProgess");
+                    mAppLog.LogText("MessageReceived=RestoreProgess");
 
                     // A copy, as the pipe client reads the next message into the same buffer.
                     byte[] progress = (byte[])message.Clone();
@@ -625,7 +625,7 @@ namespace RestoreData
                 }
                 else if (message[0] == (byte)MessageType.RestoreDataDone)
                 {
-                    mAppLog.LogText((String)"MessageReceived=RestoreDataDone");
+                    mAppLog.LogText("MessageReceived=RestoreDataDone");
 
                     System.Windows.Application.Current.Dispatcher.BeginInvoke(
                         DispatcherPriority.ApplicationIdle,
@@ -641,7 +641,7 @@ namespace RestoreData
                 }
                 else if (message[0] == (byte)MessageType.DeleteCloudDataDone)
                 {
-                    mAppLog.LogText((String)"MessageReceived=DeleteCloudDataDone");
+                    mAppLog.LogText("MessageReceived=DeleteCloudDataDone");
 
                     System.Windows.Application.Current.Dispatcher.BeginInvoke(
                         DispatcherPriority.ApplicationIdle,
@@ -657,7 +657,7 @@ namespace RestoreData
                     }
                 else if (message[0] == (byte)MessageType.AttachVhdDone)
                 {
-                    mAppLog.LogText((String)"MessageReceived=AttachVhdDone");
+                    mAppLog.LogText("MessageReceived=AttachVhdDone");
 
                     System.Windows.Application.Current.Dispatcher.BeginInvoke(
                         DispatcherPriority.ApplicationIdle,
@@ -672,7 +672,7 @@ namespace RestoreData
                 }
                 else if (message[0] == (byte)MessageType.DetachVhdDone)
                 {
-                    mAppLog.LogText((String)"MessageReceived=DetachVhdDone");
+                    mAppLog.LogText("MessageReceived=DetachVhdDone");
 
                     System.Windows.Application.Current.Dispatcher.BeginInvoke(
                         DispatcherPriority.ApplicationIdle,
@@ -688,7 +688,7 @@ namespace RestoreData
                 {
                     try
                     {
-                        mAppLog.LogText((String)"MessageReceived=EncryptGetDeviceStatusDone");
+                        mAppLog.LogText("MessageReceived=EncryptGetDeviceStatusDone");
 
                         // Parsing happens here on the pipe thread, so a malformed reply is caught
                         // before anything is queued to the UI.
@@ -714,12 +714,12 @@ namespace RestoreData
                     }
                     catch (System.Exception excep)
                     {
-                        mAppLog.LogText((String)"MessageReceived: EncryptGetDeviceStatusDone" + excep.Message);
+                        mAppLog.LogText("MessageReceived: EncryptGetDeviceStatusDone" + excep.Message);
                     }
                 }
                 else if (message[0] == (byte)MessageType.EncryptLockVolumesDone)
                 {
-                    mAppLog.LogText((String)"MessageReceived=EncryptLockVolumesDone");
+                    mAppLog.LogText("MessageReceived=EncryptLockVolumesDone");
 
                     PipeServer.MessageStruct ms = GetServerMessage(message);
                     // For lock, "1" means success; the unlock reply below treats "0" as success,
@@ -736,7 +736,7 @@ namespace RestoreData
                 }
                 else if (message[0] == (byte)MessageType.EncryptUnlockVolumesDone)
                 {
-                    mAppLog.LogText((String)"MessageReceived=EncryptUnlockVolumesDone");
+                    mAppLog.LogText("MessageReceived=EncryptUnlockVolumesDone");
 
                     PipeServer.MessageStruct ms = GetServerMessage(message);
                     // Unlock success is signalled by "0", unlike the lock and password replies,
@@ -753,7 +753,7 @@ namespace RestoreData
                             }
                             catch (System.Exception excep)
                             {
-                                mAppLog.LogText((String)"MessageReceived: EncryptUnlockVolumesDone" + excep.Message);
+                                mAppLog.LogText("MessageReceived: EncryptUnlockVolumesDone" + excep.Message);
                             }
 
                             // The "as" check ensures the cast succeeds; the drive list refresh
@@ -767,7 +767,7 @@ namespace RestoreData
                 }
                 else if (message[0] == (byte)MessageType.EncryptChangePasswordDone)
                 {
-                    mAppLog.LogText((String)"MessageReceived=EncryptChangePasswordDone");
+                    mAppLog.LogText("MessageReceived=EncryptChangePasswordDone");
 
                     PipeServer.MessageStruct ms = GetServerMessage(message);
 
@@ -781,7 +781,7 @@ namespace RestoreData
                 }
                 else if (message[0] == (byte)MessageType.EncryptToggleAutoUnlockDone)
                 {
-                    mAppLog.LogText((String)"MessageReceived=EncryptToggleAutoUnlockDone");
+                    mAppLog.LogText("MessageReceived=EncryptToggleAutoUnlockDone");
 
                     PipeServer.MessageStruct ms = GetServerMessage(message);
 
@@ -792,7 +792,7 @@ namespace RestoreData
                 }
                 else if (message[0] == (byte)MessageType.CreateStartupBootMenuDone)
                 {
-                    mAppLog.LogText((String)"MessageReceived=CreateStartupBootMenuDone");
+                    mAppLog.LogText("MessageReceived=CreateStartupBootMenuDone");
 
                     GetServerMessage(message);
 
@@ -814,7 +814,7 @@ namespace RestoreData
                 }
                 else if (message[0] == (byte)MessageType.RemoveStartupBootMenuDone)
                 {
-                    mAppLog.LogText((String)"MessageReceived=RemoveStartupBootMenuDone");
+                    mAppLog.LogText("MessageReceived=RemoveStartupBootMenuDone");
 
                     GetServerMessage(message);
 
@@ -835,7 +835,7 @@ namespace RestoreData
                 }
                 else if (message[0] == (byte)MessageType.TargetStatusDone)
                 {
-                    mAppLog.LogText((String)"MessageReceived=TargetStatusDone");
+                    mAppLog.LogText("MessageReceived=TargetStatusDone");
 
                     GetServerMessage(message);
 
@@ -857,7 +857,7 @@ namespace RestoreData
                 }
                 else if (message[0] == (byte)MessageType.DeviceChange)
                 {
-                    mAppLog.LogText((String)"MessageReceived=DeviceChange");
+                    mAppLog.LogText("MessageReceived=DeviceChange");
 
                     // Unlike the other messages this is a synchronous Invoke at Send priority, so
                     // the device list is rebuilt before the pipe thread continues to
@@ -875,7 +875,7 @@ namespace RestoreData
                             }
                             catch (System.Exception excep)
                             {
-                                mAppLog.LogText((String)"MessageReceived: DeviceChange LoadBackupJobs exeption error=" + excep.Message);
+                                mAppLog.LogText("MessageReceived: DeviceChange LoadBackupJobs exeption error=" + excep.Message);
                                 // If the jobs cannot be reloaded the device list is left untouched
                                 // for this event.
                                 return;
@@ -895,7 +895,7 @@ namespace RestoreData
                             }
                             catch (System.Exception excep)
                             {
-                                mAppLog.LogText((String)"MessageReceived: DeviceChange LoadDevices exeption error=" + excep.Message);
+                                mAppLog.LogText("MessageReceived: DeviceChange LoadDevices exeption error=" + excep.Message);
                             }
 
                             int index2 = int.MaxValue;
@@ -913,7 +913,7 @@ namespace RestoreData
                             }
                             catch (System.Exception excep)
                             {
-                                mAppLog.LogText((String)"MessageReceived: DeviceChange LoadDevices exeption error=" + excep.Message);
+                                mAppLog.LogText("MessageReceived: DeviceChange LoadDevices exeption error=" + excep.Message);
                             }
 
                             if (devices.mConnectedCount > 0)
@@ -932,7 +932,7 @@ namespace RestoreData
                                 }
                                 catch (System.Exception excep)
                                 {
-                                    mAppLog.LogText((String)"MessageReceived: DeviceChange select target device section exeption error=" + excep.Message);
+                                    mAppLog.LogText("MessageReceived: DeviceChange select target device section exeption error=" + excep.Message);
                                 }
                             }
                         });

@@ -67,17 +67,14 @@ namespace SharedGlobal
                     // "0.5,1" and splits into two coordinates; a setting with fewer than two parts
                     // throws IndexOutOfRangeException.
                     var start = Regex.Replace(Shared.SkinSettingsAccess.resourceMap["PointMainGradientStart"], "[\\{\\}a-zA-Z=]", "").Split(',');
-                    Point startpoint = new Point(System.Convert.ToDouble(start[0], CultureInfo.InvariantCulture), System.Convert.ToDouble(start[1], CultureInfo.InvariantCulture));
-                    return startpoint;
+                    return new Point(System.Convert.ToDouble(start[0], CultureInfo.InvariantCulture), System.Convert.ToDouble(start[1], CultureInfo.InvariantCulture));
                 case "PointMainGradientEnd":
                     var end = Regex.Replace(Shared.SkinSettingsAccess.resourceMap["PointMainGradientEnd"], "[\\{\\}a-zA-Z=]", "").Split(',');
-                    Point endpoint = new Point(System.Convert.ToDouble(end[0], CultureInfo.InvariantCulture), System.Convert.ToDouble(end[1], CultureInfo.InvariantCulture));
-                    return endpoint;
+                    return new Point(System.Convert.ToDouble(end[0], CultureInfo.InvariantCulture), System.Convert.ToDouble(end[1], CultureInfo.InvariantCulture));
                 // Unknown parameters fall back to the start point.
                 default:
                     var stard = Regex.Replace(Shared.SkinSettingsAccess.resourceMap["PointMainGradientStart"], "[\\{\\}a-zA-Z=]", "").Split(',');
-                    Point startpointd = new Point(System.Convert.ToDouble(stard[0], CultureInfo.InvariantCulture), System.Convert.ToDouble(stard[1], CultureInfo.InvariantCulture));
-                    return startpointd;
+                    return new Point(System.Convert.ToDouble(stard[0], CultureInfo.InvariantCulture), System.Convert.ToDouble(stard[1], CultureInfo.InvariantCulture));
             }
         }
 

@@ -194,8 +194,7 @@ namespace BackupSettings.TreeBrowser.Converters
             if (fileIcon != null)
             {
                 Bitmap bm = fileIcon.ToBitmap();
-                BitmapSource bSource = loadBitmap(bm);
-                return bSource;
+                return loadBitmap(bm);
             }
             return null;
         }

@@ -78,8 +78,7 @@ namespace FlashDriveInstaller.DataAccess
             ObservableCollection<Devices> lDevices = _devices;
             // Returns a copy, so callers can change the list without touching the repository's
             // collection.
-            List<Devices> lList = new List<Devices>(lDevices);
-            return lList;
+            return new List<Devices>(lDevices);
         }
 
         // When set to true, allowDisconnected will include disconnected ones in device list, otherwise only connected ones.

@@ -53,7 +53,7 @@ namespace RestoreData.TreeBrowser.Views
         {
             // The value is computed entirely by coercion. Only the item held in _currentItem
             // reports true.
-            return (item == _currentItem ? (object)true : (object)false);
+            return item == _currentItem;
         }
 
         static void OnUpdateOverItem(object sender, RoutedEventArgs args)
