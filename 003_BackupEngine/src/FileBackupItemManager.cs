@@ -48,10 +48,10 @@ namespace BackupEngine
                         if (file.FullSrcName == string.Empty) { mLog.LogText("LaunchWriteThread: Thread iteration -> Exit from empty path"); break; }
                         var error = 0;
                         if (mBackupQueueFileCallback != null) error = mBackupQueueFileCallback(file);
-                        // 112 and cancellation stop the writer; setting Error makes blocked and
-                        // later Enqueue calls return this code instead of waiting on a queue
-                        // nobody drains.
-                        if (error == 112 || error == ErrorHandling.ERROR_CANCELLED)
+                        // A full disk and cancellation stop the writer; setting Error makes
+                        // blocked and later Enqueue calls return this code instead of waiting on
+                        // a queue nobody drains.
+                        if (error == ErrorHandling.ERROR_DISK_FULL || error == ErrorHandling.ERROR_CANCELLED)
                         {
                             mBackupItemQueue.Error = error; break;
                         }
