@@ -314,15 +314,16 @@ namespace EncryptionEngine
                                     }
 
                                     ManagementBaseObject inParams = encryptableVolume.GetMethodParameters("Encrypt");
-                                    // On Windows 8 encLevel is passed through unchanged. Elsewhere
-                                    // it is mapped: 3 gives 6, and any other value gives 7.
-                                    if (OSVersionInfo.IsWin8)
+                                    // Before Windows 10 encLevel (3 AES 128, 4 AES 256) is passed
+                                    // through unchanged. On Windows 10 it is mapped to XTS-AES: 3
+                                    // gives 6, and any other value gives 7.
+                                    if (!OSVersionInfo.IsWin10)
                                     {
                                         inParams["EncryptionMethod"] = encLevel;
                                     }
                                     else
                                     {
-                                        inParams["EncryptionMethod"] = (encLevel == 3) ? 6 : 7; // AES 128 : AES 256 (all pre Win8)
+                                        inParams["EncryptionMethod"] = (encLevel == 3) ? 6 : 7; // XTS-AES 128 : XTS-AES 256 (Win10)
                                     }
 
                                     if (OSVersionInfo.IsWin8 || OSVersionInfo.IsWin10)
@@ -356,10 +357,10 @@ namespace EncryptionEngine
                                             PipeServer.MessageStruct message = new PipeServer.MessageStruct();
                                             // On entry conversionStatus still holds the mapped
                                             // text (for example ", Fully Decrypted"), not "1", so
-                                            // the loop always polls at least once. It ends only
-                                            // when GetConversionStatus reports "1", or when a call
-                                            // throws and the catch below ends the wait.
-                                            while (conversionStatus != "1")
+                                            // the loop always polls at least once. It ends when
+                                            // GetConversionStatus reports "1" or "4" (paused), or
+                                            // when a call throws and the catch below ends the wait.
+                                            while (conversionStatus != "1" && conversionStatus != "4")
                                             {
                                                 outConversionParams = classInstance.InvokeMethod("GetConversionStatus", null, null);
                                                 if (outConversionParams["ConversionStatus"] != null)
@@ -826,6 +827,8 @@ namespace EncryptionEngine
 
                     foreach (ManagementObject encryptableVolume in encryptableVolumes.Get())
                     {
+                        // Set while this volume's protectors are disabled and not yet re-enabled.
+                        ManagementObject suspendedVolume = null;
                         try
                         {
                             if ((encryptableVolume["DriveLetter"] != null) &&
@@ -866,12 +869,14 @@ namespace EncryptionEngine
                                     if (keyID != string.Empty) // PassPhrase Protector found
                                     {                                   
                                         // Protectors are disabled before the change and re-enabled
-                                        // after it. EnableKeyProtectors is reached only when
-                                        // ChangePassphrase succeeded.
+                                        // after it. A failed or thrown ChangePassphrase re-enables
+                                        // them in the finally below, so protection is not left
+                                        // suspended.
                                         ManagementBaseObject inKeyParams = encryptableVolume.GetMethodParameters("DisableKeyProtectors");
                                         ManagementBaseObject outKeyParams2 = classInstance.InvokeMethod("DisableKeyProtectors", inKeyParams, null);
                                         if (Convert.ToUInt64(outKeyParams2["returnValue"].ToString()) == 0)
                                         {
+                                            suspendedVolume = classInstance;
                                             mLog.LogError("ChangePassword: ChangePassword succeeded");
 
                                             ManagementBaseObject passPhraseParams = encryptableVolume.GetMethodParameters("ChangePassphrase");
@@ -885,6 +890,7 @@ namespace EncryptionEngine
                                             }
                                             else
                                             {
+                                                suspendedVolume = null;
                                                 keyParams = encryptableVolume.GetMethodParameters("EnableKeyProtectors");
                                                 outKeyParams = classInstance.InvokeMethod("EnableKeyProtectors", keyParams, null);
                                                 if (Convert.ToUInt64(outKeyParams["returnValue"].ToString()) != 0)
@@ -911,6 +917,11 @@ namespace EncryptionEngine
                         catch (Exception Ex)
                         {
                             mLog.LogError("ChangePassword: Exception error=" + Ex.Message);
+                        }
+                        finally
+                        {
+                            if (suspendedVolume != null)
+                                suspendedVolume.InvokeMethod("EnableKeyProtectors", null, null);
                         }
                     }
                 }
@@ -972,9 +983,9 @@ namespace EncryptionEngine
                                 keyParams["KeyProtectorType"] = 3; // 1==key, 3=NumericalPassword
 
                                 ManagementBaseObject outKeyParams = classInstance.InvokeMethod("GetKeyProtectors", keyParams, null);
-                                // A nonzero GetKeyProtectors return is treated as meaning no
+                                // A nonzero GetKeyProtectors return, or an empty list, means no
                                 // numerical-password protector exists, and a new one is created.
-                                if (Convert.ToUInt64(outKeyParams["returnValue"].ToString()) != 0)
+                                if (Convert.ToUInt64(outKeyParams["returnValue"].ToString()) != 0 || ((object[])outKeyParams["VolumeKeyProtectorID"]).Length == 0)
                                 {
                                     mLog.LogError("CreateNumericPassword: GetKeyProtectors no keys found");
 
@@ -1023,21 +1034,29 @@ namespace EncryptionEngine
 
                                     object[] keyIDs = new Object[] { 4, string.Empty };
                                     // When a protector already exists, the line written below
-                                    // carries the protector ID of the first one, not its numerical
-                                    // password. If the list is empty, keyID stays empty and the
-                                    // line ends in "-> ".
+                                    // carries the numerical password of the first one.
                                     keyIDs = (object[])outKeyParams["VolumeKeyProtectorID"];
                                     if (keyIDs.Length > 0)
                                     {
                                         keyID = keyIDs[0].ToString();
                                     }
 
-                                    using (StreamWriter file = File.AppendText(encNumPath + "\\BitLocker Recovery Key.txt"))
+                                    ManagementBaseObject inNumParams = encryptableVolume.GetMethodParameters("GetKeyProtectorNumericalPassword");
+                                    inNumParams["VolumeKeyProtectorID"] = keyID;
+                                    ManagementBaseObject outNumParams = classInstance.InvokeMethod("GetKeyProtectorNumericalPassword", inNumParams, null);
+                                    if (Convert.ToUInt64(outNumParams["returnValue"].ToString()) != 0)
                                     {
-                                        file.WriteLine(driveLetter.ToString() + ": -> " + keyID);
+                                        mLog.LogError("CreateNumericPassword: GetKeyProtectorNumericalPassword error=" + outNumParams["returnValue"]);
                                     }
+                                    else
+                                    {
+                                        using (StreamWriter file = File.AppendText(encNumPath + "\\BitLocker Recovery Key.txt"))
+                                        {
+                                            file.WriteLine(driveLetter.ToString() + ": -> " + outNumParams["NumericalPassword"]);
+                                        }
 
-                                    NumberPasswordCreated = true;
+                                        NumberPasswordCreated = true;
+                                    }
                                 }
                             }
 
