@@ -328,11 +328,13 @@ public class PipeServer : IDisposable
 			{
 				IntPtr pSa = IntPtr.Zero;
 				SECURITY_ATTRIBUTES sa = new SECURITY_ATTRIBUTES();
-				System.Security.AccessControl.RawSecurityDescriptor sd = new System.Security.AccessControl.RawSecurityDescriptor(System.Security.AccessControl.ControlFlags.DiscretionaryAclPresent, null, null, null, null);
-				SECURITY_DESCRIPTOR descriptor;
-				GetNullDaclSecurityDescriptor(out descriptor);
-				sa.lpSecurityDescriptor = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SECURITY_DESCRIPTOR)));
-				Marshal.StructureToPtr(descriptor, sa.lpSecurityDescriptor, false);
+				// Local signed-in users (the monitor and the other programs run as the user) may read and
+				// write; SYSTEM and administrators have full control; network logons are denied.
+				System.Security.AccessControl.RawSecurityDescriptor sd = new System.Security.AccessControl.RawSecurityDescriptor("D:(D;;GA;;;NU)(A;;GA;;;SY)(A;;GA;;;BA)(A;;GRGW;;;AU)");
+				byte[] descriptor = new byte[sd.BinaryLength];
+				sd.GetBinaryForm(descriptor, 0);
+				sa.lpSecurityDescriptor = Marshal.AllocHGlobal(descriptor.Length);
+				Marshal.Copy(descriptor, 0, sa.lpSecurityDescriptor, descriptor.Length);
 				sa.bInheritHandle = false;
 				sa.nLength = Marshal.SizeOf(typeof(SECURITY_ATTRIBUTES));
 				pSa = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SECURITY_ATTRIBUTES)));
