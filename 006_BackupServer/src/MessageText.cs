@@ -10,13 +10,20 @@ namespace BackupServer
     public static class MessageText
     {
         /// <summary>
-        /// The value after a switch: the text inside the quotes when quoted, else the text up to
-        /// the next '/', trimmed. Empty when the switch is missing.
+        /// Matches only where an even number of quotes stands before, so a switch's name inside a
+        /// quoted value (a password, say) is not taken for the switch.
+        /// </summary>
+        private const string OutsideQuotes = "(?<=^[^\"]*(?:\"[^\"]*\"[^\"]*)*)";
+
+        /// <summary>
+        /// The value after a switch: the text inside the quotes when quoted (a doubled quote stands
+        /// for one quote in it), else the text up to the next '/', trimmed. Empty when the switch
+        /// is missing.
         /// </summary>
         public static string GetArgument(string text, string name)
         {
-            Match match = Regex.Match(text, Regex.Escape(name) + "\\s+(?:\"([^\"]*)\"|([^\"/]*))");
-            return !match.Success ? string.Empty : match.Groups[1].Success ? match.Groups[1].Value : match.Groups[2].Value.Trim();
+            Match match = Regex.Match(text, OutsideQuotes + Regex.Escape(name) + "\\s+(?:\"((?:[^\"]|\"\")*)\"|([^\"/]*))");
+            return !match.Success ? string.Empty : match.Groups[1].Success ? match.Groups[1].Value.Replace("\"\"", "\"") : match.Groups[2].Value.Trim();
         }
 
         /// <summary>
@@ -24,7 +31,7 @@ namespace BackupServer
         /// </summary>
         public static bool HasSwitch(string text, string name)
         {
-            return Regex.IsMatch(text, Regex.Escape(name) + "(?![\\w-])");
+            return Regex.IsMatch(text, OutsideQuotes + Regex.Escape(name) + "(?![\\w-])");
         }
 
         /// <summary>

@@ -184,7 +184,7 @@ namespace BackupSettings
         {
             if (mStatus == BackupConfig.BitLockerStatus.Locked)
             {
-                SendMessage(PipeServer.MessageFlag.EncryptUnlockVolumes, (mBackupConfig.IsBackupDriveBooted ? "/RESTORE " : string.Empty) + "/ENCPASS \"" + pbPassword.Password + "\"");
+                SendMessage(PipeServer.MessageFlag.EncryptUnlockVolumes, (mBackupConfig.IsBackupDriveBooted ? "/RESTORE " : string.Empty) + "/ENCPASS \"" + pbPassword.Password.Replace("\"", "\"\"") + "\"");
                 pbPassword.Password = string.Empty;
             }
             else
@@ -198,7 +198,7 @@ namespace BackupSettings
             ChangePasswordDialog dialog = new ChangePasswordDialog();
             if (dialog.ShowDialog() == true)
             {
-                SendMessage(PipeServer.MessageFlag.EncryptChangePassword, "/ENCPASS \"" + dialog.pbPassword.Password + "\"");
+                SendMessage(PipeServer.MessageFlag.EncryptChangePassword, "/ENCPASS \"" + dialog.pbPassword.Password.Replace("\"", "\"\"") + "\"");
             }
         }
 

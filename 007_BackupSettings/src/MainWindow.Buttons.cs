@@ -148,10 +148,9 @@ namespace BackupSettings
                         }
                         if (mEncryptionPage.pbPassword.Password != string.Empty)
                         {
-                            // The password is wrapped in double quotes with no escaping, so a
-                            // password containing a quote character changes how the service splits
-                            // the arguments.
-                            passwordArgument = "/ENCPASS \"" + mEncryptionPage.pbPassword.Password + "\" ";
+                            // The password is wrapped in double quotes, and a quote inside it is
+                            // doubled, which the service reads back as one quote.
+                            passwordArgument = "/ENCPASS \"" + mEncryptionPage.pbPassword.Password.Replace("\"", "\"\"") + "\" ";
                             message.message += passwordArgument;
                         }
                         if (mEncryptionPage.editBrowsePath.Text != string.Empty)

@@ -386,7 +386,7 @@ namespace ScheduleLauncher
                 string decKey = BackupUtilities.AESThenHMAC.SimpleDecryptWithPassword(BackupUtilities.BackupConfig.Instance.BitLockerString, companyName, offset);
                 PipeServer.MessageStruct stateMsg = new PipeServer.MessageStruct();
                 stateMsg.id = PipeServer.MessageFlag.EncryptUnlockVolumes;
-                stateMsg.message = "/ENCPASS " + "\"" + decKey + "\"";
+                stateMsg.message = "/ENCPASS " + "\"" + decKey.Replace("\"", "\"\"") + "\"";
                 mServicePipe.SendMessage(stateMsg);
 
                 mLog.LogText("MessageReceived=EncryptUnlockVolumes");

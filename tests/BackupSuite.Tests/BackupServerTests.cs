@@ -17,6 +17,11 @@ namespace BackupSuite.Tests
             Assert.False(MessageText.HasSwitch("/GUID g /TASKSCHEDULER", "/TASK"));
             Assert.Equal("/EXC C:\\ 1024 /EXC D:\\ 99 /X-EXC", MessageText.GetExclusions(request));
             Assert.Null(MessageText.GetExclusions("/GUID g /TRAILING"));
+            // A quote in a password comes doubled; switch names inside the quotes are no switches.
+            string unlock = "/ENCPASS \"a\"\" /RESTORE /ENCAUTO 0\" /ENCAUTO 1";
+            Assert.Equal("a\" /RESTORE /ENCAUTO 0", MessageText.GetArgument(unlock, "/ENCPASS"));
+            Assert.False(MessageText.HasSwitch(unlock, "/RESTORE"));
+            Assert.Equal("1", MessageText.GetArgument(unlock, "/ENCAUTO"));
         }
 
         [Fact]

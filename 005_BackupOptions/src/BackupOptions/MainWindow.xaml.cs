@@ -200,7 +200,7 @@ namespace BackupOptions
         private void btnChangePassword_Click(object sender, RoutedEventArgs e)
         {
             stackEncrypt.IsEnabled = false;
-            SendServerMessage(PipeServer.MessageFlag.EncryptChangePassword, "/ENCPASS \"" + pbPassword.Password + "\"");
+            SendServerMessage(PipeServer.MessageFlag.EncryptChangePassword, "/ENCPASS \"" + pbPassword.Password.Replace("\"", "\"\"") + "\"");
         }
 
         #endregion

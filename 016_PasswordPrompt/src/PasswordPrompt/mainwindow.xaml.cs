@@ -189,7 +189,7 @@ namespace PasswordPrompt
             message.id = btnUnlock.Content.ToString() == PasswordPrompt.Resources.PasswordPromptStrings.btnUnlock ? PipeServer.MessageFlag.EncryptUnlockVolumes : PipeServer.MessageFlag.EncryptLockVolumes;
             // When running from the booted backup drive, /RESTORE is prefixed, e.g. /RESTORE
             // /ENCPASS "secret".
-            message.message = (mBackupConfig.IsBackupDriveBooted ? "/RESTORE " : String.Empty) + "/ENCPASS \"" + pbPassword.Password + "\"";
+            message.message = (mBackupConfig.IsBackupDriveBooted ? "/RESTORE " : String.Empty) + "/ENCPASS \"" + pbPassword.Password.Replace("\"", "\"\"") + "\"";
             mServicePipe.SendMessage(message);
             mLog.LogText("chkRemoveBootMenu: SendMessage=" + (btnUnlock.Content.ToString() == PasswordPrompt.Resources.PasswordPromptStrings.btnUnlock ? "EncryptUnlockVolumes" : "EncryptLockVolumes"));
 

@@ -246,7 +246,7 @@ namespace RestoreData.TreeBrowser.Views
 
                 MessageStruct message = new MessageStruct
                 {
-                    message = "/ENCPASS \"" + dlg.pbPassword.Password + "\"",
+                    message = "/ENCPASS \"" + dlg.pbPassword.Password.Replace("\"", "\"\"") + "\"",
                     id = MessageFlag.EncryptChangePassword
                 };
                 MainWindow.Instance.mServicePipe.SendMessage(message);
