@@ -235,6 +235,17 @@ namespace SqlItemQueue
         }
 
 
+        void DoRemove (SQLiteConnection conn, SQLiteCloudItem msg)
+        {
+            using (SQLiteCommand cmd = conn.CreateCommand ())
+            {
+                cmd.CommandText = "DELETE FROM message_queue" + (msg == null ? string.Empty : " WHERE id = @id");
+                if (msg != null)
+                    cmd.Parameters.Add ("@id", msg.Id);
+                cmd.ExecuteNonQuery ();
+            }
+        }
+
         /// <summary>
         /// Inserts one row with no uniqueness check, so calling it twice with the same item adds
         /// two rows.
@@ -288,7 +299,7 @@ namespace SqlItemQueue
                 {
                     using (SQLiteCommand cmd = conn.CreateCommand ())
                     {
-                       	cmd.CommandText = "SELECT * FROM message_queue WHERE parent = @parent AND type = @type";
+                       	cmd.CommandText = "SELECT * FROM message_queue WHERE parent = @parent AND type = @type ORDER BY rowid " + ((orderBy == DatabaseQueryOrder.Descending) ? "desc" : "asc");
                         cmd.Parameters.Add ("@parent", parent);
                         cmd.Parameters.Add ("@type", type);
 
@@ -426,14 +437,17 @@ namespace SqlItemQueue
             return folderName;
         }
 
+        /// <summary>
+        /// Without an item: DatabaseRemove removes every record.
+        /// </summary>
         public int AccessDatabase (DatabaseAccessType type)
         {
-            return AccessDatabase (null, DatabaseAccessType.DatabaseRemove);
+            return AccessDatabase (null, type);
         }
         
         /// <summary>
-        /// Every call inserts msg, whatever the access type is. Returns the new rowid, or -1 if the
-        /// insert failed.
+        /// Removes msg's record (every record when msg is null) for DatabaseRemove, and inserts msg
+        /// for any other type. Returns the new rowid, or -1 for a removal or a failed insert.
         /// </summary>
         public int AccessDatabase (SQLiteCloudItem msg, DatabaseAccessType type)
         {
@@ -442,12 +456,15 @@ namespace SqlItemQueue
 
             try
             {
-                // The insert runs under the process-wide mutex so concurrent writers within this
+                // The write runs under the process-wide mutex so concurrent writers within this
                 // process are serialized.
                 LockDatabase ();
                 using (SQLiteConnection conn = Connect (ConnString, false))
                 {
-                	 rowId = DoEnqueue (conn, msg);
+                    if (type == DatabaseAccessType.DatabaseRemove)
+                        DoRemove (conn, msg);
+                    else
+                        rowId = DoEnqueue (conn, msg);
                 }
             }
             catch (Exception ex)

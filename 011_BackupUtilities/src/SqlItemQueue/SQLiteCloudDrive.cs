@@ -209,7 +209,7 @@ namespace SqlItemQueue
                     using (SQLiteCommand cmd = conn.CreateCommand())
                     {
                         cmd.CommandText = "SELECT * FROM message_queue" +
-                                            " WHERE parent = @parent AND type = @type";
+                                            " WHERE parent = @parent AND type = @type ORDER BY rowid " + ((orderBy == DatabaseQueryOrder.Descending) ? "desc" : "asc");
                         cmd.Parameters.Add("@parent", parent);
                         cmd.Parameters.Add("@type", type);
                         IDataReader reader = cmd.ExecuteReader();

@@ -25,6 +25,17 @@ namespace SqlItemQueue
 				CreateTables(true);
 		}
 
+		void DoRemove(SQLiteConnection conn, SQLiteCloudRootItem msg)
+		{
+			using (SQLiteCommand cmd = conn.CreateCommand())
+			{
+				cmd.CommandText = "DELETE FROM message_queue" + (msg == null ? string.Empty : " WHERE cloudid = @cloudid");
+				if (msg != null)
+					cmd.Parameters.Add("@cloudid", msg.CloudId);
+				cmd.ExecuteNonQuery();
+			}
+		}
+
 		/// <summary>
 		/// Returns the rowid of the inserted record. The caller must hold the database lock, since
 		/// LAST_INSERT_ROWID is read by a second statement on the same connection.
@@ -151,8 +162,8 @@ namespace SqlItemQueue
 		}
 
 		/// <summary>
-		/// Streams every record of the given type to mCallback and counts them in fileCount. parent
-		/// and orderBy are not used. Returns 0 on success or when no callback is set, otherwise the
+		/// Streams the records of the given parent computer and type to mCallback in rowid order and
+		/// counts them in fileCount. Returns 0 on success or when no callback is set, otherwise the
 		/// exception's HRESULT.
 		/// </summary>
 		public int GetSqlItem(string parent, UInt16 type, DatabaseQueryOrder orderBy, ref int fileCount)
@@ -170,7 +181,8 @@ namespace SqlItemQueue
 				{
 					using (SQLiteCommand cmd = conn.CreateCommand())
 					{
-						cmd.CommandText = "SELECT * FROM message_queue WHERE type = @type";
+						cmd.CommandText = "SELECT * FROM message_queue WHERE pcid = @parent AND type = @type ORDER BY rowid " + ((orderBy == DatabaseQueryOrder.Descending) ? "desc" : "asc");
+						cmd.Parameters.Add("@parent", parent);
 						cmd.Parameters.Add("@type", type);
 						IDataReader reader = cmd.ExecuteReader();
 						while (reader.Read())
@@ -241,22 +253,23 @@ namespace SqlItemQueue
 		}
 
 		/// <summary>
-		/// Static, so every instance in the process shares one lock over inserts and table
+		/// Static, so every instance in the process shares one lock over writes and table
 		/// creation. Reads do not take it.
 		/// </summary>
 		static System.Threading.Mutex mLockStats = new System.Threading.Mutex();
 		public delegate int MessageCallback(SQLiteCloudRootItem msg);
 
 		/// <summary>
-		/// The type argument is ignored; this passes a null msg, which DoEnqueue dereferences.
+		/// Without an item: DatabaseRemove removes every record.
 		/// </summary>
 		public int AccessDatabase(DatabaseAccessType type)
 		{
-			return AccessDatabase(null, DatabaseAccessType.DatabaseRemove);
+			return AccessDatabase(null, type);
 		}
 
 		/// <summary>
-		/// Always inserts msg, whatever type is given. Returns the new rowid, or -1 on failure.
+		/// Removes the record with msg's cloud id (every record when msg is null) for
+		/// DatabaseRemove, and inserts msg for any other type. Returns the new rowid, or -1.
 		/// </summary>
 		public int AccessDatabase(SQLiteCloudRootItem msg, DatabaseAccessType type)
 		{
@@ -269,7 +282,10 @@ namespace SqlItemQueue
 				LockDatabase();
 				using (SQLiteConnection conn = Connect(connectString))
 				{
-					ret = DoEnqueue(conn, msg);
+					if (type == DatabaseAccessType.DatabaseRemove)
+						DoRemove(conn, msg);
+					else
+						ret = DoEnqueue(conn, msg);
 				}
 			}
 			catch (Exception ex)

@@ -45,6 +45,17 @@ namespace SqlItemQueue
 			}
         }
 
+        private void DoRemove(SQLiteConnection conn, SQLiteCloudRootItem msg)
+        {
+            using (SQLiteCommand currentCommand = conn.CreateCommand())
+            {
+                currentCommand.CommandText = "DELETE FROM message_queue" + (msg == null ? string.Empty : " WHERE cloudid = @cloudid");
+                if (msg != null)
+                    currentCommand.Parameters.Add("@cloudid", msg.CloudId);
+                currentCommand.ExecuteNonQuery();
+            }
+        }
+
         private int DoEnqueue(SQLiteConnection conn, SQLiteCloudRootItem msg)
         {
             using (SQLiteCommand currentCommand = conn.CreateCommand())
@@ -164,7 +175,8 @@ namespace SqlItemQueue
                 {
                     using (SQLiteCommand currentCommand = conn.CreateCommand())
                     {
-                        currentCommand.CommandText = "SELECT * FROM message_queue WHERE type = @type";
+                        currentCommand.CommandText = "SELECT * FROM message_queue WHERE pcid = @parent AND type = @type ORDER BY rowid " + ((orderBy == DatabaseQueryOrder.Descending) ? "desc" : "asc");
+                        currentCommand.Parameters.Add("@parent", parent);
                         currentCommand.Parameters.Add("@type", type);
                         IDataReader reader = currentCommand.ExecuteReader();
                         while(reader.Read())
@@ -226,11 +238,18 @@ namespace SqlItemQueue
             return fileSize;
         }
 
+		/// <summary>
+		/// Without an item: DatabaseRemove removes every record.
+		/// </summary>
 		public int AccessDatabase(DatabaseAccessType type)
 		{
-			return AccessDatabase(null, DatabaseAccessType.DatabaseRemove);
+			return AccessDatabase(null, type);
 		}
 
+        /// <summary>
+        /// Removes the record with msg's cloud id (every record when msg is null) for
+        /// DatabaseRemove, and inserts msg for any other type. Returns the new rowid, or -1.
+        /// </summary>
         public int AccessDatabase(SQLiteCloudRootItem msg, DatabaseAccessType type)
         {
             int clientRowId = -1;
@@ -240,7 +259,10 @@ namespace SqlItemQueue
                 LockDatabase();
                 using (SQLiteConnection conn = Connect(db_connection_string, false))
                 {
-                    clientRowId = DoEnqueue(conn, msg);
+                    if (type == DatabaseAccessType.DatabaseRemove)
+                        DoRemove(conn, msg);
+                    else
+                        clientRowId = DoEnqueue(conn, msg);
                 }
             }
             catch (Exception e)

@@ -258,9 +258,9 @@ namespace SqlItemQueue
         }
 
         /// <summary>
-        ///     Clears the queue
+        ///     Clears the queue; false when the rows could not be deleted
         /// </summary>
-        public void Clear()
+        public bool Clear()
         {
             // Clear deletes rows and, on success, resets mCount and mTotalFileSize to match the
             // empty queue.
@@ -278,12 +278,13 @@ namespace SqlItemQueue
             }
             catch (Exception)
             {
-                // ignored
+                return false;
             }
             finally
             {
                 UnlockDatabase();
             }
+            return true;
         }
 
         /// <summary>
