@@ -154,10 +154,6 @@ namespace BackupSettings
                 FontSize,
                 ForeGround);
 
-                // Later draws paint over earlier ones, so the fill covers this text wherever a
-                // rectangle spans the origin.
-                drawingContext.DrawText(f, startPoint);
-
                 // With nothing excluded, the whole fixed 840 by 600 area is dimmed.
                 if (mExcludeElement == null)
                 {
@@ -200,6 +196,9 @@ namespace BackupSettings
                                     Border,
                                     new Rect(new Point(topLeft.X + width, topLeft.Y), new Point(840, topLeft.Y + height)));
                 }
+
+                // Drawn last, so the text stays on top of the dimming rectangles.
+                drawingContext.DrawText(f, startPoint);
 
                 base.OnRender(drawingContext);
             }

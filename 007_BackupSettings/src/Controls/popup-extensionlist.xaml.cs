@@ -268,6 +268,10 @@ namespace BackupSettings.Controls
 
             try
             {
+                // The checkbox state is written while the view models still match the file's
+                // entries by index, before the entry is removed.
+                FlushSelectionChanges();
+
                 doc = new XmlDocument();
                 doc.Load(Logging.GetCdpExtensionListPath());
                 root = doc.DocumentElement;
@@ -311,11 +315,6 @@ namespace BackupSettings.Controls
             {
                 try
                 {
-                    // Unlike the add path, the list of "other" view models here still includes the
-                    // removed entry. The index-based update can therefore shift by one or run past
-                    // the end; any exception is caught.
-                    FlushSelectionChanges();
-
                     this.DataContext = null;
                     ObjectDataProvider valLink = new ObjectDataProvider();
                     using (valLink.DeferRefresh())

@@ -119,7 +119,7 @@ namespace BackupSettings.Dialogs
         }
         /// <summary>
         /// Result is in 512-byte units: slider 0 gives mMinSize / 512; otherwise a percentage of
-        /// the partition, e.g. 50 of 1,000,000 units gives 500,000.
+        /// the partition, e.g. 50 of 1,000,000 units gives 500,000, but never less than mMinSize / 512.
         /// </summary>
         public ulong
         GetVolumeSize()
@@ -127,7 +127,7 @@ namespace BackupSettings.Dialogs
             if (slider.Value == 0)
                 return mMinSize / 512;
             else
-                return (ulong)((slider.Value / 100) * mPartitionSize);
+                return Math.Max((ulong)((slider.Value / 100) * mPartitionSize), mMinSize / 512);
         }
         public string
         GetVolumeLabel()
@@ -144,8 +144,8 @@ namespace BackupSettings.Dialogs
                 if (slider.Value != 0)
                 {
                     ulong size = (UInt64)((double)mPartitionSize * (slider.Value / 100.0f));
-                    // The shown size never drops below the minimum, though GetVolumeSize returns
-                    // the raw percentage for non-zero values.
+                    // The shown size never drops below the minimum, and neither does
+                    // GetVolumeSize's result.
                     if (size * 512 > mMinSize)
                         tbCreateVolumeSize.Text = (size * 512).ToFileSize();
                     else

@@ -45,8 +45,8 @@ namespace BackupMonitor.Converters
     {
         /// <summary>
         /// The image is chosen from BackupInProgressMonitor._BackupStatus, not from the bound
-        /// value. INBACKUP and INRESTORE share the in-progress image, and any other status is
-        /// logged as an error.
+        /// value. INBACKUP and INRESTORE share the in-progress image, DISCONNECT shares the offline
+        /// image, and any other status is logged as an error.
         /// </summary>
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
@@ -54,6 +54,7 @@ namespace BackupMonitor.Converters
             {
                 case BackupStatus.BackupEngineIdle: return "pack://application:,,,/AppImages;component/Images/BubbleIdle.png";
                 case BackupStatus.BackupInProgress: return "pack://application:,,,/AppImages;component/Images/BubbleInProgress.png";
+                case BackupStatus.TargetDisconnected:
                 case BackupStatus.NoServerResponse: return "pack://application:,,,/AppImages;component/Images/BubbleOffline.png";
                 case BackupStatus.RestoreInProgress: return "pack://application:,,,/AppImages;component/Images/BubbleInProgress.png";
                 default:

@@ -138,9 +138,10 @@ namespace RestoreData.TreeBrowser.Views
 
         private void OfflineTimer_Tick(object sender, EventArgs e)
         {
-            // Shows the requested state even when the change failed.
-            tbOfflineStatus.Text = mOfflineDrive ? "Protected" : "Disabled";
-            btnOffline.Content = mOfflineDrive ? "Disable" : "Protect";
+            // Shows the requested state, or the state before it when the change failed.
+            bool isProtected = mOfflineDrive != status;
+            tbOfflineStatus.Text = isProtected ? "Protected" : "Disabled";
+            btnOffline.Content = isProtected ? "Disable" : "Protect";
 
             gridRansom.Visibility = Visibility.Visible;
             tbStatus.Visibility = Visibility.Hidden;
@@ -149,7 +150,7 @@ namespace RestoreData.TreeBrowser.Views
             mStatusTimer.Stop();
 
             // Update the protection image
-            imgRansom.Source = new BitmapImage(new Uri(mOfflineDrive ? "pack://application:,,,/AppImages;component/Images/Enable.png" : "pack://application:,,,/AppImages;component/Images/Disable.png", UriKind.Absolute));
+            imgRansom.Source = new BitmapImage(new Uri(isProtected ? "pack://application:,,,/AppImages;component/Images/Enable.png" : "pack://application:,,,/AppImages;component/Images/Disable.png", UriKind.Absolute));
 
             // Restore cursor and button
             Mouse.OverrideCursor = null;
