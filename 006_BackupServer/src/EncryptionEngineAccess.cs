@@ -148,9 +148,10 @@ namespace BackupServer
                 object obj = Activator.CreateInstance(assemblyType);
                 int status = (int)assemblyType.InvokeMember("GetDeviceStatus", BindingFlags.InvokeMethod | BindingFlags.Public| BindingFlags.Instance, null, obj, new Object[] { args });
                 letterStatus = args[1].ToString();
-                // Bit 4 of the result is the auto-unlock flag. It is removed before the switch, so
-                // a value of 6 means locked with auto-unlock on.
-                autoUnlock = (status & 4) == 4;
+                // The result is the volume's ProtectionStatus (0 off, 1 unlocked, 2 locked), or -1
+                // when no drive matched. Bit 4 of it is the auto-unlock flag. It is removed before
+                // the switch, so a value of 6 means locked with auto-unlock on.
+                autoUnlock = status > 0 && (status & 4) == 4;
                 if (autoUnlock)
                     status -= 4;
                 switch (status)
@@ -158,9 +159,9 @@ namespace BackupServer
                     case -1:
                         return BackupUtilities.BackupConfig.BitLockerStatus.NOT_ENCRYPTED;
                     case 0:
-                        return BackupUtilities.BackupConfig.BitLockerStatus.ENCRYPTED_UNLOCKED;
+                        return BackupUtilities.BackupConfig.BitLockerStatus.NOT_ENCRYPTED;
                     case 1:
-                        return BackupUtilities.BackupConfig.BitLockerStatus.ENCRYPTING_DECRYPTING;
+                        return BackupUtilities.BackupConfig.BitLockerStatus.ENCRYPTED_UNLOCKED;
                     case 2:
                         return BackupUtilities.BackupConfig.BitLockerStatus.ENCRYPTED_LOCKED;
                     default:

@@ -507,8 +507,8 @@ namespace EncryptionEngine
         }
 
         /// <summary>
-        /// Returns 1 if any listed locked volume was unlocked, otherwise 0. An empty password skips
-        /// every volume.
+        /// Returns 1 if any listed locked volume was unlocked or a listed volume is already
+        /// unlocked, otherwise 0. An empty password skips every locked volume.
         /// </summary>
         public int
             UnlockBackupDeviceVolumes(
@@ -581,6 +581,10 @@ namespace EncryptionEngine
                                         result = 1;
                                         mLog.LogError("UnlockBackupDeviceVolumes: UnlockWithPassphrase succeeded");
                                     }
+                                }
+                                else if (volumeStatus == "1") // Already unlocked, e.g. by auto-unlock
+                                {
+                                    result = 1;
                                 }
 
                                 break;
