@@ -262,17 +262,6 @@ public class PipeServer : IDisposable
 		public bool bInheritHandle;
 	}
 
-	public struct SECURITY_DESCRIPTOR
-	{
-		byte Revision;
-		byte Sbz1;
-		ushort Control;
-		IntPtr Owner;
-		IntPtr Group;
-		IntPtr Sacl;
-		IntPtr Dacl;
-	}
-
     [StructLayout(LayoutKind.Sequential, Pack = 1, CharSet = CharSet.Unicode)]
     public struct MessageStruct
     {
@@ -305,20 +294,6 @@ public class PipeServer : IDisposable
     public static extern bool SetNamedPipeHandleState(SafeFileHandle hNamedPipe, ref int lpMode, IntPtr lpMaxCollectionCount, IntPtr lpCollectDataTimeout);
     [DllImport("kernel32.dll", SetLastError = true)]
     private static extern bool CancelIoEx(SafeFileHandle hFile, IntPtr lpOverlapped);
-
-    [DllImport("Advapi32.dll", SetLastError = true)]
-    public static extern bool SetSecurityDescriptorDacl(ref SECURITY_DESCRIPTOR sd, bool bDaclPresent, IntPtr Dacl, bool bDaclDefaulted);
-    [DllImport("Advapi32.dll", SetLastError = true)]
-    public static extern bool InitializeSecurityDescriptor(out SECURITY_DESCRIPTOR sd, int dwRevision);
-
-
-    public static void GetNullDaclSecurityDescriptor(out SECURITY_DESCRIPTOR sd)
-    {
-        if (InitializeSecurityDescriptor(out sd, 1))
-        {
-            SetSecurityDescriptorDacl(ref sd, true, IntPtr.Zero, false);
-        }
-    }
 
     private void ListenForClients()
 	{
